@@ -63,7 +63,7 @@ namespace BraleZo.Siteweb.Components
                 // Only routable components in the assembly that contains Program are discovered;
                 // pages in other assemblies would need AdditionalAssemblies.
                 routerBuilder.AddComponentParameter(3, "AppAssembly", typeof(Program).Assembly);
-                routerBuilder.AddAttribute(4, "Found", (RenderFragment<RouteData>)(routeData => foundBuilder =>
+                routerBuilder.AddAttribute(4, "Found", (RenderFragment<Microsoft.AspNetCore.Components.RouteData>)(routeData => foundBuilder =>
                 {
                     foundBuilder.OpenComponent<AuthorizeRouteView>(5);
                     foundBuilder.AddComponentParameter(6, "RouteData", routeData);

@@ -1,7 +1,6 @@
 using System;
 using iTextSharp.text.pdf;
 using BraleZo.Siteweb.Components.Dialog.Divers;
-using BraleZo.Siteweb.Components.Dialog.Formations;
 using iTextSharp.text;
 using Microsoft.AspNetCore.Mvc;
 using MudBlazor;
@@ -67,7 +66,7 @@ namespace BraleZo.Siteweb.Helper
 			try
 			{
 				base.OnEndPage(writer, document);
-				iTextSharp.text.Font baseFontNormal = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.HELVETICA, font_size, iTextSharp.text.Font.NORMAL, BaseColor.Black);
+				iTextSharp.text.Font baseFontNormal = new iTextSharp.text.Font(iTextSharp.text.Font.HELVETICA, font_size, iTextSharp.text.Font.NORMAL, BaseColor.Black);
 
 
 

@@ -8,8 +8,11 @@ public static class ClassErreur
     /// <summary>
     ///  affiche la fenêtre message d'erreur
     /// </summary>
+    /// <remarks>The flags after backGroundClick are the callers' own names for how the error is handled; the window shows the same way for all of them.</remarks>
     public static async Task AfficheErreur(IDialogService dialog, string titreErreur, string messageErreur,
-        bool success = false, bool boutonFermer = true, bool backGroundClick = false)
+        bool success = false, bool boutonFermer = true, bool backGroundClick = false,
+        bool traiteErreur = true, bool retour_login = false, bool crash = false, bool m_isPageEvenement = false, bool m_evenementFermeture = false,
+        bool m_bsetVisible_pour_production = true, bool m_bconserver_action_de_base = false, bool m_bafficher_detail = true)
     {
         if (dialog == null)
         {

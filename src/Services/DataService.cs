@@ -1,5 +1,4 @@
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Services.StoredProcedure;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,3 @@
-using BraleZo.Siteweb.Classe.DB;
-using BraleZo.Siteweb.Classe.DB.BraleZo;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using ClosedXML.Excel;

@@ -3,7 +3,6 @@ using System.Text.Json;
 using BraleZo.Siteweb.Interfaces;
 using MudBlazor;
 using BraleZo.Siteweb.Services;
-using BraleZo.Siteweb.GestionDB;
 
 namespace BraleZo.Siteweb.Classe.Compta;
 public class ExerciceComptable

@@ -3,9 +3,6 @@ using BraleZo.Siteweb.Interfaces;
 using MudBlazor;
 using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Classe;
-using BraleZo.Siteweb.Components.Pages.Compta;
-using BraleZo.Siteweb.GestionDB;
-using BraleZo.Siteweb.Pages.Compta;
 
 namespace BraleZo.Siteweb.Classe.Compta
 {

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Text.Json;
-using BraleZo.Siteweb.GestionDB;
 using MudBlazor;
 using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Classe.Divers;

@@ -4,10 +4,7 @@ using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Interfaces;
 using Microsoft.Extensions.Primitives;
 using MudBlazor;
-using BraleZo.Siteweb.Components.Pages.Compta;
-using BraleZo.Siteweb.GestionDB;
 using BraleZo.Siteweb.Services;
-using BraleZo.Siteweb.Pages.Compta;
 using System.Threading;
 
 namespace BraleZo.Siteweb.Classe.Compta;

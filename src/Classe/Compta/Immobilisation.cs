@@ -6,7 +6,6 @@ using BraleZo.Siteweb.Interfaces;
 using MudBlazor;
 using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Classe;
-using BraleZo.Siteweb.GestionDB;
 
 namespace BraleZo.Siteweb.Classe.Compta;
 public class Immobilisation

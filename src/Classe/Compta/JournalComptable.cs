@@ -3,12 +3,9 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using BraleZo.Siteweb.Interfaces;
 using MudBlazor;
-using BraleZo.Siteweb.Classe.Saisie;
-using BraleZo.Siteweb.Components.Pages.Compta;
 using System.Data;
 using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.GestionDB;
 using System.Threading;
 
 namespace BraleZo.Siteweb.Classe.Compta;

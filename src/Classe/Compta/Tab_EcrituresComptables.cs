@@ -1,6 +1,5 @@
 using MethodBoundaryAspect.Fody.Attributes;
 using MudBlazor;
-using Siteweb.Classe.Fiscalite.V2;
 using System.Globalization;
 using BraleZo.Siteweb.Classe.Divers;
 using static BraleZo.Siteweb.Classe.Divers.Constantes;

@@ -1,4 +1,3 @@
-using BraleZo.Siteweb.Classe.Bdd;
 using BraleZo.Siteweb.Services;
 using Microsoft.JSInterop;
 using MudBlazor;

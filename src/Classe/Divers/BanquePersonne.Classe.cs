@@ -1,6 +1,5 @@
 using Microsoft.Data.Sql;
 using Microsoft.EntityFrameworkCore;
-using BraleZo.Siteweb.Data;
 
 namespace BraleZo.Siteweb.Classe.Divers
 {

@@ -65,7 +65,9 @@ namespace BraleZo.Siteweb.Classe.Divers
         public enum MODE_AFFICHAGE // Client = Client + CC. Général = Client + Clientèle Passagère générale
         {
             CLIENT,
-            GENERAL
+            GENERAL,
+            PERIODE,
+            CLIENT_FOURNISSEUR
         }
         public enum UTILISATEUR_ROLE
         {

@@ -14,8 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using static BraleZo.Siteweb.Classe.Struct;
-using static BraleZo.Siteweb.Data.Data_fac_ven;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
 namespace BraleZo.Siteweb.Classe.Divers

@@ -1,5 +1,4 @@
 using BraleZo.Siteweb.Services;
-using MauiAppGerance.Classes.Bdd;
 using Microsoft.Data.SqlClient;
 using MudBlazor;
 

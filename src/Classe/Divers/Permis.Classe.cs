@@ -1,7 +1,6 @@
 using Microsoft.Data.Sql;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using BraleZo.Siteweb.Data;
 
 namespace BraleZo.Siteweb.Classe.Divers
 {

@@ -1,4 +1,3 @@
-using static BraleZo.Siteweb.Classe.Message;
 
 
 namespace BraleZo.Siteweb.Classe.Divers

@@ -2,7 +2,6 @@ namespace BraleZo.Siteweb.Components.Layout
 {
 	using Blazored.LocalStorage;
 	using BraleZo.Siteweb.Classe.Caisses;
-	using BraleZo.Siteweb.Classe.Comptes_dossiers;
 	using BraleZo.Siteweb.Classe.Divers;
 	using BraleZo.Siteweb.Components.Dialog.Divers;
 	using BraleZo.Siteweb.Components.Pages.Divers;

@@ -16,7 +16,6 @@ using Blazored.LocalStorage;
 using Syncfusion.Blazor.Grids;
 using Syncfusion.Blazor.Popups;
 using System.Data;
-using BraleZo.Siteweb.Classe.Membres;
 using BraleZo.Siteweb.Classe.Divers;
 using Color = MudBlazor.Color;
 using BraleZo.Siteweb.Classe.Caisses;

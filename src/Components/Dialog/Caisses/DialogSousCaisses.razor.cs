@@ -1,6 +1,5 @@
 using Blazored.LocalStorage;
 using BraleZo.Siteweb.Classe.Caisses;
-using BraleZo.Siteweb.Classe.Compte;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Classe.Parametres;
 using BraleZo.Siteweb.Components.Dialog;

@@ -1,6 +1,5 @@
 #nullable disable
 using Blazored.LocalStorage;
-using BraleZo.Siteweb.Models;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Services;
 using Microsoft.AspNetCore.Components;

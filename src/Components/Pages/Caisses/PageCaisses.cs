@@ -1,10 +1,7 @@
 using BraleZo.Siteweb.Services;
-using BraleZo.Siteweb.Classe.Autre;
 using System.Text;
 using BraleZo.Siteweb.Classe.Compta;
-using BraleZo.Siteweb.Classe.Banque;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Pages.ModalsControles;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Helper;
 using Syncfusion.Blazor.Grids;

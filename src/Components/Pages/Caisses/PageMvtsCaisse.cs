@@ -17,10 +17,8 @@ using Microsoft.JSInterop;
 using MudBlazor;
 using MudBlazor.Interfaces;
 using Syncfusion.Blazor.DropDowns;
-using BraleZo.Siteweb.Components.Shared;
 using BraleZo.Siteweb.Components.Dialog.Caisses;
 using System.Runtime.CompilerServices;
-using BraleZo.Siteweb.Models;
 using System.Threading;
 
 

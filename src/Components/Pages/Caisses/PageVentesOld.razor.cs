@@ -1,9 +1,6 @@
 using BraleZo.Siteweb.Classe.Caisses;
 using BraleZo.Siteweb.Classe.Compta;
-using BraleZo.Siteweb.Classe.Database;
-using BraleZo.Siteweb.Classe.Depot;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Classe.Exports;
 using BraleZo.Siteweb.Components.Dialog.Caisses;
 using BraleZo.Siteweb.Helper;
 using BraleZo.Siteweb.Providers;

@@ -1,10 +1,4 @@
-using BraleZo.Siteweb.Classe.Actilis;
-using BraleZo.Siteweb.Classe.Sav;
-using BraleZo.Siteweb.Classe.Web.Modele;
-using BraleZo.Siteweb.Component.FormulaireElement;
 using BraleZo.Siteweb.Components.Dialog;
-using BraleZo.Siteweb.Interface;
-using BraleZo.Siteweb.Models;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Services;
 using System.IO;
@@ -13,9 +7,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Blazored.LocalStorage;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Classe.Divers.Parametre;
-using BraleZo.Siteweb.Classe.Web;
-using BraleZo.Siteweb.Components.Pages.Communs;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Microsoft.AspNetCore.Components;
@@ -28,9 +19,7 @@ using MudBlazor.Utilities;
 using Syncfusion.Blazor;
 using Syncfusion.Blazor.Grids;
 using Syncfusion.Blazor.Popups;
-using BuildMode = BraleZo.Siteweb.Classe.Support.BuildMode;
 using static BraleZo.Siteweb.Classe.Divers.Constantes;
-using ParametreDapper = BraleZo.Siteweb.Classe.Web.Modele.ParametreDapper;
 
 namespace BraleZo.Siteweb.Components.Pages.Divers;
 

@@ -14,7 +14,6 @@ using Blazored.LocalStorage;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Services;
-using BraleZo.Siteweb.Shared;
 using System.Data.SqlTypes;
 using System.Data;
 using System.Security.Policy;

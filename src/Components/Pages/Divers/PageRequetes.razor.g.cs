@@ -18,7 +18,6 @@ namespace BraleZo.Siteweb.Components.Pages.Divers
     using Microsoft.JSInterop;
     using BraleZo.Siteweb;
     using BraleZo.Siteweb.Components;
-    using BraleZo.Siteweb.Components.Shared;
     using MudBlazor;
     using MudBlazor.Charts;
     using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
@@ -26,7 +25,6 @@ namespace BraleZo.Siteweb.Components.Pages.Divers
     using BraleZo.Siteweb.Providers;
     using BraleZo.Siteweb.Classe.Divers;
     using BraleZo.Siteweb.Services;
-    using BraleZo.Siteweb.Shared;
     using Blazored.LocalStorage;
     using Syncfusion.Blazor.Gantt;
     using Syncfusion.Blazor.Spreadsheet;

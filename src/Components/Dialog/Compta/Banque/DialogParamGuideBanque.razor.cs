@@ -1,10 +1,8 @@
 #nullable disable
 
 using BraleZo.Siteweb.Classe;
-using BraleZo.Siteweb.Classe.Bibliotheque;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Classe.FormulaireAvance;
 using BraleZo.Siteweb.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;

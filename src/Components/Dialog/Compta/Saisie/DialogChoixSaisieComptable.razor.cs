@@ -6,7 +6,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.JSInterop;
 using MudBlazor;
 using BraleZo.Siteweb.Classe;
-using BraleZo.Siteweb.Classe.Authentification;
 using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Classe.Compta;
 using Microsoft.AspNetCore.Components.Web;

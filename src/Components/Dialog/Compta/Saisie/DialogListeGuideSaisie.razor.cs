@@ -4,9 +4,7 @@ using ClassErreur = BraleZo.Siteweb.Services.ClassErreur;
 
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Components.Dialog.Compta.CollectifGeneral;
 using BraleZo.Siteweb.Components.Dialog.Divers;
-using BraleZo.Siteweb.Components.Dialog.Stock.Articles;
 using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Providers;
 using Microsoft.AspNetCore.Components;
@@ -34,19 +32,12 @@ using System.Dynamic;
 using System.Linq.Expressions;
 using System.Transactions;
 using Microsoft.AspNetCore.Authorization;
-using BraleZo.Siteweb.Components.Dialog.Immobilisations.Gestion;
-using BraleZo.Siteweb.Classe.Immobilisations.Gestion;
 using static MudBlazor.CategoryTypes;
 using System.ComponentModel.Design;
 using Microsoft.Extensions.Options;
 using Syncfusion.Blazor.PivotView.Internal;
 using static BraleZo.Siteweb.Classe.Divers.Constantes;
 using Microsoft.Data.SqlClient;
-using Microsoft.Identity.Client;
-using BraleZo.Siteweb.Teledeclaration;
-using BraleZo.Siteweb.Classe.TVA;
-using BraleZo.Siteweb.Components.Dialog.Divers.Statistiques;
-using BraleZo.Siteweb.Components.Compta.Bilan;
 using Microsoft.Data.SqlClient.DataClassification;
 
 namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie

@@ -1,6 +1,5 @@
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Classe.Stocks;
-using BraleZo.Siteweb.Components.Dialog.Compta.ComptabiliterManuelle;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Services;
 using Microsoft.AspNetCore.Components;

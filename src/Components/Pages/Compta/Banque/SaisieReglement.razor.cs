@@ -4,7 +4,6 @@ using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Compta.Banque;
 using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Services;
-using BraleZo.Siteweb.Classe.Exceptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -24,7 +23,6 @@ using Syncfusion.Blazor.Grids;
 using Syncfusion.Blazor.Popups;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.EntityFrameworkCore;
-using BraleZo.Siteweb.Data;
 
 namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
 {

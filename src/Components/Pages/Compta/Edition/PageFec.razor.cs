@@ -1,12 +1,10 @@
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Classe.Secteur;
 using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Helper;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Services;
-using BraleZo.Siteweb.Services.Maire;
 using ClosedXML.Excel;
 using ExcelDataReader;
 using iTextSharp.text;

@@ -1,7 +1,6 @@
 using BraleZo.Siteweb.Classe;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Composants;
 using BraleZo.Siteweb.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;

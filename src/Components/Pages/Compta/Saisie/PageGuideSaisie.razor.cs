@@ -9,7 +9,6 @@ using static System.Runtime.InteropServices.JavaScript.JSType;
 using BraleZo.Siteweb.Classe.Divers;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.WebUtilities;
-using BraleZo.Siteweb.Components.Shared;
 using System.ComponentModel.DataAnnotations;
 using System.Collections.Generic;
 using Microsoft.Extensions.Primitives;

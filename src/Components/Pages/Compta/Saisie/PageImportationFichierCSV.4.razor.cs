@@ -1,6 +1,5 @@
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Components.Composants;
 using BraleZo.Siteweb.Helper;
 using ClosedXML.Excel;
 using ExcelDataReader;

@@ -28,7 +28,6 @@ using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Components.Dialog.Compta.Saisie;
 using System.ComponentModel.DataAnnotations;
-using static BraleZo.Siteweb.Device.JsBridge;
 
 namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 {

@@ -7,7 +7,6 @@ using BraleZo.Siteweb.Services;
 using BraleZo.Siteweb.Classe;
 using BraleZo.Siteweb.Classe.Compta;
 using ClosedXML.Excel;
-using BraleZo.Siteweb.Components.Dialog.Cmv;
 using Microsoft.AspNetCore.Http;
 using System.Linq;
 using BraleZo.Siteweb.Components.Dialog.Compta.Saisie;
@@ -18,7 +17,6 @@ using System.Globalization;
 using Syncfusion.Blazor.Grids;
 using Microsoft.AspNetCore.Components.Server;
 using Microsoft.AspNetCore.Components.Rendering;
-using BraleZo.Siteweb.Classe.Vehicules;
 
 namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie;
 

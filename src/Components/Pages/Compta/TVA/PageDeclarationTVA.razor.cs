@@ -14,7 +14,6 @@ using System.Net.Mail;
 using System.Reflection;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Classe.Employe;
 using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Providers;

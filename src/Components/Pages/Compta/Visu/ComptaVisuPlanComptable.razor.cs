@@ -1,8 +1,6 @@
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Divers;
-using BraleZo.Siteweb.Components.Modal.Compta;
-using BraleZo.Siteweb.Data;
 using BraleZo.Siteweb.Services;
 using MudBlazor;
 using Syncfusion.Blazor.Grids;
@@ -10,8 +8,7 @@ using Syncfusion.Blazor.Navigations;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.JSInterop;
-using BraleZo.Siteweb.Classe.Divers.Constantes;
-using static BraleZo.Siteweb.Services.ListService;
+using static BraleZo.Siteweb.Classe.Divers.Constantes;
 using Syncfusion.Blazor;
 
 namespace BraleZo.Siteweb.Components.Pages.Compta.Visu

@@ -1,9 +1,6 @@
 using Blazored.LocalStorage;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Extension;
-using BraleZo.Siteweb.Outil.Constante;
-using BraleZo.Siteweb.Outil.Tools;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Services;
 using Microsoft.AspNetCore.Authorization;

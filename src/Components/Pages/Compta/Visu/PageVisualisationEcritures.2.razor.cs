@@ -18,7 +18,6 @@ using MudBlazor;
 
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
-using BraleZo.Siteweb.Composants;
 using Syncfusion.Blazor.Grids.Internal;
 using static BraleZo.Siteweb.Classe.Divers.Constantes;
 using BraleZo.Siteweb.Interfaces;

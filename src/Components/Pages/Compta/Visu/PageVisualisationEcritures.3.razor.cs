@@ -2,7 +2,6 @@ using System.Data.Common;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Compta;
-using BraleZo.Siteweb.Components.Pages.Base;
 using BraleZo.Siteweb.Interfaces;
 using BraleZo.Siteweb.Services;
 using ClosedXML.Excel;

@@ -1,14 +1,8 @@
 using BraleZo.Siteweb.Classe.Compta;
-using BraleZo.Siteweb.Classe.Divers.Societe;
-using BraleZo.Siteweb.Classe.Divers.Navigation;
-using BraleZo.Siteweb.Data.DAO;
-using BraleZo.Siteweb.Data.DAO.Compta;
+using static BraleZo.Siteweb.Classe.Divers.Societe;
 using MudBlazor;
-using BraleZo.Siteweb.Data.DAO.General;
 using System.Text;
 using Microsoft.AspNetCore.Http.Features;
-using BraleZo.Siteweb.Data.EF.BDD_GESCOM;
-using BraleZo.Siteweb.Data.DAO.GestionCommerciale;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;

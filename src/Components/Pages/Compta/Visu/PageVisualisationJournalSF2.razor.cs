@@ -5,7 +5,6 @@ using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Components.Pages.Compta.Saisie;
-using BraleZo.Siteweb.DAO;
 using BraleZo.Siteweb.Helper;
 using BraleZo.Siteweb.Providers;
 using BraleZo.Siteweb.Services;

@@ -39,15 +39,10 @@ using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using BraleZo.Siteweb.Classe.Pointage;
 using MudBlazor.Extensions;
 using static MudBlazor.Colors;
-using BraleZo.Siteweb.Classe.Emballages;
 using System.Data;
-using BraleZo.Siteweb.Classe.Compta.Saisie;
 using Microsoft.Extensions.Options;
-using BraleZo.Siteweb.Classe.Divers.Pagination;
-using BraleZo.Siteweb.Components.ChartsComponent;
 using MudBlazor.Utilities;
 using System.Reflection.Metadata;
 

@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Starts the SQL Server stand-in, then the site on http://127.0.0.1:${SITE_PORT:-5080}.
+# The site's settings files (conf_site_web.xml ...) live in var/, its working directory.
+set -eu
+cd "$(dirname "$0")/.."
+racine="$PWD"
+port_sql="${SQL_PORT:-14330}"
+mkdir -p var
+bash stubs/SqlServer/start.sh "$port_sql" "$racine/var"
+if [ ! -f var/conf_site_web.xml ]; then
+    cat > var/conf_site_web.xml <<XML
+<?xml version="1.0" encoding="utf-8"?>
+<configuration><adresse_serveur>127.0.0.1</adresse_serveur><instance>SQLEXPRESS,$port_sql</instance><catalogue>BRALEZO</catalogue></configuration>
+XML
+fi
+export NTLM_USER_FILE="$racine/stubs/SqlServer/ntlm_users.txt"
+export ASPNETCORE_ENVIRONMENT=Development
+cd var
+exec dotnet run --project "$racine/src" --no-launch-profile --urls "http://127.0.0.1:${SITE_PORT:-5080}"

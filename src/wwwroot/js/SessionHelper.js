@@ -1,0 +1,1 @@
+// Loaded by App; no function of it is called by the site yet.
