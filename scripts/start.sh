@@ -13,7 +13,9 @@ if [ ! -f var/conf_site_web.xml ]; then
 <configuration><adresse_serveur>127.0.0.1</adresse_serveur><instance>SQLEXPRESS,$port_sql</instance><catalogue>BRALEZO</catalogue></configuration>
 XML
 fi
+dotnet build src/BraleZo.Siteweb.csproj -nologo -v q -o var/bin
 export NTLM_USER_FILE="$racine/stubs/SqlServer/ntlm_users.txt"
+# Development: the static files of the site and of the Syncfusion stand-in are served from their projects.
 export ASPNETCORE_ENVIRONMENT=Development
 cd var
-exec dotnet run --project "$racine/src" --no-launch-profile --urls "http://127.0.0.1:${SITE_PORT:-5080}"
+exec dotnet bin/BraleZo.Siteweb.dll --urls "http://127.0.0.1:${SITE_PORT:-5080}"

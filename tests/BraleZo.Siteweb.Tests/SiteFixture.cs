@@ -2,19 +2,27 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Bunit;
+using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Session;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BraleZo.Siteweb.Tests;
 
 /// <summary>
-/// Starts the SQL Server stand-in on a free port with a fresh database (schema + seed) and points
-/// the site's conf_site_web.xml (read from the working directory) at it.
+/// Starts the SQL Server stand-in (stubs/SqlServer/start.sh) on a free port with a fresh database
+/// (schema + seed) and points the site's conf_site_web.xml (read from the working directory) at it.
 /// </summary>
 public sealed class SiteFixture : IAsyncLifetime
 {
     public static readonly string Racine = TrouverRacine();
-    private Process m_process;
     private string m_dossier;
     public int Port { get; private set; }
 
@@ -35,28 +43,19 @@ public sealed class SiteFixture : IAsyncLifetime
         Port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
         ecoute.Stop();
 
-        string standIn = Directory.GetFiles(Path.Combine(Racine, "stubs", "SqlServer", "bin"), "SqlServerStandIn.dll", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var info = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false
-        };
-        foreach (string argument in new[] { standIn, "--port", Port.ToString(), "--db", Path.Combine(m_dossier, "bralezo.db"),
-            "--schema", Path.Combine(Racine, "db", "schema.sql"), "--seed", Path.Combine(Racine, "stubs", "SqlServer", "seed.sql") })
+        var info = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardError = true };
+        foreach (string argument in new[] { Path.Combine(Racine, "stubs", "SqlServer", "start.sh"), Port.ToString(), m_dossier })
         {
             info.ArgumentList.Add(argument);
         }
-        m_process = Process.Start(info);
-        var pret = new TaskCompletionSource();
-        m_process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("listening") == true) pret.TrySetResult(); };
-        m_process.ErrorDataReceived += (_, e) => { if (e.Data != null) Console.Error.WriteLine(e.Data); };
-        m_process.BeginOutputReadLine();
-        m_process.BeginErrorReadLine();
-        if (await Task.WhenAny(pret.Task, Task.Delay(60000)) != pret.Task)
+        using (Process demarrage = Process.Start(info))
         {
-            throw new TimeoutException("Le serveur SQL de remplacement n'a pas démarré.");
+            string erreurs = await demarrage.StandardError.ReadToEndAsync();
+            await demarrage.WaitForExitAsync();
+            if (demarrage.ExitCode != 0)
+            {
+                throw new InvalidOperationException("Le serveur SQL de remplacement n'a pas démarré : " + erreurs);
+            }
         }
 
         File.WriteAllText("conf_site_web.xml",
@@ -65,7 +64,7 @@ public sealed class SiteFixture : IAsyncLifetime
 
     public Task DisposeAsync()
     {
-        try { m_process?.Kill(true); } catch (InvalidOperationException) { }
+        try { Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(m_dossier, "sqlserver.pid")).Trim())).Kill(); } catch (Exception) { }
         return Task.CompletedTask;
     }
 
@@ -75,7 +74,22 @@ public sealed class SiteFixture : IAsyncLifetime
         var contexte = new TestContext();
         contexte.JSInterop.Mode = JSRuntimeMode.Loose;
         contexte.Services.AddSiteweb();
+        // Given to the site by the interactive server render mode.
+        contexte.Services.AddDataProtection();
+        contexte.Services.AddScoped<ProtectedSessionStorage>();
         contexte.Services.AddLogging();
+        return contexte;
+    }
+
+    /// <summary>The request the site's services read, with a session as UseSession gives it.</summary>
+    public static DefaultHttpContext ContexteHttp()
+    {
+        var contexte = new DefaultHttpContext();
+        var cache = new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions()));
+        contexte.Features.Set<ISessionFeature>(new SessionFeature
+        {
+            Session = new DistributedSession(cache, Guid.NewGuid().ToString(), TimeSpan.FromMinutes(20), TimeSpan.FromMinutes(1), () => true, NullLoggerFactory.Instance, true)
+        });
         return contexte;
     }
 
@@ -86,15 +100,8 @@ public sealed class SiteFixture : IAsyncLifetime
         return connexion;
     }
 
-    private static string TrouverRacine()
-    {
-        var dossier = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dossier != null && !Directory.Exists(Path.Combine(dossier.FullName, "stubs")))
-        {
-            dossier = dossier.Parent;
-        }
-        return dossier?.FullName ?? throw new DirectoryNotFoundException("stubs/");
-    }
+    private static string TrouverRacine() => typeof(SiteFixture).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+        .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Racine").Value;
 }
 
 [CollectionDefinition("site")]

@@ -11,7 +11,8 @@ namespace Syncfusion.Blazor.Calendars;
 
 /// <summary>A date input (TValue = DateTime or DateTime?) with a month calendar popup. Typed text is read with
 /// <see cref="Format"/> (fr-FR), then leniently (d/M/yy, ddMMyyyy...); invalid text reverts to the last value.
-/// Unmatched attributes go on the input, except <c>class</c>/<c>style</c> which go on the wrapper.</summary>
+/// Unmatched attributes go on the input, except <c>class</c>/<c>style</c> and event attributes (<c>onkeydown</c>...), which
+/// go on the wrapper.</summary>
 public class SfDatePicker<TValue> : StandInComponentBase, IDatePickerHost
 {
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
@@ -132,6 +133,17 @@ public class SfDatePicker<TValue> : StandInComponentBase, IDatePickerHost
         else if (final) m_text = Display(ToDate(Value));
     }
 
+    /// <summary>Event attributes (<c>onkeydown</c>...) go on the wrapper: the input's own handling (Enter commits
+    /// the text) runs first, then the caller's handler as the event bubbles.</summary>
+    private static bool IsEventAttribute(string name) => name.StartsWith("on", StringComparison.OrdinalIgnoreCase);
+
+    private async Task OnKeyDown(KeyboardEventArgs e)
+    {
+        if (e.Key == "Enter") { m_popupOpen = false; await CommitText(m_text, true); }
+        else if (e.Key == "Escape") m_popupOpen = false;
+        else if (e.Key == "ArrowDown" && e.AltKey && !m_popupOpen) TogglePopup();
+    }
+
     private async Task OnInput(ChangeEventArgs e) { m_text = e.Value?.ToString(); await CommitText(m_text, false); }
 
     private async Task PickDay(DateTime day)
@@ -157,39 +169,41 @@ public class SfDatePicker<TValue> : StandInComponentBase, IDatePickerHost
         b.OpenElement(0, "span");
         b.AddAttribute(1, "class", JoinClasses("e-input-group e-control-wrapper e-date-wrapper", !Enabled ? "e-disabled" : null, Attr("class")?.ToString()));
         b.AddAttribute(2, "style", JoinClasses(Width != null ? $"width:{Width};" : null, Attr("style")?.ToString()));
-        b.OpenElement(3, "input");
-        b.AddAttribute(4, "type", "text");
-        b.AddAttribute(5, "id", ID);
-        b.AddAttribute(6, "class", "e-control e-datepicker e-input");
-        b.AddAttribute(7, "autocomplete", "off");
-        b.AddAttribute(8, "placeholder", EnableMask && m_maskPlaceholder != null ? m_maskPlaceholder : Placeholder);
-        b.AddAttribute(9, "value", m_text);
-        b.AddAttribute(10, "disabled", !Enabled);
-        b.AddAttribute(11, "readonly", Readonly || !AllowEdit);
-        b.AddAttribute(12, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
-        b.AddAttribute(13, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => CommitText(e.Value?.ToString(), true)));
-        b.AddAttribute(14, "onblur", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => CommitText(m_text, true)));
-        b.AddAttribute(15, "onfocus", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => Events?.Focus.InvokeAsync(new FocusEventArgs()) ?? Task.CompletedTask));
-        if (HtmlAttributes != null) b.AddMultipleAttributes(16, HtmlAttributes.Where(kv => kv.Key is not ("class" or "style")));
-        b.AddElementReferenceCapture(17, el => m_input = el);
+        if (HtmlAttributes != null) b.AddMultipleAttributes(3, HtmlAttributes.Where(kv => IsEventAttribute(kv.Key)));
+        b.OpenElement(4, "input");
+        b.AddAttribute(5, "type", "text");
+        b.AddAttribute(6, "id", ID);
+        b.AddAttribute(7, "class", "e-control e-datepicker e-input");
+        b.AddAttribute(8, "autocomplete", "off");
+        b.AddAttribute(9, "placeholder", EnableMask && m_maskPlaceholder != null ? m_maskPlaceholder : Placeholder);
+        b.AddAttribute(10, "value", m_text);
+        b.AddAttribute(11, "disabled", !Enabled);
+        b.AddAttribute(12, "readonly", Readonly || !AllowEdit);
+        b.AddAttribute(13, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
+        b.AddAttribute(14, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => CommitText(e.Value?.ToString(), true)));
+        b.AddAttribute(15, "onblur", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => CommitText(m_text, true)));
+        b.AddAttribute(16, "onfocus", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => Events?.Focus.InvokeAsync(new FocusEventArgs()) ?? Task.CompletedTask));
+        b.AddAttribute(17, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
+        if (HtmlAttributes != null) b.AddMultipleAttributes(18, HtmlAttributes.Where(kv => kv.Key is not ("class" or "style") && !IsEventAttribute(kv.Key)));
+        b.AddElementReferenceCapture(19, el => m_input = el);
         b.CloseElement();
         if (ShowClearButton && Nullable && Enabled && !Readonly && ToDate(Value) != null)
         {
-            b.OpenElement(18, "span");
-            b.AddAttribute(19, "class", "e-clear-icon");
-            b.AddAttribute(20, "title", "Effacer");
-            b.AddAttribute(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Commit(null, true)));
-            b.AddContent(22, "×");
+            b.OpenElement(20, "span");
+            b.AddAttribute(21, "class", "e-clear-icon");
+            b.AddAttribute(22, "title", "Effacer");
+            b.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Commit(null, true)));
+            b.AddContent(24, "×");
             b.CloseElement();
         }
-        b.OpenElement(23, "span");
-        b.AddAttribute(24, "class", "e-input-group-icon e-date-icon e-icons");
-        b.AddAttribute(25, "role", "button");
-        b.AddAttribute(26, "aria-label", "Calendrier");
-        b.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, TogglePopup));
+        b.OpenElement(25, "span");
+        b.AddAttribute(26, "class", "e-input-group-icon e-date-icon e-icons");
+        b.AddAttribute(27, "role", "button");
+        b.AddAttribute(28, "aria-label", "Calendrier");
+        b.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, TogglePopup));
         b.CloseElement();
-        if (m_popupOpen) { b.OpenRegion(28); RenderCalendar(b); b.CloseRegion(); }
-        b.AddContent(29, ChildContent == null ? null : (RenderFragment)(c =>
+        if (m_popupOpen) { b.OpenRegion(30); RenderCalendar(b); b.CloseRegion(); }
+        b.AddContent(31, ChildContent == null ? null : (RenderFragment)(c =>
         {
             c.OpenComponent<CascadingValue<SfDatePicker<TValue>>>(0);
             c.AddComponentParameter(1, "Value", this);

@@ -2,23 +2,23 @@
 namespace Syncfusion.Blazor.Grids;
 
 /// <summary>Horizontal alignment of a cell's content.</summary>
-public enum TextAlign { Left, Right, Center, Justify }
+public enum TextAlign { Left, Right, Center }
 /// <summary>Data type of a column.</summary>
-public enum ColumnType { None, String, Number, Integer, Double, Decimal, Boolean, Date, DateTime, Text }
+public enum ColumnType { String, Number, Integer, Double, Decimal, Date, DateTime, Text }
 /// <summary>Filter UI of a grid.</summary>
-public enum FilterType { FilterBar, Excel, Menu, CheckBox }
+public enum FilterType { Excel, Menu }
 /// <summary>What a click selects: rows, cells or both.</summary>
 public enum SelectionMode { Row, Cell, Both }
 /// <summary>One or several selected rows/cells.</summary>
 public enum SelectionType { Single, Multiple }
 /// <summary>Which grid lines are drawn.</summary>
-public enum GridLine { Default, Both, None, Horizontal, Vertical }
+public enum GridLine { Default, Both }
 /// <summary>Editing style: one cell at a time (Batch) or a whole row (Normal).</summary>
-public enum EditMode { Normal, Dialog, Batch }
+public enum EditMode { Normal, Batch }
 /// <summary>Where a new row is added.</summary>
 public enum NewRowPosition { Top, Bottom }
 /// <summary>Built-in command buttons of a command column.</summary>
-public enum CommandButtonType { None, Edit, Delete, Save, Cancel }
+public enum CommandButtonType { Edit, Delete, Save, Cancel }
 /// <summary>Rows exported: the current page or all pages.</summary>
 public enum ExportType { CurrentPage, AllPages }
 /// <summary>How detail rows are written in an Excel export.</summary>
@@ -26,6 +26,6 @@ public enum ExcelDetailRowMode { Expand, Collapse, None, ExportAllDetailRows }
 /// <summary>Page orientation of a PDF export.</summary>
 public enum PageOrientation { Portrait, Landscape }
 /// <summary>Kind of a PDF header/footer content.</summary>
-public enum ContentType { Text, Line, Image, PageNumber }
-/// <summary>Wildcard kinds of a "like" filter.</summary>
-public enum LikeType { Contains, StartsWith, EndsWith }
+public enum ContentType { Text }
+/// <summary>Kinds of a "like" filter (only named by the site, in an alias).</summary>
+public enum LikeType { }

@@ -111,7 +111,6 @@ public partial class SfGrid<TValue>
     {
         TextAlign.Right => XLAlignmentHorizontalValues.Right,
         TextAlign.Center => XLAlignmentHorizontalValues.Center,
-        TextAlign.Justify => XLAlignmentHorizontalValues.Justify,
         _ => XLAlignmentHorizontalValues.Left,
     };
 

@@ -68,7 +68,7 @@ public partial class SfGrid<TValue>
             {
                 b.OpenElement(24, "th");
                 b.AddAttribute(25, "class", "e-headercell e-detailheadercell");
-                b.AddAttribute(26, "style", "width:30px" + (sticky ? ";position:sticky;top:0;z-index:2" : ""));
+                b.AddAttribute(26, "style", "width:30px" + (sticky ? ";position:sticky;top:0;z-index:2;background:var(--e-grid-header-bg,#f8f9fa)" : ""));
                 b.CloseElement();
             }
             foreach (var (col, ci) in cols)
@@ -78,6 +78,7 @@ public partial class SfGrid<TValue>
                 b.CloseRegion();
             }
             b.CloseElement();
+            if (AllowFiltering && m_showFilterBar) { b.OpenRegion(28); RenderFilterBar(b, cols, detail, sticky); b.CloseRegion(); }
             b.CloseElement();
 
             b.OpenElement(30, "tbody");
@@ -116,12 +117,23 @@ public partial class SfGrid<TValue>
         b.AddAttribute(2, "style", $"text-align:{Align(col.HeaderTextAlign)}"
             + (CssSize(col.Width) is string w && w != "auto" ? $";width:{w}" : "")
             + (CssSize(col.MinWidth) is string mi ? $";min-width:{mi}" : "") + (CssSize(col.MaxWidth) is string ma ? $";max-width:{ma}" : "")
-            + (sticky ? ";position:sticky;top:0;z-index:1" : "") + (AllowSorting && !string.IsNullOrEmpty(col.Field) ? ";cursor:pointer" : ""));
+            + (sticky ? ";position:sticky;top:0;z-index:1;background:var(--e-grid-header-bg,#f8f9fa)" : "") + (AllowSorting && !string.IsNullOrEmpty(col.Field) ? ";cursor:pointer" : ""));
         if (AllowSorting && !string.IsNullOrEmpty(col.Field)) b.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SortByAsync(col.Field)));
         b.OpenElement(4, "span");
         b.AddAttribute(5, "class", "e-headertext");
         b.AddContent(6, col.HeaderText ?? col.Field);
         b.CloseElement();
+        if (AllowFiltering && !string.IsNullOrEmpty(col.Field))
+        {
+            b.OpenElement(10, "span");
+            b.AddAttribute(11, "class", "e-filtermenudiv e-icons" + (!string.IsNullOrEmpty(m_columnFilters.GetValueOrDefault(col.Field)) ? " e-filtered" : ""));
+            b.AddAttribute(12, "title", "Filtrer");
+            b.AddAttribute(13, "style", "cursor:pointer;float:right;padding:0 2px");
+            b.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => m_showFilterBar = !m_showFilterBar));
+            b.AddEventStopPropagationAttribute(15, "onclick", true);
+            b.AddContent(16, "⏷");
+            b.CloseElement();
+        }
         if (sorted)
         {
             b.OpenElement(7, "span");
@@ -130,6 +142,41 @@ public partial class SfGrid<TValue>
             b.CloseElement();
         }
         b.CloseElement();
+    }
+
+    private void RenderFilterBar(RenderTreeBuilder b, List<(GridColumn Col, int Index)> cols, bool detail, bool sticky)
+    {
+        b.OpenElement(0, "tr");
+        b.AddAttribute(1, "class", "e-filterbar");
+        if (detail) { b.OpenElement(2, "th"); b.AddAttribute(3, "class", "e-filterbarcell"); b.CloseElement(); }
+        foreach (var (col, _) in cols)
+        {
+            b.OpenRegion(4);
+            b.OpenElement(0, "th");
+            b.AddAttribute(1, "class", "e-filterbarcell");
+            if (sticky) b.AddAttribute(2, "style", "position:sticky;top:1.8em;z-index:1;background:var(--e-grid-header-bg,#f8f9fa)");
+            if (!string.IsNullOrEmpty(col.Field))
+            {
+                string field = col.Field;
+                b.OpenElement(3, "input");
+                b.AddAttribute(4, "class", "e-input e-filtertext");
+                b.AddAttribute(5, "style", "width:100%;box-sizing:border-box");
+                b.AddAttribute(6, "value", m_columnFilters.GetValueOrDefault(field));
+                b.AddAttribute(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => FilterColumnAsync(field, e.Value?.ToString())));
+                b.CloseElement();
+            }
+            b.CloseElement();
+            b.CloseRegion();
+        }
+        b.CloseElement();
+    }
+
+    private async Task FilterColumnAsync(string field, string text)
+    {
+        m_columnFilters[field] = text;
+        await RaiseActionBeginAsync();
+        m_pageIndex = 1;
+        await RebindAsync();
     }
 
     private void RenderRow(RenderTreeBuilder b, int i, List<(GridColumn Col, int Index)> cols, bool detail)
@@ -213,12 +260,13 @@ public partial class SfGrid<TValue>
             else
             {
                 b.AddAttribute(15, "value", text);
-                b.AddAttribute(16, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetEditorText(editing, col.Field, e.Value?.ToString())));
+                b.AddAttribute(16, "onfocus", "this.select()");
+                b.AddAttribute(17, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetEditorText(editing, col.Field, e.Value?.ToString())));
             }
             if (editing)
             {
-                b.AddAttribute(17, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, () => SaveOnBlurAsync(token)));
-                b.AddElementReferenceCapture(18, r => m_editorRef = r);
+                b.AddAttribute(18, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, () => SaveOnBlurAsync(token)));
+                b.AddElementReferenceCapture(19, r => m_editorRef = r);
             }
             b.CloseElement();
         }
@@ -228,7 +276,7 @@ public partial class SfGrid<TValue>
             {
                 bool forEdit = cmd.Type is CommandButtonType.Save or CommandButtonType.Cancel;
                 if (forEdit != (m_rowEdit == i)) continue;
-                b.OpenRegion(19);
+                b.OpenRegion(20);
                 b.OpenElement(0, "button");
                 b.AddAttribute(1, "type", "button");
                 b.AddAttribute(2, "class", "e-btn e-unboxed e-icon-btn " + cmd.ButtonOption?.CssClass);
@@ -243,16 +291,16 @@ public partial class SfGrid<TValue>
                 b.CloseRegion();
             }
         }
-        else if (col.Template != null) b.AddContent(20, col.Template(row));
-        else if (col.DisplayAsCheckBox || col.Type == ColumnType.Boolean)
+        else if (col.Template != null) b.AddContent(21, col.Template(row));
+        else if (col.DisplayAsCheckBox)
         {
-            b.OpenElement(21, "input");
-            b.AddAttribute(22, "type", "checkbox");
-            b.AddAttribute(23, "disabled", true);
-            b.AddAttribute(24, "checked", ValueAccessor.Get(row, col.Field) is true);
+            b.OpenElement(22, "input");
+            b.AddAttribute(23, "type", "checkbox");
+            b.AddAttribute(24, "disabled", true);
+            b.AddAttribute(25, "checked", ValueAccessor.Get(row, col.Field) is true);
             b.CloseElement();
         }
-        else b.AddContent(25, FormatValue(col, row));
+        else b.AddContent(26, FormatValue(col, row));
         b.CloseElement();
     }
 

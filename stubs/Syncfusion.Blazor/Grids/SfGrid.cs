@@ -13,13 +13,13 @@ namespace Syncfusion.Blazor.Grids;
 /// <summary>A data grid rendered as an HTML table: columns with formats and templates, sorting, search,
 /// paging, row/cell selection, cell (batch) and row (normal) editing, detail rows, context menu, command
 /// buttons and Excel/PDF export. Columns, settings and events come from child components.</summary>
-public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
+public partial class SfGrid<TValue> : ComponentBase, IGridHost
 {
     [Inject] private IJSRuntime JS { get; set; }
 
     /// <summary>Allows <see cref="ExportToExcelAsync"/>.</summary>
     [Parameter] public bool AllowExcelExport { get; set; }
-    /// <summary>Filtering flag (the stand-in filters through <see cref="Query"/> and <see cref="SearchAsync"/>).</summary>
+    /// <summary>Shows a filter icon on the headers; it opens a filter bar (one "contains" text box per column).</summary>
     [Parameter] public bool AllowFiltering { get; set; }
     /// <summary>Grouping flag (not rendered by the stand-in).</summary>
     [Parameter] public bool AllowGrouping { get; set; }
@@ -117,7 +117,13 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
     private bool m_sortDesc, m_attached, m_rendered, m_needEvents, m_raiseDataBound, m_focusEditor, m_scrollToSelection, m_menuOpen;
     private double m_menuX, m_menuY;
     private Dictionary<string, string> m_rowEditValues = new();
+    private readonly Dictionary<string, string> m_columnFilters = new();
+    private bool m_showFilterBar;
     private object m_lastSource, m_lastQuery;
+    private int m_lastCount = -1;
+
+    /// <summary>Row count of a collection data source (-1 otherwise): a change rebinds even when the same list instance is passed.</summary>
+    private int SourceCount => DataSource switch { ICollection<TValue> c => c.Count, IReadOnlyCollection<TValue> r => r.Count, _ => -1 };
     private ElementReference m_editorRef, m_contentRef;
 
     /// <summary>True while a cell editor (batch) or a row (normal editing) is open.</summary>
@@ -156,7 +162,8 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
     /// <inheritdoc/>
     protected override async Task OnParametersSetAsync()
     {
-        if (!ReferenceEquals(DataSource, m_lastSource) || !ReferenceEquals(Query, m_lastQuery))
+        int count = SourceCount;
+        if (!ReferenceEquals(DataSource, m_lastSource) || !ReferenceEquals(Query, m_lastQuery) || count != m_lastCount)
         {
             m_lastSource = DataSource;
             m_lastQuery = Query;
@@ -226,9 +233,6 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
         Render();
     }
 
-    /// <inheritdoc/>
-    public void Dispose() { }
-
     private void Render() { if (m_attached) StateHasChanged(); }
 
     private Task Run(Func<Task> action) => m_attached ? InvokeAsync(action) : action();
@@ -246,7 +250,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
             var dm = new DataManagerRequest
             {
                 RequiresCounts = true,
-                Where = Query?.Filters.Count > 0 ? Query.Filters.ToList() : null,
+                Where = ColumnFilters().Concat(Query?.Filters ?? new()).ToList() is { Count: > 0 } where ? where : null,
                 Search = string.IsNullOrEmpty(m_search) ? null : new List<SearchFilter> { new() { Key = m_search, Fields = m_columns.Where(c => !string.IsNullOrEmpty(c.Field)).Select(c => c.Field).ToList() } },
                 Sorted = m_sortField == null ? null : new List<Sort> { new() { Name = m_sortField, Direction = m_sortDesc ? "descending" : "ascending" } },
             };
@@ -258,6 +262,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
         {
             rows = DataSource ?? Enumerable.Empty<TValue>();
             if (Query != null) rows = Query.Apply(rows);
+            foreach (var f in ColumnFilters()) rows = rows.Where(r => f.Matches(r) || FormatValue(m_columns.First(c => c.Field == f.Field), r).Contains((string)f.value, StringComparison.CurrentCultureIgnoreCase));
             if (!string.IsNullOrEmpty(m_search))
             {
                 var fields = m_columns.Where(c => !string.IsNullOrEmpty(c.Field)).ToList();
@@ -271,6 +276,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
             }
         }
         m_all = rows.ToList();
+        m_lastCount = SourceCount;
         if (AllowPaging)
         {
             int size = RowsPerPage;
@@ -287,6 +293,10 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
         m_cellClasses = new();
         m_needEvents = true;
     }
+
+    /// <summary>The filter-bar texts as "contains" filters on their columns.</summary>
+    private List<WhereFilter> ColumnFilters() => m_columnFilters.Where(kv => !string.IsNullOrEmpty(kv.Value) && m_columns.Any(c => c.Field == kv.Key))
+        .Select(kv => new WhereFilter { Field = kv.Key, Operator = "contains", value = kv.Value, IgnoreCase = true }).ToList();
 
     private int RowsPerPage => Math.Max(1, m_pageSettings?.PageSize ?? 12);
 
@@ -365,7 +375,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost, IDisposable
 
     private static string CssSize(string size) => string.IsNullOrWhiteSpace(size) ? null : double.TryParse(size, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? size + "px" : size;
 
-    private static string Align(TextAlign a) => a switch { TextAlign.Right => "right", TextAlign.Center => "center", TextAlign.Justify => "justify", _ => "left" };
+    private static string Align(TextAlign a) => a switch { TextAlign.Right => "right", TextAlign.Center => "center", _ => "left" };
 
     private bool IsCellEditable(GridColumn col) => col.AllowEditing && !string.IsNullOrEmpty(col.Field) && col.Commands.Count == 0;
 

@@ -658,7 +658,7 @@ namespace BraleZo.Siteweb.Components.Account.Pages
             builder.OpenComponent<InputFile>(60);
             builder.AddAttribute(61, "class", "form-control mb-4 zone-fichier");
             builder.AddAttribute(62, "placeholder", "Fichier");
-            builder.AddAttribute(63, "name", "Input.Fichiers");
+            builder.AddAttribute(63, "name", "m_input.m_fichiers");
             // This only filters the browser's file picker.
             builder.AddAttribute(64, "accept", ".txt");
             builder.AddAttribute(65, "Value", m_input.m_fichiers);

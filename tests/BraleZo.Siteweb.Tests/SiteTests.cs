@@ -1,0 +1,131 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text.RegularExpressions;
+using BraleZo.Siteweb.Components.Pages.Divers;
+using BraleZo.Siteweb.Services;
+using Bunit;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+
+namespace BraleZo.Siteweb.Tests;
+
+/// <summary>Start, sign-in page, sign-in and the data layer, through the site as Program joins it.</summary>
+[Collection("site")]
+public class SiteTests : IClassFixture<WebApplicationFactory<Program>>
+{
+    private readonly SiteFixture m_site;
+    private readonly WebApplicationFactory<Program> m_factory;
+
+    public SiteTests(SiteFixture site, WebApplicationFactory<Program> factory)
+    {
+        m_site = site;
+        m_factory = factory;
+    }
+
+    private HttpClient Client() => m_factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    private static async Task<HttpResponseMessage> Connecter(HttpClient client, string mdp, string cle)
+    {
+        string page = await client.GetStringAsync("/Account/Login");
+        string jeton = Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+        var formulaire = new MultipartFormDataContent
+        {
+            { new StringContent(jeton), "__RequestVerificationToken" },
+            { new StringContent("Login"), "_handler" },
+            { new StringContent("demo"), "m_input.m_identifiant" },
+            { new StringContent(mdp), "m_input.m_mdp" }
+        };
+        var fichier = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(cle));
+        fichier.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
+        formulaire.Add(fichier, "m_input.m_fichiers", "cle.txt");
+        return await client.PostAsync("/Account/Login", formulaire);
+    }
+
+    [Fact]
+    public async Task LaPageDeConnexionAfficheSonFormulaire()
+    {
+        string page = await Client().GetStringAsync("/Account/Login");
+
+        Assert.Contains("STATION DEMO", page);
+        Assert.Contains("name=\"m_input.m_identifiant\"", page);
+        Assert.Contains("type=\"password\"", page);
+        Assert.Contains("type=\"file\"", page);
+        Assert.Contains("SE CONNECTER", page);
+    }
+
+    [Fact]
+    public async Task LaConnexionOuvreLaSessionEtEcritLeJournal()
+    {
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        using var connexion = m_site.Connexion();
+        int avant = (int)new SqlCommand("SELECT COUNT(*) FROM journal_connexion_siteweb", connexion).ExecuteScalar();
+
+        HttpResponseMessage reponse = await Connecter(Client(), "demo", cle);
+
+        Assert.Equal(HttpStatusCode.Redirect, reponse.StatusCode);
+        Assert.Equal("/accueil", reponse.Headers.Location.OriginalString.Replace("http://localhost", ""));
+        Assert.Contains(reponse.Headers.GetValues("Set-Cookie"), c => c.StartsWith(".AspNetCore.Cookies"));
+        Assert.Equal(avant + 1, (int)new SqlCommand("SELECT COUNT(*) FROM journal_connexion_siteweb", connexion).ExecuteScalar());
+    }
+
+    [Fact]
+    public async Task LaConnexionRefuseUnMauvaisMotDePasseOuUneMauvaiseCle()
+    {
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        using var contexte = m_site.CreerContexte();
+        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
+        // Every component injects ParametresService, which points the data layer at the database.
+        contexte.Services.GetRequiredService<ParametresService>();
+        var auth = contexte.Services.GetRequiredService<AuthService>();
+
+        Assert.NotNull(await auth.SignInAsync("demo", "demo", cle, CancellationToken.None));
+        Assert.Null(await auth.SignInAsync("demo", "faux", cle, CancellationToken.None));
+        Assert.Null(await auth.SignInAsync("demo", "demo", "0000", CancellationToken.None));
+
+        HttpResponseMessage reponse = await Connecter(Client(), "faux", cle);
+        Assert.Equal(HttpStatusCode.OK, reponse.StatusCode);
+        string page = await reponse.Content.ReadAsStringAsync();
+        Assert.Contains("alert-danger", page);
+        Assert.Contains("Identifiants ou cl", page);
+    }
+
+    [Fact]
+    public async Task UneTransactionAnnuleeNeLaisseAucuneLigne()
+    {
+        using var contexte = m_site.CreerContexte();
+        var donnees = contexte.Services.GetRequiredService<ParametresService>();
+        var dataService = contexte.Services.GetRequiredService<IDataService>();
+
+        await dataService.BeginTransactionAsync();
+        await dataService.ExecuteAsync("INSERT INTO journal_connexion_siteweb (journal_conn_util_id, journal_conn_date, journal_conn_connexion, journal_conn_index_session) VALUES (@id, @date, 1, 999)",
+            new { id = 1, date = DateTime.Now }, dataService.m_currentTransaction);
+        dataService.RollbackTransaction();
+
+        Assert.Empty(await dataService.QueryAsync<int>("SELECT journal_conn_index_session FROM journal_connexion_siteweb WHERE journal_conn_index_session = 999"));
+    }
+
+    [Fact]
+    public async Task LaPageParametreTesteLaConnexionPourUnAdministrateur()
+    {
+        using var contexte = m_site.CreerContexte();
+        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
+        contexte.Services.GetRequiredService<ParametresService>();
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        await contexte.Services.GetRequiredService<UtilisateurService>().SetUtilisateur(
+            await contexte.Services.GetRequiredService<AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        var dialogues = contexte.RenderComponent<MudDialogProvider>();
+        var page = contexte.RenderComponent<PageParametre>();
+        var parametres = contexte.Services.GetRequiredService<ParametresService>();
+        Assert.Equal($"SQLEXPRESS,{m_site.Port}", parametres.Bdd_Instance);
+
+        page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")).Click();
+        page.WaitForAssertion(() => Assert.Contains("Connexion réussie!", page.Markup), TimeSpan.FromSeconds(20));
+
+        parametres.Bdd_Instance = "SQLEXPRESS,1";
+        page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")).Click();
+        dialogues.WaitForAssertion(() => Assert.Contains("Erreur SQL lors de la tentative de connexion", dialogues.Markup), TimeSpan.FromSeconds(20));
+    }
+}
