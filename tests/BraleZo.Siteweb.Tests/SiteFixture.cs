@@ -81,6 +81,18 @@ public sealed class SiteFixture : IAsyncLifetime
         return contexte;
     }
 
+    /// <summary>A component host signed in as the seeded user, as the login page leaves the services.</summary>
+    public async Task<TestContext> CreerContexteConnecte()
+    {
+        var contexte = CreerContexte();
+        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = ContexteHttp();
+        contexte.Services.GetRequiredService<Services.ParametresService>();
+        string cle = File.ReadAllText(Path.Combine(Racine, "stubs", "SqlServer", "demo_key.txt"));
+        await contexte.Services.GetRequiredService<Services.UtilisateurService>().SetUtilisateur(
+            await contexte.Services.GetRequiredService<Services.AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        return contexte;
+    }
+
     /// <summary>The request the site's services read, with a session as UseSession gives it.</summary>
     public static DefaultHttpContext ContexteHttp()
     {

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
+using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Components.Pages.Divers;
 using BraleZo.Siteweb.Services;
 using Bunit;
@@ -110,12 +111,7 @@ public class SiteTests : IClassFixture<WebApplicationFactory<Program>>
     [Fact]
     public async Task LaPageParametreTesteLaConnexionPourUnAdministrateur()
     {
-        using var contexte = m_site.CreerContexte();
-        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
-        contexte.Services.GetRequiredService<ParametresService>();
-        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
-        await contexte.Services.GetRequiredService<UtilisateurService>().SetUtilisateur(
-            await contexte.Services.GetRequiredService<AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        using var contexte = await m_site.CreerContexteConnecte();
         var dialogues = contexte.RenderComponent<MudDialogProvider>();
         var page = contexte.RenderComponent<PageParametre>();
         var parametres = contexte.Services.GetRequiredService<ParametresService>();
@@ -127,5 +123,19 @@ public class SiteTests : IClassFixture<WebApplicationFactory<Program>>
         parametres.Bdd_Instance = "SQLEXPRESS,1";
         page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")).Click();
         dialogues.WaitForAssertion(() => Assert.Contains("Erreur SQL lors de la tentative de connexion", dialogues.Markup), TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task LaCouleurChoisieEstEnregistreePourLUtilisateur()
+    {
+        using var contexte = await m_site.CreerContexteConnecte();
+        var dialogues = contexte.RenderComponent<MudDialogProvider>();
+        await dialogues.InvokeAsync(() => contexte.Services.GetRequiredService<IDialogService>().ShowAsync<DialogTheme>("Changer la couleur du thème"));
+        contexte.Services.GetRequiredService<IThemeService>().Couleur = "#1A2B3C";
+
+        dialogues.FindAll("button").First(b => b.TextContent.Contains("Valider")).Click();
+
+        using var connexion = m_site.Connexion();
+        dialogues.WaitForAssertion(() => Assert.Equal(1715004, Convert.ToInt32(new SqlCommand("SELECT util_coul2 FROM utilisateur_siteweb WHERE util_site_id = 1", connexion).ExecuteScalar())), TimeSpan.FromSeconds(10));
     }
 }
