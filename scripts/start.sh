@@ -17,5 +17,7 @@ dotnet build src/BraleZo.Siteweb.csproj -nologo -v q -o var/bin
 export NTLM_USER_FILE="$racine/stubs/SqlServer/ntlm_users.txt"
 # Development: the static files of the site and of the Syncfusion stand-in are served from their projects.
 export ASPNETCORE_ENVIRONMENT=Development
+# The business runs the site on French systems: amounts and dates in the French format.
+export LANG=fr_FR.UTF-8
 cd var
 exec dotnet bin/BraleZo.Siteweb.dll --urls "http://127.0.0.1:${SITE_PORT:-5080}"

@@ -614,11 +614,7 @@ namespace BraleZo.Siteweb.Classe.Caisses
         }
 
 
-        /// <summary>
-        /// This is parsed with the current culture. A day/month format is needed for this string to
-        /// convert.
-        /// </summary>
-        public static DateTime date_impaye = Convert.ToDateTime("25/03/2013");
+        public static DateTime date_impaye = new DateTime(2013, 3, 25);
 
         /// <summary>
         /// This lists credit sales and then totals by non-cash mode. It relies on tab_mvt and

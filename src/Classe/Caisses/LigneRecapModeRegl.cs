@@ -185,10 +185,10 @@ namespace BraleZo.Siteweb.Classe.Caisses
                        +" and v_caisse=@caisse ";
                 if (sous_caisse > 0)
                 { st += " and v_sous_caisse=@sc "; }
-                var cred = await dataService.QueryAsync<decimal>(st, new { caisse = caisse, sc=sous_caisse });
+                var cred = await dataService.QueryAsync<decimal?>(st, new { caisse = caisse, sc=sous_caisse });
                 if (cred != null)
                 {
-                    decimal cred1 = cred.First();
+                    decimal cred1 = cred.First() ?? 0;
                     // This line has Mr_id 0 and takes part in the ratios and totals like any mode.
                     LigneRecapModeRegl lcr = new LigneRecapModeRegl()
                     { 

@@ -24,8 +24,8 @@ namespace BraleZo.Siteweb.Classe.Compta
         public decimal Dt_tva { get; set; }
 
         /// <summary>
-        /// Returns null both when the table is empty and after an error has been shown, so callers
-        /// cannot tell the two apart.
+        /// Returns an empty list when the table is empty (the VAT return then records the opening
+        /// bases), and null after an error has been shown.
         /// </summary>
         public static async Task<List<Decl_tva>?> RecupererListeDeclTva(IDataService dataService, IDialogService dialogService)
         {
@@ -34,7 +34,7 @@ namespace BraleZo.Siteweb.Classe.Compta
                 string sql = "select * from DECL_TVA   order by dt_date";
                 System.Data.DataTable? dt = await dataService.QueryDataTableAsync(sql);
 
-                if (dt == null || dt.Rows.Count <= 0)
+                if (dt == null)
                 {
                     return null;
                 }

@@ -881,12 +881,12 @@ namespace BraleZo.Siteweb.Classe.Compta
                 string st = "select max(ec_ag) as id from ecriture_comptable where ec_ag>@num and ec_ag<@num2";
                 CancellationTokenSource cts = new CancellationTokenSource();
                 cts.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
-                int nb = await dataService.QueryFirstOrDefaultAsync<int>(st, new
+                int? nb = await dataService.QueryFirstOrDefaultAsync<int?>(st, new
                 {
                     num = matrice,
                     num2 = matrice + mult
                 });
-                matrice = nb + 1;
+                matrice = (nb ?? 0) + 1;
                 return matrice;
             }
             catch (Exception ex)

@@ -191,7 +191,7 @@ namespace BraleZo.Siteweb.Classe.Stocks
         /// </summary>
         /// <param name="valider"></param>
         /// <returns></returns>
-        public async Task<(bool, int, int?)> Enregistrer(bool valider, IDataService dataService,
+        public async Task<(bool ok, int ref_doc, int? num_doc_fac)> Enregistrer(bool valider, IDataService dataService,
             IDialogService dialogService, CancellationToken m_cancellationToken)
         {
             try

@@ -24,7 +24,6 @@ public class SfDialogProvider : ComponentBase, IDisposable
         for (int i = 0; i < pending.Count; i++)
         {
             var r = pending[i];
-            bool top = i == pending.Count - 1;
             b.OpenRegion(0);
             b.OpenElement(1, "div");
             b.SetKey(r);
@@ -55,7 +54,9 @@ public class SfDialogProvider : ComponentBase, IDisposable
             b.AddAttribute(28, "type", "button");
             b.AddAttribute(29, "class", "e-control e-btn e-primary e-dlg-ok");
             b.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Service.Close(r, true)));
-            if (top) b.AddElementReferenceCapture(31, el => m_focus = el);
+            // Always captured: a capture frame that comes and goes breaks the renderer's diff when a
+            // dialog stops being the top one. The newest dialog, created last, is the top one.
+            b.AddElementReferenceCapture(31, el => m_focus = el);
             b.AddContent(32, r.OkText);
             b.CloseElement();
             if (r.IsConfirm)

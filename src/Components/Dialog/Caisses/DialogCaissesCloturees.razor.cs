@@ -439,9 +439,8 @@ namespace BraleZo.Siteweb.Components.Dialog.Caisses
         }
 
         /// <summary>
-        /// Option "R" loads pink registers and sorts them by number. Option "C" loads closed ones
-        /// in the order they arrive. Any other value keeps whatever lists are already there, which
-        /// may be null.
+        /// Option "R" loads pink registers and sorts them by number. Option "C", or no option (as
+        /// the pages open it), loads closed ones in the order they arrive.
         /// </summary>
         private async Task RecupCaisses()
         {
@@ -454,7 +453,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Caisses
                     m_liste_sous_caisses = await Sous_caisse.RecupererSousCaissesRoses(DataService, DialogService);
                     m_liste_caisses = m_liste_caisses.OrderBy(x => x.Cais_id).ToList();
                 }
-                else if (m_option == "C")
+                else if (string.IsNullOrEmpty(m_option) || m_option == "C")
                 {
                     m_liste_caisses = await Caisse.RecupererCaissesCloturees(DataService, DialogService);
                     m_liste_sous_caisses = await Sous_caisse.RecupererSousCaissesCloturees(DataService, DialogService);
@@ -535,7 +534,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Caisses
                         {
                             // Each view opens in a new browser tab through the JS function
                             // OuvrirOnglet, so the dialog and its selection stay open.
-                            string url = "/ventes?caisse=" + caisse_selectionnee.Cais_id.ToString();
+                            string url = "/visuventes?caisse=" + caisse_selectionnee.Cais_id.ToString();
                             await JSRuntime.InvokeVoidAsync("OuvrirOnglet", url);
                         }
                     }

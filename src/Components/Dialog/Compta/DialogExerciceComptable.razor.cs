@@ -361,7 +361,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                     {
                                     { x => x.m_message, $"VOUS DEVEZ SELECTIONNER UN EXERCICE COMPTABLE" },
                     }
-                    , new DialogOptions { BackdropClick = false, CloseButton = true });
+                    , new MudBlazor.DialogOptions { BackdropClick = false, CloseButton = true });
                     return;
                 }
 

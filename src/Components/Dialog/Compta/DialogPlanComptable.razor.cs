@@ -335,7 +335,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                     await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur>
                     {
                         {x => x.m_message, "VOUS DEVEZ SELECTIONNER UN PLAN COMPTABLE"},
-                    }, new DialogOptions()
+                    }, new MudBlazor.DialogOptions()
                     {
                         BackdropClick = false,
                         CloseButton = true
@@ -405,7 +405,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                         { "RefreshData", (Func<Task>)(() => RecupPlanCompta(m_exerciceComptable.Ec_fin.ToString("yyyy"))) },
                         { "m_est_plan_comptable", true } 
                     }, 
-                    new DialogOptions()
+                    new MudBlazor.DialogOptions()
                     {
                         BackdropClick = false, 
                         CloseButton = true,
@@ -424,7 +424,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
             try
             {
                 IDialogReference dialog = await DialogService.ShowAsync<DialogExerciceComptable>("Changement d'exercice comptable", 
-                new DialogOptions()
+                new MudBlazor.DialogOptions()
                 {
                     BackdropClick = false, 
                     CloseButton = true,
@@ -652,7 +652,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 var dialog = await DialogService.ShowAsync<DialogConfirmation>("Confirmation", new DialogParameters<DialogConfirmation>
                     {
                         {x => x.m_message, message}
-                    }, new DialogOptions()
+                    }, new MudBlazor.DialogOptions()
                     {
                         BackdropClick = false,
                         CloseButton = true

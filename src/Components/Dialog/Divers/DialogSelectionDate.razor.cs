@@ -67,6 +67,19 @@ namespace BraleZo.Siteweb.Components.Dialog.Divers
         /// </summary>
         [Parameter] public DateTime m_date { get; set; }
         #endregion
+        protected override async Task OnInitializedAsync()
+        {
+            try
+            {
+                await base.OnInitializedAsync();
+                ChargerPage();
+            }
+            catch (Exception e)
+            {
+                await ClassErreur.AfficheErreur(DialogService, "Erreur lors de l'initialisation de la page", e.ToString(), false, true, false);
+            }
+        }
+
         private async void ChargerPage()
         {
             try

@@ -394,7 +394,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks
                         DialogParameters dialogParameters = new DialogParameters();
                         dialogParameters.Add(nameof(DialogErreur.m_message), "VOUS DEVEZ SELECTIONNER UN FOURNISSEUR");
 
-                        DialogOptions dialogOptions = new DialogOptions
+                        MudBlazor.DialogOptions dialogOptions = new MudBlazor.DialogOptions
                         {
                             BackdropClick = false,
                             CloseButton = true

@@ -18,7 +18,6 @@ using BraleZo.Siteweb.Classe.Caisses;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Classe.Statistiques;
-using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Components.Layout;
 using BraleZo.Siteweb.Components.Pages.Caisses;

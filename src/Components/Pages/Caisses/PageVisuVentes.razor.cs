@@ -3,7 +3,6 @@ using BraleZo.Siteweb.Classe.Caisses;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Caisses;
-using BraleZo.Siteweb.Components.Dialog.Compta;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Helper;
 using BraleZo.Siteweb.Interfaces;

@@ -236,7 +236,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Banque
                 // default bank exists. The dialog then stays open behind the error message.
                 if (m_selectedBanque == null)
                 {
-                    await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur>() { { x => x.m_message, "VOUS DEVEZ SELECTIONNER UNE BANQUE" } }, new DialogOptions { BackdropClick = false, CloseButton = true });
+                    await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur>() { { x => x.m_message, "VOUS DEVEZ SELECTIONNER UNE BANQUE" } }, new MudBlazor.DialogOptions { BackdropClick = false, CloseButton = true });
                     return;
                 }
                 // The caller receives the BanqueSociete instance itself as the dialog result data.

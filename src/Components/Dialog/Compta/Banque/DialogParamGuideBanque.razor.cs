@@ -497,10 +497,9 @@ public partial class DialogParamGuideBanque : ComponentBase, IDisposable
 				"Sélection d'un plan comptable",
 				new DialogParameters()
 					{
-						 { "m_afficheOption", true },
 						 { "m_forcer_selection", false }
 					},
-				new DialogOptions
+				new MudBlazor.DialogOptions
 				{
 					BackdropClick = false,
 					CloseButton = false,

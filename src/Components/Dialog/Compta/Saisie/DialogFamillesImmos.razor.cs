@@ -227,7 +227,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
                 // family.
                 if (m_FamilleImmo_selectionnee == null && m_forcer_selection)
                 {
-                    await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur> { { x => x.m_message, "VOUS DEVEZ OBLIGATOIREMENT SELECTIONNER UNE FAMILLE D'IMMOBILISATION" } }, new DialogOptions { BackdropClick = false, CloseButton = true });
+                    await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur> { { x => x.m_message, "VOUS DEVEZ OBLIGATOIREMENT SELECTIONNER UNE FAMILLE D'IMMOBILISATION" } }, new MudBlazor.DialogOptions { BackdropClick = false, CloseButton = true });
                 }
                 else
                 {

@@ -4,6 +4,7 @@ using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.JSInterop;
 using MudBlazor;
 using Syncfusion.Blazor.Data;
 using Syncfusion.Blazor.Grids;

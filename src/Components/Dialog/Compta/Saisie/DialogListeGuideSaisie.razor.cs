@@ -32,7 +32,6 @@ using System.Dynamic;
 using System.Linq.Expressions;
 using System.Transactions;
 using Microsoft.AspNetCore.Authorization;
-using static MudBlazor.CategoryTypes;
 using System.ComponentModel.Design;
 using Microsoft.Extensions.Options;
 using Syncfusion.Blazor.PivotView.Internal;
@@ -420,7 +419,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
 				if (m_guide_selectionne == null)
 				{
 					await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur> { { x => x.m_message, "VOUS DEVEZ OBLIGATOIREMENT SELECTIONNER UN PLAN COMPTABLE." } },
-					new DialogOptions { CloseButton = true, BackdropClick = false });
+					new MudBlazor.DialogOptions { CloseButton = true, BackdropClick = false });
 
 					return;
 				}
@@ -533,7 +532,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
 				await DisableKeyboardEvents();
 
 
-				var dialog = await DialogService.ShowAsync<DialogGuideSaisie>($"Edition guide de saisie", new DialogOptions
+				var dialog = await DialogService.ShowAsync<DialogGuideSaisie>($"Edition guide de saisie", new MudBlazor.DialogOptions
 				{
 					BackdropClick = false,
 					CloseButton = true,
@@ -583,7 +582,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
 				// untouched; the list is reloaded only when a result comes back.
 				var guideClick = guide.CopieProfonde();
 
-				var dialog = await DialogService.ShowAsync<DialogGuideSaisie>($"Edition guide de saisie", new DialogParameters { { "m_guide", guideClick } ,  }, new DialogOptions
+				var dialog = await DialogService.ShowAsync<DialogGuideSaisie>($"Edition guide de saisie", new DialogParameters { { "m_guide", guideClick } ,  }, new MudBlazor.DialogOptions
 				{
 					BackdropClick = false,
 					CloseButton = true,

@@ -346,7 +346,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks.Articles
                 // Otherwise the dialog closes with Ok, even if the result is null.
                 if (m_selectedArticle == null && m_forcer_selection)
                 {
-                    await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur> { { x => x.m_message, "VOUS DEVEZ SELECTIONNER UN ARTICLE" } }, new DialogOptions { BackdropClick = false, CloseButton = true });
+                    await DialogService.ShowAsync<DialogErreur>("Erreur", new DialogParameters<DialogErreur> { { x => x.m_message, "VOUS DEVEZ SELECTIONNER UN ARTICLE" } }, new MudBlazor.DialogOptions { BackdropClick = false, CloseButton = true });
                 }
                 else
                 {

@@ -559,7 +559,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
 
                 m_cancellationToken = new CancellationTokenSource();
                 m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
-                var debuts = await DataService.QueryAsync<DateTime>(sql_commande, cancellationToken: m_cancellationToken.Token);
+                var debuts = await DataService.QueryAsync<DateTime>(sql_commande, cts: m_cancellationToken.Token);
                 if (debuts != null)
                 {
                     var list = debuts.ToList();
@@ -602,7 +602,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                 // The query uses "< date + 1 day" so that every entry dated on the pointing day is
                 // included whatever its time part; for a pointing date of 31/03 the bound is 01/04
                 // 00:00.
-                var entries = await DataService.QueryAsync<EcritureComptable>(sql_commande, cancellationToken: m_cancellationToken.Token, new { poste = m_banque.Bs_poste, dateP = m_Date_Pointage.AddDays(1) });
+                var entries = await DataService.QueryAsync<EcritureComptable>(sql_commande, cts: m_cancellationToken.Token, new { poste = m_banque.Bs_poste, dateP = m_Date_Pointage.AddDays(1) });
                 if (entries != null)
                 {
                     ecritures = entries.ToList();
@@ -1249,7 +1249,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                     return;
                 }
 
-                bool? reponse = await UtilService.PoserQuestionBinaire("ENVOYER UN MAIL", "Souhaitez-vous envoyer le fichier exporté par mail ?", yesText: "OUI", noText: "NON");
+                bool? reponse = await UtilService.PoserQuestionBinaire("ENVOYER UN MAIL", "Souhaitez-vous envoyer le fichier exporté par mail ?", yes_message: "OUI", no_message: "NON");
                 // Only an explicit "no" skips sending; a null answer from a closed dialog goes on
                 // to ask for recipients.
                 if (reponse == false)

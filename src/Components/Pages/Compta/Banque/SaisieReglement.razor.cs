@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
 using MudBlazor;
-using static MudBlazor.CategoryTypes;
 using BraleZo.Siteweb.Providers;
 using Blazored.LocalStorage;
 using Syncfusion.Blazor.Calendars;
@@ -307,7 +306,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
             try
             {
                
-                var dialog = await DialogService.ShowAsync<DialogChoixBanque>("Selection de la banque", new DialogOptions()
+                var dialog = await DialogService.ShowAsync<DialogChoixBanque>("Selection de la banque", new MudBlazor.DialogOptions()
                 {
                     CloseButton = true,
                     MaxWidth = MaxWidth.Medium,
@@ -342,7 +341,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                 {
                     { "m_poste_filtre", 4 }
                 };
-                var options = new DialogOptions()
+                var options = new MudBlazor.DialogOptions()
                 {
                     CloseButton = true,
                     MaxWidth = MaxWidth.Medium,
@@ -412,7 +411,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                     // only changes when the field text parses as a decimal.
                     if(m_montant <= 0)
                     {
-                        await DialogService.ShowMessageBox("Problème montant", "Vous devez saisir un montant supérieur à 0 !", "Ok", options: new DialogOptions()
+                        await DialogService.ShowMessageBox("Problème montant", "Vous devez saisir un montant supérieur à 0 !", "Ok", options: new MudBlazor.DialogOptions()
                         {
                             CloseButton = true,
                             BackdropClick = false
@@ -431,7 +430,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
 
                     if(m_tiers is null)
                     {
-                        await DialogService.ShowMessageBox("Problème de tiers non trouvé", "Vous devez sélectionner un poste de tiers !", "Ok", options: new DialogOptions()
+                        await DialogService.ShowMessageBox("Problème de tiers non trouvé", "Vous devez sélectionner un poste de tiers !", "Ok", options: new MudBlazor.DialogOptions()
                         {
                             CloseButton = true,
                             BackdropClick = false
@@ -441,7 +440,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                     }
                     if(m_banque is null)
                     {
-                        await DialogService.ShowMessageBox("Problème de banque non trouvée", "Vous devez sélectionner une banque!", "Ok", options: new DialogOptions()
+                        await DialogService.ShowMessageBox("Problème de banque non trouvée", "Vous devez sélectionner une banque!", "Ok", options: new MudBlazor.DialogOptions()
                         {
                             CloseButton = true,
                             BackdropClick = false

@@ -725,13 +725,14 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             // Subtotal keys are the first two digits and the first digit of the
                             // account number as text. For example, account 40100000 gives "40" and
                             // "4". The keys start from the first row, so the first comparison in
-                            // the loop never emits a subtotal.
+                            // the loop never emits a subtotal. With no row, they stay null and only
+                            // the totals are shown.
                             string Debut = ecritures.FirstOrDefault().Poste.ToString().Substring(0, 2);
                             decimal debit = 0;
                             decimal credit = 0;
                             decimal soldeDebit_n_1 = 0;
 
-                            string DebCpte1 = ecritures.FirstOrDefault().Poste.ToString().Substring(0, 1);
+                            string DebCpte1 = ecritures.FirstOrDefault()?.Poste.ToString().Substring(0, 1);
                             decimal debit1 = 0;
                             decimal credit1 = 0;
                             decimal soldeDebit_n_11 = 0;

@@ -313,7 +313,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
             try
             {
                 var dialogue = DialogService.Show<DialogExerciceComptable>("Selection d'exercice comptable",
-                new DialogOptions()
+                new MudBlazor.DialogOptions()
                 {
                     BackdropClick = false,
                     CloseButton = false,
@@ -364,7 +364,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                     {
                         await DialogService.ShowMessageBox("Problème récupération exercice comptable", "Vous devez sélectionner un exercice comptable.", "Ok"
                                 ,
-                                options: new DialogOptions() { BackdropClick = false, CloseButton = true }
+                                options: new MudBlazor.DialogOptions() { BackdropClick = false, CloseButton = true }
                                 );
                     }
 

@@ -412,7 +412,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Immos
                     { "Immo_date_cession", new ColonneExcel { Entete = "Date cession", Largeur = 15, } },
                     { "Immo_valeur_cession_ht", new ColonneExcel { Entete = "Valeur cession ht", Largeur = 20, } },
                     { "Immo_reference", new ColonneExcel { Entete = "Référence", Largeur = 20, } },
-                    { "Immo_tva", new ColonneExcel { Entete = "C.tva", Largeur = 10, } },
+                    { "Immo_taux_tva", new ColonneExcel { Entete = "C.tva", Largeur = 10, } },
                 };
                 // ExportToExcelAsync receives the whole list; the dictionary keys select which
                 // Immobilisation properties become columns and in what order.

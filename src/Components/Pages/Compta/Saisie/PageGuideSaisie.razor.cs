@@ -547,7 +547,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                     m_cancellationToken = new CancellationTokenSource();
                     m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
 
-                    if (await GuideSaisie.EnregistrerGuide(m_guide, DataService, DialogService))
+                    if (await GuideSaisie.EnregistrerGuide(m_guide, DataService, DialogService, m_cancellationToken.Token))
                     {
                         return true;
                     }

@@ -919,7 +919,6 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 					//sinon on appelle la boit de dialogue des postes comptables
 					MudBlazor.DialogOptions m_options = new MudBlazor.DialogOptions() { BackdropClick = false, CloseButton = false, MaxWidth = MaxWidth.ExtraLarge, FullWidth = true };
 					var parameters = new DialogParameters();
-					parameters.Add("m_afficheOption", true);
 					parameters.Add("m_searchString", poste_select);
 					parameters.Add("m_forcer_selection", false);
 					// The typed text is passed in as the search filter so the dialog opens already

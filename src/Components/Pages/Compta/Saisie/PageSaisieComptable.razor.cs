@@ -1595,7 +1595,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                         if (ec_id == 0)  // c'est une saisie simple
                         {
                             // création d'une nouvelle ligne
-                            await DataService.ExecuteAsync(st_gene, cancellationToken: m_cancellationToken.Token, dyna_param: params_sql, transaction: DataService.m_currentTransaction);
+                            await DataService.ExecuteAsync(st_gene, cts: m_cancellationToken.Token, param: params_sql, transaction: DataService.m_currentTransaction);
                             // The listed customer accounts also get a matching row in
                             // ecriture_client carrying the customer id.
                             if (ecr.Ec_poste == Parametrage.Poste_client_centralisateur
@@ -1628,7 +1628,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                         || ecr.Ec_poste == 41100000
                                         ) continue;  // on ne met pas à jour le poste 411 client 
                                     params_sql["ec_id"] = ecr.Ec_id;
-                                    await DataService.ExecuteAsync(st_update_gene, cancellationToken: m_cancellationToken.Token, dyna_param: params_sql, transaction: DataService.m_currentTransaction);
+                                    await DataService.ExecuteAsync(st_update_gene, cts: m_cancellationToken.Token, param: params_sql, transaction: DataService.m_currentTransaction);
                                 }
                             }
 
@@ -1644,7 +1644,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                         ) continue;  // on ne met pas à jour le poste 411 client 
 
                         params_sql["ec_id"] = ecr.Ec_id;
-                        await DataService.ExecuteAsync(st_delete, m_cancellationToken.Token, dyna_param: params_sql, transaction: DataService.m_currentTransaction);
+                        await DataService.ExecuteAsync(st_delete, m_cancellationToken.Token, param: params_sql, transaction: DataService.m_currentTransaction);
 
                     }
                     DataService.CommitTransaction();

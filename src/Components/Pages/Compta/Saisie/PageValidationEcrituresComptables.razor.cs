@@ -1,3 +1,4 @@
+using BraleZo.Siteweb.Classe;
 using BraleZo.Siteweb.Classe.Compta;
 using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Dialog.Compta.Saisie;

@@ -41,6 +41,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                     m_DateMaxSelec = maxDate,
                     m_CurrentPlanIndex = currentPlanIndex,
                     m_clientAffichage = client_affichage,
+                    m_dic_sum_exercice_prec = new Dictionary<string, decimal>(),
                 };
 
                 m_UserTabs.Add(tab_user);

@@ -947,7 +947,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                     return;
                 }
 
-                if ((m_poste_selectionne != null) && (m_poste_selectionne.ToString().StartsWith("512")))
+                if ((m_poste_selectionne != null) && (m_poste_selectionne.Pc_poste.ToString().StartsWith("512")))
                 {
                     return;
                 }

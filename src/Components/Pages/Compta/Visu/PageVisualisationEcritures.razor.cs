@@ -23,7 +23,6 @@ using static BraleZo.Siteweb.Classe.Divers.Constantes;
 namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
 {
     [Authorize(Roles = "ADMIN,BRALEZO,GERANT,RESPONSABLE,EMPLOYE_AUX_ECRITURES")]
-    [Route("/visualisation_ecritures")]
     public partial class PageVisualisationEcritures : ComponentBase, IDisposable
     {
         public int m_UserIndex = 0;

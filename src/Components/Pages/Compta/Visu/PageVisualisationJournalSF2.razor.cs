@@ -845,7 +845,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                 await DisableKeyboardEvents();
                 // This dialog has no close button and ignores Escape and backdrop clicks, so an
                 // exercise must be picked.
-                var options = new DialogOptions() { BackdropClick = false, CloseButton = false, CloseOnEscapeKey = false, MaxWidth = MaxWidth.ExtraSmall, FullWidth = true };
+                var options = new MudBlazor.DialogOptions() { BackdropClick = false, CloseButton = false, CloseOnEscapeKey = false, MaxWidth = MaxWidth.ExtraSmall, FullWidth = true };
                 IDialogReference dialogReference = DialogService.Show<DialogExerciceComptable>("Selection d'exercice comptable", options);
                 DialogResult result = await dialogReference.Result;
                 // With no result the previous exercise and dates are kept; on the first load m_exo
@@ -896,7 +896,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
             {
                 await DisableKeyboardEvents();
                 IDialogReference dialogReference = await DialogService.ShowAsync<DialogJournal2>("Selection du journal",
-                new DialogOptions()
+                new MudBlazor.DialogOptions()
                 {
                     BackdropClick = false,
                     CloseButton = true,
@@ -1120,7 +1120,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                 }
 
                 IDialogReference dialogReference = await DialogService.ShowAsync<DialogSelectionDate>("Changement de date",
-                new DialogOptions()
+                new MudBlazor.DialogOptions()
                 {
                     BackdropClick = false,
                     CloseButton = true
@@ -1189,7 +1189,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                 }
 
                 IDialogReference dialogReference = await DialogService.ShowAsync<DialogJournal2>("Selection du journal",
-                new DialogOptions()
+                new MudBlazor.DialogOptions()
                 {
                     BackdropClick = false,
                     CloseButton = true,
@@ -1260,7 +1260,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
 
                 // The dialog receives the date of the selected line and the page's journal, so it
                 // edits the entries of that journal at that date.
-                IDialogReference dialogReference = await DialogService.ShowAsync<PageSaisieComptable>("Modification écritures comptables", new DialogParameters<DialogModifEcritureJournal>
+                IDialogReference dialogReference = await DialogService.ShowAsync<PageSaisieComptable>("Modification écritures comptables", new DialogParameters<PageSaisieComptable>
                     {
                         {
                             "_datemodif",
@@ -1270,7 +1270,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                             "_journalmodif",
                             m_journalSelectionne
                         }
-                    }, new DialogOptions()
+                    }, new MudBlazor.DialogOptions()
                     {
                         BackdropClick = false,
                         CloseButton = true,

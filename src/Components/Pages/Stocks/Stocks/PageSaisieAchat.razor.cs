@@ -707,7 +707,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                 // example, flags null, "O", "N" keep the first two.
                 m_liste_fournisseurs = m_liste_fournisseurs.Where(x => x.Fourn_actif == null || x.Fourn_actif != "N").ToList();
                 await Tva.RecupererTvaStatic(false, DataService, DialogService);
-                await Article.RecupererArticlesStatic(false, true, true, 0, false, DataService, DialogService, m_cancellationToken.Token);
+                await Article._RecupererArticlesStatic(false, true, true, 0, false, DataService, DialogService, m_cancellationToken.Token);
 
                 // A saved document (by registration number or by id) locks the header and the grid
                 // and hides the entry menus.
@@ -1156,7 +1156,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                         m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
 
                         // on recharge les articles pour prendre en compte les entrées en stock
-                        await Article.RecupererArticlesStatic(true, true, true, 0, false, DataService, DialogService, m_cancellationToken.Token);
+                        await Article._RecupererArticlesStatic(true, true, true, 0, false, DataService, DialogService, m_cancellationToken.Token);
 
                         // Yes clears the page for a new entry; No closes the browser window.
                         if (await MessageService.PoserQuestionOuiNon("Continuer saisie ?", "Voulez vous effectuer d'autres saisies ?", "Oui", "Non"))
@@ -1981,7 +1981,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                     m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
 
                     // on recharge les articles pour prendre en compte les entrées en stock
-                    await Article.RecupererArticlesStatic(true, true, true, 0, false, DataService, DialogService, m_cancellationToken.Token);
+                    await Article._RecupererArticlesStatic(true, true, true, 0, false, DataService, DialogService, m_cancellationToken.Token);
 
                     //  Fermer la page.
                      await JSRuntime.InvokeVoidAsync("window.close");

@@ -1,0 +1,312 @@
+using System.Globalization;
+using BraleZo.Siteweb.Classe.Divers;
+using BraleZo.Siteweb.Components.Pages.Caisses;
+using BraleZo.Siteweb.Services;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Syncfusion.Blazor.Popups;
+
+namespace BraleZo.Siteweb.Tests;
+
+/// <summary>
+/// Cash registers (issue 8): sales, registers, control, movements and bank deposits of two
+/// registers written as the till program writes them.
+/// </summary>
+[Collection("site")]
+public class CaissesTests
+{
+    private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
+    private static readonly object s_verrou = new();
+    private static bool s_donnees;
+    private readonly SiteFixture m_site;
+
+    /// <summary>Register 8101 closed two days ago, register 8102 still open (yesterday).</summary>
+    private static readonly DateTime s_jour1 = DateTime.Today.AddDays(-2), s_jour2 = DateTime.Today.AddDays(-1);
+
+    public CaissesTests(SiteFixture site)
+    {
+        m_site = site;
+        lock (s_verrou)
+        {
+            if (!s_donnees)
+            {
+                Donnees();
+                s_donnees = true;
+            }
+        }
+    }
+
+    // ---------- data (as the till program writes it) ----------
+
+    private void Sql(string sql, params (string Nom, object Valeur)[] parametres)
+    {
+        using SqlConnection connexion = m_site.Connexion();
+        using var commande = new SqlCommand(sql, connexion);
+        foreach (var (nom, valeur) in parametres)
+        {
+            commande.Parameters.AddWithValue(nom, valeur ?? DBNull.Value);
+        }
+        commande.ExecuteNonQuery();
+    }
+
+    private void Vente(int caisse, DateTime date, int article, int famille, string libelle, decimal qte, decimal ht, decimal tva, int? modp, long ticket, int? imput = null) =>
+        Sql("INSERT INTO vente (v_caisse, v_sous_caisse, v_date, v_art, v_libelle, v_famille, v_qte, v_pruht, v_ht, v_tva, v_remise, v_ctva, v_modp, v_util, v_poste, v_imput, v_ticket, v_agence) " +
+            "VALUES (@c, 1, @d, @a, @l, @f, @q, @p, @ht, @tva, 0, 1, @m, 1, 1, @i, @t, 1)",
+            ("@c", caisse), ("@d", date), ("@a", article), ("@l", libelle), ("@f", famille), ("@q", qte), ("@p", Math.Round(ht * 0.8m, 2)), ("@ht", ht), ("@tva", tva), ("@m", modp), ("@i", imput), ("@t", ticket));
+
+    private void Reglement(int caisse, DateTime date, int mode, decimal montant, long ticket) =>
+        Sql("INSERT INTO reglement (regl_caisse, regl_sous_caisse, regl_mode, regl_date, regl_montant, regl_util, regl_ticket, regl_type, regl_qte, regl_agence, regl_poste) " +
+            "VALUES (@c, 1, @m, @d, @mt, 1, @t, 'VENTE', 1, 1, 1)", ("@c", caisse), ("@m", mode), ("@d", date), ("@mt", montant), ("@t", ticket));
+
+    private void Mouvement(int caisse, DateTime date, string code, string mode, string libelle, decimal montant) =>
+        Sql("INSERT INTO mvt_caisse (mc_caisse, mc_sous_caisse, mc_date_mvt, mc_util, mc_libelle, mc_montant, mc_mode_p, mc_ref, mc_code, mc_poste, mc_agence) " +
+            "VALUES (@c, 1, @d, 1, @l, @m, @mp, 0, @code, 1, 1)", ("@c", caisse), ("@d", date), ("@l", libelle), ("@m", montant), ("@mp", mode), ("@code", code));
+
+    private void Donnees()
+    {
+        // Family 1 is fuel for the till program.
+        Sql("IF NOT EXISTS (SELECT 1 FROM famille WHERE fam_id=1) INSERT INTO famille (fam_id, fam_libelle, fam_poste_produit) VALUES (1, 'CARBURANT', 70710000)");
+        Sql("INSERT INTO famille (fam_id, fam_libelle, fam_poste_produit) VALUES (812, 'BOISSONS CAISSE', 70720000)");
+        Sql("IF NOT EXISTS (SELECT 1 FROM tva WHERE tva_id=1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5')");
+        foreach (var (id, libelle) in new[] { (1, "ESPECES"), (2, "CHEQUE"), (3, "CARTE BANCAIRE") })
+        {
+            Sql("IF NOT EXISTS (SELECT 1 FROM mode_reglement WHERE mr_id=@i) INSERT INTO mode_reglement (mr_id, mr_libelle, mr_ordre, mr_niveau) VALUES (@i, @l, @i, 0)", ("@i", id), ("@l", libelle));
+        }
+        Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8110, 'GAZOLE CAISSE', 1, 'C', 1, 'O')");
+        Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8120, 'SODA CAISSE', 812, 'A', 1, 'O')");
+        Sql("INSERT INTO cuve (cuv_carburant, cuv_controle_vente) VALUES (8110, 'O')");
+
+        Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete, cais_date_cloture, cais_util_clot) VALUES (8101, @d, 'O', @c, 1)", ("@d", s_jour1), ("@c", s_jour1.AddHours(22)));
+        Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (8102, @d, 'O')", ("@d", s_jour2));
+        Sql("INSERT INTO sous_caisse (sc_caisse, sc_id, sc_util, sc_hdeb, sc_libelle, sc_num_impression, sc_fond, sc_difference) VALUES (8101, 1, 1, @d, 'MATIN', 1, 100, -2.5)", ("@d", s_jour1.AddHours(6)));
+        Sql("INSERT INTO sous_caisse (sc_caisse, sc_id, sc_util, sc_hdeb, sc_libelle, sc_num_impression, sc_fond, sc_difference) VALUES (8102, 1, 1, @d, 'MATIN', 1, 100, 0)", ("@d", s_jour2.AddHours(6)));
+        Sql("INSERT INTO indice_carburant (ic_caisse, ic_article, ic_index1, ic_index2, ic_nb) VALUES (8101, 8110, 1000, 1030, 1)");
+
+        // Register 8101: a fuel + drink ticket paid cash, a drink paid by card, fuel on a company account.
+        Vente(8101, s_jour1.AddHours(8), 8110, 1, "GAZOLE CAISSE", 20, 27.65m, 2.35m, 1, 810101);
+        Vente(8101, s_jour1.AddHours(8), 8120, 812, "SODA CAISSE", 2, 3.69m, 0.31m, 1, 810101);
+        Vente(8101, s_jour1.AddHours(9), 8120, 812, "SODA CAISSE", 1, 4.61m, 0.39m, 3, 810102);
+        Vente(8101, s_jour1.AddHours(10), 8110, 1, "GAZOLE CAISSE", 10, 13.82m, 1.18m, null, 810103, 41100001);
+        Reglement(8101, s_jour1.AddHours(8), 1, 34.00m, 810101);
+        Reglement(8101, s_jour1.AddHours(9), 3, 5.00m, 810102);
+        Mouvement(8101, s_jour1.AddHours(12), "E", "2", "REGLEMENT CLIENT", 20.00m);
+        Mouvement(8101, s_jour1.AddHours(18), "V", "1", "VERSEMENT BANQUE", 30.00m);
+        // Register 8102: one drink ticket paid cash and its deposit.
+        Vente(8102, s_jour2.AddHours(8), 8120, 812, "SODA CAISSE", 3, 11.06m, 0.94m, 1, 810201);
+        Reglement(8102, s_jour2.AddHours(8), 1, 12.00m, 810201);
+        Mouvement(8102, s_jour2.AddHours(18), "V", "1", "VERSEMENT BANQUE 2", 12.00m);
+    }
+
+    // ---------- pages ----------
+
+    private TestContext Contexte(string url)
+    {
+        TestContext contexte = m_site.CreerContexte();
+        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
+        contexte.Services.GetRequiredService<ParametresService>();
+        IDataService data = contexte.Services.GetRequiredService<IDataService>();
+        IDialogService dialogue = contexte.Services.GetRequiredService<IDialogService>();
+        // The layout loads the company and the settings after sign-in.
+        Societe.RecupSociete(data, dialogue, CancellationToken.None).Wait();
+        Parametrage.RecupParametrage(data, dialogue).Wait();
+        contexte.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
+        return contexte;
+    }
+
+    /// <summary>The page under the layout's dialog and popover hosts.</summary>
+    private static IRenderedFragment Ouvrir<TPage>(TestContext contexte) where TPage : IComponent =>
+        contexte.Render(b =>
+        {
+            b.OpenComponent<MudPopoverProvider>(0);
+            b.CloseComponent();
+            b.OpenComponent<MudDialogProvider>(1);
+            b.CloseComponent();
+            b.OpenComponent<SfDialogProvider>(2);
+            b.CloseComponent();
+            b.OpenComponent<TPage>(3);
+            b.CloseComponent();
+        });
+
+    private static AngleSharp.Dom.IElement Bouton(IRenderedFragment rendu, string texte) =>
+        rendu.FindAll("button, .mud-list-item, .mud-chip, li").First(b => b.TextContent.Trim() == texte);
+
+    /// <summary>Opens a page menu (its chip) and clicks one of its items.</summary>
+    private static void Menu(IRenderedFragment rendu, string menu, string choix)
+    {
+        rendu.FindAll(".mud-menu").First(a => a.TextContent.Trim() == menu).TriggerEvent("onpointerenter", new Microsoft.AspNetCore.Components.Web.PointerEventArgs());
+        rendu.WaitForAssertion(() => Bouton(rendu, choix).Click(), s_delai);
+    }
+
+    private static void ChoisirLigne(IRenderedFragment rendu, string texte)
+    {
+        rendu.WaitForAssertion(() => Assert.Contains(rendu.FindAll("tr.e-row"), tr => tr.TextContent.Contains(texte)), s_delai);
+        // The chooser re-renders while it settles: a click on an old render is retried.
+        for (int essai = 0; ; essai++)
+        {
+            try
+            {
+                rendu.FindAll("tr.e-row").First(tr => tr.TextContent.Contains(texte)).QuerySelector("td.e-rowcell").Click();
+                return;
+            }
+            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (essai < 20)
+            {
+                Thread.Sleep(200);
+            }
+        }
+    }
+
+    private static List<string[]> Lignes(IRenderedFragment rendu) =>
+        rendu.FindAll("tr.e-row").Select(tr => tr.QuerySelectorAll("td").Select(td => td.TextContent.Trim()).ToArray()).ToList();
+
+    private static string N(decimal montant) => montant.ToString("N2", CultureInfo.CurrentCulture);
+
+    private static byte[] Telechargement(TestContext contexte, string extension)
+    {
+        var appel = contexte.JSInterop.Invocations["downloadFile"].Last(i => ((string)i.Arguments[0]).EndsWith(extension));
+        return appel.Arguments[1] is string texte ? System.Text.Encoding.UTF8.GetBytes(texte) : (byte[])appel.Arguments[1];
+    }
+
+    // ---------- 1. sales of a register ----------
+
+    [Fact]
+    public void LesVentesDUneCaisseSAffichentAvecLeursTotauxEtSExportent()
+    {
+        using TestContext contexte = Contexte("/visuventes?caisse=8101");
+        IRenderedFragment page = Ouvrir<PageVisuVentes>(contexte);
+        page.WaitForAssertion(() => Assert.Equal(4, Lignes(page).Count), s_delai);
+
+        // The ticket total sits on the last line of each ticket; cash 34 + card 5 + company account 15.
+        Assert.Contains(Lignes(page), l => l.Contains("SODA CAISSE") && l.Contains(N(34)) && l.Contains("ESPECES"));
+        Assert.Contains(Lignes(page), l => l.Contains("SODA CAISSE") && l.Contains(N(5)) && l.Contains("CARTE BANCAIRE"));
+        foreach (string total in new[] { "CA HT : 49,77 €", "TTC : 54,00 €", "Ventes au comptant : 39,00 €", "Compte société : 15,00 €", "Nb transactions : 3" })
+        {
+            Assert.Contains(total, page.Markup);
+        }
+        Menu(page, "Editions", "Exporter vers Excel");
+        page.WaitForAssertion(() => Assert.NotEmpty(Telechargement(contexte, ".xlsx")), s_delai);
+    }
+
+    [Fact]
+    public void LesComptesSocieteSAffichentPourLaPeriode()
+    {
+        using TestContext contexte = Contexte("/visuventes?type=S");
+        IRenderedFragment page = Ouvrir<PageVisuVentes>(contexte);
+        page.WaitForAssertion(() => page.Find("#date_deb").Change(s_jour1.ToString("dd/MM/yyyy")), s_delai);
+        page.Find("#date_fin").Change(DateTime.Today.ToString("dd/MM/yyyy"));
+        Bouton(page, "OK").Click();
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101") && l.Contains("GAZOLE CAISSE") && l.Contains(N(15))), s_delai);
+        Assert.DoesNotContain(Lignes(page), l => l.Contains("SODA CAISSE"));
+    }
+
+    // ---------- 2. registers ----------
+
+    [Fact]
+    public void LesCaissesClotureesEtEnCoursOuvrentLeursVentes()
+    {
+        using (TestContext contexte = Contexte("/caisses?option=R"))
+        {
+            IRenderedFragment page = Ouvrir<PageCaisses>(contexte);
+            page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8102")), s_delai);
+            Assert.DoesNotContain(Lignes(page), l => l.Contains("8101"));
+        }
+        using (TestContext contexte = Contexte("/caisses"))
+        {
+            IRenderedFragment page = Ouvrir<PageCaisses>(contexte);
+            page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101")), s_delai);
+            Assert.DoesNotContain(Lignes(page), l => l.Contains("8102"));
+
+            page.FindAll("tr.e-row").First(tr => tr.TextContent.Contains("8101")).TriggerEvent("oncontextmenu", new Microsoft.AspNetCore.Components.Web.MouseEventArgs());
+            page.WaitForAssertion(() => page.Find("li#visu_cont").Click(), s_delai);
+            page.WaitForAssertion(() => Bouton(page, "Oui").Click(), s_delai);
+            page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations["OuvrirOnglet"], i => (string)i.Arguments[0] == "/visu_controlecaisse?caisse=8101"), s_delai);
+        }
+    }
+
+    // ---------- 3. control of a register ----------
+
+    [Fact]
+    public void LeControleDeCaisseRapprocheModesCarburantEtFamilles()
+    {
+        using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8101");
+        IRenderedFragment page = Ouvrir<PageVisuControleCaisse>(contexte);
+        page.WaitForAssertion(() => Assert.Contains("CUMUL BOUTIQUE", page.Markup), s_delai);
+
+        List<string[]> lignes = Lignes(page);
+        // Cash in: sales 34 + customer cheque 20; out: bank deposit 30.
+        Assert.Contains(lignes, l => l.Contains("Ventes en espèces :") && l.Contains(N(34)));
+        Assert.Contains(lignes, l => l.Contains("Encaissements clients crédit en chèques :") && l.Contains(N(20)));
+        Assert.Contains(lignes, l => l.Contains("Versements Banque Espèces :") && l.Contains(N(-30)));
+        // Per payment mode: sales + other takings, and the register has no credit sale.
+        Assert.Contains(lignes, l => l[0] == "ESPECES" && l[3] == N(34));
+        Assert.Contains(lignes, l => l[0] == "CHEQUE" && l[3] == N(20));
+        Assert.Contains(lignes, l => l[0] == "TOTAUX" && l[3] == N(59));
+        // Fuel: the pump index gives 30 litres; the shop families leave fuel out.
+        Assert.Contains(lignes, l => l[0] == "GAZOLE CAISSE" && l[1] == N(30));
+        Assert.Contains(lignes, l => l[0] == "BOISSONS CAISSE" && l.Contains(N(9)));
+    }
+
+    // ---------- 4. movements ----------
+
+    [Fact]
+    public void LesMouvementsDUneCaisseSAffichentEtSExportent()
+    {
+        using TestContext contexte = Contexte("/mvtcaisse?num_caisse=8101");
+        IRenderedFragment page = Ouvrir<PageMvtsCaisse>(contexte);
+        page.WaitForAssertion(() => Assert.Equal(2, Lignes(page).Count), s_delai);
+        Assert.Contains(Lignes(page), l => l.Contains("Versement en banque") && l.Contains(N(30)) && l.Contains("ESPECES"));
+        Assert.Contains(Lignes(page), l => l.Contains("Encaissement client crédit") && l.Contains(N(20)) && l.Contains("CHEQUE"));
+        Menu(page, "Editions", "Exporter vers Excel");
+        page.WaitForAssertion(() => Assert.NotEmpty(Telechargement(contexte, ".xlsx")), s_delai);
+    }
+
+    /// <summary>Opened without a register, the page asks for a closed one (the chooser's default list).</summary>
+    [Fact]
+    public void SansCaisseLesMouvementsDemandentUneCaisseCloturee()
+    {
+        using TestContext contexte = Contexte("/mvtcaisse");
+        IRenderedFragment page = Ouvrir<PageMvtsCaisse>(contexte);
+        ChoisirLigne(page, "8101");
+        Bouton(page, "Valider").Click();
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("VERSEMENT BANQUE")), s_delai);
+        Assert.Contains("Détail des mouvements de caisse 8101", page.Markup);
+    }
+
+    // ---------- 5. bank deposits ----------
+
+    [Fact]
+    public void LesVersementsEnBanqueDeLaSemaineEtLeurPdf()
+    {
+        using TestContext contexte = Contexte("/versements");
+        IRenderedFragment page = Ouvrir<PageVersementsBanque>(contexte);
+        page.WaitForAssertion(() => Bouton(page, "OK").Click(), s_delai);
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l[0] == "8101" && l.Contains(N(30))), s_delai);
+        Assert.Contains(Lignes(page), l => l[0] == "8102" && l.Contains(N(12)));
+        Assert.DoesNotContain(Lignes(page), l => l.Contains("REGLEMENT CLIENT"));
+
+        Menu(page, "Editions", "Exporter vers Pdf");
+        page.WaitForAssertion(() => Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
+    }
+
+    // ---------- older pages ----------
+
+    [Fact]
+    public void LesAnciennesPagesSOuvrent()
+    {
+        using (TestContext contexte = Contexte("/ventesold?caisse=8102"))
+        {
+            IRenderedFragment page = Ouvrir<PageVentesOld>(contexte);
+            page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("SODA CAISSE") && l.Contains(N(12))), s_delai);
+        }
+        using (TestContext contexte = Contexte("/controlecaisse"))
+        {
+            IRenderedFragment page = Ouvrir<PageControleCaisse>(contexte);
+            ChoisirLigne(page, "8101");
+            Bouton(page, "Valider").Click();
+            page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("Ventes en espèces :") && l.Contains(N(34))), s_delai);
+        }
+    }
+}

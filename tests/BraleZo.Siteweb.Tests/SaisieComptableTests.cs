@@ -1,0 +1,206 @@
+using AngleSharp.Dom;
+using BraleZo.Siteweb.Classe.Divers;
+using BraleZo.Siteweb.Components.Pages.Compta.Saisie;
+using BraleZo.Siteweb.Services;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Syncfusion.Blazor.Popups;
+
+namespace BraleZo.Siteweb.Tests;
+
+/// <summary>Saisie comptable (job 1) and validation des écritures (job 5), through the pages and their dialogs.</summary>
+[Collection("site")]
+public class SaisieComptableTests
+{
+    private static readonly TimeSpan Delai = TimeSpan.FromSeconds(20);
+    private readonly SiteFixture m_site;
+
+    public SaisieComptableTests(SiteFixture site) => m_site = site;
+
+    private void Sql(string sql)
+    {
+        using var connexion = m_site.Connexion();
+        new SqlCommand(sql, connexion).ExecuteNonQuery();
+    }
+
+    private object Valeur(string sql)
+    {
+        using var connexion = m_site.Connexion();
+        return new SqlCommand(sql, connexion).ExecuteScalar();
+    }
+
+    /// <summary>The site's services with "demo" signed in and the company settings loaded, as the layout does.</summary>
+    private async Task<TestContext> Contexte()
+    {
+        var contexte = m_site.CreerContexte();
+        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
+        contexte.Services.GetRequiredService<ParametresService>();
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        await contexte.Services.GetRequiredService<UtilisateurService>().SetUtilisateur(
+            await contexte.Services.GetRequiredService<AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        var donnees = contexte.Services.GetRequiredService<IDataService>();
+        var dialogues = contexte.Services.GetRequiredService<IDialogService>();
+        await Parametrage.RecupParametrage(donnees, dialogues);
+        await Societe.RecupSociete(donnees, dialogues, CancellationToken.None);
+        return contexte;
+    }
+
+    /// <summary>The page with the dialog providers the layout gives it.</summary>
+    private static IRenderedFragment Afficher<T>(TestContext contexte) where T : IComponent => contexte.Render(b =>
+    {
+        b.OpenComponent<MudPopoverProvider>(0); b.CloseComponent();
+        b.OpenComponent<MudDialogProvider>(1); b.CloseComponent();
+        b.OpenComponent<SfDialogProvider>(2); b.CloseComponent();
+        b.OpenComponent<T>(3); b.CloseComponent();
+    });
+
+    private static IElement Bouton(IRenderedFragment page, string texte) =>
+        page.FindAll("button").Last(b => b.TextContent.Trim().Contains(texte));
+
+    private static void Cliquer(IRenderedFragment page, string texte)
+    {
+        page.WaitForAssertion(() => Bouton(page, texte), Delai);
+        Clic(() => Bouton(page, texte));
+    }
+
+    /// <summary>Clicks once; a render between finding and clicking only means finding it again.</summary>
+    private static void Clic(Func<IElement> element)
+    {
+        for (int essai = 0; ; essai++)
+        {
+            try { element().Click(); return; }
+            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (essai < 20) { Thread.Sleep(50); }
+        }
+    }
+
+    private static IElement Cellule(IRenderedFragment page, string texte) => page.FindAll("td.e-rowcell").Last(c => c.TextContent.Trim() == texte);
+
+    private static void ClicLigne(IRenderedFragment page, string texte)
+    {
+        page.WaitForAssertion(() => Cellule(page, texte), Delai);
+        Clic(() => Cellule(page, texte));
+    }
+
+    private static void Entree(IRenderedFragment page, string selecteur, string valeur)
+    {
+        page.WaitForElement(selecteur, Delai);
+        if (valeur != null && page.Find(selecteur).ClassList.Contains("e-numerictextbox")) page.Find(selecteur).Input(valeur);
+        else if (valeur != null) page.Find(selecteur).Change(valeur);
+        page.Find(selecteur).KeyDown("Enter");
+    }
+
+    /// <summary>F1 in the open cell saves the entry (the page's keyboard path to Enregistrer).</summary>
+    private static void F1(IRenderedFragment page) => page.Find("td.e-editedbatchcell input").KeyDown("F1");
+
+    /// <summary>Types a line as a user does: account search, choice in the chart of accounts, then Enter through label, reference, debit and credit.</summary>
+    private static void Ligne(IRenderedFragment page, string recherche, string compte, string libelle, string debit, string credit = null)
+    {
+        const string edition = "td.e-editedbatchcell input";
+        Entree(page, edition, recherche);
+
+        ClicLigne(page, compte);
+        Cliquer(page, "Valider");
+        page.WaitForAssertion(() => Assert.Equal("6", page.Find("td.e-editedbatchcell").GetAttribute("aria-colindex")), Delai);
+        Entree(page, edition, libelle);
+        Entree(page, edition, null);
+        Entree(page, edition, debit);
+        if (debit == null) Entree(page, edition, credit);
+        // The amount saved, the page adds the next line and opens its account.
+        page.WaitForAssertion(() => Assert.Equal((page.FindAll("tr.e-row").Count.ToString(), "3"),
+            (page.Find("td.e-editedbatchcell").ParentElement.GetAttribute("aria-rowindex"), page.Find("td.e-editedbatchcell").GetAttribute("aria-colindex"))), Delai);
+    }
+
+    /// <summary>The open financial year, a journal and two accounts, as the accounting software keeps them.</summary>
+    private void Referentiel() => Sql(
+        "IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2026) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (2026, 1, '2026-01-01', '2026-12-31');"
+        + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');"
+        + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 60610000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (60610000, 'CARBURANT', 'O');"
+        + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 51200000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (51200000, 'BANQUE DEMO', 'O');");
+
+    /// <summary>Mode "saisie libre", journal OD, today's date, as the user chooses them when the page opens.</summary>
+    private static void Debuter(IRenderedFragment page)
+    {
+        Cliquer(page, "Saisie Libre (S)");
+        ClicLigne(page, "OD");
+        Cliquer(page, "Valider");
+        page.WaitForAssertion(() => Assert.Contains("OD : OPERATIONS DIVERSES", page.Markup), Delai);
+        page.WaitForAssertion(() => page.Find("input#dt_fin").KeyPress("Enter"), Delai);
+    }
+
+    [Fact]
+    public async Task UneEcritureEquilibreeEstEnregistreeEtUneNonEquilibreeRefusee()
+    {
+        Referentiel();
+        using var contexte = await Contexte();
+        var page = Afficher<PageSaisieComptable>(contexte);
+
+        try {
+        Debuter(page);
+        Ligne(page, "6061", "60610000", "Plein station", "150");
+        // The second line's credit is proposed at 150: Enter keeps it.
+        Ligne(page, "5120", "51200000", null, null, null);
+        F1(page);
+        Cliquer(page, "Oui");
+        page.WaitForAssertion(() => Assert.Contains("Enregistrement effectué avec succès", page.Markup), Delai);
+        Cliquer(page, "OK");
+        Cliquer(page, "Oui");
+
+        // Another entry, whose credit (30) does not match its debit (80).
+        Debuter(page);
+        Ligne(page, "6061", "60610000", "Autre plein", "80");
+        Ligne(page, "5120", "51200000", null, null, "30");
+        F1(page);
+        Cliquer(page, "Oui");
+        page.WaitForAssertion(() => Assert.Contains("Ecritures non équilibrées ,enregistrement annulé", page.Markup), Delai);
+        Cliquer(page, "OK");
+        } finally { File.WriteAllText("/tmp/a1page.html", page.Markup); }
+
+        using var connexion = m_site.Connexion();
+        var lignes = new List<string>();
+        using (var lecteur = new SqlCommand("SELECT ec_poste, ec_journal, ec_libelle, ec_montant, ec_deb_cred, ec_ag, CONVERT(varchar(10), ec_date_ecr, 120) FROM ecriture_comptable WHERE ec_libelle IN ('Plein station', 'Autre plein') ORDER BY ec_id", connexion).ExecuteReader())
+            while (lecteur.Read()) lignes.Add(string.Join("|", Enumerable.Range(0, 7).Select(i => Convert.ToString(lecteur[i], System.Globalization.CultureInfo.InvariantCulture))));
+        string jour = DateTime.Today.ToString("yyyy-MM-dd"), ag = lignes.FirstOrDefault()?.Split('|')[5];
+        // One new entry number (ec_ag) shared by both lines.
+        Assert.Equal(new[] { $"60610000|OD|Plein station|150.00|D|{ag}|{jour}", $"51200000|OD|Plein station|150.00|C|{ag}|{jour}" }, lignes);
+        Assert.True(int.Parse(ag) > 0);
+    }
+
+    [Fact]
+    public async Task LaValidationDateLesEcrituresDuJournalPuisLesNumerote()
+    {
+        Referentiel();
+        Sql("INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('VT', 'VENTES TEST', 'O');"
+            + "INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_ag, ec_util) VALUES "
+            + "(51200000, '2026-03-10', 'VT', 'Vente jour 10', 'V10', 120, 'D', 900001, 1), (60610000, '2026-03-10', 'VT', 'Vente jour 10', 'V10', 120, 'C', 900001, 1),"
+            + "(51200000, '2026-03-11', 'VT', 'Vente jour 11', 'V11', 45.5, 'D', 900002, 1), (60610000, '2026-03-11', 'VT', 'Vente jour 11', 'V11', 45.5, 'C', 900002, 1);");
+        using var contexte = await Contexte();
+        var page = Afficher<PageValidationEcrituresComptables>(contexte);
+
+        // The dialog lists the journals with entries not validated up to today.
+        Cliquer(page, "OK");
+        ClicLigne(page, "VT");
+        Cliquer(page, "Valider");
+        page.WaitForAssertion(() => Assert.Contains("VT : VENTES TEST", page.Markup), Delai);
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("td").Count(c => c.TextContent.Contains("Vente jour"))), Delai);
+
+        // The VALIDER chip's own click handler (bUnit's bubbling to the menu around it would find it re-rendered).
+        await page.InvokeAsync(() => page.FindComponents<MudChip<string>>().Single(c => c.Instance.Text == null && c.Markup.Contains("VALIDER")).Instance.OnClick.InvokeAsync());
+        page.WaitForAssertion(() => Assert.Contains("Les modifications ont été enregistrées avec succès.", page.Markup), Delai);
+        Cliquer(page, "OK");
+        Assert.Equal(4, (int)Valeur($"SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_date_valid = '{DateTime.Today:yyyy-MM-dd}'"));
+
+        // The journal dialog opens again: number the validated entries.
+        Cliquer(page, "Numéroter les écritures validées");
+        Cliquer(page, "Numéroter");
+        page.WaitForAssertion(() => Assert.Equal(0, (int)Valeur("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_num_ecr IS NULL")), Delai);
+        using var connexion = m_site.Connexion();
+        var numeros = new List<string>();
+        using (var lecteur = new SqlCommand("SELECT ec_ref, ec_num_ecr FROM ecriture_comptable WHERE ec_journal = 'VT' ORDER BY ec_id", connexion).ExecuteReader())
+            while (lecteur.Read()) numeros.Add(lecteur.GetString(0) + "=" + lecteur.GetInt32(1));
+        Assert.Equal(new[] { "V10=26000001", "V10=26000001", "V11=26000002", "V11=26000002" }, numeros);
+    }
+}
