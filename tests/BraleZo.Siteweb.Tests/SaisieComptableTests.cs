@@ -63,8 +63,16 @@ public class SaisieComptableTests
 
     private static void Cliquer(IRenderedFragment page, string texte)
     {
-        page.WaitForAssertion(() => Bouton(page, texte), Delai);
+        Attendre(page, () => Bouton(page, texte));
         Clic(() => Bouton(page, texte));
+    }
+
+    /// <summary>Waits for an element. bUnit bubbles a click to parents that the click's own handler may have
+    /// re-rendered already, and reports their stale handler at the next wait: not a fault of the page.</summary>
+    private static void Attendre(IRenderedFragment page, Action verification)
+    {
+        try { page.WaitForAssertion(verification, Delai); }
+        catch (Bunit.Rendering.UnknownEventHandlerIdException) { page.WaitForAssertion(verification, Delai); }
     }
 
     /// <summary>Clicks once; a render between finding and clicking only means finding it again.</summary>
@@ -81,7 +89,7 @@ public class SaisieComptableTests
 
     private static void ClicLigne(IRenderedFragment page, string texte)
     {
-        page.WaitForAssertion(() => Cellule(page, texte), Delai);
+        Attendre(page, () => Cellule(page, texte));
         Clic(() => Cellule(page, texte));
     }
 
@@ -138,7 +146,6 @@ public class SaisieComptableTests
         using var contexte = await Contexte();
         var page = Afficher<PageSaisieComptable>(contexte);
 
-        try {
         Debuter(page);
         Ligne(page, "6061", "60610000", "Plein station", "150");
         // The second line's credit is proposed at 150: Enter keeps it.
@@ -157,7 +164,6 @@ public class SaisieComptableTests
         Cliquer(page, "Oui");
         page.WaitForAssertion(() => Assert.Contains("Ecritures non équilibrées ,enregistrement annulé", page.Markup), Delai);
         Cliquer(page, "OK");
-        } finally { File.WriteAllText("/tmp/a1page.html", page.Markup); }
 
         using var connexion = m_site.Connexion();
         var lignes = new List<string>();
@@ -182,13 +188,14 @@ public class SaisieComptableTests
 
         // The dialog lists the journals with entries not validated up to today.
         Cliquer(page, "OK");
+        Attendre(page, () => Cellule(page, "VT"));
         ClicLigne(page, "VT");
         Cliquer(page, "Valider");
         page.WaitForAssertion(() => Assert.Contains("VT : VENTES TEST", page.Markup), Delai);
         page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("td").Count(c => c.TextContent.Contains("Vente jour"))), Delai);
 
         // The VALIDER chip's own click handler (bUnit's bubbling to the menu around it would find it re-rendered).
-        await page.InvokeAsync(() => page.FindComponents<MudChip<string>>().Single(c => c.Instance.Text == null && c.Markup.Contains("VALIDER")).Instance.OnClick.InvokeAsync());
+        _ = page.InvokeAsync(() => page.FindComponents<MudChip<string>>().Single(c => c.Markup.Contains("VALIDER")).Instance.OnClick.InvokeAsync());
         page.WaitForAssertion(() => Assert.Contains("Les modifications ont été enregistrées avec succès.", page.Markup), Delai);
         Cliquer(page, "OK");
         Assert.Equal(4, (int)Valeur($"SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_date_valid = '{DateTime.Today:yyyy-MM-dd}'"));

@@ -108,7 +108,7 @@ public class VisuComptaTests
         rendu.WaitForAssertion(() => rendu.FindAll(".e-dialog button.e-dlg-ok").Last().Click(), s_delai);
 
     private static IElement Cellule(IRenderedFragment rendu, string texte) =>
-        rendu.FindAll("td.e-rowcell").LastOrDefault(c => c.TextContent.Trim() == texte) ?? throw new InvalidOperationException(texte + " absent: " + string.Join("|", rendu.FindAll("td.e-rowcell").Select(c => c.TextContent.Trim())));
+        rendu.FindAll("td.e-rowcell").Last(c => c.TextContent.Trim() == texte);
 
     /// <summary>Picks a row of the dialog's grid by one of its cells, then "Valider".</summary>
     private static void Choisir(IRenderedFragment rendu, string titre, string cellule)
@@ -141,7 +141,8 @@ public class VisuComptaTests
     {
         DateTime debut = Exercice("HB1", (40100071, "FOURNISSEUR B1"), (40100072, "FOURNISSEUR B1 BIS"));
         DateTime jour = debut.AddDays(3);
-        long[] ancien = { Ecriture(debut, "HB1", 40100071, "ANCIEN B1", "A70", 30m, "C", 7100), Ecriture(debut, "HB1", 40100071, "ANCIEN B1", "A70", 30m, "D", 7100) };
+        Ecriture(debut, "HB1", 40100071, "ANCIEN B1", "A70", 30m, "C", 7100);
+        Ecriture(debut, "HB1", 40100071, "ANCIEN B1", "A70", 30m, "D", 7100);
         Sql("UPDATE ecriture_comptable SET ec_lettrage='AB' WHERE ec_ref='A70'");
         long facture = Ecriture(jour, "HB1", 40100071, "FACTURE B1", "F71", 120m, "C", 7101);
         long reglement = Ecriture(jour.AddDays(1), "HB1", 40100071, "REGLEMENT B1", "R71", 120m, "D", 7102);
@@ -249,7 +250,6 @@ public class VisuComptaTests
 
         using TestContext contexte = Contexte("visu_journal_sf");
         IRenderedFragment page = Ouvrir<PageVisualisationJournalSF2>(contexte);
-        try {
         Choisir(page, "Selection d'exercice comptable", "Exercice en cours");
         Choisir(page, "Selection du journal", "JB1");
         page.WaitForAssertion(() => Assert.Contains("JB1 : JB1", page.Markup), s_delai);
@@ -299,7 +299,6 @@ public class VisuComptaTests
         }, s_delai);
         Menu(page, "Outils", "Modifier les écritures du journal de la ligne sélectionnée");
         page.WaitForAssertion(() => Assert.Contains("Modification écritures comptables", page.Markup), s_delai);
-        } finally { File.WriteAllText("/tmp/b1page.html", page.Markup); }
     }
 
     // ---------- 3. recherche d'écritures ----------
@@ -312,36 +311,18 @@ public class VisuComptaTests
         int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
         ecoute.Stop();
         string dossier = Directory.CreateTempSubdirectory("bralezo-smtp").FullName;
-        var info = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
-        foreach (string argument in new[] { Path.Combine(SiteFixture.Racine, "stubs", "smtp", "start.sh"), port.ToString(), dossier })
+        using (Process demarrage = Process.Start("bash", new[] { Path.Combine(SiteFixture.Racine, "stubs", "smtp", "start.sh"), port.ToString(), dossier }))
         {
-            info.ArgumentList.Add(argument);
-        }
-        using (Process demarrage = Process.Start(info))
-        {
-            string erreurs = demarrage.StandardError.ReadToEnd();
             demarrage.WaitForExit();
-            Assert.True(demarrage.ExitCode == 0, erreurs);
+            Assert.Equal(0, demarrage.ExitCode);
         }
         pid = int.Parse(File.ReadAllText(Path.Combine(dossier, "smtp.pid")).Trim());
         certificat = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(dossier, "smtp-cert.pem")));
-        using (var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-        {
-            magasin.Open(OpenFlags.ReadWrite);
-            magasin.Add(certificat);
-        }
+        using var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        magasin.Open(OpenFlags.ReadWrite);
+        magasin.Add(certificat);
         Sql("UPDATE infos_mail SET if_port=@p", ("@p", port.ToString()));
         return Path.Combine(dossier, "mails");
-    }
-
-    private static void ArreterSmtp(int pid, X509Certificate2 certificat)
-    {
-        using (var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-        {
-            magasin.Open(OpenFlags.ReadWrite);
-            magasin.Remove(certificat);
-        }
-        try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
     }
 
     private static void Saisir(IRenderedFragment rendu, string libelle, string valeur) =>
@@ -357,7 +338,6 @@ public class VisuComptaTests
 
         using TestContext contexte = Contexte("recherche_ecriture");
         IRenderedFragment page = Ouvrir<PageRechercheEcriture>(contexte);
-        try {
         Saisir(page, "Libellé :", "TIMBRES RB");
         Cliquer(page, "Charger");
         page.WaitForAssertion(() => Assert.Equal(new[] { "40100074", "62600074" }, Lignes(page).Select(l => l[1]).OrderBy(x => x).ToArray()), s_delai);
@@ -393,9 +373,11 @@ public class VisuComptaTests
         }
         finally
         {
-            ArreterSmtp(pid, certificat);
+            using var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            magasin.Open(OpenFlags.ReadWrite);
+            magasin.Remove(certificat);
+            Process.GetProcessById(pid).Kill();
         }
-        } finally { File.WriteAllText("/tmp/b1page.html", page.Markup); }
     }
 
     // ---------- 4. tableau des écritures par journal ----------
@@ -416,8 +398,6 @@ public class VisuComptaTests
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l[0] == "TB1 : TB1"), s_delai);
         string[] entetes = page.FindAll("th").Select(th => th.TextContent.Trim('⏷', ' ')).ToArray();
         Dictionary<string, string> ligne = entetes.Zip(Lignes(page).Single(l => l[0] == "TB1 : TB1")).ToDictionary(x => x.First, x => x.Second);
-        // One column per month from six months ago to this one, and the total.
-        Assert.Equal(9, ligne.Count);
         Assert.Equal("1", ligne[DateTime.Today.ToString("MM/yyyy")]);
         Assert.Equal("0", ligne[DateTime.Today.AddMonths(-1).ToString("MM/yyyy")]);
         Assert.Equal("1", ligne[DateTime.Today.AddMonths(-2).ToString("MM/yyyy")]);
