@@ -154,7 +154,7 @@ public class EditionsComptaTests(SiteFixture site)
         IRenderedFragment page = Ouvrir<PageBalance>(contexte);
         async Task<decimal[]> Classe2()
         {
-            await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new()));
+            await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
             string[] ligne = Lignes(page).FirstOrDefault(l => l[0] == "2") ?? new[] { "", "", "", "", "" };
             return new[] { Montant(ligne[2]), Montant(ligne[3]), Montant(ligne[4]) };
         }
@@ -202,7 +202,7 @@ public class EditionsComptaTests(SiteFixture site)
         IRenderedFragment page = Ouvrir<PageBalance>(contexte);
         page.Find("#date_deb").Change(jour.ToString("dd/MM/yyyy"));
         page.Find("#date_fin").Change(jour.ToString("dd/MM/yyyy"));
-        await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new()));
+        await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
 
         Assert.DoesNotContain("Exception", page.Markup);
         Assert.Contains(Lignes(page), l => l[1] == "TOTAUX GENERAUX");
@@ -219,7 +219,7 @@ public class EditionsComptaTests(SiteFixture site)
 
         // Accounts "2183" to "2183": padded to 21830000 inclusive, 21840000 exclusive.
         foreach (var champ in page.FindComponents<MudTextField<int>>()) champ.Find("input").Change("2183");
-        await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new()));
+        await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
 
         Assert.Contains("( postes 21830000 à 21830000 )", page.Markup);
         Assert.Equal(new[] { "21830000 HA ORDINATEUR 900.00 ", "21830000 OD AVOIR ORDINATEUR  150.00" },

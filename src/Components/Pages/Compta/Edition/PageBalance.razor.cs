@@ -727,7 +727,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             // "4". The keys start from the first row, so the first comparison in
                             // the loop never emits a subtotal. With no row, they stay null and only
                             // the totals are shown.
-                            string Debut = ecritures.FirstOrDefault().Poste.ToString().Substring(0, 2);
+                            string Debut = ecritures.FirstOrDefault()?.Poste.ToString().Substring(0, 2);
                             decimal debit = 0;
                             decimal credit = 0;
                             decimal soldeDebit_n_1 = 0;
