@@ -17,7 +17,7 @@ namespace BraleZo.Siteweb.Tests;
 /// registers written as the till program writes them.
 /// </summary>
 [Collection("site")]
-public class CaissesTests
+public class CaissesTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
     private static readonly object s_verrou = new();

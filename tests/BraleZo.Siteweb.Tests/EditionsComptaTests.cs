@@ -22,7 +22,7 @@ namespace BraleZo.Siteweb.Tests;
 
 /// <summary>Accounting reports (issue 7), each page driven over entries written as the entry page writes them.</summary>
 [Collection("site")]
-public class EditionsComptaTests(SiteFixture site)
+public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
 

@@ -17,7 +17,7 @@ namespace BraleZo.Siteweb.Tests;
 /// update banner, on data written as the business's other programs write it.
 /// </summary>
 [Collection("site")]
-public class OutilsTests
+public class OutilsTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
     private readonly SiteFixture m_site;

@@ -14,7 +14,7 @@ namespace BraleZo.Siteweb.Tests;
 
 /// <summary>Saisie comptable (job 1) and validation des écritures (job 5), through the pages and their dialogs.</summary>
 [Collection("site")]
-public class SaisieComptableTests
+public class SaisieComptableTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan Delai = TimeSpan.FromSeconds(20);
     private readonly SiteFixture m_site;

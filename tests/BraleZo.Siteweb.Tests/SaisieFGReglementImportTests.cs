@@ -15,7 +15,7 @@ namespace BraleZo.Siteweb.Tests;
 
 /// <summary>Saisie FG/immos (job 2), saisie règlement (job 3) and importation de fichier (job 4), through the pages and their dialogs.</summary>
 [Collection("site")]
-public class SaisieFGReglementImportTests
+public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan Delai = TimeSpan.FromSeconds(20);
     private readonly SiteFixture m_site;

@@ -15,7 +15,7 @@ namespace BraleZo.Siteweb.Tests;
 
 /// <summary>Start, sign-in page, sign-in and the data layer, through the site as Program joins it.</summary>
 [Collection("site")]
-public class SiteTests : IClassFixture<WebApplicationFactory<Program>>
+public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicationFactory<Program>>
 {
     private readonly SiteFixture m_site;
     private readonly WebApplicationFactory<Program> m_factory;
@@ -135,7 +135,14 @@ public class SiteTests : IClassFixture<WebApplicationFactory<Program>>
 
         dialogues.FindAll("button").First(b => b.TextContent.Contains("Valider")).Click();
 
+        // The dialog closes before it saves: the row is read until the save is done.
         using var connexion = m_site.Connexion();
-        dialogues.WaitForAssertion(() => Assert.Equal(1715004, Convert.ToInt32(new SqlCommand("SELECT util_coul2 FROM utilisateur_siteweb WHERE util_site_id = 1", connexion).ExecuteScalar())), TimeSpan.FromSeconds(10));
+        object couleur = DBNull.Value;
+        for (int essai = 0; essai < 50 && couleur is DBNull; essai++)
+        {
+            await Task.Delay(200);
+            couleur = new SqlCommand("SELECT util_coul2 FROM utilisateur_siteweb WHERE util_site_id = 1", connexion).ExecuteScalar();
+        }
+        Assert.Equal(1715004, Convert.ToInt32(couleur));
     }
 }

@@ -16,7 +16,7 @@ namespace BraleZo.Siteweb.Tests;
 
 /// <summary>Purchase entry, purchase invoice list and sales statistics per period (issue 9).</summary>
 [Collection("site")]
-public class StocksStatsTests
+public class StocksStatsTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan Delai = TimeSpan.FromSeconds(20);
     private readonly SiteFixture m_site;

@@ -22,7 +22,7 @@ namespace BraleZo.Siteweb.Tests;
 /// entry search and the table per journal, each on entries written as the entry page writes them.
 /// </summary>
 [Collection("site")]
-public class VisuComptaTests
+public class VisuComptaTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
     private readonly SiteFixture m_site;

@@ -21,7 +21,7 @@ namespace BraleZo.Siteweb.Tests;
 /// (issue 6, jobs 5 and 6), driven through the pages against entries written as the entry page writes them.
 /// </summary>
 [Collection("site")]
-public class VisuPointageTests
+public class VisuPointageTests : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
     private readonly SiteFixture m_site;
