@@ -37,6 +37,12 @@ public sealed class SiteFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // A fresh site: no process-wide cache still holding another class's database rows.
+        Classe.Compta.PlanComptable.liste_plan_comptable_static = null; Classe.Compta.GuideSaisie.Liste_GuideSaisie_static = null;
+        Classe.Caisses.ModeReglement.Liste_mode_reglement_static = null; Classe.Stocks.Fournisseur.Liste_fournisseurs_static = null; Classe.Stocks.Stock.Liste_stocks_static = null;
+        Classe.Stocks.Articles.Article.Liste_articles_static = null; Classe.Stocks.Articles.Ref_article.Liste_ref_articles_static = null; Classe.Stocks.Articles.Stock_article.Liste_stock_articles_static = null;
+        Classe.Stocks.Articles.Famille.Liste_familles_static = null; Classe.Stocks.Articles.Elem_lot.List_elem_lot_static = null;
+        Classe.Divers.Parametrage.m_parametrage = null; Classe.Divers.Societe.Societe_en_cours = null;
         m_dossier = Directory.CreateTempSubdirectory("bralezo-tests").FullName;
         var ecoute = new TcpListener(IPAddress.Loopback, 0);
         ecoute.Start();
@@ -116,7 +122,11 @@ public sealed class SiteFixture : IAsyncLifetime
         .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Racine").Value;
 }
 
-[CollectionDefinition("site")]
-public sealed class SiteCollection : ICollectionFixture<SiteFixture>
+/// <summary>
+/// The test classes run one after the other: each has its own database (a SiteFixture per class),
+/// and the site keeps its settings file and some caches process-wide.
+/// </summary>
+[CollectionDefinition("site", DisableParallelization = true)]
+public sealed class SiteCollection
 {
 }

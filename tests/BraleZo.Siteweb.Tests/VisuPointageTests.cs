@@ -145,8 +145,11 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/visualisation_ecritures?mode=CLIENT");
         IRenderedFragment page = Ouvrir<PageVisualisationEcritures>(contexte);
 
-        // The client display dialog: pick the client by its number, validate.
-        page.WaitForAssertion(() => page.FindAll("tr.mud-table-row").Single(r => r.QuerySelector("td[data-label=\"N°\"]")?.TextContent == "952").Click(), s_delai);
+        // The client display dialog: pick the client by its number, validate. The row appears while the
+        // list still loads and re-renders, so it is found again and clicked on the renderer, not in the wait.
+        AngleSharp.Dom.IElement Client() => page.FindAll("tr.mud-table-row").Single(r => r.QuerySelector("td[data-label=\"N°\"]")?.TextContent == "952");
+        page.WaitForAssertion(() => Client(), s_delai);
+        page.InvokeAsync(() => Client().Click()).Wait();
         Bouton(page, "Valider").Click();
         page.WaitForAssertion(() => Assert.Contains("952 DUPONT B2", page.Markup), s_delai);
         page.WaitForAssertion(() => Assert.Contains(N(120m) + " DB", page.Markup), s_delai);
