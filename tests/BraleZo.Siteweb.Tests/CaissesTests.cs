@@ -219,7 +219,8 @@ public class CaissesTests : IClassFixture<SiteFixture>
             page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101")), s_delai);
             Assert.DoesNotContain(Lignes(page), l => l.Contains("8102"));
 
-            page.FindAll("tr.e-row").First(tr => tr.TextContent.Contains("8101")).TriggerEvent("oncontextmenu", new Microsoft.AspNetCore.Components.Web.MouseEventArgs());
+            // Found and right-clicked in one renderer turn, so no render comes in between.
+            page.InvokeAsync(() => page.FindAll("tr.e-row").First(tr => tr.TextContent.Contains("8101")).TriggerEventAsync("oncontextmenu", new Microsoft.AspNetCore.Components.Web.MouseEventArgs())).Wait();
             page.WaitForAssertion(() => page.Find("li#visu_cont").Click(), s_delai);
             page.WaitForAssertion(() => Bouton(page, "Oui").Click(), s_delai);
             page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations["OuvrirOnglet"], i => (string)i.Arguments[0] == "/visu_controlecaisse?caisse=8101"), s_delai);

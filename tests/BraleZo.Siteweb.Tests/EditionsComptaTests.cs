@@ -83,7 +83,9 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     {
         IRenderedFragment page = Hote<TPage>(contexte);
         page.WaitForAssertion(() => Assert.Contains("Selection d'exercice comptable", page.Markup), s_delai);
-        page.WaitForAssertion(() => Bouton(page, "Valider").Click(), s_delai);
+        // The dialog selects the open exercise once its list is loaded; Valider reads that selection.
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("tr.e-row .e-selectionbackground")), s_delai);
+        page.InvokeAsync(() => Bouton(page, "Valider").Click()).Wait();
         page.WaitForAssertion(() => Assert.Contains("Exercice courant", page.Markup), s_delai);
         return page;
     }
