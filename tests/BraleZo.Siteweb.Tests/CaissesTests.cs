@@ -42,49 +42,38 @@ public class CaissesTests : IClassFixture<SiteFixture>
 
     // ---------- data (as the till program writes it) ----------
 
-    private void Sql(string sql, params (string Nom, object Valeur)[] parametres)
-    {
-        using SqlConnection connexion = m_site.Connexion();
-        using var commande = new SqlCommand(sql, connexion);
-        foreach (var (nom, valeur) in parametres)
-        {
-            commande.Parameters.AddWithValue(nom, valeur ?? DBNull.Value);
-        }
-        commande.ExecuteNonQuery();
-    }
-
     private void Vente(int caisse, DateTime date, int article, int famille, string libelle, decimal qte, decimal ht, decimal tva, int? modp, long ticket, int? imput = null) =>
-        Sql("INSERT INTO vente (v_caisse, v_sous_caisse, v_date, v_art, v_libelle, v_famille, v_qte, v_pruht, v_ht, v_tva, v_remise, v_ctva, v_modp, v_util, v_poste, v_imput, v_ticket, v_agence) " +
+        m_site.Sql("INSERT INTO vente (v_caisse, v_sous_caisse, v_date, v_art, v_libelle, v_famille, v_qte, v_pruht, v_ht, v_tva, v_remise, v_ctva, v_modp, v_util, v_poste, v_imput, v_ticket, v_agence) " +
             "VALUES (@c, 1, @d, @a, @l, @f, @q, @p, @ht, @tva, 0, 1, @m, 1, 1, @i, @t, 1)",
             ("@c", caisse), ("@d", date), ("@a", article), ("@l", libelle), ("@f", famille), ("@q", qte), ("@p", Math.Round(ht * 0.8m, 2)), ("@ht", ht), ("@tva", tva), ("@m", modp), ("@i", imput), ("@t", ticket));
 
     private void Reglement(int caisse, DateTime date, int mode, decimal montant, long ticket) =>
-        Sql("INSERT INTO reglement (regl_caisse, regl_sous_caisse, regl_mode, regl_date, regl_montant, regl_util, regl_ticket, regl_type, regl_qte, regl_agence, regl_poste) " +
+        m_site.Sql("INSERT INTO reglement (regl_caisse, regl_sous_caisse, regl_mode, regl_date, regl_montant, regl_util, regl_ticket, regl_type, regl_qte, regl_agence, regl_poste) " +
             "VALUES (@c, 1, @m, @d, @mt, 1, @t, 'VENTE', 1, 1, 1)", ("@c", caisse), ("@m", mode), ("@d", date), ("@mt", montant), ("@t", ticket));
 
     private void Mouvement(int caisse, DateTime date, string code, string mode, string libelle, decimal montant) =>
-        Sql("INSERT INTO mvt_caisse (mc_caisse, mc_sous_caisse, mc_date_mvt, mc_util, mc_libelle, mc_montant, mc_mode_p, mc_ref, mc_code, mc_poste, mc_agence) " +
+        m_site.Sql("INSERT INTO mvt_caisse (mc_caisse, mc_sous_caisse, mc_date_mvt, mc_util, mc_libelle, mc_montant, mc_mode_p, mc_ref, mc_code, mc_poste, mc_agence) " +
             "VALUES (@c, 1, @d, 1, @l, @m, @mp, 0, @code, 1, 1)", ("@c", caisse), ("@d", date), ("@l", libelle), ("@m", montant), ("@mp", mode), ("@code", code));
 
     private void Donnees()
     {
         // Family 1 is fuel for the till program.
-        Sql("IF NOT EXISTS (SELECT 1 FROM famille WHERE fam_id=1) INSERT INTO famille (fam_id, fam_libelle, fam_poste_produit) VALUES (1, 'CARBURANT', 70710000)");
-        Sql("INSERT INTO famille (fam_id, fam_libelle, fam_poste_produit) VALUES (812, 'BOISSONS CAISSE', 70720000)");
-        Sql("IF NOT EXISTS (SELECT 1 FROM tva WHERE tva_id=1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5')");
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM famille WHERE fam_id=1) INSERT INTO famille (fam_id, fam_libelle, fam_poste_produit) VALUES (1, 'CARBURANT', 70710000)");
+        m_site.Sql("INSERT INTO famille (fam_id, fam_libelle, fam_poste_produit) VALUES (812, 'BOISSONS CAISSE', 70720000)");
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM tva WHERE tva_id=1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5')");
         foreach (var (id, libelle) in new[] { (1, "ESPECES"), (2, "CHEQUE"), (3, "CARTE BANCAIRE") })
         {
-            Sql("IF NOT EXISTS (SELECT 1 FROM mode_reglement WHERE mr_id=@i) INSERT INTO mode_reglement (mr_id, mr_libelle, mr_ordre, mr_niveau) VALUES (@i, @l, @i, 0)", ("@i", id), ("@l", libelle));
+            m_site.Sql("IF NOT EXISTS (SELECT 1 FROM mode_reglement WHERE mr_id=@i) INSERT INTO mode_reglement (mr_id, mr_libelle, mr_ordre, mr_niveau) VALUES (@i, @l, @i, 0)", ("@i", id), ("@l", libelle));
         }
-        Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8110, 'GAZOLE CAISSE', 1, 'C', 1, 'O')");
-        Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8120, 'SODA CAISSE', 812, 'A', 1, 'O')");
-        Sql("INSERT INTO cuve (cuv_carburant, cuv_controle_vente) VALUES (8110, 'O')");
+        m_site.Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8110, 'GAZOLE CAISSE', 1, 'C', 1, 'O')");
+        m_site.Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8120, 'SODA CAISSE', 812, 'A', 1, 'O')");
+        m_site.Sql("INSERT INTO cuve (cuv_carburant, cuv_controle_vente) VALUES (8110, 'O')");
 
-        Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete, cais_date_cloture, cais_util_clot) VALUES (8101, @d, 'O', @c, 1)", ("@d", s_jour1), ("@c", s_jour1.AddHours(22)));
-        Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (8102, @d, 'O')", ("@d", s_jour2));
-        Sql("INSERT INTO sous_caisse (sc_caisse, sc_id, sc_util, sc_hdeb, sc_libelle, sc_num_impression, sc_fond, sc_difference) VALUES (8101, 1, 1, @d, 'MATIN', 1, 100, -2.5)", ("@d", s_jour1.AddHours(6)));
-        Sql("INSERT INTO sous_caisse (sc_caisse, sc_id, sc_util, sc_hdeb, sc_libelle, sc_num_impression, sc_fond, sc_difference) VALUES (8102, 1, 1, @d, 'MATIN', 1, 100, 0)", ("@d", s_jour2.AddHours(6)));
-        Sql("INSERT INTO indice_carburant (ic_caisse, ic_article, ic_index1, ic_index2, ic_nb) VALUES (8101, 8110, 1000, 1030, 1)");
+        m_site.Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete, cais_date_cloture, cais_util_clot) VALUES (8101, @d, 'O', @c, 1)", ("@d", s_jour1), ("@c", s_jour1.AddHours(22)));
+        m_site.Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (8102, @d, 'O')", ("@d", s_jour2));
+        m_site.Sql("INSERT INTO sous_caisse (sc_caisse, sc_id, sc_util, sc_hdeb, sc_libelle, sc_num_impression, sc_fond, sc_difference) VALUES (8101, 1, 1, @d, 'MATIN', 1, 100, -2.5)", ("@d", s_jour1.AddHours(6)));
+        m_site.Sql("INSERT INTO sous_caisse (sc_caisse, sc_id, sc_util, sc_hdeb, sc_libelle, sc_num_impression, sc_fond, sc_difference) VALUES (8102, 1, 1, @d, 'MATIN', 1, 100, 0)", ("@d", s_jour2.AddHours(6)));
+        m_site.Sql("INSERT INTO indice_carburant (ic_caisse, ic_article, ic_index1, ic_index2, ic_nb) VALUES (8101, 8110, 1000, 1030, 1)");
 
         // Register 8101: a fuel + drink ticket paid cash, a drink paid by card, fuel on a company account.
         Vente(8101, s_jour1.AddHours(8), 8110, 1, "GAZOLE CAISSE", 20, 27.65m, 2.35m, 1, 810101);
@@ -134,41 +123,23 @@ public class CaissesTests : IClassFixture<SiteFixture>
     private static AngleSharp.Dom.IElement Bouton(IRenderedFragment rendu, string texte) =>
         rendu.FindAll("button, .mud-list-item, .mud-chip, li").First(b => b.TextContent.Trim() == texte);
 
+    private static void Cliquer(IRenderedFragment rendu, string texte) => rendu.Cliquer(() => Bouton(rendu, texte), s_delai);
+
     /// <summary>Opens a page menu (its chip) and clicks one of its items.</summary>
     private static void Menu(IRenderedFragment rendu, string menu, string choix)
     {
-        rendu.FindAll(".mud-menu").First(a => a.TextContent.Trim() == menu).TriggerEvent("onpointerenter", new Microsoft.AspNetCore.Components.Web.PointerEventArgs());
-        rendu.WaitForAssertion(() => Bouton(rendu, choix).Click(), s_delai);
+        rendu.Agir(() => rendu.FindAll(".mud-menu").First(a => a.TextContent.Trim() == menu), e => e.TriggerEvent("onpointerenter", new Microsoft.AspNetCore.Components.Web.PointerEventArgs()), s_delai);
+        Cliquer(rendu, choix);
     }
 
-    private static void ChoisirLigne(IRenderedFragment rendu, string texte)
-    {
-        rendu.WaitForAssertion(() => Assert.Contains(rendu.FindAll("tr.e-row"), tr => tr.TextContent.Contains(texte)), s_delai);
-        // The chooser re-renders while it settles: a click on an old render is retried.
-        for (int essai = 0; ; essai++)
-        {
-            try
-            {
-                rendu.FindAll("tr.e-row").First(tr => tr.TextContent.Contains(texte)).QuerySelector("td.e-rowcell").Click();
-                return;
-            }
-            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (essai < 20)
-            {
-                Thread.Sleep(200);
-            }
-        }
-    }
+    /// <summary>Clicks the chooser's row once it is listed (found and clicked in one renderer turn).</summary>
+    private static void ChoisirLigne(IRenderedFragment rendu, string texte) =>
+        rendu.Cliquer(() => rendu.FindAll("tr.e-row").First(tr => tr.TextContent.Contains(texte)).QuerySelector("td.e-rowcell"), s_delai);
 
     private static List<string[]> Lignes(IRenderedFragment rendu) =>
         rendu.FindAll("tr.e-row").Select(tr => tr.QuerySelectorAll("td").Select(td => td.TextContent.Trim()).ToArray()).ToList();
 
     private static string N(decimal montant) => montant.ToString("N2", CultureInfo.CurrentCulture);
-
-    private static byte[] Telechargement(TestContext contexte, string extension)
-    {
-        var appel = contexte.JSInterop.Invocations["downloadFile"].Last(i => ((string)i.Arguments[0]).EndsWith(extension));
-        return appel.Arguments[1] is string texte ? System.Text.Encoding.UTF8.GetBytes(texte) : (byte[])appel.Arguments[1];
-    }
 
     // ---------- 1. sales of a register ----------
 
@@ -187,7 +158,7 @@ public class CaissesTests : IClassFixture<SiteFixture>
             Assert.Contains(total, page.Markup);
         }
         Menu(page, "Editions", "Exporter vers Excel");
-        page.WaitForAssertion(() => Assert.NotEmpty(Telechargement(contexte, ".xlsx")), s_delai);
+        page.WaitForAssertion(() => Assert.NotEmpty(Rendus.Telechargement(contexte, ".xlsx")), s_delai);
     }
 
     [Fact]
@@ -195,9 +166,9 @@ public class CaissesTests : IClassFixture<SiteFixture>
     {
         using TestContext contexte = Contexte("/visuventes?type=S");
         IRenderedFragment page = Ouvrir<PageVisuVentes>(contexte);
-        page.WaitForAssertion(() => page.Find("#date_deb").Change(s_jour1.ToString("dd/MM/yyyy")), s_delai);
-        page.Find("#date_fin").Change(DateTime.Today.ToString("dd/MM/yyyy"));
-        Bouton(page, "OK").Click();
+        page.Agir(() => page.Find("#date_deb"), e => e.Change(s_jour1.ToString("dd/MM/yyyy")), s_delai);
+        page.Agir(() => page.Find("#date_fin"), e => e.Change(DateTime.Today.ToString("dd/MM/yyyy")), s_delai);
+        Cliquer(page, "OK");
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101") && l.Contains("GAZOLE CAISSE") && l.Contains(N(15))), s_delai);
         Assert.DoesNotContain(Lignes(page), l => l.Contains("SODA CAISSE"));
     }
@@ -221,8 +192,8 @@ public class CaissesTests : IClassFixture<SiteFixture>
 
             // Found and right-clicked in one renderer turn, so no render comes in between.
             page.InvokeAsync(() => page.FindAll("tr.e-row").First(tr => tr.TextContent.Contains("8101")).TriggerEventAsync("oncontextmenu", new Microsoft.AspNetCore.Components.Web.MouseEventArgs())).Wait();
-            page.WaitForAssertion(() => page.Find("li#visu_cont").Click(), s_delai);
-            page.WaitForAssertion(() => Bouton(page, "Oui").Click(), s_delai);
+            page.Cliquer(() => page.Find("li#visu_cont"), s_delai);
+            Cliquer(page, "Oui");
             page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations["OuvrirOnglet"], i => (string)i.Arguments[0] == "/visu_controlecaisse?caisse=8101"), s_delai);
         }
     }
@@ -261,7 +232,7 @@ public class CaissesTests : IClassFixture<SiteFixture>
         Assert.Contains(Lignes(page), l => l.Contains("Versement en banque") && l.Contains(N(30)) && l.Contains("ESPECES"));
         Assert.Contains(Lignes(page), l => l.Contains("Encaissement client crédit") && l.Contains(N(20)) && l.Contains("CHEQUE"));
         Menu(page, "Editions", "Exporter vers Excel");
-        page.WaitForAssertion(() => Assert.NotEmpty(Telechargement(contexte, ".xlsx")), s_delai);
+        page.WaitForAssertion(() => Assert.NotEmpty(Rendus.Telechargement(contexte, ".xlsx")), s_delai);
     }
 
     /// <summary>Opened without a register, the page asks for a closed one (the chooser's default list).</summary>
@@ -271,7 +242,7 @@ public class CaissesTests : IClassFixture<SiteFixture>
         using TestContext contexte = Contexte("/mvtcaisse");
         IRenderedFragment page = Ouvrir<PageMvtsCaisse>(contexte);
         ChoisirLigne(page, "8101");
-        Bouton(page, "Valider").Click();
+        Cliquer(page, "Valider");
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("VERSEMENT BANQUE")), s_delai);
         Assert.Contains("Détail des mouvements de caisse 8101", page.Markup);
     }
@@ -283,13 +254,13 @@ public class CaissesTests : IClassFixture<SiteFixture>
     {
         using TestContext contexte = Contexte("/versements");
         IRenderedFragment page = Ouvrir<PageVersementsBanque>(contexte);
-        page.WaitForAssertion(() => Bouton(page, "OK").Click(), s_delai);
+        Cliquer(page, "OK");
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l[0] == "8101" && l.Contains(N(30))), s_delai);
         Assert.Contains(Lignes(page), l => l[0] == "8102" && l.Contains(N(12)));
         Assert.DoesNotContain(Lignes(page), l => l.Contains("REGLEMENT CLIENT"));
 
         Menu(page, "Editions", "Exporter vers Pdf");
-        page.WaitForAssertion(() => Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
+        page.WaitForAssertion(() => Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(Rendus.Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
     }
 
     // ---------- older pages ----------
@@ -306,7 +277,7 @@ public class CaissesTests : IClassFixture<SiteFixture>
         {
             IRenderedFragment page = Ouvrir<PageControleCaisse>(contexte);
             ChoisirLigne(page, "8101");
-            Bouton(page, "Valider").Click();
+            Cliquer(page, "Valider");
             page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("Ventes en espèces :") && l.Contains(N(34))), s_delai);
         }
     }

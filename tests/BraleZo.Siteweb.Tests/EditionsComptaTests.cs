@@ -26,23 +26,15 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
 {
     private static readonly TimeSpan s_delai = TimeSpan.FromSeconds(30);
 
-    private void Sql(string sql, params (string Nom, object Valeur)[] parametres)
-    {
-        using SqlConnection connexion = site.Connexion();
-        using var commande = new SqlCommand(sql, connexion);
-        foreach (var (nom, valeur) in parametres) commande.Parameters.AddWithValue(nom, valeur);
-        commande.ExecuteNonQuery();
-    }
-
     /// <summary>The open exercise (created if none is), the journals and the accounts given; returns its start.</summary>
     private DateTime Exercice(params (int Poste, string Intitule)[] comptes)
     {
-        Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (70, 1, @d, DATEADD(day, -1, DATEADD(year, 1, @d)))",
+        site.Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (70, 1, @d, DATEADD(day, -1, DATEADD(year, 1, @d)))",
             ("@d", new DateTime(DateTime.Today.Year, 1, 1)));
         foreach (var (code, intitule) in new[] { ("HA", "ACHATS"), ("VT", "VENTES"), ("OD", "OPERATIONS DIVERSES") })
-            Sql("IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code=@c) INSERT INTO journal_comptable VALUES (@c, @i, 'O')", ("@c", code), ("@i", intitule));
+            site.Sql("IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code=@c) INSERT INTO journal_comptable VALUES (@c, @i, 'O')", ("@c", code), ("@i", intitule));
         foreach (var (poste, intitule) in comptes)
-            Sql("IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste=@p) INSERT INTO plan_comptable VALUES (@p, @i, 'O')", ("@p", poste), ("@i", intitule));
+            site.Sql("IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste=@p) INSERT INTO plan_comptable VALUES (@p, @i, 'O')", ("@p", poste), ("@i", intitule));
         using SqlConnection connexion = site.Connexion();
         return (DateTime)new SqlCommand("SELECT MIN(ec_debut) FROM exercice_comptable WHERE ec_cloture IS NULL", connexion).ExecuteScalar();
     }
@@ -51,7 +43,7 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     private void Piece(DateTime date, string journal, int numero, string reference, string libelle, params (int Poste, decimal Montant, string Sens)[] lignes)
     {
         foreach (var (poste, montant, sens) in lignes)
-            Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util, ec_ag, ec_date_valid, ec_num_ecr, ec_date_piece) " +
+            site.Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util, ec_ag, ec_date_valid, ec_num_ecr, ec_date_piece) " +
                 "VALUES (@p, @d, @j, @l, @r, @m, @s, 1, @d, @n, @d, @n, @d)", ("@p", poste), ("@d", date), ("@j", journal), ("@l", libelle), ("@r", reference), ("@m", montant), ("@s", sens), ("@n", numero));
     }
 
@@ -98,7 +90,7 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     {
         var composant = page.FindComponents<MudMenu>().Last(m => m.Find(".mud-menu-activator").TextContent.Trim() == menu);
         page.InvokeAsync(() => composant.Instance.OpenMenuAsync(EventArgs.Empty)).Wait();
-        page.WaitForAssertion(() => Bouton(page, element).Click(), s_delai);
+        page.Cliquer(() => Bouton(page, element), s_delai);
     }
 
     private static List<string[]> Lignes(IRenderedFragment page) =>
@@ -118,34 +110,6 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
 
     private static IXLWorksheet Classeur(IRenderedFragment page, TestContext contexte) =>
         new XLWorkbook(new MemoryStream(Telechargement(page, contexte, ".xlsx"))).Worksheet(1);
-
-    /// <summary>
-    /// The SMTP stand-in (stubs/smtp/start.sh) on a free port, set in infos_mail as the back office
-    /// sets it; its self-signed certificate is trusted for the user, as a real server's would be.
-    /// </summary>
-    private string DemarrerSmtp(out int pid, out X509Certificate2 certificat)
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        string dossier = Directory.CreateTempSubdirectory("bralezo-smtp").FullName;
-        var info = new ProcessStartInfo("bash") { RedirectStandardError = true };
-        foreach (string argument in new[] { Path.Combine(SiteFixture.Racine, "stubs", "smtp", "start.sh"), port.ToString(), dossier }) info.ArgumentList.Add(argument);
-        using (Process demarrage = Process.Start(info))
-        {
-            string erreurs = demarrage.StandardError.ReadToEnd();
-            demarrage.WaitForExit();
-            Assert.True(demarrage.ExitCode == 0, erreurs);
-        }
-        pid = int.Parse(File.ReadAllText(Path.Combine(dossier, "smtp.pid")));
-        certificat = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(dossier, "smtp-cert.pem")));
-        using var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        magasin.Open(OpenFlags.ReadWrite);
-        magasin.Add(certificat);
-        Sql("UPDATE infos_mail SET if_port=@p", ("@p", port.ToString()));
-        return Path.Combine(dossier, "mails");
-    }
 
     [Fact]
     public async Task LaBalanceTotaliseLaClasseEtSEnvoieParMail()
@@ -171,17 +135,17 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         // Each export downloads its file, then offers it by mail (an option of the parameters page).
         contexte.Services.GetRequiredService<ParametresService>().m_Parametres.m_comptabilite_demander_envoi_par_mail = true;
-        string dossier = DemarrerSmtp(out int pid, out X509Certificate2 certificat);
+        string dossier = site.DemarrerSmtp(out int pid, out X509Certificate2 certificat);
         try
         {
             Menu(page, "Outils", "Exporter vers CSV");
-            page.WaitForAssertion(() => Bouton(page, "OUI").Click(), s_delai);
+            page.Cliquer(() => Bouton(page, "OUI"), s_delai);
             byte[] csv = Telechargement(page, contexte, ".csv");
             Assert.StartsWith("COMPTE;INTITULÉ;DÉBITS;CRÉDITS;SOLDE DB;SOLDE DB N-1", Encoding.UTF8.GetString(csv));
             Assert.Contains("21540000;MATERIEL INDUSTRIEL;1200.00;0;1200.00;0", Encoding.UTF8.GetString(csv));
 
-            page.WaitForAssertion(() => page.Find("input").Input("compta@example.com"), s_delai);
-            Bouton(page, "OK").Click();
+            page.Agir(() => page.Find("input"), e => e.Input("compta@example.com"), s_delai);
+            page.Cliquer(() => Bouton(page, "OK"), s_delai);
             page.WaitForAssertion(() => Assert.Single(Directory.GetFiles(dossier, "*.eml")), s_delai);
             string mail = File.ReadAllText(Directory.GetFiles(dossier, "*.eml")[0]).Replace("\r\n", "");
             Assert.Contains("X-Stand-In-Rcpt-To: compta@example.com", mail);
@@ -202,8 +166,8 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
         DateTime jour = Exercice().AddDays(1);
         using TestContext contexte = Contexte();
         IRenderedFragment page = Ouvrir<PageBalance>(contexte);
-        page.Find("#date_deb").Change(jour.ToString("dd/MM/yyyy"));
-        page.Find("#date_fin").Change(jour.ToString("dd/MM/yyyy"));
+        page.Agir(() => page.Find("#date_deb"), e => e.Change(jour.ToString("dd/MM/yyyy")), s_delai);
+        page.Agir(() => page.Find("#date_fin"), e => e.Change(jour.ToString("dd/MM/yyyy")), s_delai);
         await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
 
         Assert.DoesNotContain("Exception", page.Markup);
@@ -220,7 +184,7 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
         IRenderedFragment page = Ouvrir<PageGrandLivre>(contexte);
 
         // Accounts "2183" to "2183": padded to 21830000 inclusive, 21840000 exclusive.
-        foreach (var champ in page.FindComponents<MudTextField<int>>()) champ.Find("input").Change("2183");
+        for (int i = 0; i < page.FindComponents<MudTextField<int>>().Count; i++) page.Agir(() => page.FindComponents<MudTextField<int>>()[i].Find("input"), e => e.Change("2183"), s_delai);
         await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
 
         Assert.Contains("( postes 21830000 à 21830000 )", page.Markup);
@@ -243,8 +207,8 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
         IRenderedFragment page = Ouvrir<PageFec>(contexte);
 
         // For the open exercise only entries not yet exported are offered, which the page says first.
-        Bouton(page, "Charger").Click();
-        page.WaitForAssertion(() => Bouton(page, "Ok").Click(), s_delai);
+        page.Cliquer(() => Bouton(page, "Charger"), s_delai);
+        page.Cliquer(() => Bouton(page, "Ok"), s_delai);
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l[6] == "F0100953"), s_delai);
 
         // The chip is a menu's activator: its own handler is called, without bubbling to the menu.
@@ -264,21 +228,21 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     /// </summary>
     private void ParametrerTva()
     {
-        Sql("IF NOT EXISTS (SELECT 1 FROM periodicite_decl) INSERT INTO periodicite_decl VALUES ('M')");
-        Sql("IF NOT EXISTS (SELECT 1 FROM compte_tva_decl WHERE ctva_num=665) INSERT INTO compte_tva_decl VALUES (665)");
+        site.Sql("IF NOT EXISTS (SELECT 1 FROM periodicite_decl) INSERT INTO periodicite_decl VALUES ('M')");
+        site.Sql("IF NOT EXISTS (SELECT 1 FROM compte_tva_decl WHERE ctva_num=665) INSERT INTO compte_tva_decl VALUES (665)");
         foreach (var (id, taux, code) in new[] { (0, 0m, "05"), (1, 8.5m, "08"), (2, 2.1m, "09") })
-            Sql("IF EXISTS (SELECT 1 FROM tva WHERE tva_id=@i) UPDATE tva SET tva_taux=@t, tva_code_decl=@c WHERE tva_id=@i ELSE INSERT INTO tva VALUES (@i, @t, @l, @c)",
+            site.Sql("IF EXISTS (SELECT 1 FROM tva WHERE tva_id=@i) UPDATE tva SET tva_taux=@t, tva_code_decl=@c WHERE tva_id=@i ELSE INSERT INTO tva VALUES (@i, @t, @l, @c)",
                 ("@i", id), ("@t", taux), ("@l", "TVA " + code), ("@c", code));
-        Sql("UPDATE tva SET tva_code_decl='L' + CAST(tva_id AS nvarchar(10)) WHERE tva_code_decl IS NULL OR tva_code_decl=''");
+        site.Sql("UPDATE tva SET tva_code_decl='L' + CAST(tva_id AS nvarchar(10)) WHERE tva_code_decl IS NULL OR tva_code_decl=''");
     }
 
     /// <summary>The VAT return page, with the period typed in its date dialog.</summary>
     private static IRenderedFragment OuvrirTva(TestContext contexte, string debut, string fin)
     {
         IRenderedFragment page = Hote<PageDeclarationTVA>(contexte);
-        page.WaitForAssertion(() => page.Find("#date_deb").Change(debut), s_delai);
-        page.Find("#date_fin").Change(fin);
-        Bouton(page, "Valider").Click();
+        page.Agir(() => page.Find("#date_deb"), e => e.Change(debut), s_delai);
+        page.Agir(() => page.Find("#date_fin"), e => e.Change(fin), s_delai);
+        page.Cliquer(() => Bouton(page, "Valider"), s_delai);
         return page;
     }
 
@@ -326,7 +290,7 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     public void LesImmobilisationsDonnentLeurValeurResiduelleEtSExportent()
     {
         Exercice((21570000, "AGENCEMENTS MATERIEL"));
-        Sql("INSERT INTO immobilisation (immo_code, immo_libelle_immo, immo_date_acquis, immo_valeur_achat_ttc, immo_valeur_a_amortir, immo_type_amort, immo_duree, immo_amorti, immo_dern_dot, immo_imputation, immo_taux_tva) " +
+        site.Sql("INSERT INTO immobilisation (immo_code, immo_libelle_immo, immo_date_acquis, immo_valeur_achat_ttc, immo_valeur_a_amortir, immo_type_amort, immo_duree, immo_amorti, immo_dern_dot, immo_imputation, immo_taux_tva) " +
             "VALUES ('IMMC01', 'PONT ELEVATEUR', '2024-03-01', 13020, 12000, 'L', 5, 4000, 2400, 21570000, 1)");
         using TestContext contexte = Contexte();
         IRenderedFragment page = Ouvrir<PageImmos>(contexte);

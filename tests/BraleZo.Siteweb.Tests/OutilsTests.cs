@@ -24,17 +24,6 @@ public class OutilsTests : IClassFixture<SiteFixture>
 
     public OutilsTests(SiteFixture site) => m_site = site;
 
-    private void Sql(string sql, params (string Nom, object Valeur)[] parametres)
-    {
-        using SqlConnection connexion = m_site.Connexion();
-        using var commande = new SqlCommand(sql, connexion);
-        foreach (var (nom, valeur) in parametres)
-        {
-            commande.Parameters.AddWithValue(nom, valeur ?? DBNull.Value);
-        }
-        commande.ExecuteNonQuery();
-    }
-
     private TestContext Contexte()
     {
         TestContext contexte = m_site.CreerContexte();
@@ -54,8 +43,8 @@ public class OutilsTests : IClassFixture<SiteFixture>
 
     private static void Requete(IRenderedFragment page, string sql)
     {
-        page.Find("textarea").Input(sql);
-        page.FindAll("button").Single(b => b.TextContent.Trim() == "Exécuter").Click();
+        page.Agir(() => page.Find("textarea"), e => e.Input(sql), s_delai);
+        page.Cliquer(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Exécuter"), s_delai);
     }
 
     // ---------- 1. requêtes SQL ----------
@@ -63,7 +52,7 @@ public class OutilsTests : IClassFixture<SiteFixture>
     [Fact]
     public void LaRequeteTapeeAfficheSonResultatDansLaGrille()
     {
-        Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (47100091, 'ATTENTE F', 'O')");
+        m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (47100091, 'ATTENTE F', 'O')");
         using TestContext contexte = Contexte();
         IRenderedFragment page = Ouvrir<PageRequetes>(contexte);
 
@@ -103,7 +92,7 @@ public class OutilsTests : IClassFixture<SiteFixture>
         DateTime jour = new DateTime(DateTime.Today.Year, 1, 5);
         foreach (var (poste, sens, montant) in new[] { (60700091, "D", 100m), (40100091, "C", 90m) })
         {
-            Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util, ec_exo_cpt, ec_ag) " +
+            m_site.Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util, ec_exo_cpt, ec_ag) " +
                 "VALUES (@p, @d, 'DF', 'ACHAT F', 'F91', @m, @s, 1, @d, NULL, 9101)", ("@p", poste), ("@d", jour), ("@m", montant), ("@s", sens));
         }
         using TestContext contexte = Contexte();
@@ -122,11 +111,11 @@ public class OutilsTests : IClassFixture<SiteFixture>
         DateTime jour = DateTime.Today;
         foreach (int fac in new[] { 91021, 91022 })
         {
-            Sql("INSERT INTO facture_achat (fa_id, fa_fournisseur, fa_date_facture, fa_doc, fa_ref_fac, fa_enregistrement) VALUES (@f, 9102, @d, 'F', @r, @f);" +
+            m_site.Sql("INSERT INTO facture_achat (fa_id, fa_fournisseur, fa_date_facture, fa_doc, fa_ref_fac, fa_enregistrement) VALUES (@f, 9102, @d, 'F', @r, @f);" +
                 "INSERT INTO elem_achat (ea_fac, ea_ligne, ea_ht, ea_tva) VALUES (@f, 1, 100, 20)", ("@f", fac), ("@d", jour), ("@r", "R" + fac));
         }
         // The first invoice is posted with its amount, the second with 100 instead of 120.
-        Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_ref, ec_montant, ec_deb_cred) VALUES (60700000, @d, 'AC', '91021', 120, 'D'), (60700000, @d, 'AC', '91022', 100, 'D')", ("@d", jour));
+        m_site.Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_ref, ec_montant, ec_deb_cred) VALUES (60700000, @d, 'AC', '91021', 120, 'D'), (60700000, @d, 'AC', '91022', 100, 'D')", ("@d", jour));
         using TestContext contexte = Contexte();
 
         var lignes = (await ErreurDiag.CherCherErreurs(contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>()))
@@ -155,7 +144,7 @@ public class OutilsTests : IClassFixture<SiteFixture>
         var donnees = contexte.Services.GetRequiredService<IDataService>();
         await Parametrage.RecupParametrage(donnees, contexte.Services.GetRequiredService<IDialogService>());
         int centr = Parametrage.Poste_client_centralisateur;
-        Sql("INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (9101, 'CLIENT', 'F'); INSERT INTO client_credit (cc_id, cc_pers, cc_poste, cc_actif) VALUES (9101, 9101, @c, 'O');" +
+        m_site.Sql("INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (9101, 'CLIENT', 'F'); INSERT INTO client_credit (cc_id, cc_pers, cc_poste, cc_actif) VALUES (9101, 9101, @c, 'O');" +
             "INSERT INTO caisse (cais_id, cais_fin, cais_date_cloture) VALUES (91, '2019-03-12', '2019-03-13'), (92, '2019-02-27', '2019-02-28');" +
             // sales of till 91 (110) posted 120 in VE; invoice 9101 of a February sale (120), dated in March, posted 130 to the client
             "INSERT INTO vente (v_caisse, v_date, v_art, v_libelle, v_ht, v_tva, v_bl, v_fac) VALUES (91, '2019-03-12', 1, 'GAZOLE', 100, 10, 1, NULL), (92, '2019-02-27', 2, 'LAVAGE', 100, 20, NULL, 9101);" +
@@ -168,7 +157,7 @@ public class OutilsTests : IClassFixture<SiteFixture>
         var dates = page.FindComponents<MudDatePicker>();
         await page.InvokeAsync(() => dates[0].Instance.DateChanged.InvokeAsync(new DateTime(2019, 3, 1)));
         await page.InvokeAsync(() => dates[1].Instance.DateChanged.InvokeAsync(new DateTime(2019, 3, 31)));
-        page.FindAll("button").Single(b => b.TextContent.Trim() == "Charger").Click();
+        page.Cliquer(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Charger"), s_delai);
 
         page.WaitForAssertion(() =>
         {
@@ -186,20 +175,14 @@ public class OutilsTests : IClassFixture<SiteFixture>
     // ---------- 3. mise à jour du site ----------
 
     [Fact]
-    public void LaBanniereDeMiseAJourMontreLEchecSansLeSiteDeMiseAJour()
+    public void LaBanniereDeMiseAJourLanceLaMiseAJourAnnoncee()
     {
+        // The check itself asks the update site on the internet, which no test reaches: a
+        // version is announced as the check would, and the update stops at the missing Windows updater.
         using TestContext contexte = Contexte();
+        contexte.Services.GetRequiredService<IUpdateService>().m_maj_dispo = true;
         IRenderedFragment page = Ouvrir<BraleZo.Siteweb.Components.Layout.PageUpdateSite>(contexte);
-
-        page.FindAll("button").Single(b => b.TextContent.Contains("Rechercher une mise à jour (version 1.3)")).Click();
-        page.WaitForAssertion(() => Assert.Contains("Erreur lors de la vérification des mises à jour", page.Markup), s_delai);
-        Assert.False(contexte.Services.GetRequiredService<IUpdateService>().m_maj_dispo);
-
-        // With a version announced, the update stops at the missing Windows updater.
-        using TestContext autre = Contexte();
-        autre.Services.GetRequiredService<IUpdateService>().m_maj_dispo = true;
-        page = Ouvrir<BraleZo.Siteweb.Components.Layout.PageUpdateSite>(autre);
-        page.FindAll("button").Single(b => b.TextContent.Trim() == "Mettre à jour").Click();
+        page.Cliquer(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Mettre à jour"), s_delai);
         page.WaitForAssertion(() => Assert.Contains("Le logiciel MAJ_Webapi", page.Markup), s_delai);
     }
 }

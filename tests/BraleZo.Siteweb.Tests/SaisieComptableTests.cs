@@ -21,12 +21,6 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
 
     public SaisieComptableTests(SiteFixture site) => m_site = site;
 
-    private void Sql(string sql)
-    {
-        using var connexion = m_site.Connexion();
-        new SqlCommand(sql, connexion).ExecuteNonQuery();
-    }
-
     private object Valeur(string sql)
     {
         using var connexion = m_site.Connexion();
@@ -61,11 +55,7 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
     private static IElement Bouton(IRenderedFragment page, string texte) =>
         page.FindAll("button").Last(b => b.TextContent.Trim().Contains(texte));
 
-    private static void Cliquer(IRenderedFragment page, string texte)
-    {
-        Attendre(page, () => Bouton(page, texte));
-        Clic(() => Bouton(page, texte));
-    }
+    private static void Cliquer(IRenderedFragment page, string texte) => Agir(page, () => Bouton(page, texte), e => e.Click());
 
     /// <summary>Waits for an element. bUnit bubbles a click to parents that the click's own handler may have
     /// re-rendered already, and reports their stale handler at the next wait: not a fault of the page.</summary>
@@ -75,34 +65,25 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
         catch (Bunit.Rendering.UnknownEventHandlerIdException) { page.WaitForAssertion(verification, Delai); }
     }
 
-    /// <summary>Clicks once; a render between finding and clicking only means finding it again.</summary>
-    private static void Clic(Func<IElement> element)
+    /// <summary>Waits for the element, then finds it again and acts on it in one renderer turn (no render in between).</summary>
+    private static void Agir(IRenderedFragment page, Func<IElement> element, Action<IElement> action)
     {
-        for (int essai = 0; ; essai++)
-        {
-            try { element().Click(); return; }
-            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (essai < 20) { Thread.Sleep(50); }
-        }
+        Attendre(page, () => element());
+        page.Agir(element, action, Delai);
     }
 
     private static IElement Cellule(IRenderedFragment page, string texte) => page.FindAll("td.e-rowcell").Last(c => c.TextContent.Trim() == texte);
 
-    private static void ClicLigne(IRenderedFragment page, string texte)
-    {
-        Attendre(page, () => Cellule(page, texte));
-        Clic(() => Cellule(page, texte));
-    }
+    private static void ClicLigne(IRenderedFragment page, string texte) => Agir(page, () => Cellule(page, texte), e => e.Click());
 
     private static void Entree(IRenderedFragment page, string selecteur, string valeur)
     {
-        page.WaitForElement(selecteur, Delai);
-        if (valeur != null && page.Find(selecteur).ClassList.Contains("e-numerictextbox")) page.Find(selecteur).Input(valeur);
-        else if (valeur != null) page.Find(selecteur).Change(valeur);
-        page.Find(selecteur).KeyDown("Enter");
+        if (valeur != null) Agir(page, () => page.Find(selecteur), e => { if (e.ClassList.Contains("e-numerictextbox")) e.Input(valeur); else e.Change(valeur); });
+        Agir(page, () => page.Find(selecteur), e => e.KeyDown("Enter"));
     }
 
     /// <summary>F1 in the open cell saves the entry (the page's keyboard path to Enregistrer).</summary>
-    private static void F1(IRenderedFragment page) => page.Find("td.e-editedbatchcell input").KeyDown("F1");
+    private static void F1(IRenderedFragment page) => Agir(page, () => page.Find("td.e-editedbatchcell input"), e => e.KeyDown("F1"));
 
     /// <summary>Types a line as a user does: account search, choice in the chart of accounts, then Enter through label, reference, debit and credit.</summary>
     private static void Ligne(IRenderedFragment page, string recherche, string compte, string libelle, string debit, string credit = null)
@@ -123,7 +104,7 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
     }
 
     /// <summary>The open financial year, a journal and two accounts, as the accounting software keeps them.</summary>
-    private void Referentiel() => Sql(
+    private void Referentiel() => m_site.Sql(
         "IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2026) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (2026, 1, '2026-01-01', '2026-12-31');"
         + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');"
         + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 60610000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (60610000, 'CARBURANT', 'O');"
@@ -136,7 +117,7 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
         ClicLigne(page, "OD");
         Cliquer(page, "Valider");
         page.WaitForAssertion(() => Assert.Contains("OD : OPERATIONS DIVERSES", page.Markup), Delai);
-        page.WaitForAssertion(() => page.Find("input#dt_fin").KeyPress("Enter"), Delai);
+        Agir(page, () => page.Find("input#dt_fin"), e => e.KeyPress("Enter"));
     }
 
     [Fact]
@@ -179,7 +160,7 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
     public async Task LaValidationDateLesEcrituresDuJournalPuisLesNumerote()
     {
         Referentiel();
-        Sql("INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('VT', 'VENTES TEST', 'O');"
+        m_site.Sql("INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('VT', 'VENTES TEST', 'O');"
             + "INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_ag, ec_util) VALUES "
             + "(51200000, '2026-03-10', 'VT', 'Vente jour 10', 'V10', 120, 'D', 900001, 1), (60610000, '2026-03-10', 'VT', 'Vente jour 10', 'V10', 120, 'C', 900001, 1),"
             + "(51200000, '2026-03-11', 'VT', 'Vente jour 11', 'V11', 45.5, 'D', 900002, 1), (60610000, '2026-03-11', 'VT', 'Vente jour 11', 'V11', 45.5, 'C', 900002, 1);");

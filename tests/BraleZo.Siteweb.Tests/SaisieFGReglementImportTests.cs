@@ -22,12 +22,6 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
 
     public SaisieFGReglementImportTests(SiteFixture site) => m_site = site;
 
-    private void Sql(string sql)
-    {
-        using var connexion = m_site.Connexion();
-        new SqlCommand(sql, connexion).ExecuteNonQuery();
-    }
-
     private List<string> Lignes(string sql)
     {
         using var connexion = m_site.Connexion();
@@ -38,7 +32,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     }
 
     /// <summary>An open financial year for the current year, unless another test already made one.</summary>
-    private void Exercice() => Sql($"IF NOT EXISTS (SELECT * FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (20, 1, '{DateTime.Today.Year}-01-01', '{DateTime.Today.Year}-12-31');");
+    private void Exercice() => m_site.Sql($"IF NOT EXISTS (SELECT * FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (20, 1, '{DateTime.Today.Year}-01-01', '{DateTime.Today.Year}-12-31');");
 
     /// <summary>The site's services with "demo" signed in and the company settings loaded, as the layout does.</summary>
     private async Task<TestContext> Contexte()
@@ -66,11 +60,8 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         b.OpenComponent<T>(3); b.CloseComponent();
     });
 
-    private static void Agir(IRenderedFragment page, Func<IElement> element, Action<IElement> action)
-    {
-        page.WaitForAssertion(() => element(), Delai);
-        page.WaitForAssertion(() => action(element()), Delai);
-    }
+    /// <summary>Waits for the element, then finds it again and acts on it in one renderer turn (no render in between).</summary>
+    private static void Agir(IRenderedFragment page, Func<IElement> element, Action<IElement> action) => page.Agir(element, action, Delai);
 
     /// <summary>Clicks a button of the topmost dialog, or of the page when no dialog is open.</summary>
     private static void Cliquer(IRenderedFragment page, string texte) =>
@@ -86,7 +77,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     public async Task UnReglementEstEnregistreSurLaBanqueChoisie()
     {
         Exercice();
-        Sql("INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_poste, bs_journal) VALUES (31, 'BANQUE REGL', 'CENTRE', 51230000, 'BQR'), (32, 'BANQUE AUTRE', 'NORD', 51240000, 'BQA');"
+        m_site.Sql("INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_poste, bs_journal) VALUES (31, 'BANQUE REGL', 'CENTRE', 51230000, 'BQR'), (32, 'BANQUE AUTRE', 'NORD', 51240000, 'BQA');"
             + "INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40130000, 'FOURNISSEUR REGL', 'O');");
         using var contexte = await Contexte();
         var page = Afficher<PageSaisieReglement>(contexte);
@@ -124,7 +115,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     public async Task UneFactureDeFraisGenerauxEstEnregistreeAvecSaTva()
     {
         Exercice();
-        Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40150000, 'FOURNISSEUR FG', 'O'), (60630000, 'PETIT EQUIPEMENT', 'O');"
+        m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40150000, 'FOURNISSEUR FG', 'O'), (60630000, 'PETIT EQUIPEMENT', 'O');"
             + "IF NOT EXISTS (SELECT * FROM tva WHERE tva_id = 1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5');");
         using var contexte = await Contexte();
         var page = Afficher<PageSaisieFGImmo>(contexte);
@@ -154,7 +145,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     public async Task UneImmobilisationEstEnregistreeAvecSaFamillePuisSonReglement()
     {
         Exercice();
-        Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40160000, 'FOURNISSEUR IMMO', 'O'), (21830000, 'MATERIEL INFORMATIQUE', 'O');"
+        m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40160000, 'FOURNISSEUR IMMO', 'O'), (21830000, 'MATERIEL INFORMATIQUE', 'O');"
             + "INSERT INTO famille_immo (fam_immo_id, fam_immo_libelle_immo, fam_immo_type_amort, fam_immo_duree_an, fam_immo_imputation) VALUES (61, 'INFORMATIQUE', 'L', 3, 21830000);"
             + "IF NOT EXISTS (SELECT * FROM tva WHERE tva_id = 1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5');"
             + "INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_poste, bs_journal) VALUES (62, 'BANQUE IMMO', 'SUD', 51260000, 'BQI'), (63, 'BANQUE IMMO 2', 'EST', 51270000, 'BQJ');");
@@ -233,7 +224,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     public async Task UnFichierEquilibreEstImporteEtEnregistre(string format, int montant)
     {
         Exercice();
-        Sql("IF NOT EXISTS (SELECT * FROM journal_comptable WHERE jc_code = 'IP') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('IP', 'IMPORT', 'O');"
+        m_site.Sql("IF NOT EXISTS (SELECT * FROM journal_comptable WHERE jc_code = 'IP') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('IP', 'IMPORT', 'O');"
             + "IF NOT EXISTS (SELECT * FROM plan_comptable WHERE pc_poste = 62260000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (62260000, 'HONORAIRES IMPORT', 'O'), (40170000, 'FOURNISSEUR IMPORT', 'O');");
         using var contexte = await Contexte();
         var page = Afficher<PageImportationFichierCSV>(contexte);
@@ -252,7 +243,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     public async Task UnFichierDesequilibreAvecUnCompteInconnuEstSignale()
     {
         Exercice();
-        Sql("IF NOT EXISTS (SELECT * FROM plan_comptable WHERE pc_poste = 62270000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (62270000, 'FRAIS ACTES', 'O'), (40180000, 'FOURNISSEUR ACTES', 'O');");
+        m_site.Sql("IF NOT EXISTS (SELECT * FROM plan_comptable WHERE pc_poste = 62270000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (62270000, 'FRAIS ACTES', 'O'), (40180000, 'FOURNISSEUR ACTES', 'O');");
         using var contexte = await Contexte();
         var page = Afficher<PageImportationFichierCSV>(contexte);
         string jour = DateTime.Today.ToString("yyyy-MM-dd");

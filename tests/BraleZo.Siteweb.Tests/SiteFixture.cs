@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Bunit;
 using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
 using Microsoft.AspNetCore.DataProtection;
@@ -118,6 +120,46 @@ public sealed class SiteFixture : IAsyncLifetime
         return connexion;
     }
 
+    /// <summary>Runs a parameterised statement on the test database (a null value is sent as NULL).</summary>
+    public void Sql(string sql, params (string Nom, object Valeur)[] parametres)
+    {
+        using SqlConnection connexion = Connexion();
+        using var commande = new SqlCommand(sql, connexion);
+        foreach (var (nom, valeur) in parametres)
+        {
+            commande.Parameters.AddWithValue(nom, valeur ?? DBNull.Value);
+        }
+        commande.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// The SMTP stand-in (stubs/smtp/start.sh) on a free port, set in infos_mail as the back office
+    /// sets it; its self-signed certificate is trusted for the user, as a real server's would be.
+    /// </summary>
+    public string DemarrerSmtp(out int pid, out X509Certificate2 certificat)
+    {
+        var ecoute = new TcpListener(IPAddress.Loopback, 0);
+        ecoute.Start();
+        int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
+        ecoute.Stop();
+        string dossier = Directory.CreateTempSubdirectory("bralezo-smtp").FullName;
+        var info = new ProcessStartInfo("bash") { RedirectStandardError = true };
+        foreach (string argument in new[] { Path.Combine(Racine, "stubs", "smtp", "start.sh"), port.ToString(), dossier }) info.ArgumentList.Add(argument);
+        using (Process demarrage = Process.Start(info))
+        {
+            string erreurs = demarrage.StandardError.ReadToEnd();
+            demarrage.WaitForExit();
+            Assert.True(demarrage.ExitCode == 0, erreurs);
+        }
+        pid = int.Parse(File.ReadAllText(Path.Combine(dossier, "smtp.pid")).Trim());
+        certificat = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(dossier, "smtp-cert.pem")));
+        using var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        magasin.Open(OpenFlags.ReadWrite);
+        magasin.Add(certificat);
+        Sql("UPDATE infos_mail SET if_port=@p", ("@p", port.ToString()));
+        return Path.Combine(dossier, "mails");
+    }
+
     private static string TrouverRacine() => typeof(SiteFixture).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
         .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Racine").Value;
 }
@@ -129,4 +171,42 @@ public sealed class SiteFixture : IAsyncLifetime
 [CollectionDefinition("site", DisableParallelization = true)]
 public sealed class SiteCollection
 {
+}
+
+/// <summary>Acting on a rendered page without racing its renders.</summary>
+public static class Rendus
+{
+    /// <summary>
+    /// Waits until <paramref name="trouver"/> finds the element (the state the action needs), then finds it again
+    /// and acts on it in one renderer turn, so no render comes between finding it and firing its handler.
+    /// </summary>
+    public static void Agir(this IRenderedFragment page, Func<AngleSharp.Dom.IElement> trouver, Action<AngleSharp.Dom.IElement> action, TimeSpan delai)
+    {
+        DateTime fin = DateTime.UtcNow + delai;
+        while (true)
+        {
+            page.WaitForAssertion(() => Assert.NotNull(trouver()), delai);
+            bool fait = page.InvokeAsync(() =>
+            {
+                AngleSharp.Dom.IElement element = null;
+                try { element = trouver(); } catch (Exception) when (DateTime.UtcNow < fin) { }
+                if (element == null && DateTime.UtcNow < fin) return false;
+                action(element);
+                return true;
+            }).GetAwaiter().GetResult();
+            if (fait) return;
+            // Gone again in the render after the wait: waited for once more.
+            Thread.Sleep(20);
+        }
+    }
+
+    public static void Cliquer(this IRenderedFragment page, Func<AngleSharp.Dom.IElement> trouver, TimeSpan delai) =>
+        page.Agir(trouver, e => e.Click(), delai);
+
+    /// <summary>The bytes of the last file given to the site's JS downloadFile under a name with that ending.</summary>
+    public static byte[] Telechargement(TestContext contexte, string extension)
+    {
+        var appel = contexte.JSInterop.Invocations["downloadFile"].Last(i => ((string)i.Arguments[0]).EndsWith(extension));
+        return appel.Arguments[1] is string texte ? Encoding.UTF8.GetBytes(texte) : (byte[])appel.Arguments[1];
+    }
 }

@@ -117,11 +117,11 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         var parametres = contexte.Services.GetRequiredService<ParametresService>();
         Assert.Equal($"SQLEXPRESS,{m_site.Port}", parametres.Bdd_Instance);
 
-        page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")).Click();
+        page.Cliquer(() => page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")), TimeSpan.FromSeconds(20));
         page.WaitForAssertion(() => Assert.Contains("Connexion réussie!", page.Markup), TimeSpan.FromSeconds(20));
 
         parametres.Bdd_Instance = "SQLEXPRESS,1";
-        page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")).Click();
+        page.Cliquer(() => page.FindAll("button").First(b => b.TextContent.Contains("Tester la connexion")), TimeSpan.FromSeconds(20));
         dialogues.WaitForAssertion(() => Assert.Contains("Erreur SQL lors de la tentative de connexion", dialogues.Markup), TimeSpan.FromSeconds(20));
     }
 
@@ -133,7 +133,7 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         await dialogues.InvokeAsync(() => contexte.Services.GetRequiredService<IDialogService>().ShowAsync<DialogTheme>("Changer la couleur du thème"));
         contexte.Services.GetRequiredService<IThemeService>().Couleur = "#1A2B3C";
 
-        dialogues.FindAll("button").First(b => b.TextContent.Contains("Valider")).Click();
+        dialogues.Cliquer(() => dialogues.FindAll("button").First(b => b.TextContent.Contains("Valider")), TimeSpan.FromSeconds(20));
 
         // The dialog closes before it saves: the row is read until the save is done.
         using var connexion = m_site.Connexion();

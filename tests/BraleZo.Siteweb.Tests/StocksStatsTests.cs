@@ -25,7 +25,7 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
     {
         m_site = site;
         // Supplier, families, VAT rate, articles with their reference and stock, as the back-office writes them.
-        Sql(@"IF NOT EXISTS (SELECT 1 FROM personne WHERE pers_id=9501) BEGIN
+        m_site.Sql(@"IF NOT EXISTS (SELECT 1 FROM personne WHERE pers_id=9501) BEGIN
               INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (9501, 'FOURNI', 'EST');
               INSERT INTO fournisseur (fourn_id, fourn_pers, fourn_poste, fourn_echeance, fourn_actif) VALUES (9501, 9501, 40195010, 30, 'O');
               INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (95, 20, 'TVA 20');
@@ -40,17 +40,9 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
               INSERT INTO stock_article (sa_stock, sa_art, sa_qte) VALUES (1, 9511, 2);
               INSERT INTO stock_article (sa_stock, sa_art, sa_qte) VALUES (1, 9512, 0);
             END");
-        Sql("IF NOT EXISTS (SELECT 1 FROM stock WHERE stk_id=1) INSERT INTO stock (stk_id, stk_libelle, stk_ordre) VALUES (1, 'MAGASIN', 1)");
-        Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (95, 1, @d, @f)",
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM stock WHERE stk_id=1) INSERT INTO stock (stk_id, stk_libelle, stk_ordre) VALUES (1, 'MAGASIN', 1)");
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (95, 1, @d, @f)",
             ("@d", new DateTime(DateTime.Today.Year, 1, 1)), ("@f", new DateTime(DateTime.Today.Year, 12, 31)));
-    }
-
-    private void Sql(string sql, params (string, object)[] valeurs)
-    {
-        using var connexion = m_site.Connexion();
-        var commande = new SqlCommand(sql, connexion);
-        foreach (var (nom, valeur) in valeurs) commande.Parameters.AddWithValue(nom, valeur);
-        commande.ExecuteNonQuery();
     }
 
     private object Valeur(string sql)
@@ -106,9 +98,8 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         typeof(PageFacturesAchat).Assembly.GetType("BraleZo.Siteweb.Components.Pages.Stocks.Stocks.PageSaisieAchat")
         ?? throw new InvalidOperationException("PageSaisieAchat n'est pas dans la compilation du site.");
 
-    /// <summary>Finds the element and acts on it in one step on the renderer, retrying while the page is still loading.</summary>
-    private static void Faire(IRenderedFragment page, Func<IElement> trouver, Action<IElement> action) =>
-        page.WaitForAssertion(() => page.InvokeAsync(() => action(trouver())).GetAwaiter().GetResult(), Delai);
+    /// <summary>Waits for the element, then finds it again and acts on it in one renderer turn (no render in between).</summary>
+    private static void Faire(IRenderedFragment page, Func<IElement> trouver, Action<IElement> action) => page.Agir(trouver, action, Delai);
 
     /// <summary>Answers the Syncfusion message whose text contains <paramref name="texte"/>.</summary>
     private static void Repondre(IRenderedFragment page, string texte, bool oui) => Faire(page,
@@ -203,7 +194,7 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task ListeFacturesAchatOuvreLaFactureChoisie()
     {
-        Sql(@"IF NOT EXISTS (SELECT 1 FROM facture_achat WHERE fa_id=9590)
+        m_site.Sql(@"IF NOT EXISTS (SELECT 1 FROM facture_achat WHERE fa_id=9590)
               INSERT INTO facture_achat (fa_id, fa_fournisseur, fa_date_facture, fa_date_saisie, fa_total_ht, fa_total_tva, fa_doc, fa_util, fa_ref_fac, fa_enregistrement, fa_stock)
               VALUES (9590, 9501, @d, @d, 50, 10, 'F', 1, '7777', 99590, 1)", ("@d", DateTime.Today));
         using TestContext contexte = await Contexte("/factures_achat?mode=F");
@@ -221,7 +212,7 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
     public async Task StatsVentesPeriodeParFamilleEtArticle()
     {
         // Two tickets of a closed register in May 2017, as the till writes its sales.
-        Sql(@"IF NOT EXISTS (SELECT 1 FROM caisse WHERE cais_id=9501) BEGIN
+        m_site.Sql(@"IF NOT EXISTS (SELECT 1 FROM caisse WHERE cais_id=9501) BEGIN
               INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (9501, '2017-05-15T20:00:00', 'O');
               INSERT INTO vente (v_caisse, v_date, v_art, v_libelle, v_famille, v_qte, v_pruht, v_ht, v_tva, v_remise, v_ctva, v_util)
                 VALUES (9501, '2017-05-15T10:00:00', 9511, 'CAFE E', 951, 2, 5, 10, 2, 0, 95, 1);

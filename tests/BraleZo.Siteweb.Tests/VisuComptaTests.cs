@@ -85,27 +85,28 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
     private static IElement Bouton(IRenderedFragment rendu, string texte) =>
         rendu.FindAll("button, .mud-list-item, .mud-chip").Last(b => b.TextContent.Trim() == texte);
 
-    private static void Cliquer(IRenderedFragment rendu, string texte) =>
-        rendu.WaitForAssertion(() => Bouton(rendu, texte).Click(), s_delai);
+    private static void Cliquer(IRenderedFragment rendu, string texte) => rendu.Cliquer(() => Bouton(rendu, texte), s_delai);
 
     /// <summary>Opens a menu of the page's bar (on hover or right click, as each menu is set) and clicks one of its items.</summary>
     private static void Menu(IRenderedFragment rendu, string menu, string element)
     {
-        IElement racine = rendu.FindAll(".mud-menu").Last(m => m.QuerySelector(".mud-menu-activator")?.TextContent.Trim() == menu);
-        if (!racine.HasAttribute("blazor:oncontextmenu:preventDefault")) racine.TriggerEvent("onpointerenter", new Microsoft.AspNetCore.Components.Web.PointerEventArgs());
-        else racine.TriggerEvent("oncontextmenu", new Microsoft.AspNetCore.Components.Web.MouseEventArgs { Button = 2 });
+        rendu.Agir(() => rendu.FindAll(".mud-menu").Last(m => m.QuerySelector(".mud-menu-activator")?.TextContent.Trim() == menu), racine =>
+        {
+            if (!racine.HasAttribute("blazor:oncontextmenu:preventDefault")) racine.TriggerEvent("onpointerenter", new Microsoft.AspNetCore.Components.Web.PointerEventArgs());
+            else racine.TriggerEvent("oncontextmenu", new Microsoft.AspNetCore.Components.Web.MouseEventArgs { Button = 2 });
+        }, s_delai);
         Cliquer(rendu, element);
     }
 
-    private static void Mode(IRenderedFragment rendu, string mode) => rendu.WaitForAssertion(() =>
+    private static void Mode(IRenderedFragment rendu, string mode)
     {
-        rendu.Find("span.e-ddl-icon").Click();
-        rendu.FindAll("li.e-list-item").First(li => li.TextContent.Trim() == mode).MouseDown();
-    }, s_delai);
+        rendu.Cliquer(() => rendu.Find("span.e-ddl-icon"), s_delai);
+        rendu.Agir(() => rendu.FindAll("li.e-list-item").First(li => li.TextContent.Trim() == mode), e => e.MouseDown(), s_delai);
+    }
 
     /// <summary>The first button (OK, Oui) of the message on top.</summary>
     private static void Confirmer(IRenderedFragment rendu) =>
-        rendu.WaitForAssertion(() => rendu.FindAll(".e-dialog button.e-dlg-ok").Last().Click(), s_delai);
+        rendu.Cliquer(() => rendu.FindAll(".e-dialog button.e-dlg-ok").Last(), s_delai);
 
     private static IElement Cellule(IRenderedFragment rendu, string texte) =>
         rendu.FindAll("td.e-rowcell").Last(c => c.TextContent.Trim() == texte);
@@ -114,7 +115,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
     private static void Choisir(IRenderedFragment rendu, string titre, string cellule)
     {
         rendu.WaitForAssertion(() => Assert.Contains(titre, rendu.Markup), s_delai);
-        rendu.WaitForAssertion(() => Cellule(rendu, cellule).Click(), s_delai);
+        rendu.Cliquer(() => Cellule(rendu, cellule), s_delai);
         Cliquer(rendu, "Valider");
         rendu.WaitForAssertion(() => Assert.DoesNotContain(titre, rendu.Markup), s_delai);
     }
@@ -122,13 +123,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
     private static List<string[]> Lignes(IRenderedFragment rendu) =>
         rendu.FindAll("tr.e-row").Select(tr => tr.QuerySelectorAll("td").Select(td => td.TextContent.Trim()).ToArray()).ToList();
 
-    private static byte[] Telechargement(TestContext contexte, string extension)
-    {
-        var appel = contexte.JSInterop.Invocations["downloadFile"].Last(i => ((string)i.Arguments[0]).EndsWith(extension));
-        return appel.Arguments[1] is string texte ? Encoding.UTF8.GetBytes(texte) : (byte[])appel.Arguments[1];
-    }
-
-    private static ClosedXML.Excel.XLWorkbook Classeur(TestContext contexte) => new(new MemoryStream(Telechargement(contexte, ".xlsx")));
+    private static ClosedXML.Excel.XLWorkbook Classeur(TestContext contexte) => new(new MemoryStream(Rendus.Telechargement(contexte, ".xlsx")));
 
     // ---------- 1. visualisation d'un compte ----------
 
@@ -162,21 +157,21 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Contains("REGLEMENT B1", Classeur(contexte).Worksheet(1).Column(3).CellsUsed().Select(c => c.GetString())), s_delai);
         Menu(page, "Editions", "Exporter vers Pdf");
         Confirmer(page);
-        page.WaitForAssertion(() => Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
+        page.WaitForAssertion(() => Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Rendus.Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
 
         // Lettering mode shows the unlettered entries; a double-click letters (after the last letter saved), save writes.
         Mode(page, "Lettrage Pointage");
         Cliquer(page, "OK");
         Soldes(page, "-120.00", "0.00", "50.00");
-        page.WaitForAssertion(() => Cellule(page, "FACTURE B1").DoubleClick(), s_delai);
-        page.WaitForAssertion(() => Cellule(page, "REGLEMENT B1").DoubleClick(), s_delai);
+        page.Agir(() => Cellule(page, "FACTURE B1"), e => e.DoubleClick(), s_delai);
+        page.Agir(() => Cellule(page, "REGLEMENT B1"), e => e.DoubleClick(), s_delai);
         page.WaitForAssertion(() => Assert.Equal(new[] { "AC", "AC", "" }, Lignes(page).Select(l => l[6]).ToArray()), s_delai);
         Cliquer(page, "Enregistrer");
         Soldes(page, "50.00");
         Assert.Equal(2, (int)Sql("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_lettrage='AC' AND ec_id IN (@f, @r)", ("@f", facture), ("@r", reglement)));
 
         // Account change of the selected entry.
-        Cellule(page, "AVOIR B1").Click();
+        page.Cliquer(() => Cellule(page, "AVOIR B1"), s_delai);
         Menu(page, "Outils", "Modifier le compte des écritures sélectionnées");
         Choisir(page, "Selection de plan comptable", "40100072");
         Confirmer(page);
@@ -191,7 +186,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         Soldes(page, "-30.00", "0.00", "-120.00", "0.00");
         for (int essai = 0; ; essai++)  // again while the end of the load resets the selection
         {
-            page.WaitForAssertion(() => Cellule(page, "REGLEMENT B1").Click(), s_delai);
+            page.Cliquer(() => Cellule(page, "REGLEMENT B1"), s_delai);
             Menu(page, "Outils", "Modifier le compte des écritures sélectionnées");
             string message = page.WaitForElement(".e-dialog", s_delai).TextContent;
             Confirmer(page);
@@ -199,8 +194,8 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
             Assert.True(essai < 10, message);
             await Task.Delay(200);
         }
-        page.WaitForAssertion(() => Cellule(page, "REGLEMENT B1").DoubleClick(), s_delai);
-        page.WaitForAssertion(() => Cellule(page, "FACTURE B1").DoubleClick(), s_delai);
+        page.Agir(() => Cellule(page, "REGLEMENT B1"), e => e.DoubleClick(), s_delai);
+        page.Agir(() => Cellule(page, "FACTURE B1"), e => e.DoubleClick(), s_delai);
         page.WaitForAssertion(() => Assert.Equal(new[] { "AB", "AB", "", "" }, Lignes(page).Select(l => l[6]).ToArray()), s_delai);
         Cliquer(page, "Enregistrer");
         page.WaitForAssertion(() => Assert.Equal(0, (int)Sql("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_lettrage IS NOT NULL AND ec_id IN (@f, @r)", ("@f", facture), ("@r", reglement))), s_delai);
@@ -226,8 +221,8 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         Mode(page, "Lettrage Pointage");
         Cliquer(page, "OK");
         page.WaitForAssertion(() => Assert.Equal(2, Lignes(page).Count), s_delai);
-        page.WaitForAssertion(() => Cellule(page, "BON B1").DoubleClick(), s_delai);
-        page.WaitForAssertion(() => Cellule(page, "PAIEMENT B1").DoubleClick(), s_delai);
+        page.Agir(() => Cellule(page, "BON B1"), e => e.DoubleClick(), s_delai);
+        page.Agir(() => Cellule(page, "PAIEMENT B1"), e => e.DoubleClick(), s_delai);
         Cliquer(page, "Enregistrer");
         page.WaitForAssertion(() => Assert.Equal(2, (int)Sql("SELECT COUNT(*) FROM ecriture_client WHERE ec_client=7601 AND ec_lettrage='AA'")), s_delai);
     }
@@ -260,14 +255,14 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         Menu(page, "Editions", "Exporter vers Excel");
         page.WaitForAssertion(() => Assert.Contains("J731", Classeur(contexte).Worksheet(1).CellsUsed().Select(c => c.GetString())), s_delai);
         Menu(page, "Editions", "Exporter vers Pdf");
-        page.WaitForAssertion(() => Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
+        page.WaitForAssertion(() => Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Rendus.Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
 
         // New date for the first entry (both its lines selected).
-        Cellule(page, "J731").Click();
-        page.FindAll("td.e-rowcell").First(c => c.TextContent.Trim() == "J731").Click(new Microsoft.AspNetCore.Components.Web.MouseEventArgs { CtrlKey = true });
+        page.Cliquer(() => Cellule(page, "J731"), s_delai);
+        page.Agir(() => page.FindAll("td.e-rowcell").First(c => c.TextContent.Trim() == "J731"), e => e.Click(new Microsoft.AspNetCore.Components.Web.MouseEventArgs { CtrlKey = true }), s_delai);
         Menu(page, "Outils", "Changer la date des écritures sélectionnées");
         page.WaitForAssertion(() => Assert.Contains("Sélection de date", page.Markup), s_delai);
-        page.Find(".mud-dialog input#date_deb").Change(jour.AddDays(9).ToString("dd/MM/yyyy"));
+        page.Agir(() => page.Find(".mud-dialog input#date_deb"), e => e.Change(jour.AddDays(9).ToString("dd/MM/yyyy")), s_delai);
         Cliquer(page, "Valider");
         Confirmer(page);
         Confirmer(page);
@@ -275,8 +270,8 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
 
         // The second entry moves to journal JB2.
         page.WaitForAssertion(() => Assert.Equal("J732", Lignes(page)[0][4]), s_delai);
-        Cellule(page, "J732").Click();
-        page.FindAll("td.e-rowcell").First(c => c.TextContent.Trim() == "J732").Click(new Microsoft.AspNetCore.Components.Web.MouseEventArgs { CtrlKey = true });
+        page.Cliquer(() => Cellule(page, "J732"), s_delai);
+        page.Agir(() => page.FindAll("td.e-rowcell").First(c => c.TextContent.Trim() == "J732"), e => e.Click(new Microsoft.AspNetCore.Components.Web.MouseEventArgs { CtrlKey = true }), s_delai);
         Menu(page, "Outils", "Changer de journal les écritures sélectionnées");
         Choisir(page, "Selection du journal", "JB2");
         Confirmer(page);
@@ -292,41 +287,16 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Contains("Débit : 200,00 €", page.Markup), s_delai);
 
         // The selected line opens the entry page on its journal and date.
-        page.WaitForAssertion(() =>
-        {
-            Cellule(page, "J732").Click();
-            Assert.Single(page.FindAll("tr.e-row").Where(tr => tr.InnerHtml.Contains("selection")));
-        }, s_delai);
+        page.Cliquer(() => Cellule(page, "J732"), s_delai);
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tr.e-row").Where(tr => tr.InnerHtml.Contains("selection"))), s_delai);
         Menu(page, "Outils", "Modifier les écritures du journal de la ligne sélectionnée");
         page.WaitForAssertion(() => Assert.Contains("Modification écritures comptables", page.Markup), s_delai);
     }
 
     // ---------- 3. recherche d'écritures ----------
 
-    /// <summary>The SMTP stand-in on a free port, set in infos_mail as the back office sets it; its certificate trusted for the user.</summary>
-    private string DemarrerSmtp(out int pid, out X509Certificate2 certificat)
-    {
-        var ecoute = new TcpListener(IPAddress.Loopback, 0);
-        ecoute.Start();
-        int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-        ecoute.Stop();
-        string dossier = Directory.CreateTempSubdirectory("bralezo-smtp").FullName;
-        using (Process demarrage = Process.Start("bash", new[] { Path.Combine(SiteFixture.Racine, "stubs", "smtp", "start.sh"), port.ToString(), dossier }))
-        {
-            demarrage.WaitForExit();
-            Assert.Equal(0, demarrage.ExitCode);
-        }
-        pid = int.Parse(File.ReadAllText(Path.Combine(dossier, "smtp.pid")).Trim());
-        certificat = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(dossier, "smtp-cert.pem")));
-        using var magasin = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        magasin.Open(OpenFlags.ReadWrite);
-        magasin.Add(certificat);
-        Sql("UPDATE infos_mail SET if_port=@p", ("@p", port.ToString()));
-        return Path.Combine(dossier, "mails");
-    }
-
     private static void Saisir(IRenderedFragment rendu, string libelle, string valeur) =>
-        rendu.FindAll(".mud-input-control").First(c => c.QuerySelector("label")?.TextContent.Trim() == libelle).QuerySelector("input").Change(valeur);
+        rendu.Agir(() => rendu.FindAll(".mud-input-control").First(c => c.QuerySelector("label")?.TextContent.Trim() == libelle).QuerySelector("input"), e => e.Change(valeur), s_delai);
 
     [Fact]
     public async Task LaRechercheTrouveParLibelleReferenceEtMontantEtEnvoieLExport()
@@ -357,14 +327,14 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
 
         // The CSV export downloads the file, then sends it by mail (option of the parameters page).
         contexte.Services.GetRequiredService<ParametresService>().m_Parametres.m_comptabilite_demander_envoi_par_mail = true;
-        string dossier = DemarrerSmtp(out int pid, out X509Certificate2 certificat);
+        string dossier = m_site.DemarrerSmtp(out int pid, out X509Certificate2 certificat);
         try
         {
             Menu(page, "Editions", "Exporter vers CSV");
-            page.WaitForAssertion(() => Bouton(page, "OUI").Click(), s_delai);
-            string csv = Encoding.UTF8.GetString(Telechargement(contexte, ".csv"));
+            Cliquer(page, "OUI");
+            string csv = Encoding.UTF8.GetString(Rendus.Telechargement(contexte, ".csv"));
             Assert.Contains("TIMBRES RB1", csv);
-            page.WaitForAssertion(() => page.Find(".mud-dialog input").Input("compta@example.com"), s_delai);
+            page.Agir(() => page.Find(".mud-dialog input"), e => e.Input("compta@example.com"), s_delai);
             Cliquer(page, "OK");
             page.WaitForAssertion(() => Assert.Single(Directory.GetFiles(dossier, "*.eml")), s_delai);
             string mail = File.ReadAllText(Directory.GetFiles(dossier, "*.eml")[0]).Replace("\r\n", "");

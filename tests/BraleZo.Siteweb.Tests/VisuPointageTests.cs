@@ -31,23 +31,12 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         m_site = site;
     }
 
-    private void Sql(string sql, params (string Nom, object Valeur)[] parametres)
-    {
-        using SqlConnection connexion = m_site.Connexion();
-        using var commande = new SqlCommand(sql, connexion);
-        foreach (var (nom, valeur) in parametres)
-        {
-            commande.Parameters.AddWithValue(nom, valeur ?? DBNull.Value);
-        }
-        commande.ExecuteNonQuery();
-    }
-
     private void Compte(int poste, string intitule) =>
-        Sql("IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste=@p) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (@p, @i, 'O')", ("@p", poste), ("@i", intitule));
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste=@p) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (@p, @i, 'O')", ("@p", poste), ("@i", intitule));
 
     /// <summary>One validated entry line, as the entry page writes it (exo null = open exercise).</summary>
     private void Ecriture(DateTime date, string journal, int poste, string libelle, decimal montant, string sens, int? exo = null) =>
-        Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util, ec_exo_cpt, ec_ag, ec_lt, ec_date_valid, ec_num_ecr, ec_date_piece) " +
+        m_site.Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util, ec_exo_cpt, ec_ag, ec_lt, ec_date_valid, ec_num_ecr, ec_date_piece) " +
             "VALUES (@p, @d, @j, @l, 'B2', @m, @s, 1, @d, @x, 1, NULL, @d, 1, @d)",
             ("@p", poste), ("@d", date), ("@j", journal), ("@l", libelle), ("@m", montant), ("@s", sens), ("@x", exo));
 
@@ -79,15 +68,12 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
     private static AngleSharp.Dom.IElement Bouton(IRenderedFragment rendu, string texte) =>
         rendu.FindAll("button, .mud-list-item, .mud-chip").First(b => b.TextContent.Trim() == texte);
 
+    private static void Cliquer(IRenderedFragment rendu, string texte) => rendu.Cliquer(() => Bouton(rendu, texte), s_delai);
+
     /// <summary>Opens the menu showing the text by the event it listens to (its ActivationEvent).</summary>
     private static void Menu(IRenderedFragment rendu, string texte, string evenement) =>
-        rendu.FindAll(".mud-menu").First(m => m.TextContent.Contains(texte)).TriggerEvent(evenement, evenement == "onpointerenter" ? new PointerEventArgs() : new MouseEventArgs { Button = 2 });
-
-    private static byte[] Telechargement(TestContext contexte, string extension)
-    {
-        var appel = contexte.JSInterop.Invocations["downloadFile"].Last(i => ((string)i.Arguments[0]).EndsWith(extension));
-        return appel.Arguments[1] is string texte ? Encoding.UTF8.GetBytes(texte) : (byte[])appel.Arguments[1];
-    }
+        rendu.Agir(() => rendu.FindAll(".mud-menu").First(m => m.TextContent.Contains(texte)),
+            e => e.TriggerEvent(evenement, evenement == "onpointerenter" ? new PointerEventArgs() : new MouseEventArgs { Button = 2 }), s_delai);
 
     private static string N(decimal montant) => montant.ToString("N", CultureInfo.CurrentCulture);
 
@@ -106,12 +92,12 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
 
         // The account chart dialog opens first: search the account, pick its row, validate.
         page.WaitForAssertion(() => Assert.Contains("CLIENT VISU B2", page.Markup), s_delai);
-        Bouton(page, "Valider").Click();
+        Cliquer(page, "Valider");
         page.WaitForAssertion(() => Assert.Contains("VOUS DEVEZ SELECTIONNER UN PLAN COMPTABLE", page.Markup), s_delai);
-        Bouton(page, "Fermer").Click();
-        page.FindAll("input").First(i => i.GetAttribute("placeholder") == "Recherche").Input("41100952");
-        page.WaitForAssertion(() => page.FindAll("tr.mud-table-row").Single(r => r.TextContent.Contains("41100952")).Click(), s_delai);
-        Bouton(page, "Valider").Click();
+        Cliquer(page, "Fermer");
+        page.Agir(() => page.FindAll("input").First(i => i.GetAttribute("placeholder") == "Recherche"), e => e.Input("41100952"), s_delai);
+        page.Cliquer(() => page.FindAll("tr.mud-table-row").Single(r => r.TextContent.Contains("41100952")), s_delai);
+        Cliquer(page, "Valider");
 
         page.WaitForAssertion(() => Assert.Contains("41100952 CLIENT VISU B2", page.Markup), s_delai);
         page.WaitForAssertion(() =>
@@ -123,24 +109,24 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         }, s_delai);
 
         Menu(page, "Outils", "oncontextmenu");
-        page.WaitForAssertion(() => Bouton(page, "Exporter en CSV").Click(), s_delai);
+        Cliquer(page, "Exporter en CSV");
         page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations["downloadFile"], i => ((string)i.Arguments[0]).EndsWith(".csv")), s_delai);
-        string csv = Encoding.UTF8.GetString(Telechargement(contexte, ".csv"));
+        string csv = Encoding.UTF8.GetString(Rendus.Telechargement(contexte, ".csv"));
         Assert.Contains("FACTURE VISU", csv);
         Assert.Contains("REGLEMENT VISU", csv);
         Assert.DoesNotContain("FACTURE N-1", csv);
 
         Menu(page, "Outils", "oncontextmenu");
-        page.WaitForAssertion(() => Bouton(page, "Exporter vers Excel").Click(), s_delai);
-        page.WaitForAssertion(() => Assert.Equal("PK", Encoding.ASCII.GetString(Telechargement(contexte, ".xlsx"), 0, 2)), s_delai);
+        Cliquer(page, "Exporter vers Excel");
+        page.WaitForAssertion(() => Assert.Equal("PK", Encoding.ASCII.GetString(Rendus.Telechargement(contexte, ".xlsx"), 0, 2)), s_delai);
     }
 
     [Fact]
     public void EnModeClientLeClientChoisiSOuvreEnOngletSansErreur()
     {
-        Sql("IF NOT EXISTS (SELECT 1 FROM personne WHERE pers_id=952) INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (952, 'DUPONT', 'B2')");
-        Sql("IF NOT EXISTS (SELECT 1 FROM client_credit WHERE cc_id=952) INSERT INTO client_credit (cc_id, cc_pers, cc_poste, cc_actif) VALUES (952, 952, 41100000, 'O')");
-        Sql("INSERT INTO ecriture_client (ec_client, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred) VALUES (952, @d, 'VT', 'BL CLIENT B2', 'R1', 120, 'D')", ("@d", new DateTime(DateTime.Today.Year, 2, 3)));
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM personne WHERE pers_id=952) INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (952, 'DUPONT', 'B2')");
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM client_credit WHERE cc_id=952) INSERT INTO client_credit (cc_id, cc_pers, cc_poste, cc_actif) VALUES (952, 952, 41100000, 'O')");
+        m_site.Sql("INSERT INTO ecriture_client (ec_client, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred) VALUES (952, @d, 'VT', 'BL CLIENT B2', 'R1', 120, 'D')", ("@d", new DateTime(DateTime.Today.Year, 2, 3)));
         using TestContext contexte = Contexte();
         contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/visualisation_ecritures?mode=CLIENT");
         IRenderedFragment page = Ouvrir<PageVisualisationEcritures>(contexte);
@@ -148,9 +134,8 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         // The client display dialog: pick the client by its number, validate. The row appears while the
         // list still loads and re-renders, so it is found again and clicked on the renderer, not in the wait.
         AngleSharp.Dom.IElement Client() => page.FindAll("tr.mud-table-row").Single(r => r.QuerySelector("td[data-label=\"N°\"]")?.TextContent == "952");
-        page.WaitForAssertion(() => Client(), s_delai);
-        page.InvokeAsync(() => Client().Click()).Wait();
-        Bouton(page, "Valider").Click();
+        page.Cliquer(Client, s_delai);
+        Cliquer(page, "Valider");
         page.WaitForAssertion(() => Assert.Contains("952 DUPONT B2", page.Markup), s_delai);
         page.WaitForAssertion(() => Assert.Contains(N(120m) + " DB", page.Markup), s_delai);
         Assert.DoesNotContain("Erreur lors de l'ajout de la tab", page.Markup);
@@ -162,7 +147,7 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
     public void LesLignesPointeesSontTotaliseesEtEnregistreesALaDateDePointage()
     {
         Compte(51200952, "BANQUE B2");
-        Sql("IF NOT EXISTS (SELECT 1 FROM banque_societe WHERE bs_id=952) INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_compte, bs_poste, bs_journal) VALUES (952, 'BANQUE B2', 'CENTRE', '000952', 51200952, 'BQ')");
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM banque_societe WHERE bs_id=952) INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_compte, bs_poste, bs_journal) VALUES (952, 'BANQUE B2', 'CENTRE', '000952', 51200952, 'BQ')");
         DateTime jour = DateTime.Today;
         Ecriture(jour.AddDays(-5), "BQ", 51200952, "REMISE B2", 1000m, "D");
         Ecriture(jour.AddDays(-4), "BQ", 51200952, "CHEQUE B2", 300m, "C");
@@ -174,18 +159,18 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.True(page.Markup.Contains("Sélection de la banque") || page.Markup.Contains("BANQUE B2 51200952")), s_delai);
         if (!page.Markup.Contains("BANQUE B2 51200952"))
         {
-            page.WaitForAssertion(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == "BANQUE B2").DoubleClick(), s_delai);
+            page.Agir(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == "BANQUE B2"), e => e.DoubleClick(), s_delai);
         }
         page.WaitForAssertion(() => Assert.Contains("BANQUE B2 51200952", page.Markup), s_delai);
 
-        Bouton(page, "Charger").Click();
+        Cliquer(page, "Charger");
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tr.e-row").Count), s_delai);
         // A line ticked at the pointing date is unticked by a second click.
         foreach (string libelle in new[] { "REMISE B2", "PRELEVEMENT B2", "CHEQUE B2", "PRELEVEMENT B2" })
         {
-            page.WaitForAssertion(() => page.FindAll("tr.e-row").First(r => r.TextContent.Contains(libelle)).QuerySelectorAll("td")[1].Click(), s_delai);
+            page.Cliquer(() => page.FindAll("tr.e-row").First(r => r.TextContent.Contains(libelle)).QuerySelectorAll("td")[1], s_delai);
         }
-        page.WaitForAssertion(() => page.Find("#input_solde_pntg").Change("700"), s_delai);
+        page.Agir(() => page.Find("#input_solde_pntg"), e => e.Change("700"), s_delai);
         page.WaitForAssertion(() =>
         {
             Assert.Contains("Db: " + N(1000m), page.Markup);
@@ -194,7 +179,7 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
             Assert.Equal(2, page.FindAll("tr.e-row.pointé").Count);
         }, s_delai);
 
-        Bouton(page, "Enregistrer").Click();
+        Cliquer(page, "Enregistrer");
         page.WaitForAssertion(() => Assert.Contains("Les modifications ont été enregistrées avec succès.", page.Markup), s_delai);
         using (SqlConnection connexion = m_site.Connexion())
         using (SqlDataReader lecture = new SqlCommand("SELECT ec_libelle, ec_lettrage, ec_date_let FROM ecriture_comptable WHERE ec_poste = 51200952 ORDER BY ec_date_ecr", connexion).ExecuteReader())
@@ -206,20 +191,20 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
             }
             Assert.Equal(new[] { $"REMISE B2|P|{jour:yyyy-MM-dd}", $"CHEQUE B2|P|{jour:yyyy-MM-dd}", "PRELEVEMENT B2||" }, lignes);
         }
-        Bouton(page, "OK").Click();
+        Cliquer(page, "OK");
 
         // Totals per pointing date: the balance of the two lines ticked today.
         Menu(page, "Outils", "onpointerenter");
-        page.WaitForAssertion(() => Bouton(page, "Totaux Pointage (F5)").Click(), s_delai);
+        Cliquer(page, "Totaux Pointage (F5)");
         page.WaitForAssertion(() => Assert.Contains(700m.ToString("C2", new CultureInfo("fr-FR")), page.Markup), s_delai);
 
         // The reconciliation report lists the line still open and downloads as a PDF.
         Menu(page, "Outils", "onpointerenter");
-        page.WaitForAssertion(() => Bouton(page, "Imprimer rapprochement (F1)").Click(), s_delai);
-        page.WaitForAssertion(() => Assert.Equal("%PDF", Encoding.ASCII.GetString(Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
+        Cliquer(page, "Imprimer rapprochement (F1)");
+        page.WaitForAssertion(() => Assert.Equal("%PDF", Encoding.ASCII.GetString(Rendus.Telechargement(contexte, ".pdf"), 0, 4)), s_delai);
 
         // A statement balance that is not a number is refused with the page's message.
-        page.Find("#input_solde_pntg").Change("7OO");
+        page.Agir(() => page.Find("#input_solde_pntg"), e => e.Change("7OO"), s_delai);
         page.WaitForAssertion(() => Assert.Contains("Impossible de récupérer le 'solde pointage'", page.Markup), s_delai);
     }
 }
