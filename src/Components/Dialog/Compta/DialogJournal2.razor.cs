@@ -1011,8 +1011,8 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
         {
             try
             {
-                // Only checks whether at least one entry exists; LIMIT 1 stops at the first match.
-                string query = @"SELECT 1 FROM ecriture_client WHERE ec_journal = @id LIMIT 1";
+                // Only checks whether at least one entry exists; TOP (1) stops at the first match.
+                string query = @"SELECT TOP (1) 1 FROM ecriture_client WHERE ec_journal = @id";
 
                 m_cancellationToken = new CancellationTokenSource();
                 m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));

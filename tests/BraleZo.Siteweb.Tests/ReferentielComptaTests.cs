@@ -1,0 +1,229 @@
+using AngleSharp.Dom;
+using BraleZo.Siteweb.Classe.Divers;
+using BraleZo.Siteweb.Components.Dialog.Compta;
+using BraleZo.Siteweb.Components.Dialog.Compta.Saisie;
+using BraleZo.Siteweb.Services;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Syncfusion.Blazor.Popups;
+
+namespace BraleZo.Siteweb.Tests;
+
+/// <summary>Reference data of the entry page (issue 5): accounts, journals, financial years and entry guides, kept through their dialogs.</summary>
+[Collection("site")]
+public class ReferentielComptaTests : IClassFixture<SiteFixture>
+{
+    private static readonly TimeSpan Delai = TimeSpan.FromSeconds(20);
+    private readonly SiteFixture m_site;
+
+    public ReferentielComptaTests(SiteFixture site) => m_site = site;
+
+    private void Sql(string sql)
+    {
+        using var connexion = m_site.Connexion();
+        new SqlCommand(sql, connexion).ExecuteNonQuery();
+    }
+
+    private object Valeur(string sql)
+    {
+        using var connexion = m_site.Connexion();
+        return new SqlCommand(sql, connexion).ExecuteScalar();
+    }
+
+    /// <summary>The site's services with "demo" signed in and the company settings loaded, as the layout does.</summary>
+    private async Task<TestContext> Contexte()
+    {
+        var contexte = m_site.CreerContexte();
+        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
+        contexte.Services.GetRequiredService<ParametresService>();
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        await contexte.Services.GetRequiredService<UtilisateurService>().SetUtilisateur(
+            await contexte.Services.GetRequiredService<AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        await contexte.Services.GetRequiredService<UtilisateurService>().InitAsync();
+        var donnees = contexte.Services.GetRequiredService<IDataService>();
+        var dialogues = contexte.Services.GetRequiredService<IDialogService>();
+        await Parametrage.RecupParametrage(donnees, dialogues);
+        await Societe.RecupSociete(donnees, dialogues, CancellationToken.None);
+        return contexte;
+    }
+
+    /// <summary>The dialog providers of the layout, then the dialog shown through IDialogService as the pages do.</summary>
+    private static IRenderedFragment Dialogue<T>(TestContext contexte, DialogParameters parametres = null) where T : IComponent =>
+        Dialogue<T>(contexte, parametres, out _);
+
+    private static IRenderedFragment Dialogue<T>(TestContext contexte, DialogParameters parametres, out IDialogReference reference) where T : IComponent
+    {
+        var page = contexte.Render(b =>
+        {
+            b.OpenComponent<MudPopoverProvider>(0); b.CloseComponent();
+            b.OpenComponent<MudDialogProvider>(1); b.CloseComponent();
+            b.OpenComponent<SfDialogProvider>(2); b.CloseComponent();
+        });
+        var dialogues = contexte.Services.GetRequiredService<IDialogService>();
+        reference = page.InvokeAsync(() => dialogues.ShowAsync<T>("Test", parametres ?? new DialogParameters(), new MudBlazor.DialogOptions { BackdropClick = false })).Result;
+        return page;
+    }
+
+    /// <summary>Waits for the element, then clicks it once on the renderer's thread.</summary>
+    private static void Clic(IRenderedFragment page, Func<IElement> element)
+    {
+        page.WaitForAssertion(() => element(), Delai);
+        page.InvokeAsync(() => element().Click()).Wait();
+    }
+
+    private static Func<IElement> Texte(IRenderedFragment page, string selecteur, string texte) =>
+        () => page.FindAll(selecteur).Last(e => e.TextContent.Trim() == texte);
+
+    private static void Chip(IRenderedFragment page, string texte) => Clic(page, Texte(page, ".mud-chip", texte));
+    private static void Bouton(IRenderedFragment page, string texte) => Clic(page, Texte(page, "button", texte));
+    private static void Cellule(IRenderedFragment page, string texte) => Clic(page, Texte(page, "td.e-rowcell", texte));
+
+    /// <summary>Types in the open cell editor, then Enter (or Tab) as the user does.</summary>
+    private static void Saisir(IRenderedFragment page, string selecteur, string valeur, string touche = "Enter")
+    {
+        page.WaitForAssertion(() => page.Find(selecteur), Delai);
+        page.InvokeAsync(() => { var e = page.Find(selecteur); if (e.ClassList.Contains("form-control") || e.Id == "lib") e.Change(valeur); else e.Input(valeur); }).Wait();
+        if (touche != null) page.InvokeAsync(() => page.Find(selecteur).KeyDown(touche)).Wait();
+    }
+
+    private void AttendreSql(IRenderedFragment page, string sql, object attendu)
+    {
+        for (var fin = DateTime.Now + Delai; !Equals(attendu, Valeur(sql)) && DateTime.Now < fin;) Thread.Sleep(100);
+        Assert.Equal(attendu, Valeur(sql));
+    }
+
+    [Fact]
+    public async Task UnCompteEstAjouteModifieDesactiveEtSupprime()
+    {
+        Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;"
+            + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 51200000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (51200000, 'BANQUE DEMO', 'O');");
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
+        const string compte = "SELECT pc_intitule + '|' + pc_actif FROM plan_comptable WHERE pc_poste = 47100001";
+
+        Chip(page, "Ajouter");
+        Saisir(page, "td.e-editedbatchcell input.form-control", "47100001", "Tab");
+        Saisir(page, "td.e-editedbatchcell input", "COMPTE ATTENTE");
+        Chip(page, "Enregistrer");
+        AttendreSql(page, compte, "COMPTE ATTENTE|O");
+
+        Chip(page, "Sélection");
+        Chip(page, "Modification");
+        Cellule(page, "COMPTE ATTENTE");
+        Saisir(page, "td.e-editedbatchcell input", "COMPTE D'ATTENTE");
+        Chip(page, "Enregistrer");
+        AttendreSql(page, compte, "COMPTE D'ATTENTE|O");
+
+        // An account with entries is only deactivated.
+        Sql("INSERT INTO ecriture_comptable (ec_poste, ec_journal, ec_montant, ec_deb_cred) VALUES (47100001, 'OD', 10, 'D')");
+        Cellule(page, "COMPTE D'ATTENTE");
+        Chip(page, "Supprimer/Désactiver");
+        Bouton(page, "Oui");
+        AttendreSql(page, compte, "COMPTE D'ATTENTE|N");
+
+        // Without entries, it is deleted.
+        Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001");
+        Chip(page, "Voir tout");
+        Cellule(page, "COMPTE D'ATTENTE");
+        Chip(page, "Supprimer/Désactiver");
+        Bouton(page, "Oui");
+        AttendreSql(page, "SELECT COUNT(*) FROM plan_comptable WHERE pc_poste = 47100001", 0);
+    }
+
+    [Fact]
+    public async Task UnJournalEstAjouteModifieDesactiveEtSupprime()
+    {
+        Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';"
+            + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogJournal2>(contexte);
+        const string journal = "SELECT jc_intitule + '|' + jc_actif FROM journal_comptable WHERE jc_code = 'ZZ'";
+
+        Chip(page, "Ajouter");
+        Saisir(page, "td.e-editedbatchcell input", "ZZ", "Tab");
+        Saisir(page, "td.e-editedbatchcell input", "JOURNAL ESSAI");
+        Chip(page, "Enregistrer");
+        AttendreSql(page, journal, "JOURNAL ESSAI|O");
+
+        Chip(page, "Sélection");
+        Chip(page, "Modification");
+        Cellule(page, "JOURNAL ESSAI");
+        Saisir(page, "td.e-editedbatchcell input", "JOURNAL D'ESSAI");
+        Chip(page, "Enregistrer");
+        AttendreSql(page, journal, "JOURNAL D'ESSAI|O");
+
+        // A journal with entries is only deactivated.
+        Sql("INSERT INTO ecriture_client (ec_journal, ec_montant) VALUES ('ZZ', 10)");
+        Cellule(page, "JOURNAL D'ESSAI");
+        Chip(page, "Supprimer/Désactiver");
+        Bouton(page, "Oui");
+        AttendreSql(page, journal, "JOURNAL D'ESSAI|N");
+
+        Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'");
+        Chip(page, "Voir tout");
+        Cellule(page, "JOURNAL D'ESSAI");
+        Chip(page, "Supprimer/Désactiver");
+        Bouton(page, "Oui");
+        AttendreSql(page, "SELECT COUNT(*) FROM journal_comptable WHERE jc_code = 'ZZ'", 0);
+    }
+
+    [Fact]
+    public async Task UnExerciceEstChoisi()
+    {
+        Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2024) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin, ec_cloture) VALUES (2024, 1, '2024-01-01', '2024-12-31', 'O');"
+            + "IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2026) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (2026, 1, '2026-01-01', '2026-12-31');");
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogExerciceComptable>(contexte, null, out var reference);
+
+        // The dialog first selects the last year, once loaded.
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("td.e-selectionbackground"), c => c.TextContent.Trim() == "Exercice en cours"), Delai);
+        Cellule(page, "Exercice clos en 2024");
+        Bouton(page, "Valider");
+        var resultat = await reference.Result.WaitAsync(Delai);
+        Assert.Equal((short)2024, ((BraleZo.Siteweb.Classe.Compta.ExerciceComptable)resultat.Data).Ec_id);
+    }
+
+    /// <summary>Right click on the guide's row, then the menu item and "Oui" to the question.</summary>
+    private static void Menu(IRenderedFragment page, string guide, string item)
+    {
+        Func<IElement> ligne = () => Texte(page, "td.e-rowcell", guide)().ParentElement;
+        page.WaitForAssertion(() => ligne(), Delai);
+        page.InvokeAsync(() => ligne().ContextMenu()).Wait();
+        Clic(page, Texte(page, ".e-menu-item", item));
+        Bouton(page, "Oui");
+    }
+
+    [Fact]
+    public async Task UnGuideEstCreeModifieEtSupprime()
+    {
+        Sql("DELETE FROM elem_guide WHERE eg_guide IN (SELECT gs_id FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%'); DELETE FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%';"
+            + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogListeGuideSaisie>(contexte);
+        const string guide = "SELECT MAX(gs_libelle) + '|' + CAST(COUNT(eg_num_ligne) AS nvarchar(5)) FROM guide_saisie JOIN elem_guide ON eg_guide = gs_id WHERE gs_libelle LIKE 'GUIDE ESSAI%'";
+
+        Bouton(page, "Nouveau guide");
+        Saisir(page, "input#lib", "GUIDE ESSAI", null);
+        Clic(page, () => page.Find("#journal").ParentElement.QuerySelector(".e-ddl-icon"));
+        page.WaitForAssertion(() => Texte(page, "li.e-list-item", "OPERATIONS DIVERSES")(), Delai);
+        page.InvokeAsync(() => Texte(page, "li.e-list-item", "OPERATIONS DIVERSES")().MouseDown()).Wait();
+        Bouton(page, "OK");
+        Saisir(page, "td.e-editedbatchcell input.form-control", "V", "Tab");
+        Bouton(page, "Enregistrer");
+        Bouton(page, "Oui");
+        AttendreSql(page, guide, "GUIDE ESSAI|1");
+
+        Menu(page, "GUIDE ESSAI", "Modifier le guide sélectionné");
+        Saisir(page, "input#lib", "GUIDE ESSAI MODIFIE", null);
+        Bouton(page, "Enregistrer");
+        Bouton(page, "Oui");
+        AttendreSql(page, guide, "GUIDE ESSAI MODIFIE|1");
+
+        Menu(page, "GUIDE ESSAI MODIFIE", "Supprimer le guide sélectionné");
+        AttendreSql(page, "SELECT COUNT(*) FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%'", 0);
+    }
+}
