@@ -22,34 +22,7 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
 
     public ReferentielComptaTests(SiteFixture site) => m_site = site;
 
-    private void Sql(string sql)
-    {
-        using var connexion = m_site.Connexion();
-        new SqlCommand(sql, connexion).ExecuteNonQuery();
-    }
-
-    private object Valeur(string sql)
-    {
-        using var connexion = m_site.Connexion();
-        return new SqlCommand(sql, connexion).ExecuteScalar();
-    }
-
-    /// <summary>The site's services with "demo" signed in and the company settings loaded, as the layout does.</summary>
-    private async Task<TestContext> Contexte()
-    {
-        var contexte = m_site.CreerContexte();
-        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
-        contexte.Services.GetRequiredService<ParametresService>();
-        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
-        await contexte.Services.GetRequiredService<UtilisateurService>().SetUtilisateur(
-            await contexte.Services.GetRequiredService<AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
-        await contexte.Services.GetRequiredService<UtilisateurService>().InitAsync();
-        var donnees = contexte.Services.GetRequiredService<IDataService>();
-        var dialogues = contexte.Services.GetRequiredService<IDialogService>();
-        await Parametrage.RecupParametrage(donnees, dialogues);
-        await Societe.RecupSociete(donnees, dialogues, CancellationToken.None);
-        return contexte;
-    }
+    private Task<TestContext> Contexte() => m_site.CreerContexteConnecte();
 
     /// <summary>The dialog providers of the layout, then the dialog shown through IDialogService as the pages do.</summary>
     private static IRenderedFragment Dialogue<T>(TestContext contexte, DialogParameters parametres = null) where T : IComponent =>
@@ -92,14 +65,14 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
 
     private void AttendreSql(IRenderedFragment page, string sql, object attendu)
     {
-        for (var fin = DateTime.Now + Delai; !Equals(attendu, Valeur(sql)) && DateTime.Now < fin;) Thread.Sleep(100);
-        Assert.Equal(attendu, Valeur(sql));
+        for (var fin = DateTime.Now + Delai; !Equals(attendu, m_site.Valeur(sql)) && DateTime.Now < fin;) Thread.Sleep(100);
+        Assert.Equal(attendu, m_site.Valeur(sql));
     }
 
     [Fact]
     public async Task UnCompteEstAjouteModifieDesactiveEtSupprime()
     {
-        Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;"
+        m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;"
             + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 51200000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (51200000, 'BANQUE DEMO', 'O');");
         using var contexte = await Contexte();
         var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
@@ -119,14 +92,14 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
         AttendreSql(page, compte, "COMPTE D'ATTENTE|O");
 
         // An account with entries is only deactivated.
-        Sql("INSERT INTO ecriture_comptable (ec_poste, ec_journal, ec_montant, ec_deb_cred) VALUES (47100001, 'OD', 10, 'D')");
+        m_site.Sql("INSERT INTO ecriture_comptable (ec_poste, ec_journal, ec_montant, ec_deb_cred) VALUES (47100001, 'OD', 10, 'D')");
         Cellule(page, "COMPTE D'ATTENTE");
         Chip(page, "Supprimer/Désactiver");
         Bouton(page, "Oui");
         AttendreSql(page, compte, "COMPTE D'ATTENTE|N");
 
         // Without entries, it is deleted.
-        Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001");
+        m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001");
         Chip(page, "Voir tout");
         Cellule(page, "COMPTE D'ATTENTE");
         Chip(page, "Supprimer/Désactiver");
@@ -137,7 +110,7 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnJournalEstAjouteModifieDesactiveEtSupprime()
     {
-        Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';"
+        m_site.Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';"
             + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
         using var contexte = await Contexte();
         var page = Dialogue<DialogJournal2>(contexte);
@@ -157,13 +130,13 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
         AttendreSql(page, journal, "JOURNAL D'ESSAI|O");
 
         // A journal with entries is only deactivated.
-        Sql("INSERT INTO ecriture_client (ec_journal, ec_montant) VALUES ('ZZ', 10)");
+        m_site.Sql("INSERT INTO ecriture_client (ec_journal, ec_montant) VALUES ('ZZ', 10)");
         Cellule(page, "JOURNAL D'ESSAI");
         Chip(page, "Supprimer/Désactiver");
         Bouton(page, "Oui");
         AttendreSql(page, journal, "JOURNAL D'ESSAI|N");
 
-        Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'");
+        m_site.Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'");
         Chip(page, "Voir tout");
         Cellule(page, "JOURNAL D'ESSAI");
         Chip(page, "Supprimer/Désactiver");
@@ -174,7 +147,7 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnExerciceEstChoisi()
     {
-        Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2024) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin, ec_cloture) VALUES (2024, 1, '2024-01-01', '2024-12-31', 'O');"
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2024) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin, ec_cloture) VALUES (2024, 1, '2024-01-01', '2024-12-31', 'O');"
             + "IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2026) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (2026, 1, '2026-01-01', '2026-12-31');");
         using var contexte = await Contexte();
         var page = Dialogue<DialogExerciceComptable>(contexte, null, out var reference);
@@ -200,7 +173,7 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnGuideEstCreeModifieEtSupprime()
     {
-        Sql("DELETE FROM elem_guide WHERE eg_guide IN (SELECT gs_id FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%'); DELETE FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%';"
+        m_site.Sql("DELETE FROM elem_guide WHERE eg_guide IN (SELECT gs_id FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%'); DELETE FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%';"
             + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
         using var contexte = await Contexte();
         var page = Dialogue<DialogListeGuideSaisie>(contexte);

@@ -21,27 +21,7 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
 
     public SaisieComptableTests(SiteFixture site) => m_site = site;
 
-    private object Valeur(string sql)
-    {
-        using var connexion = m_site.Connexion();
-        return new SqlCommand(sql, connexion).ExecuteScalar();
-    }
-
-    /// <summary>The site's services with "demo" signed in and the company settings loaded, as the layout does.</summary>
-    private async Task<TestContext> Contexte()
-    {
-        var contexte = m_site.CreerContexte();
-        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
-        contexte.Services.GetRequiredService<ParametresService>();
-        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
-        await contexte.Services.GetRequiredService<UtilisateurService>().SetUtilisateur(
-            await contexte.Services.GetRequiredService<AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
-        var donnees = contexte.Services.GetRequiredService<IDataService>();
-        var dialogues = contexte.Services.GetRequiredService<IDialogService>();
-        await Parametrage.RecupParametrage(donnees, dialogues);
-        await Societe.RecupSociete(donnees, dialogues, CancellationToken.None);
-        return contexte;
-    }
+    private Task<TestContext> Contexte() => m_site.CreerContexteConnecte();
 
     /// <summary>The page with the dialog providers the layout gives it.</summary>
     private static IRenderedFragment Afficher<T>(TestContext contexte) where T : IComponent => contexte.Render(b =>
@@ -179,12 +159,12 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
         _ = page.InvokeAsync(() => page.FindComponents<MudChip<string>>().Single(c => c.Markup.Contains("VALIDER")).Instance.OnClick.InvokeAsync());
         page.WaitForAssertion(() => Assert.Contains("Les modifications ont été enregistrées avec succès.", page.Markup), Delai);
         Cliquer(page, "OK");
-        Assert.Equal(4, (int)Valeur($"SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_date_valid = '{DateTime.Today:yyyy-MM-dd}'"));
+        Assert.Equal(4, (int)m_site.Valeur($"SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_date_valid = '{DateTime.Today:yyyy-MM-dd}'"));
 
         // The journal dialog opens again: number the validated entries.
         Cliquer(page, "Numéroter les écritures validées");
         Cliquer(page, "Numéroter");
-        page.WaitForAssertion(() => Assert.Equal(0, (int)Valeur("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_num_ecr IS NULL")), Delai);
+        page.WaitForAssertion(() => Assert.Equal(0, (int)m_site.Valeur("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'VT' AND ec_num_ecr IS NULL")), Delai);
         using var connexion = m_site.Connexion();
         var numeros = new List<string>();
         using (var lecteur = new SqlCommand("SELECT ec_ref, ec_num_ecr FROM ecriture_comptable WHERE ec_journal = 'VT' ORDER BY ec_id", connexion).ExecuteReader())

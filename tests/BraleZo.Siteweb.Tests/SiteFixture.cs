@@ -89,16 +89,31 @@ public sealed class SiteFixture : IAsyncLifetime
         return contexte;
     }
 
-    /// <summary>A component host signed in as the seeded user, as the login page leaves the services.</summary>
+    /// <summary>
+    /// A component host signed in as the seeded user, as the login page leaves the services, with
+    /// the company settings the layout loads.
+    /// </summary>
     public async Task<TestContext> CreerContexteConnecte()
     {
         var contexte = CreerContexte();
         contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = ContexteHttp();
         contexte.Services.GetRequiredService<Services.ParametresService>();
         string cle = File.ReadAllText(Path.Combine(Racine, "stubs", "SqlServer", "demo_key.txt"));
-        await contexte.Services.GetRequiredService<Services.UtilisateurService>().SetUtilisateur(
-            await contexte.Services.GetRequiredService<Services.AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        var utilisateurs = contexte.Services.GetRequiredService<Services.UtilisateurService>();
+        await utilisateurs.SetUtilisateur(await contexte.Services.GetRequiredService<Services.AuthService>().SignInAsync("demo", "demo", cle, CancellationToken.None));
+        await utilisateurs.InitAsync();
+        var donnees = contexte.Services.GetRequiredService<Services.IDataService>();
+        var dialogues = contexte.Services.GetRequiredService<MudBlazor.IDialogService>();
+        await Classe.Divers.Parametrage.RecupParametrage(donnees, dialogues);
+        await Classe.Divers.Societe.RecupSociete(donnees, dialogues, CancellationToken.None);
         return contexte;
+    }
+
+    /// <summary>The first column of the first row a query returns.</summary>
+    public object Valeur(string sql)
+    {
+        using var connexion = Connexion();
+        return new SqlCommand(sql, connexion).ExecuteScalar();
     }
 
     /// <summary>The request the site's services read, with a session as UseSession gives it.</summary>
