@@ -171,4 +171,53 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
             while (lecteur.Read()) numeros.Add(lecteur.GetString(0) + "=" + lecteur.GetInt32(1));
         Assert.Equal(new[] { "V10=26000001", "V10=26000001", "V11=26000002", "V11=26000002" }, numeros);
     }
+    [Fact]
+    public async Task UnClientChoisiSurLeCompteCollectifEstEnregistreAvecSonEcritureClient()
+    {
+        Referentiel();
+        // The collective client account and a credit client, as the back office keeps them.
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 41100000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (41100000, 'CLIENTS', 'O');"
+            + "INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (9101, 'DURAND', 'Paul');"
+            + "INSERT INTO client_credit (cc_id, cc_pers, cc_poste, cc_actif) VALUES (7301, 9101, 41100000, 'O');");
+        // The chart of accounts is cached process-wide: read it again with the new account.
+        Classe.Compta.PlanComptable.liste_plan_comptable_static = null;
+        using var contexte = await Contexte();
+        var page = Afficher<PageSaisieComptable>(contexte);
+
+        Debuter(page);
+        const string edition = "td.e-editedbatchcell input";
+        Entree(page, edition, "4110");
+        ClicLigne(page, "41100000");
+        Cliquer(page, "Valider");
+        // The page asks for the client of the collective account.
+        ClicLigne(page, "DURAND Paul");
+        Cliquer(page, "Valider");
+        page.WaitForAssertion(() => Assert.Equal("6", page.Find("td.e-editedbatchcell").GetAttribute("aria-colindex")), Delai);
+        Entree(page, edition, "Facture Durand");
+        Entree(page, edition, null);
+        Entree(page, edition, "200");
+        page.WaitForAssertion(() => Assert.Equal((page.FindAll("tr.e-row").Count.ToString(), "3"),
+            (page.Find("td.e-editedbatchcell").ParentElement.GetAttribute("aria-rowindex"), page.Find("td.e-editedbatchcell").GetAttribute("aria-colindex"))), Delai);
+        Ligne(page, "5120", "51200000", null, null, null);
+        F1(page);
+        Cliquer(page, "Oui");
+        page.WaitForAssertion(() => Assert.Contains("Enregistrement effectué avec succès", page.Markup), Delai);
+        Cliquer(page, "OK");
+
+        using var connexion = m_site.Connexion();
+        List<string> Lire(string sql)
+        {
+            var lignes = new List<string>();
+            using var lecteur = new SqlCommand(sql, connexion).ExecuteReader();
+            while (lecteur.Read()) lignes.Add(string.Join("|", Enumerable.Range(0, lecteur.FieldCount).Select(i => Convert.ToString(lecteur[i], System.Globalization.CultureInfo.InvariantCulture))));
+            return lignes;
+        }
+        var generales = Lire("SELECT ec_poste, ec_journal, ec_libelle, ec_montant, ec_deb_cred, ec_ag, CONVERT(varchar(10), ec_date_ecr, 120) FROM ecriture_comptable WHERE ec_libelle = 'Facture Durand' ORDER BY ec_id");
+        string jour = DateTime.Today.ToString("yyyy-MM-dd"), ag = generales.FirstOrDefault()?.Split('|')[5];
+        Assert.Equal(new[] { $"41100000|OD|Facture Durand|200.00|D|{ag}|{jour}", $"51200000|OD|Facture Durand|200.00|C|{ag}|{jour}" }, generales);
+        Assert.True(int.Parse(ag) > 0);
+        // The client line only is copied to the client ledger, with the client picked.
+        Assert.Equal(new[] { $"7301|OD|Facture Durand|200.00|D|{ag}|{jour}" },
+            Lire("SELECT ec_client, ec_journal, ec_libelle, ec_montant, ec_deb_cred, ec_ag, CONVERT(varchar(10), ec_date_ecr, 120) FROM ecriture_client ORDER BY ec_id"));
+    }
 }
