@@ -56,9 +56,10 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
 
     private static void ClicLigne(IRenderedFragment page, string texte) => Agir(page, () => Cellule(page, texte), e => e.Click());
 
+    /// <summary>Types <paramref name="valeur"/> and presses Enter as a browser sends them: input events, then keydown (change only after it).</summary>
     private static void Entree(IRenderedFragment page, string selecteur, string valeur)
     {
-        if (valeur != null) Agir(page, () => page.Find(selecteur), e => { if (e.ClassList.Contains("e-numerictextbox")) e.Input(valeur); else e.Change(valeur); });
+        if (valeur != null) Agir(page, () => page.Find(selecteur), e => e.Input(valeur));
         Agir(page, () => page.Find(selecteur), e => e.KeyDown("Enter"));
     }
 
@@ -134,6 +135,27 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
         // One new entry number (ec_ag) shared by both lines.
         Assert.Equal(new[] { $"60610000|OD|Plein station|150.00|D|{ag}|{jour}", $"51200000|OD|Plein station|150.00|C|{ag}|{jour}" }, lignes);
         Assert.True(int.Parse(ag) > 0);
+    }
+
+    [Fact]
+    public async Task EntreeSurUnCompteVideLaisseLaCelluleALaPageQuiLaRouvreApresSonMessage()
+    {
+        Referentiel();
+        using var contexte = await Contexte();
+        var page = Afficher<PageSaisieComptable>(contexte);
+        Debuter(page);
+        int Selections() => contexte.JSInterop.Invocations.Count(i => i.Identifier == "select" && (string)i.Arguments[0] == "Ec_poste");
+        page.WaitForAssertion(() => Assert.Equal(1, Selections()), Delai);
+
+        // Enter on the empty account of an empty entry: the page's message...
+        Entree(page, "td.e-editedbatchcell input", null);
+        Attendre(page, () => Bouton(page, "OK"));
+        // ...and the grid, to which a browser hands the same keydown after the page, leaves the account cell to the page.
+        Agir(page, () => page.Find("div.e-gridcontent"), e => e.KeyDown("Enter"));
+        Assert.Equal("3", page.Find("td.e-editedbatchcell").GetAttribute("aria-colindex"));
+        // Once the message is read, the page opens the account again for the user to type it.
+        Cliquer(page, "OK");
+        page.WaitForAssertion(() => Assert.Equal(2, Selections()), Delai);
     }
 
     [Fact]

@@ -117,7 +117,8 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
     {
         int n = ouverts[colonne] = ouverts.GetValueOrDefault(colonne) + 1;
         page.WaitForAssertion(() => Assert.True(contexte.JSInterop.Invocations.Count(i => i.Identifier == "select" && (string)i.Arguments[0] == colonne) >= n), Delai);
-        if (valeur != null) Faire(page, () => page.Find("#grid input.form-control"), e => e.Change(valeur));
+        // As a browser sends them: input events, then keydown (change only after it).
+        if (valeur != null) Faire(page, () => page.Find("#grid input.form-control"), e => e.Input(valeur));
         Entree(page, "#grid input.form-control");
     }
 

@@ -34,14 +34,14 @@ public partial class SfGrid<TValue>
         if (BatchEditing && ci < m_columns.Count && IsCellEditable(m_columns[ci])) await EditCellCoreAsync(ri, ci);
     }
 
-    private async Task OnContentKeyDownAsync(KeyboardEventArgs e)
+    private async Task OnContentKeyDownAsync(KeyboardEventArgs e, bool templateKeys)
     {
         if (m_editRow >= 0)
         {
             int ri = m_editRow, ci = m_editCol;
             switch (e.Key)
             {
-                case "Enter": await SaveEditAsync(); break;
+                case "Enter": if (!templateKeys) await SaveEditAsync(); break;
                 case "Escape": m_editRow = m_editCol = -1; break;
                 case "Tab":
                     await SaveEditAsync();
@@ -391,6 +391,8 @@ public partial class SfGrid<TValue>
         int ci = string.IsNullOrEmpty(field)
             ? m_columns.FindIndex(c => c.Visible && IsCellEditable(c))
             : m_columns.FindIndex(c => c.Field == field);
+        // The open cell asked again is opened anew, so that its editor takes the focus back.
+        if (rowIndex == m_editRow && ci == m_editCol) await SaveEditAsync();
         await EditCellCoreAsync(rowIndex, ci);
     });
 

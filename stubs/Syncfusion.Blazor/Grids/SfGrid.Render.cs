@@ -2,6 +2,7 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.RenderTree;
 using Microsoft.AspNetCore.Components.Web;
 using Syncfusion.Blazor.Data;
 
@@ -13,6 +14,7 @@ public partial class SfGrid<TValue>
     private static readonly string[] s_keyPressNames = { "onkeypress", "OnKeyPress", "KeyPress" };
     private static readonly string[] s_keyUpNames = { "onkeyup", "OnKeyup", "OnKeyUp", "KeyUp", "KeyboardUp" };
     private int m_editToken;
+    private System.Runtime.CompilerServices.StrongBox<bool> m_templateKeys = new();
 
     /// <summary>The unmatched attributes to render on the root element: key handlers under their DOM
     /// names (string values of the non-DOM names are dropped), without class/style/id (merged separately).</summary>
@@ -36,6 +38,8 @@ public partial class SfGrid<TValue>
         var cols = VisibleColumns;
         bool detail = m_templates?.DetailTemplate != null;
         bool sticky = EnableStickyHeader || (Height != null && Height != "auto");
+        // Whether the open cell's template handles keydown, for the keys pressed in what this render shows.
+        var templateKeys = m_templateKeys = new();
         b.OpenElement(0, "div");
         b.AddMultipleAttributes(1, RootAttributes());
         b.AddAttribute(2, "id", (object)(ID ?? Attr("id")?.ToString()));
@@ -52,7 +56,7 @@ public partial class SfGrid<TValue>
         b.AddAttribute(11, "class", "e-gridcontent e-content");
         b.AddAttribute(12, "style", "flex:1 1 auto;overflow:auto;min-height:0;position:relative;outline:none");
         b.AddAttribute(13, "tabindex", "0");
-        b.AddAttribute(14, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnContentKeyDownAsync));
+        b.AddAttribute(14, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, e => OnContentKeyDownAsync(e, templateKeys.Value)));
         b.AddElementReferenceCapture(15, r => m_contentRef = r);
         b.OpenElement(16, "table");
         b.AddAttribute(17, "class", "e-table");
@@ -240,7 +244,14 @@ public partial class SfGrid<TValue>
             + (AllowTextWrap ? "" : ";overflow:hidden;text-overflow:ellipsis"));
         b.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnCellClickAsync(i, ci, e)));
         b.AddAttribute(5, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnCellDoubleClickAsync(i, ci)));
-        if (editing && col.EditTemplate != null) b.AddContent(6, col.EditTemplate(row));
+        if (editing && col.EditTemplate != null)
+        {
+            int debut = b.GetFrames().Count;
+            b.AddContent(6, col.EditTemplate(row));
+            // A template whose own elements handle keydown takes Enter itself: the grid leaves it to them.
+            var frames = b.GetFrames();
+            m_templateKeys.Value = frames.Array.Skip(debut).Take(frames.Count - debut).Any(f => f.FrameType == RenderTreeFrameType.Attribute && f.AttributeName == "onkeydown");
+        }
         else if (editing || rowEditing)
         {
             bool isBool = ValueAccessor.GetMemberType(row, col.Field) is var t && (Nullable.GetUnderlyingType(t) ?? t) == typeof(bool);
@@ -262,6 +273,8 @@ public partial class SfGrid<TValue>
                 b.AddAttribute(15, "value", text);
                 b.AddAttribute(16, "onfocus", "this.select()");
                 b.AddAttribute(17, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetEditorText(editing, col.Field, e.Value?.ToString())));
+                // The typed text stays the element's value: a render between two keystrokes does not send an older one back.
+                b.SetUpdatesAttributeName("value");
             }
             if (editing)
             {

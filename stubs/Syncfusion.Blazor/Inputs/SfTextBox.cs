@@ -14,7 +14,8 @@ public class InputEventArgs
 }
 
 /// <summary>A text box (<c>&lt;input&gt;</c>, or <c>&lt;textarea&gt;</c> when <see cref="Multiline"/>); the bound value
-/// follows each keystroke. <c>class</c>/<c>style</c> go on the wrapper, other unmatched attributes on the input.</summary>
+/// changes on the input's change, <see cref="Input"/> follows each keystroke. <c>class</c>/<c>style</c> go on the wrapper,
+/// other unmatched attributes on the input.</summary>
 public class SfTextBox : StandInComponentBase
 {
     private ElementReference m_input;
@@ -45,11 +46,10 @@ public class SfTextBox : StandInComponentBase
     /// <summary>Focuses the input.</summary>
     public async Task FocusAsync() { try { await m_input.FocusAsync(); } catch (Exception) { /* not rendered yet */ } }
 
-    private async Task OnInput(ChangeEventArgs e)
+    private async Task OnChange(ChangeEventArgs e)
     {
         Value = e.Value?.ToString();
         await ValueChanged.InvokeAsync(Value);
-        await Input.InvokeAsync(new InputEventArgs { Value = Value });
     }
 
     /// <inheritdoc/>
@@ -66,9 +66,11 @@ public class SfTextBox : StandInComponentBase
         b.AddAttribute(8, "value", Value);
         b.AddAttribute(9, "disabled", !Enabled);
         b.AddAttribute(10, "readonly", Readonly);
-        b.AddAttribute(11, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInput));
-        if (HtmlAttributes != null) b.AddMultipleAttributes(12, HtmlAttributes.Where(kv => kv.Key is not ("class" or "style")));
-        b.AddElementReferenceCapture(13, el => m_input = el);
+        b.AddAttribute(11, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnChange));
+        b.SetUpdatesAttributeName("value");
+        b.AddAttribute(12, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => Input.InvokeAsync(new InputEventArgs { Value = e.Value?.ToString() })));
+        if (HtmlAttributes != null) b.AddMultipleAttributes(13, HtmlAttributes.Where(kv => kv.Key is not ("class" or "style")));
+        b.AddElementReferenceCapture(14, el => m_input = el);
         b.CloseElement();
         b.CloseElement();
     }

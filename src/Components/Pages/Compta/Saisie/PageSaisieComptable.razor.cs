@@ -1848,7 +1848,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                 {
                                     await MessageService.AfficherMessage("Erreur", "Ecritures non équilibrées pour validation");
                                 }
-                                await m_grid_ecritures.EditCellAsync(rowIndex, "Ec_Poste");
+                                await m_grid_ecritures.EditCellAsync(rowIndex, "Ec_poste");
                             }
                         }
                     }

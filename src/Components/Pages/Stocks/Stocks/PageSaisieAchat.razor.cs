@@ -2658,7 +2658,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                             // TraiterColonneToucheEntree routes on these exact strings.
                             editBuilder.AddAttribute(336, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, (KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Reference")));
                             editBuilder.AddAttribute(337, "value", BindConverter.FormatValue(ecr.Reference));
-                            editBuilder.AddAttribute(338, "onchange", EventCallback.Factory.CreateBinder(this, (string valeur) => ecr.Reference = valeur, ecr.Reference));
+                            editBuilder.AddAttribute(338, "oninput", EventCallback.Factory.CreateBinder(this, (string valeur) => ecr.Reference = valeur, ecr.Reference));
                             editBuilder.SetUpdatesAttributeName("value");
                             editBuilder.CloseElement();
                         }
@@ -2709,7 +2709,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                             editBuilder.AddAttribute(375, "value", BindConverter.FormatValue(ecr.Qte));
                             // Binding to decimal? leaves Qte null when the text cannot be parsed.
                             // A null Qte is then handled as a missing quantity.
-                            editBuilder.AddAttribute(376, "onchange", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Qte = valeur, ecr.Qte));
+                            editBuilder.AddAttribute(376, "oninput", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Qte = valeur, ecr.Qte));
                             editBuilder.SetUpdatesAttributeName("value");
                             editBuilder.CloseElement();
                         }
