@@ -97,10 +97,11 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     }
 
     /// <summary>Types into the edited grid cell and presses Enter, as a user moves along a line.</summary>
+    /// <summary>Types <paramref name="valeur"/> in the open cell and presses Enter as a browser sends them: input events, then keydown (change only after it).</summary>
     private static void Cellule(IRenderedFragment page, string valeur)
     {
         const string edition = "td.e-editedbatchcell input";
-        if (valeur != null) Champ(page, edition, valeur);
+        if (valeur != null) Agir(page, () => page.Find(edition), e => e.Input(valeur));
         Agir(page, () => page.Find(edition), e => e.KeyDown("Enter"));
     }
 

@@ -446,7 +446,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                     edition.AddAttribute(2, "class", "form-control");
                     edition.AddAttribute(3, "value", BindConverter.FormatValue(ecriture.Ec_poste));
                     // The binder converts the typed text to int? before assigning it to Ec_poste.
-                    edition.AddAttribute(4, "onchange", EventCallback.Factory.CreateBinder(this, (int? valeur) => { ecriture.Ec_poste = valeur; }, ecriture.Ec_poste));
+                    edition.AddAttribute(4, "oninput", EventCallback.Factory.CreateBinder(this, (int? valeur) => { ecriture.Ec_poste = valeur; }, ecriture.Ec_poste));
                     edition.SetUpdatesAttributeName("value");
                     edition.CloseElement();
                 }

@@ -1958,7 +1958,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Libelle")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Libelle));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (string valeur) => ecr.Libelle = valeur, ecr.Libelle));
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(this, (string valeur) => ecr.Libelle = valeur, ecr.Libelle));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
@@ -1982,7 +1982,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Poste")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Poste));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (int? valeur) => ecr.Poste = valeur, ecr.Poste));
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(this, (int? valeur) => ecr.Poste = valeur, ecr.Poste));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
@@ -2039,7 +2039,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, item, "Coeff_assujetissement")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(item.Coeff_assujetissement));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (int? valeur) => item.Coeff_assujetissement = valeur, item.Coeff_assujetissement));
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(this, (int? valeur) => item.Coeff_assujetissement = valeur, item.Coeff_assujetissement));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                         b3.OpenComponent<Syncfusion.Blazor.Popups.SfTooltip>(6);
@@ -2090,7 +2090,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, item, "Secteur_tva")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(item.Secteur_tva));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (int? valeur) => item.Secteur_tva = valeur, item.Secteur_tva));
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(this, (int? valeur) => item.Secteur_tva = valeur, item.Secteur_tva));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                         b3.OpenComponent<Syncfusion.Blazor.Popups.SfTooltip>(6);
@@ -2166,7 +2166,8 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Montant_ht")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Montant_ht));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Montant_ht = valeur, ecr.Montant_ht));
+                        // The line, not the page, receives each keystroke: no render comes between two, so "2," keeps its comma.
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(ecr, (decimal? valeur) => ecr.Montant_ht = valeur, ecr.Montant_ht));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
@@ -2193,7 +2194,8 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Montant_tva")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Montant_tva));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Montant_tva = valeur, ecr.Montant_tva));
+                        // The line, not the page, receives each keystroke: no render comes between two, so "2," keeps its comma.
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(ecr, (decimal? valeur) => ecr.Montant_tva = valeur, ecr.Montant_tva));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
@@ -2220,7 +2222,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Duree")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Duree));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (int? valeur) => ecr.Duree = valeur, ecr.Duree));
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(this, (int? valeur) => ecr.Duree = valeur, ecr.Duree));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
@@ -2247,7 +2249,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Code_Immo")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Code_Immo));
-                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (string valeur) => ecr.Code_Immo = valeur, ecr.Code_Immo));
+                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(this, (string valeur) => ecr.Code_Immo = valeur, ecr.Code_Immo));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
