@@ -8,11 +8,12 @@ window.focusAndSelectElementById = function (id) {
     window.selectElement(id);
 };
 
-// Text of the grid cell being edited (the editor of that column).
+// Text of the grid cell being edited (the editor of that column), in the dialog on top if one is open.
 window.select = function (columnName) {
     setTimeout(function () {
-        const champ = document.querySelector(".e-grid td input[name='" + columnName + "'], .e-grid td input#" + CSS.escape(columnName))
-            || document.querySelector(".e-grid td input");
+        const portee = [...document.querySelectorAll(".mud-dialog")].pop() || document;
+        const champ = portee.querySelector(".e-grid td input[name='" + columnName + "'], .e-grid td input#" + CSS.escape(columnName))
+            || portee.querySelector(".e-grid td.e-editedbatchcell input");
         if (champ) { champ.focus(); if (champ.select) champ.select(); }
     }, 50);
 };
