@@ -430,14 +430,14 @@ namespace BraleZo.Siteweb.Classe.Compta
         }
         /// <summary>
         /// Same as the account version, read from the client entry table and keyed on the client
-        /// id.
+        /// id, which comes back as Ec_poste.
         /// </summary>
         public static async Task<List<EcritureComptable>?> RecupererEcrituresParClientExoDates(int? exo, int compte, DateTime debutExercice, DateTime datedebut, DateTime datefin, IDataService dataService, IDialogService dialogService)
         {
 
             try
             {
-                string st = "select * from ecriture_client " +
+                string st = "select *, ec_client as Ec_poste from ecriture_client " +
                    " where " +
                    " (ec_exo_cpt is null "
                    + ") " +
@@ -449,7 +449,7 @@ namespace BraleZo.Siteweb.Classe.Compta
 
                 if (exo != null)
                 {
-                    st = "select * from ecriture_client " +
+                    st = "select *, ec_client as Ec_poste from ecriture_client " +
                     " where " +
                     " ( ec_exo_cpt=@exo" + ") " +
                     " and (ec_lt is null or (ec_lt<>'A'))" +
