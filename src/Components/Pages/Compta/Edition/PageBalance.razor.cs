@@ -746,34 +746,31 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             decimal m_total_credit_gestion = 0;
                             decimal m_Solde_debit_n_1_gestion = 0;
                             bool is_total_gestion = false;
+
+                            // Description line, subtotal line of the account prefix (two digits or
+                            // one) and separator line.
+                            void AjouterResume(string prefixe, decimal debit_resume, decimal credit_resume, decimal solde_n_1_resume)
+                            {
+                                m_Ecritures_Comptables.Add(new BalanceComptable() { m_is_resume = true });
+                                m_Ecritures_Comptables.Add(new BalanceComptable()
+                                {
+                                    Poste = Convert.ToInt32(prefixe),
+                                    Debit = debit_resume,
+                                    Credit = credit_resume,
+                                    Solde_debit = (debit_resume - credit_resume),
+                                    Solde_debit_n_1 = solde_n_1_resume,
+                                    m_is_resume = true
+                                });
+                                m_Ecritures_Comptables.Add(new BalanceComptable() { m_is_resume = true });
+                            }
+
                             foreach (BalanceComptable balance in ecritures)
                             {
                                 // 1- ajout ligne de résumé par compte de 2 chiffres
 
                                 if (Debut != balance.Poste.ToString().Substring(0, 2))
                                 {
-                                    //ligne de description
-                                    BalanceComptable row1 = new BalanceComptable();
-                                    row1.m_is_resume = true;
-
-                                    //ligne de résumé du compte 2 chiffre
-                                    BalanceComptable total_resume = new BalanceComptable()
-                                    {
-                                        Poste = Convert.ToInt32(Debut),
-                                        Debit = debit,
-                                        Credit = credit,
-                                        Solde_debit = (debit - credit),
-                                        Solde_debit_n_1 = soldeDebit_n_1,
-                                        m_is_resume = true
-                                    };
-
-                                    //ligne de séparation
-                                    BalanceComptable row2 = new BalanceComptable();
-                                    row2.m_is_resume = true;
-
-                                    m_Ecritures_Comptables.Add(row1);
-                                    m_Ecritures_Comptables.Add(total_resume);
-                                    m_Ecritures_Comptables.Add(row2);
+                                    AjouterResume(Debut, debit, credit, soldeDebit_n_1);
 
                                     Debut = balance.Poste.ToString().Substring(0, 2);
 
@@ -787,28 +784,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                                 // change the two-digit subtotal comes first.
                                 if (DebCpte1 != balance.Poste.ToString().Substring(0, 1))
                                 {
-                                    //ligne de description
-                                    BalanceComptable row1 = new BalanceComptable();
-                                    row1.m_is_resume = true;
-
-                                    //ligne de résumé du compte 1 chiffre
-                                    BalanceComptable total_resume = new BalanceComptable()
-                                    {
-                                        Poste = Convert.ToInt32(DebCpte1),
-                                        Debit = debit1,
-                                        Credit = credit1,
-                                        Solde_debit = (debit1 - credit1),
-                                        Solde_debit_n_1 = soldeDebit_n_11,
-                                        m_is_resume = true
-                                    };
-
-                                    //ligne de séparation
-                                    BalanceComptable row2 = new BalanceComptable();
-                                    row2.m_is_resume = true;
-
-                                    m_Ecritures_Comptables.Add(row1);
-                                    m_Ecritures_Comptables.Add(total_resume);
-                                    m_Ecritures_Comptables.Add(row2);
+                                    AjouterResume(DebCpte1, debit1, credit1, soldeDebit_n_11);
 
                                     DebCpte1 = balance.Poste.ToString().Substring(0, 1);
 
@@ -936,6 +912,12 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                                 soldeDebit_n_11 += balance.Solde_debit_n_1;
                             } //fin foreach
 
+                            // The last group's subtotals, which no change of prefix writes in the loop.
+                            if (Debut != null)
+                            {
+                                AjouterResume(Debut, debit, credit, soldeDebit_n_1);
+                                AjouterResume(DebCpte1, debit1, credit1, soldeDebit_n_11);
+                            }
 
                             //affichage de la ligne de total gestion
                             if (!is_total_gestion)
