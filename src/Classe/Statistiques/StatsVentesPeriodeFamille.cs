@@ -111,6 +111,7 @@ namespace BraleZo.Siteweb.Classe.Statistiques
                             + " , (select sum(ht) from(  select sum(v_ht + v_tva) / (1 + (select case when tva_libelle like '%NP%' then 0 else  tva_taux end) / 100) as ht from caisse as c2 "
                             + "  join vente as V2 on c2.cais_id = V2.v_caisse "
                             + "  and  c2.cais_fin >= @deb AND c2.cais_fin < @fin  and V2.v_famille = V1.v_famille "
+                            + "  and (V2.v_imput is null or V2.v_imput<10000000) "
                             + "  join tva on v_ctva = tva_id  "
                             + "  group by tva_taux,tva_libelle "
                             + "  ) as HT) as VentesHT "
