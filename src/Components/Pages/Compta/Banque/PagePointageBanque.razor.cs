@@ -403,12 +403,19 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
         {
             try
             {
+                // As around the bank dialog, the page's keys are off while the dialog is open.
+                await DisableKeyboardEvents();
                 IDialogReference dialogRef = await DialogService.ShowAsync<DialogTotauxPointages>($"Totaux pointages {m_banque.Bs_nom} {m_banque.Bs_poste}", new DialogParameters<DialogModifEcritureJournal> { { "m_poste", m_banque.Bs_poste } }
                 , new DialogOptions { BackdropClick = false, CloseButton = true, MaxWidth = MaxWidth.ExtraSmall, FullWidth = true });
+                await dialogRef.Result;
             }
             catch (Exception ex)
             {
                 await ClassErreur.AfficheErreur(DialogService, "Erreur", ex.ToString());
+            }
+            finally
+            {
+                await InitKeyboardEvents();
             }
         }
 
@@ -416,7 +423,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
         {
             try
             {
-
+                // As around the bank dialog, the page's keys are off while the dialog is open.
+                await DisableKeyboardEvents();
                 IDialogReference dialogRef = await DialogService.ShowAsync<PageSaisieReglement>($"Saisie règlement {m_banque.Bs_nom} {m_banque.Bs_poste}", new DialogParameters<DialogModifEcritureJournal> { { "m_banque", m_banque } }
                 , new DialogOptions { BackdropClick = false, CloseButton = true, MaxWidth = MaxWidth.ExtraLarge, FullWidth = true });
 
@@ -439,6 +447,10 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
             catch (Exception ex)
             {
                 await ClassErreur.AfficheErreur(DialogService, "Erreur", ex.ToString());
+            }
+            finally
+            {
+                await InitKeyboardEvents();
             }
         }
 
