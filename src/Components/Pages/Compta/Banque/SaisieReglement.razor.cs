@@ -563,7 +563,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                     if(Fermer_page || MudDialog is not null)
                     {
                         await MessageService.AfficherMessage("Enregistrement OK", "Le règlement a été enregistré avec succès.");
-                        MudDialog.Close();
+                        MudDialog.Close(DialogResult.Ok(true));
                         return;
                     }
                     
