@@ -1,6 +1,7 @@
 // Part of the Syncfusion Blazor stand-in library (the real packages are not available here).
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.RenderTree;
 using Syncfusion.Blazor.Data;
 
 namespace Syncfusion.Blazor.Grids;
@@ -12,6 +13,8 @@ internal interface IGridHost : IDataManagerHost
     void Register(object part, bool add);
     /// <summary>Tells the grid that a part's settings changed, so it renders again.</summary>
     void PartChanged();
+    /// <summary>Gives the columns in their declared order (keys from <see cref="GridColumns.Key"/>).</summary>
+    void DeclareColumns(List<string> keys);
 }
 
 /// <summary>Shared code of the grid's child components: registration and change detection.</summary>
@@ -30,12 +33,33 @@ internal static class GridPart
 /// <summary>Holds the grid's <see cref="GridColumn"/> components.</summary>
 public class GridColumns : ComponentBase
 {
+    [CascadingParameter] internal IGridHost Host { get; set; }
     /// <summary>The columns.</summary>
     [Parameter] public RenderFragment ChildContent { get; set; }
     /// <summary>Attributes that match no parameter.</summary>
     [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> HtmlAttributes { get; set; }
+
+    /// <summary>What tells a declared column from the others: its field and header text.</summary>
+    internal static string Key(object field, object headerText) => $"{field}|{headerText}";
+
     /// <inheritdoc/>
-    protected override void BuildRenderTree(RenderTreeBuilder builder) => builder.AddContent(0, ChildContent);
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.AddContent(0, ChildContent);
+        // The columns in the order this render declares them, so that the grid puts a column that
+        // appears in a later render at its place rather than after the others.
+#pragma warning disable BL0006
+        var frames = builder.GetFrames();
+        var keys = new List<string>();
+        for (int i = 0; i < frames.Count; i++)
+        {
+            if (frames.Array[i].FrameType != RenderTreeFrameType.Component || frames.Array[i].ComponentType != typeof(GridColumn)) continue;
+            var attributes = frames.Array.Skip(i + 1).Take(frames.Array[i].ComponentSubtreeLength - 1).Where(f => f.FrameType == RenderTreeFrameType.Attribute).ToList();
+            keys.Add(Key(attributes.LastOrDefault(f => f.AttributeName == "Field").AttributeValue, attributes.LastOrDefault(f => f.AttributeName == "HeaderText").AttributeValue));
+        }
+#pragma warning restore BL0006
+        Host?.DeclareColumns(keys);
+    }
 }
 
 /// <summary>A grid column; also usable as a plain object (export column lists).</summary>

@@ -98,6 +98,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost
 #pragma warning restore BL0007
 
     private readonly List<GridColumn> m_columns = new();
+    private List<string> m_declaredColumns = new();
     private GridEvents<TValue> m_events;
     private GridEditSettings m_edit;
     private GridSelectionSettings m_sel;
@@ -205,7 +206,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost
     {
         switch (part)
         {
-            case GridColumn c when add: if (!m_columns.Contains(c)) m_columns.Add(c); break;
+            case GridColumn c when add: if (!m_columns.Contains(c)) m_columns.Insert(InsertIndex(c), c); break;
             case GridColumn c: m_columns.Remove(c); break;
             case GridEvents<TValue> e: m_events = add ? e : m_events == e ? null : m_events; break;
             case GridEditSettings e: m_edit = add ? e : m_edit == e ? null : m_edit; break;
@@ -217,6 +218,21 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost
         }
         if (part is GridColumn || part is GridPageSettings) { if (part is GridPageSettings) ComputeView(); m_needEvents = true; }
         Render();
+    }
+
+    void IGridHost.DeclareColumns(List<string> keys) => m_declaredColumns = keys;
+
+    /// <summary>A column's place among the declared ones (-1 when not declared in <see cref="GridColumns"/>).</summary>
+    private int DeclaredIndex(GridColumn c) => m_declaredColumns.IndexOf(GridColumns.Key(c.Field, c.HeaderText));
+
+    /// <summary>
+    /// Where a new column goes: before the first column declared after it, so that one appearing in a
+    /// later render takes its declared place (the others keep the order code gave them); else at the end.
+    /// </summary>
+    private int InsertIndex(GridColumn c)
+    {
+        int declared = DeclaredIndex(c), index = declared < 0 ? -1 : m_columns.FindIndex(x => DeclaredIndex(x) > declared);
+        return index < 0 ? m_columns.Count : index;
     }
 
     void IGridHost.PartChanged()
