@@ -161,6 +161,23 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task LaBalanceSousTotaliseAussiLaDerniereClasse()
+    {
+        DateTime debut = Exercice((41100955, "CLIENT PRESTATION"), (70600955, "PRESTATIONS"));
+        Piece(debut.AddDays(15), "VT", 9551, "V955", "PRESTATION", (41100955, 480m, "D"), (70600955, 480m, "C"));
+        using TestContext contexte = Contexte();
+        IRenderedFragment page = Ouvrir<PageBalance>(contexte);
+        await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
+
+        // The last account's group gets its two-digit and one-digit subtotals, as the others do.
+        List<string[]> lignes = Lignes(page);
+        string dernier = lignes.Last(l => l[0].Length == 8)[0];
+        decimal Credits(string debut) => lignes.Where(l => l[0].Length == 8 && l[0].StartsWith(debut)).Sum(l => Montant(l[3]));
+        Assert.Contains(lignes, l => l[0] == dernier[..2] && Montant(l[3]) == Credits(dernier[..2]));
+        Assert.Contains(lignes, l => l[0] == dernier[..1] && Montant(l[3]) == Credits(dernier[..1]));
+    }
+
+    [Fact]
     public async Task LaBalanceDUnJourSansEcritureNAfficheQueLesTotaux()
     {
         DateTime jour = Exercice().AddDays(1);

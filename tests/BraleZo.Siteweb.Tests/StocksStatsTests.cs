@@ -241,4 +241,26 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Contains("E-CAFE", page.Markup), Delai);
         Assert.Contains("E-JUS", page.Markup);
     }
+
+    [Fact]
+    public async Task StatsVentesPeriodeLaisseLesVentesEnCompteHorsDuHT()
+    {
+        // A register of June 2017: a cash sale and a sale charged to a company's account.
+        m_site.Sql(@"IF NOT EXISTS (SELECT 1 FROM caisse WHERE cais_id=9502) BEGIN
+              INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (9502, '2017-06-15T20:00:00', 'O');
+              INSERT INTO vente (v_caisse, v_date, v_art, v_libelle, v_famille, v_qte, v_pruht, v_ht, v_tva, v_remise, v_ctva, v_util, v_imput)
+                VALUES (9502, '2017-06-15T10:00:00', 9511, 'CAFE E', 951, 2, 5, 10, 2, 0, 95, 1, NULL);
+              INSERT INTO vente (v_caisse, v_date, v_art, v_libelle, v_famille, v_qte, v_pruht, v_ht, v_tva, v_remise, v_ctva, v_util, v_imput)
+                VALUES (9502, '2017-06-15T11:00:00', 9511, 'CAFE E', 951, 5, 12, 62.5, 12.5, 0, 95, 1, 41100002);
+            END");
+        using TestContext contexte = await Contexte("/stats_periode_1");
+        IRenderedFragment page = Afficher<PageStatsVentesPeriode>(contexte);
+
+        Faire(page, () => page.Find("#date_deb"), e => e.Change("01/06/2017"));
+        Faire(page, () => page.Find("#date_fin"), e => e.Change("30/06/2017"));
+        Entree(page, "#date_fin");
+
+        page.WaitForAssertion(() => Assert.Contains("CA HT : 10,00 €", page.Markup.Replace('\u00a0', ' ').Replace('\u202f', ' ')), Delai);
+        Assert.Contains("TVA : 2,00 €", page.Markup.Replace('\u00a0', ' ').Replace('\u202f', ' '));
+    }
 }

@@ -227,6 +227,28 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Equal(2, (int)Sql("SELECT COUNT(*) FROM ecriture_client WHERE ec_client=7601 AND ec_lettrage='AA'")), s_delai);
     }
 
+    [Fact]
+    public void LeCompteClientTotaliseSesEcritures()
+    {
+        DateTime debut = Exercice("VB2");
+        Sql("INSERT INTO personne (pers_id, pers_nom, pers_prenom) VALUES (7602, 'CLIENTB2', 'LUC'); INSERT INTO client_credit (cc_id, cc_pers, cc_poste, cc_actif) VALUES (7602, 7602, 41100000, 'O')");
+        foreach (var (montant, sens) in new[] { (1200m, "D"), (1200m, "C"), (360m, "D") })
+        {
+            Sql("INSERT INTO ecriture_client (ec_client, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_util, ec_date_util) VALUES (7602, @d, 'VB2', 'BON B2', 'C77', @m, @s, 1, @d)",
+                ("@d", debut.AddDays(3)), ("@m", montant), ("@s", sens));
+        }
+
+        using TestContext contexte = Contexte("visu_compte_sf?mode=C");
+        IRenderedFragment page = Ouvrir<PageVisualisationCompteSF2>(contexte);
+        Choisir(page, "Selection d'exercice comptable", "Exercice en cours");
+        Choisir(page, "Sélection d'un client", "7602");
+        Cliquer(page, "OK");
+        // The top line: the displayed entries' totals.
+        var fr = new System.Globalization.CultureInfo("fr-FR");
+        page.WaitForAssertion(() => Assert.Equal(new[] { $"Solde (Db) : {360m.ToString("C2", fr)}", $"Db : {1560m.ToString("C2", fr)}", $"Cr : {1200m.ToString("C2", fr)}" },
+            page.FindAll("label").SkipWhile(l => !l.TextContent.StartsWith("Solde (Db)")).Take(3).Select(l => l.TextContent)), s_delai);
+    }
+
     // ---------- 2. visualisation d'un journal ----------
 
     [Fact]
@@ -380,5 +402,25 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         DateTime debut = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-6);
         return (int)Sql("SELECT COUNT(1) FROM ecriture_comptable JOIN journal_comptable ON jc_code=ec_journal WHERE (jc_actif IS NULL OR jc_actif <> 'N') AND ec_date_ecr>=@d AND ec_date_ecr<@f AND (ec_lt IS NULL OR ec_lt NOT IN ('J','X'))",
             ("@d", debut), ("@f", new DateTime(DateTime.Today.AddDays(1).Year, DateTime.Today.AddDays(1).Month, 1).AddMonths(1)));
+    }
+
+    [Fact]
+    public void LeTotalDuTableauParJournalSuitLesMois()
+    {
+        using TestContext contexte = Contexte("ecritures_par_journaux");
+        IRenderedFragment page = Ouvrir<PageTableauEcrituresJournaux>(contexte);
+        void TotalApresLesMois(string mois) => page.WaitForAssertion(() =>
+        {
+            string[] entetes = page.FindAll("th").Select(th => th.TextContent.Trim('⏷', ' ')).ToArray();
+            Assert.Contains(mois, entetes);
+            Assert.Equal("Nb Mouvements", entetes[^1]);
+            Assert.All(entetes[1..^1], e => DateTime.ParseExact(e, "MM/yyyy", null));
+        }, s_delai);
+        TotalApresLesMois(DateTime.Today.AddMonths(-6).ToString("MM/yyyy"));
+        // Another period: more month columns than shown.
+        page.Agir(() => page.Find("#date_deb"), e => e.Change("01/01/2025"), s_delai);
+        page.Agir(() => page.Find("#date_fin"), e => e.Change("31/12/2025"), s_delai);
+        Cliquer(page, "OK");
+        TotalApresLesMois("06/2025");
     }
 }

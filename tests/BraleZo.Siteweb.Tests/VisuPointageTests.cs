@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using MudBlazor;
 
 namespace BraleZo.Siteweb.Tests;
@@ -40,13 +41,10 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
             "VALUES (@p, @d, @j, @l, 'B2', @m, @s, 1, @d, @x, 1, NULL, @d, 1, @d)",
             ("@p", poste), ("@d", date), ("@j", journal), ("@l", libelle), ("@m", montant), ("@s", sens), ("@x", exo));
 
-    /// <summary>The site's services; the open exercise (year = ec_id, as the page reads it) is already in the session.</summary>
+    /// <summary>The site's services, signed in; the open exercise (year = ec_id, as the page reads it) is already in the session.</summary>
     private TestContext Contexte()
     {
-        TestContext contexte = m_site.CreerContexte();
-        contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
-        contexte.Services.GetRequiredService<ParametresService>();
-        Societe.RecupSociete(contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>(), CancellationToken.None).Wait();
+        TestContext contexte = m_site.CreerContexteConnecte().GetAwaiter().GetResult();
         int annee = DateTime.Today.Year;
         var exercice = new ExerciceComptable { Ec_id = (short)annee, Ec_debut = new DateTime(annee, 1, 1), Ec_fin = new DateTime(annee, 12, 31) };
         contexte.Services.GetRequiredService<ProtectedSessionStorage>().SetAsync("ExerciceComptable", exercice).AsTask().Wait();
@@ -61,9 +59,30 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         b.CloseComponent();
         b.OpenComponent<MudDialogProvider>(1);
         b.CloseComponent();
-        b.OpenComponent<TPage>(2);
+        b.OpenComponent<Syncfusion.Blazor.Popups.SfDialogProvider>(2);
+        b.CloseComponent();
+        b.OpenComponent<TPage>(3);
         b.CloseComponent();
     });
+
+    /// <summary>The reconciliation page on a bank of the company (chosen in the dialog when there are several), its lines loaded.</summary>
+    private IRenderedFragment Pointage(TestContext contexte, int id, string nom, int poste)
+    {
+        Compte(poste, nom);
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM banque_societe WHERE bs_id=@i) INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_compte, bs_poste, bs_journal) VALUES (@i, @n, 'CENTRE', @i, @p, 'BQ')", ("@i", id), ("@n", nom), ("@p", poste));
+        IRenderedFragment page = Ouvrir<PagePointageBanque>(contexte);
+        page.WaitForAssertion(() => Assert.True(page.Markup.Contains("Sélection de la banque") || page.Markup.Contains($"{nom} {poste}")), s_delai);
+        if (!page.Markup.Contains($"{nom} {poste}"))
+        {
+            // Once the dialog has selected its first row, as it does when its list is loaded; a double click clicks first.
+            page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("tr.e-row .e-selectionbackground")), s_delai);
+            page.Cliquer(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == nom), s_delai);
+            page.Agir(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == nom), e => e.DoubleClick(), s_delai);
+        }
+        page.WaitForAssertion(() => Assert.Contains($"{nom} {poste}", page.Markup), s_delai);
+        Cliquer(page, "Charger");
+        return page;
+    }
 
     private static AngleSharp.Dom.IElement Bouton(IRenderedFragment rendu, string texte) =>
         rendu.FindAll("button, .mud-list-item, .mud-chip").First(b => b.TextContent.Trim() == texte);
@@ -146,24 +165,12 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
     [Fact]
     public void LesLignesPointeesSontTotaliseesEtEnregistreesALaDateDePointage()
     {
-        Compte(51200952, "BANQUE B2");
-        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM banque_societe WHERE bs_id=952) INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_compte, bs_poste, bs_journal) VALUES (952, 'BANQUE B2', 'CENTRE', '000952', 51200952, 'BQ')");
         DateTime jour = DateTime.Today;
         Ecriture(jour.AddDays(-5), "BQ", 51200952, "REMISE B2", 1000m, "D");
         Ecriture(jour.AddDays(-4), "BQ", 51200952, "CHEQUE B2", 300m, "C");
         Ecriture(jour.AddDays(-3), "BQ", 51200952, "PRELEVEMENT B2", 150m, "C");
         using TestContext contexte = Contexte();
-        IRenderedFragment page = Ouvrir<PagePointageBanque>(contexte);
-
-        // With several banks the choice dialog opens first.
-        page.WaitForAssertion(() => Assert.True(page.Markup.Contains("Sélection de la banque") || page.Markup.Contains("BANQUE B2 51200952")), s_delai);
-        if (!page.Markup.Contains("BANQUE B2 51200952"))
-        {
-            page.Agir(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == "BANQUE B2"), e => e.DoubleClick(), s_delai);
-        }
-        page.WaitForAssertion(() => Assert.Contains("BANQUE B2 51200952", page.Markup), s_delai);
-
-        Cliquer(page, "Charger");
+        IRenderedFragment page = Pointage(contexte, 952, "BANQUE B2", 51200952);
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tr.e-row").Count), s_delai);
         // A line ticked at the pointing date is unticked by a second click.
         foreach (string libelle in new[] { "REMISE B2", "PRELEVEMENT B2", "CHEQUE B2", "PRELEVEMENT B2" })
@@ -206,5 +213,55 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         // A statement balance that is not a number is refused with the page's message.
         page.Agir(() => page.Find("#input_solde_pntg"), e => e.Change("7OO"), s_delai);
         page.WaitForAssertion(() => Assert.Contains("Impossible de récupérer le 'solde pointage'", page.Markup), s_delai);
+    }
+
+    [Fact]
+    public void LesTouchesVontAuxDialoguesOuvertsSurLePointage()
+    {
+        using TestContext contexte = Contexte();
+        IRenderedFragment page = Pointage(contexte, 954, "BANQUE B4", 51200954);
+        // The site's script sends the keys (Enter ticks a line) to the handler registered last.
+        bool ClavierAuPointage()
+        {
+            var pile = new List<object>();
+            foreach (var appel in contexte.JSInterop.Invocations.ToList())
+            {
+                if (appel.Identifier == "registerKeyEvents") pile.Add(appel.Arguments[0]);
+                else if (appel.Identifier == "unregisterKeyEvents") pile.RemoveAt(pile.Count - 1);
+            }
+            return pile.LastOrDefault() is DotNetObjectReference<PagePointageBanque>;
+        }
+        page.WaitForAssertion(() => Assert.True(ClavierAuPointage()), s_delai);
+
+        Menu(page, "Outils", "onpointerenter");
+        Cliquer(page, "Totaux Pointage (F5)");
+        page.WaitForAssertion(() => { Assert.Contains("Totaux pointages", page.Markup); Assert.False(ClavierAuPointage()); }, s_delai);
+        page.Cliquer(() => page.Find(".mud-dialog .mud-button-close"), s_delai);
+        page.WaitForAssertion(() => Assert.True(ClavierAuPointage()), s_delai);
+
+        // The payment form, left open once its account picker is closed.
+        Menu(page, "Outils", "onpointerenter");
+        Cliquer(page, "Saisie chèque/règlement (F7)");
+        page.WaitForAssertion(() => Assert.Contains("Selection de plan comptable", page.Markup), s_delai);
+        page.Cliquer(() => page.FindAll(".mud-dialog .mud-button-close").Last(), s_delai);
+        page.WaitForAssertion(() => { Assert.DoesNotContain("Selection de plan comptable", page.Markup); Assert.False(ClavierAuPointage()); }, s_delai);
+    }
+
+    [Fact]
+    public void UnReglementSaisiDepuisLePointageSAfficheAussitot()
+    {
+        Compte(40100955, "FOURNISSEUR B5");
+        using TestContext contexte = Contexte();
+        IRenderedFragment page = Pointage(contexte, 955, "BANQUE B5", 51200955);
+        Menu(page, "Outils", "onpointerenter");
+        Cliquer(page, "Saisie chèque/règlement (F7)");
+        page.WaitForAssertion(() => Assert.Contains("Selection de plan comptable", page.Markup), s_delai);
+        page.Cliquer(() => page.FindAll("td.e-rowcell").Last(c => c.TextContent.Trim() == "40100955"), s_delai);
+        Cliquer(page, "Valider");
+        page.Agir(() => page.FindAll(".mud-input-control").First(c => c.QuerySelector("label")?.TextContent.Trim() == "Montant").QuerySelector("input"), e => e.Change("85"), s_delai);
+        Cliquer(page, "Enregistrer");
+        page.Cliquer(() => page.Find(".e-dialog button.e-dlg-ok"), s_delai);
+
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("tr.e-row"), r => r.TextContent.Contains("FOURNISSEUR B5")), s_delai);
     }
 }
