@@ -1426,6 +1426,9 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
         {
             try
             {
+                // Registered once while attached: the first render and the bank choice both attach
+                // the handlers, in either order, and one detach must give the keys up.
+                if (m_dotNetHelper != null) return;
                 m_dotNetHelper = DotNetObjectReference.Create(this);
                 await JSRuntime.InvokeVoidAsync("registerKeyEvents", m_dotNetHelper, "dialog");
             }
@@ -1443,6 +1446,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                 {
                     await JSRuntime.InvokeVoidAsync("unregisterKeyEvents");
                     m_dotNetHelper.Dispose();
+                    m_dotNetHelper = null;
                 }
             }
             catch (Exception ex)
