@@ -218,19 +218,28 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
     [Fact]
     public void LesTouchesVontAuxDialoguesOuvertsSurLePointage()
     {
+        // A single bank, taken without the choice dialog.
+        Compte(51200954, "BANQUE B4");
+        m_site.Sql("DELETE FROM banque_societe; INSERT INTO banque_societe (bs_id, bs_nom, bs_poste, bs_journal) VALUES (954, 'BANQUE B4', 51200954, 'BQ')");
         using TestContext contexte = Contexte();
-        IRenderedFragment page = Pointage(contexte, 954, "BANQUE B4", 51200954);
+        // As in the browser, the bank is read before the first render's script call returns.
+        JSRuntimeInvocationHandler hauteur = contexte.JSInterop.SetupVoid("adjustGridContainerHeight");
         // The site's script sends the keys (Enter ticks a line) to the handler registered last.
+        JSRuntimeInvocationHandler touches = contexte.JSInterop.SetupVoid(i => i.Identifier is "registerKeyEvents" or "unregisterKeyEvents");
+        touches.SetVoidResult();
         bool ClavierAuPointage()
         {
             var pile = new List<object>();
-            foreach (var appel in contexte.JSInterop.Invocations.ToList())
+            foreach (var appel in touches.Invocations.ToList())
             {
                 if (appel.Identifier == "registerKeyEvents") pile.Add(appel.Arguments[0]);
-                else if (appel.Identifier == "unregisterKeyEvents") pile.RemoveAt(pile.Count - 1);
+                else pile.RemoveAt(pile.Count - 1);
             }
             return pile.LastOrDefault() is DotNetObjectReference<PagePointageBanque>;
         }
+        IRenderedFragment page = Ouvrir<PagePointageBanque>(contexte);
+        page.WaitForAssertion(() => Assert.Contains("BANQUE B4 51200954", page.Markup), s_delai);
+        hauteur.SetVoidResult();
         page.WaitForAssertion(() => Assert.True(ClavierAuPointage()), s_delai);
 
         Menu(page, "Outils", "onpointerenter");
