@@ -43,7 +43,8 @@ public class OutilsTests : IClassFixture<SiteFixture>
 
     private static void Requete(IRenderedFragment page, string sql)
     {
-        page.Agir(() => page.Find("textarea"), e => e.Input(sql), s_delai);
+        // Typed, then left for the button: the text box takes its value on change.
+        page.Agir(() => page.Find("textarea"), e => { e.Input(sql); e.Change(sql); }, s_delai);
         page.Cliquer(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Exécuter"), s_delai);
     }
 

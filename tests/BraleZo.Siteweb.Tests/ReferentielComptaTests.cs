@@ -59,7 +59,8 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     private static void Saisir(IRenderedFragment page, string selecteur, string valeur, string touche = "Enter")
     {
         page.WaitForAssertion(() => page.Find(selecteur), Delai);
-        page.InvokeAsync(() => { var e = page.Find(selecteur); if (e.ClassList.Contains("form-control") || e.Id == "lib") e.Change(valeur); else e.Input(valeur); }).Wait();
+        // As a browser sends them: input events, then the key (the guide's name, an InputText, takes its value on change).
+        page.InvokeAsync(() => { var e = page.Find(selecteur); if (e.Id == "lib") e.Change(valeur); else e.Input(valeur); }).Wait();
         if (touche != null) page.InvokeAsync(() => page.Find(selecteur).KeyDown(touche)).Wait();
     }
 
@@ -177,7 +178,7 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
             + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
         using var contexte = await Contexte();
         var page = Dialogue<DialogListeGuideSaisie>(contexte);
-        const string guide = "SELECT MAX(gs_libelle) + '|' + CAST(COUNT(eg_num_ligne) AS nvarchar(5)) FROM guide_saisie JOIN elem_guide ON eg_guide = gs_id WHERE gs_libelle LIKE 'GUIDE ESSAI%'";
+        const string guide = "SELECT MAX(gs_libelle) + '|' + CAST(COUNT(eg_num_ligne) AS nvarchar(5)) + '|' + MAX(eg_cpt_code) FROM guide_saisie JOIN elem_guide ON eg_guide = gs_id WHERE gs_libelle LIKE 'GUIDE ESSAI%'";
 
         Bouton(page, "Nouveau guide");
         Saisir(page, "input#lib", "GUIDE ESSAI", null);
@@ -185,16 +186,16 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Texte(page, "li.e-list-item", "OPERATIONS DIVERSES")(), Delai);
         page.InvokeAsync(() => Texte(page, "li.e-list-item", "OPERATIONS DIVERSES")().MouseDown()).Wait();
         Bouton(page, "OK");
-        Saisir(page, "td.e-editedbatchcell input.form-control", "V", "Tab");
+        Saisir(page, "td.e-editedbatchcell input.form-control", "v", "Tab");
         Bouton(page, "Enregistrer");
         Bouton(page, "Oui");
-        AttendreSql(page, guide, "GUIDE ESSAI|1");
+        AttendreSql(page, guide, "GUIDE ESSAI|1|V");
 
         Menu(page, "GUIDE ESSAI", "Modifier le guide sélectionné");
         Saisir(page, "input#lib", "GUIDE ESSAI MODIFIE", null);
         Bouton(page, "Enregistrer");
         Bouton(page, "Oui");
-        AttendreSql(page, guide, "GUIDE ESSAI MODIFIE|1");
+        AttendreSql(page, guide, "GUIDE ESSAI MODIFIE|1|V");
 
         Menu(page, "GUIDE ESSAI MODIFIE", "Supprimer le guide sélectionné");
         AttendreSql(page, "SELECT COUNT(*) FROM guide_saisie WHERE gs_libelle LIKE 'GUIDE ESSAI%'", 0);

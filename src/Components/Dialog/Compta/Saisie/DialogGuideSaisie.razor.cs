@@ -585,7 +585,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
                         return false;
                     }
                     // Only the single letters listed in the codes tooltip are accepted. Lower case
-                    // is already turned into upper case by the input's oninput handler.
+                    // is already turned into upper case by the input's binding.
                     if (sel_temp != "V" && sel_temp != "X" && sel_temp != "F" && sel_temp != "P" && sel_temp != "G" && sel_temp != "C" && sel_temp != "I" && sel_temp != "T")
                     {
                         await Services.ClassErreur.AfficheErreur(DialogService, "Erreur", "La valeur renseignée est incorrecte. Vous devez obligatoirement renseigner le champ avec une des valeurs proposées.");
