@@ -11,6 +11,14 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using MudBlazor.Services;
 using Syncfusion.Blazor;
+using System.Globalization;
+
+// Amounts read as on the French Windows the site was written for ("N": two decimals), with a
+// no-break space between thousands, which the PDF fonts draw (they drop U+202F).
+var culture = (CultureInfo)CultureInfo.GetCultureInfo("fr-FR").Clone();
+culture.NumberFormat.NumberDecimalDigits = culture.NumberFormat.CurrencyDecimalDigits = 2;
+culture.NumberFormat.NumberGroupSeparator = culture.NumberFormat.CurrencyGroupSeparator = "\u00A0";
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
 
 var builder = WebApplication.CreateBuilder(args);
 

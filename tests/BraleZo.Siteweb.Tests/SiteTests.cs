@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
+using BraleZo.Siteweb.Classe.Caisses;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Components.Pages.Divers;
 using BraleZo.Siteweb.Services;
@@ -144,5 +145,18 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
             couleur = new SqlCommand("SELECT util_coul2 FROM utilisateur_siteweb WHERE util_site_id = 1", connexion).ExecuteScalar();
         }
         Assert.Equal(1715004, Convert.ToInt32(couleur));
+    }
+
+    [Fact]
+    public async Task LesMontantsOntDeuxDecimalesEtUnSeparateurQueLesPdfDessinent()
+    {
+        // The site started as Program starts it, then a cash register's control lines.
+        Client();
+        m_site.Sql("INSERT INTO reglement (regl_caisse, regl_mode, regl_montant) VALUES (7, 1, 1200)");
+        using var contexte = await m_site.CreerContexteConnecte();
+
+        var lignes = await new ControleCaisse { caisse = 7 }.RecupererControleCaisse(contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>(), CancellationToken.None);
+
+        Assert.Equal("1\u00A0200,00", lignes.First(l => l.Libelle.StartsWith("Ventes en esp")).Montant);
     }
 }
