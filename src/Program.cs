@@ -29,6 +29,8 @@ builder.Services.AddSiteweb();
 
 var app = builder.Build();
 
+// A full load of an unknown address shows the site's not-found page, as navigation inside the app does.
+app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
 app.UseStaticFiles();
 app.UseSession();
 app.UseAuthentication();
@@ -69,6 +71,8 @@ public static class SitewebServices
             .AddCookie(options =>
             {
                 options.LoginPath = "/Account/Login";
+                // A refused page leads to the login page, as Routes does for navigation inside the app.
+                options.AccessDeniedPath = "/Account/Login";
                 options.ReturnUrlParameter = "returnUrl";
             });
         services.AddAuthorization(options =>

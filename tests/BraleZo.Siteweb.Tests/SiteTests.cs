@@ -29,7 +29,7 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
 
     private HttpClient Client() => m_factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    private static async Task<HttpResponseMessage> Connecter(HttpClient client, string mdp, string cle)
+    private static async Task<HttpResponseMessage> Connecter(HttpClient client, string mdp, string cle, string login = "demo")
     {
         string page = await client.GetStringAsync("/Account/Login");
         string jeton = Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
@@ -37,7 +37,7 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         {
             { new StringContent(jeton), "__RequestVerificationToken" },
             { new StringContent("Login"), "_handler" },
-            { new StringContent("demo"), "m_input.m_identifiant" },
+            { new StringContent(login), "m_input.m_identifiant" },
             { new StringContent(mdp), "m_input.m_mdp" }
         };
         var fichier = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(cle));
@@ -147,6 +147,12 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         Assert.Equal(1715004, Convert.ToInt32(couleur));
     }
 
+    /// <summary>A user with the seeded user's password and key, of the given level, and an util_acces row refusing the cash registers.</summary>
+    private void Utilisateur(short id, string login, short niveau) =>
+        m_site.Sql("INSERT INTO utilisateur (util_id, util_login, util_pass, util_niveau) VALUES (@i, @l, 'rqjjyyptsr', @n);"
+            + "INSERT INTO utilisateur_siteweb (util_site_id, util_cle) VALUES (@i, (SELECT util_cle FROM utilisateur_siteweb WHERE util_site_id = 1));"
+            + "INSERT INTO util_acces (ua_util, ua_caisse, ua_caisse_stat) VALUES (@i, 0, 1)", ("@i", id), ("@l", login), ("@n", niveau));
+
     [Fact]
     public async Task LesMontantsOntDeuxDecimalesEtUnSeparateurQueLesPdfDessinent()
     {
@@ -158,5 +164,27 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         var lignes = await new ControleCaisse { caisse = 7 }.RecupererControleCaisse(contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>(), CancellationToken.None);
 
         Assert.Equal("1\u00A0200,00", lignes.First(l => l.Libelle.StartsWith("Ventes en esp")).Montant);
+    }
+
+    [Fact]
+    public async Task UneAdresseInconnueChargeeMontreLaPageIntrouvableDuSite()
+    {
+        HttpResponseMessage reponse = await Client().GetAsync("/ceci-nexiste-pas");
+
+        Assert.Equal(HttpStatusCode.NotFound, reponse.StatusCode);
+        Assert.Contains("_framework/blazor.web.js", await reponse.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task UnePageRefuseeMeneALaPageDeConnexion()
+    {
+        Utilisateur(2, "gerant", 2);
+        HttpClient client = Client();
+        await Connecter(client, "demo", File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt")), "gerant");
+
+        HttpResponseMessage reponse = await client.GetAsync("/requetes");
+
+        Assert.Equal(HttpStatusCode.Redirect, reponse.StatusCode);
+        Assert.StartsWith("/Account/Login?", reponse.Headers.Location.PathAndQuery);
     }
 }
