@@ -1,11 +1,15 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using BraleZo.Siteweb.Classe.Caisses;
+using BraleZo.Siteweb.Components.Account.Pages;
 using BraleZo.Siteweb.Components.Dialog.Divers;
+using BraleZo.Siteweb.Components.Layout;
 using BraleZo.Siteweb.Components.Pages.Divers;
 using BraleZo.Siteweb.Services;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.SqlClient;
@@ -186,5 +190,38 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
 
         Assert.Equal(HttpStatusCode.Redirect, reponse.StatusCode);
         Assert.StartsWith("/Account/Login?", reponse.Headers.Location.PathAndQuery);
+    }
+
+    [Fact]
+    public async Task LesDroitsLusALaConnexionSontCeuxQueLeSiteApplique()
+    {
+        Utilisateur(3, "vendeur", 2);
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        DefaultHttpContext requete = SiteFixture.ContexteHttp();
+        // The sign-in request, through the login page.
+        using var connexion = m_site.CreerContexte();
+        requete.RequestServices = connexion.Services;
+        connexion.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = requete;
+        var login = connexion.RenderComponent<Login>();
+        var saisie = (Login.InputModel)typeof(Login).GetProperty("m_input", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(login.Instance);
+        (saisie.m_identifiant, saisie.m_mdp) = ("vendeur", "demo");
+        saisie.m_fichiers = new FormFileCollection { new FormFile(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(cle)), 0, cle.Length, "m_input.m_fichiers", "cle.txt") };
+        await login.Find("form").SubmitAsync();
+        Assert.EndsWith("/accueil", connexion.Services.GetRequiredService<NavigationManager>().Uri);
+
+        // The next page: a new request with the sign-in cookie and the same session, and a new circuit whose layout reads the user back.
+        using var site = m_site.CreerContexte();
+        // Given by the site's host, where bunit puts placeholders.
+        site.Services.AddSingleton<Microsoft.Extensions.Configuration.IConfiguration>(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        site.Services.AddTransient<Microsoft.AspNetCore.Authorization.IAuthorizationService, Microsoft.AspNetCore.Authorization.DefaultAuthorizationService>();
+        var suivante = new DefaultHttpContext { RequestServices = site.Services };
+        suivante.Features.Set(requete.Features.Get<Microsoft.AspNetCore.Http.Features.ISessionFeature>());
+        suivante.Request.Headers.Cookie = requete.Response.Headers.SetCookie.ToString().Split(';')[0];
+        site.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = suivante;
+        site.Services.GetRequiredService<ParametresService>();
+        var layout = site.RenderComponent<MainLayout>(p => p.Add(l => l.Body, b => b.AddContent(0, "page")));
+
+        layout.WaitForAssertion(() => Assert.Contains("Statistiques ventes", layout.Markup), TimeSpan.FromSeconds(20));
+        Assert.DoesNotContain("Caisses", layout.Markup);
     }
 }

@@ -362,8 +362,8 @@ namespace BraleZo.Siteweb.Components.Account.Pages
                         // m_messageErreur, so the redirect below still happens.
                         CustomAuthenticationStateProvider.ForceUpdateAuthenticationState();
 
-                        // Store user info
-                        await UtilisateurService.SetUtilisateur(utilisateur);
+                        // Held for RecupDonneesUtil and envoieJourn, and stored once they have filled it
+                        UtilisateurService.utilisateur = utilisateur;
 
                         // Datas Util : duc ua
                         await RecupDonneesUtil();
@@ -371,6 +371,9 @@ namespace BraleZo.Siteweb.Components.Account.Pages
                         //Envoie du journal de conxion
 
                         await envoieJourn();
+
+                        // Store user info
+                        await UtilisateurService.SetUtilisateur(utilisateur);
 
                         // Apply theme
                         ThemeService.Couleur = (utilisateur.util_coul2.HasValue ? Constantes.RgbIntVersHex(utilisateur.util_coul2.Value) : Constantes.Couleur_defaut);
