@@ -45,6 +45,8 @@ public sealed class SiteFixture : IAsyncLifetime
         Classe.Stocks.Articles.Article.Liste_articles_static = null; Classe.Stocks.Articles.Ref_article.Liste_ref_articles_static = null; Classe.Stocks.Articles.Stock_article.Liste_stock_articles_static = null;
         Classe.Stocks.Articles.Famille.Liste_familles_static = null; Classe.Stocks.Articles.Elem_lot.List_elem_lot_static = null;
         Classe.Divers.Parametrage.m_parametrage = null; Classe.Divers.Societe.Societe_en_cours = null;
+        // Nor the culture that a started site (Program) sets for the whole process.
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = null;
         m_dossier = Directory.CreateTempSubdirectory("bralezo-tests").FullName;
         var ecoute = new TcpListener(IPAddress.Loopback, 0);
         ecoute.Start();
