@@ -11,6 +11,14 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using MudBlazor.Services;
 using Syncfusion.Blazor;
+using System.Globalization;
+
+// Amounts read as on the French Windows the site was written for ("N": two decimals), with a
+// no-break space between thousands, which the PDF fonts draw (they drop U+202F).
+var culture = (CultureInfo)CultureInfo.GetCultureInfo("fr-FR").Clone();
+culture.NumberFormat.NumberDecimalDigits = culture.NumberFormat.CurrencyDecimalDigits = 2;
+culture.NumberFormat.NumberGroupSeparator = culture.NumberFormat.CurrencyGroupSeparator = "\u00A0";
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -21,6 +29,8 @@ builder.Services.AddSiteweb();
 
 var app = builder.Build();
 
+// A full load of an unknown address shows the site's not-found page, as navigation inside the app does.
+app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
 app.UseStaticFiles();
 app.UseSession();
 app.UseAuthentication();
@@ -61,6 +71,8 @@ public static class SitewebServices
             .AddCookie(options =>
             {
                 options.LoginPath = "/Account/Login";
+                // A refused page leads to the login page, as Routes does for navigation inside the app.
+                options.AccessDeniedPath = "/Account/Login";
                 options.ReturnUrlParameter = "returnUrl";
             });
         services.AddAuthorization(options =>

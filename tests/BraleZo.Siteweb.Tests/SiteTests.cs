@@ -1,10 +1,15 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using BraleZo.Siteweb.Classe.Caisses;
+using BraleZo.Siteweb.Components.Account.Pages;
 using BraleZo.Siteweb.Components.Dialog.Divers;
+using BraleZo.Siteweb.Components.Layout;
 using BraleZo.Siteweb.Components.Pages.Divers;
 using BraleZo.Siteweb.Services;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.SqlClient;
@@ -28,7 +33,7 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
 
     private HttpClient Client() => m_factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    private static async Task<HttpResponseMessage> Connecter(HttpClient client, string mdp, string cle)
+    private static async Task<HttpResponseMessage> Connecter(HttpClient client, string mdp, string cle, string login = "demo")
     {
         string page = await client.GetStringAsync("/Account/Login");
         string jeton = Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
@@ -36,7 +41,7 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         {
             { new StringContent(jeton), "__RequestVerificationToken" },
             { new StringContent("Login"), "_handler" },
-            { new StringContent("demo"), "m_input.m_identifiant" },
+            { new StringContent(login), "m_input.m_identifiant" },
             { new StringContent(mdp), "m_input.m_mdp" }
         };
         var fichier = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(cle));
@@ -144,5 +149,79 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
             couleur = new SqlCommand("SELECT util_coul2 FROM utilisateur_siteweb WHERE util_site_id = 1", connexion).ExecuteScalar();
         }
         Assert.Equal(1715004, Convert.ToInt32(couleur));
+    }
+
+    /// <summary>A user with the seeded user's password and key, of the given level, and an util_acces row refusing the cash registers.</summary>
+    private void Utilisateur(short id, string login, short niveau) =>
+        m_site.Sql("INSERT INTO utilisateur (util_id, util_login, util_pass, util_niveau) VALUES (@i, @l, 'rqjjyyptsr', @n);"
+            + "INSERT INTO utilisateur_siteweb (util_site_id, util_cle) VALUES (@i, (SELECT util_cle FROM utilisateur_siteweb WHERE util_site_id = 1));"
+            + "INSERT INTO util_acces (ua_util, ua_caisse, ua_caisse_stat) VALUES (@i, 0, 1)", ("@i", id), ("@l", login), ("@n", niveau));
+
+    [Fact]
+    public async Task LesMontantsOntDeuxDecimalesEtUnSeparateurQueLesPdfDessinent()
+    {
+        // The site started as Program starts it, then a cash register's control lines.
+        Client();
+        m_site.Sql("INSERT INTO reglement (regl_caisse, regl_mode, regl_montant) VALUES (7, 1, 1200)");
+        using var contexte = await m_site.CreerContexteConnecte();
+
+        var lignes = await new ControleCaisse { caisse = 7 }.RecupererControleCaisse(contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>(), CancellationToken.None);
+
+        Assert.Equal("1\u00A0200,00", lignes.First(l => l.Libelle.StartsWith("Ventes en esp")).Montant);
+    }
+
+    [Fact]
+    public async Task UneAdresseInconnueChargeeMontreLaPageIntrouvableDuSite()
+    {
+        HttpResponseMessage reponse = await Client().GetAsync("/ceci-nexiste-pas");
+
+        Assert.Equal(HttpStatusCode.NotFound, reponse.StatusCode);
+        Assert.Contains("_framework/blazor.web.js", await reponse.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task UnePageRefuseeMeneALaPageDeConnexion()
+    {
+        Utilisateur(2, "gerant", 2);
+        HttpClient client = Client();
+        await Connecter(client, "demo", File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt")), "gerant");
+
+        HttpResponseMessage reponse = await client.GetAsync("/requetes");
+
+        Assert.Equal(HttpStatusCode.Redirect, reponse.StatusCode);
+        Assert.StartsWith("/Account/Login?", reponse.Headers.Location.PathAndQuery);
+    }
+
+    [Fact]
+    public async Task LesDroitsLusALaConnexionSontCeuxQueLeSiteApplique()
+    {
+        Utilisateur(3, "vendeur", 2);
+        string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
+        DefaultHttpContext requete = SiteFixture.ContexteHttp();
+        // The sign-in request, through the login page.
+        using var connexion = m_site.CreerContexte();
+        requete.RequestServices = connexion.Services;
+        connexion.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = requete;
+        var login = connexion.RenderComponent<Login>();
+        var saisie = (Login.InputModel)typeof(Login).GetProperty("m_input", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(login.Instance);
+        (saisie.m_identifiant, saisie.m_mdp) = ("vendeur", "demo");
+        saisie.m_fichiers = new FormFileCollection { new FormFile(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(cle)), 0, cle.Length, "m_input.m_fichiers", "cle.txt") };
+        await login.Find("form").SubmitAsync();
+        Assert.EndsWith("/accueil", connexion.Services.GetRequiredService<NavigationManager>().Uri);
+
+        // The next page: a new request with the sign-in cookie and the same session, and a new circuit whose layout reads the user back.
+        using var site = m_site.CreerContexte();
+        // Given by the site's host, where bunit puts placeholders.
+        site.Services.AddSingleton<Microsoft.Extensions.Configuration.IConfiguration>(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        site.Services.AddTransient<Microsoft.AspNetCore.Authorization.IAuthorizationService, Microsoft.AspNetCore.Authorization.DefaultAuthorizationService>();
+        var suivante = new DefaultHttpContext { RequestServices = site.Services };
+        suivante.Features.Set(requete.Features.Get<Microsoft.AspNetCore.Http.Features.ISessionFeature>());
+        suivante.Request.Headers.Cookie = requete.Response.Headers.SetCookie.ToString().Split(';')[0];
+        site.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = suivante;
+        site.Services.GetRequiredService<ParametresService>();
+        var layout = site.RenderComponent<MainLayout>(p => p.Add(l => l.Body, b => b.AddContent(0, "page")));
+
+        layout.WaitForAssertion(() => Assert.Contains("Statistiques ventes", layout.Markup), TimeSpan.FromSeconds(20));
+        Assert.DoesNotContain("Caisses", layout.Markup);
     }
 }
