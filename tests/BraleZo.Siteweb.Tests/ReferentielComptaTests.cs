@@ -72,8 +72,8 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnCompteEstAjouteModifieDesactiveEtSupprime()
     {
-        m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;"
-            + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 51200000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (51200000, 'BANQUE DEMO', 'O');");
+        // The company's chart of accounts (seed): the dialog adds to it.
+        m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;");
         using var contexte = await Contexte();
         var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
         const string compte = "SELECT pc_intitule + '|' + pc_actif FROM plan_comptable WHERE pc_poste = 47100001";
@@ -110,8 +110,8 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnJournalEstAjouteModifieDesactiveEtSupprime()
     {
-        m_site.Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';"
-            + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
+        // The company's journals (seed): the dialog adds to them.
+        m_site.Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';");
         using var contexte = await Contexte();
         var page = Dialogue<DialogJournal2>(contexte);
         const string journal = "SELECT jc_intitule + '|' + jc_actif FROM journal_comptable WHERE jc_code = 'ZZ'";

@@ -77,23 +77,21 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     public async Task UnReglementEstEnregistreSurLaBanqueChoisie()
     {
         Exercice();
-        m_site.Sql("INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_poste, bs_journal) VALUES (31, 'BANQUE REGL', 'CENTRE', 51230000, 'BQR'), (32, 'BANQUE AUTRE', 'NORD', 51240000, 'BQA');"
-            + "INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40130000, 'FOURNISSEUR REGL', 'O');");
+        m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40130000, 'FOURNISSEUR REGL', 'O');");
         using var contexte = await Contexte();
+        // The company's only bank (seed) is taken without asking.
         var page = Afficher<PageSaisieReglement>(contexte);
-        ClicLigne(page, "BANQUE REGL");
-        Cliquer(page, "Valider");
         ClicLigne(page, "40130000");
         Cliquer(page, "Valider");
-        page.WaitForAssertion(() => Assert.Contains("BANQUE REGL 51230000", page.Markup), Delai);
+        page.WaitForAssertion(() => Assert.Contains("BANQUE DEMO 51200000", page.Markup), Delai);
         Champ(page, "input#m_champ_montant", "125");
         Champ(page, "input#m_champ_fac", "0042");
         Champ(page, "input#m_champ_num_cheq", "1001");
         Cliquer(page, "Enregistrer");
         page.WaitForAssertion(() => Assert.Contains("Voulez vous saisir d'autres règlements", page.Markup), Delai);
         Cliquer(page, "Non");
-        Assert.Equal(new[] { "51230000|BQR|FOURNISSEUR REGL       Fa 0042|1001|125.00|C", "40130000|BQR|FOURNISSEUR REGL       Fa 0042|1001|125.00|D" },
-            Lignes("SELECT ec_poste, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_journal = 'BQR' ORDER BY ec_id"));
+        Assert.Equal(new[] { "51200000|BQ|FOURNISSEUR REGL       Fa 0042|1001|125.00|C", "40130000|BQ|FOURNISSEUR REGL       Fa 0042|1001|125.00|D" },
+            Lignes("SELECT ec_poste, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_ref = '1001' ORDER BY ec_id"));
     }
 
     /// <summary>Types into the edited grid cell and presses Enter, as a user moves along a line.</summary>
@@ -144,11 +142,8 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UneImmobilisationEstEnregistreeAvecSaFamillePuisSonReglement()
     {
-        Exercice();
-        m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40160000, 'FOURNISSEUR IMMO', 'O'), (21830000, 'MATERIEL INFORMATIQUE', 'O');"
-            + "INSERT INTO famille_immo (fam_immo_id, fam_immo_libelle_immo, fam_immo_type_amort, fam_immo_duree_an, fam_immo_imputation) VALUES (61, 'INFORMATIQUE', 'L', 3, 21830000);"
-            + "IF NOT EXISTS (SELECT * FROM tva WHERE tva_id = 1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5');"
-            + "INSERT INTO banque_societe (bs_id, bs_nom, bs_agence, bs_poste, bs_journal) VALUES (62, 'BANQUE IMMO', 'SUD', 51260000, 'BQI'), (63, 'BANQUE IMMO 2', 'EST', 51270000, 'BQJ');");
+        // The open year, the families, the VAT rates, the bank and the chart of accounts are the company's (seed).
+        m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40160000, 'FOURNISSEUR IMMO', 'O');");
         using var contexte = await Contexte();
         var page = Afficher<PageSaisieFGImmo>(contexte);
         Combo(page, "Sélectionner le fournisseur", "FOURNISSEUR IMMO", "FOURNISSEUR IMMO");
@@ -156,7 +151,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Champ(page, "#num_piece", "0777");
         Cliquer(page, "OK");
         Cellule(page, "Ordinateur portable");
-        ClicLigne(page, "INFORMATIQUE");
+        ClicLigne(page, "MATERIEL INFORMATIQUE");
         Cliquer(page, "Valider");
         Cellule(page, null);      // coefficient
         Cellule(page, "2");       // secteur
@@ -172,8 +167,6 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Cliquer(page, "OK");
         // F2: the invoice's payment, entered in the payment page opened as a dialog.
         Cliquer(page, "Enreg. + Saisie règlement");
-        ClicLigne(page, "BANQUE IMMO");
-        Cliquer(page, "Valider");
         page.WaitForAssertion(() => Assert.Contains("40160000 : FOURNISSEUR IMMO", page.Markup), Delai);
         Champ(page, "input#m_champ_montant", "1085");
         Cliquer(page, "Enregistrer");
@@ -185,7 +178,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
             Lignes($"SELECT ec_poste, ec_libelle, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_journal = 'FG' AND ec_ref = '{num}' ORDER BY ec_id"));
         Assert.Equal(new[] { $"Ordinateur|Ordinateur portable|1085.00|1000.00|3|21830000|1|{num}" },
             Lignes("SELECT immo_code, immo_libelle_immo, immo_valeur_achat_ttc, immo_valeur_a_amortir, immo_duree, immo_imputation, immo_taux_tva, immo_reference FROM immobilisation WHERE immo_imputation = 21830000"));
-        Assert.Equal(new[] { "51260000|1085.00|C", "40160000|1085.00|D" }, Lignes("SELECT ec_poste, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_journal = 'BQI' ORDER BY ec_id"));
+        Assert.Equal(new[] { "51200000|1085.00|C", "40160000|1085.00|D" }, Lignes("SELECT ec_poste, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_journal = 'BQ' AND ec_libelle LIKE 'FOURNISSEUR IMMO%' ORDER BY ec_id"));
     }
 
     /// <summary>The import page with its columns mapped (A journal, B date, C libellé, D référence, E compte, F débit, G crédit) and <paramref name="lignes"/> imported as a file of that format.</summary>
