@@ -145,6 +145,26 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task LaSuppressionPorteSurLaLigneChoisieDansLaRecherche()
+    {
+        using (var contexte = await Contexte())
+        {
+            // The search leaves one row, first of the view but not of the list.
+            var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "6061" }, { "m_forcer_selection", false } });
+            page.WaitForAssertion(() => Assert.Single(page.FindAll("tr.e-row")), Delai);
+            Cellule(page, "60610000");
+            Chip(page, "Supprimer/Désactiver");
+            page.WaitForAssertion(() => Assert.Contains("SUPPRIMER le Plan Comptable '60610000 - EAU ET ENERGIE'", page.Markup), Delai);
+        }
+        using var contexte2 = await Contexte();
+        var page2 = Dialogue<DialogJournal2>(contexte2, new DialogParameters { { "m_searchString", "VENTES" } });
+        page2.WaitForAssertion(() => Assert.Single(page2.FindAll("tr.e-row")), Delai);
+        Cellule(page2, "VE");
+        Chip(page2, "Supprimer/Désactiver");
+        page2.WaitForAssertion(() => Assert.Contains("SUPPRIMER le journal Comptable 'VENTES'", page2.Markup), Delai);
+    }
+
+    [Fact]
     public async Task UnExerciceEstChoisi()
     {
         m_site.Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2024) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin, ec_cloture) VALUES (2024, 1, '2024-01-01', '2024-12-31', 'O');"

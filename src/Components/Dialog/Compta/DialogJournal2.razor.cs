@@ -1074,15 +1074,17 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
             try
             {
                 // Guards against an index that points past the list, for example after a delete or
-                // a new search. The action is then cancelled with a warning.
-                if (m_index_ligne_selection < 0 || m_index_ligne_selection >= m_liste_journauxComptables_affiches.Count)
+                // a new search. The action is then cancelled with a warning. The index is a row of
+                // the grid's view, which the search filters.
+                var lignes_affichees = await m_grid.GetCurrentViewRecordsAsync();
+                if (m_index_ligne_selection < 0 || m_index_ligne_selection >= lignes_affichees.Count)
                 {
                     Snackbar.Add("Suppression de la ligne sélectionnée annulée. Aucun objet de type 'JournalComptable' n'a été trouvé.", Severity.Warning);
                     Snackbar.Configuration.PositionClass = Defaults.Classes.Position.TopCenter;
                     return;
                 }
 
-                var selectedRecord = m_liste_journauxComptables_affiches[m_index_ligne_selection];
+                var selectedRecord = lignes_affichees[m_index_ligne_selection];
                 // A journal that is used by entries is only deactivated; one with no entries is
                 // deleted after confirmation.
                 if (await ContientEcritures(selectedRecord.Jc_code) == false)

@@ -691,14 +691,16 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
         {
             try
             {
-                if (m_index_ligne_selection < 0 || m_index_ligne_selection >= m_liste_plansComptables_affiches.Count)
+                // The selected index is a row of the grid's view, which the search filters.
+                List<PlanComptable> lignes_affichees = await m_grid.GetCurrentViewRecordsAsync();
+                if (m_index_ligne_selection < 0 || m_index_ligne_selection >= lignes_affichees.Count)
                 {
                     Snackbar.Add($"Suppression de la ligne sélectionnée annulée. Aucun objet de type 'PlanComptable' n'a été trouvé.", Severity.Warning);
                     Snackbar.Configuration.PositionClass = Defaults.Classes.Position.TopCenter;
                     return;
                 }
 
-                PlanComptable plan_a_supprimer = m_liste_plansComptables_affiches[m_index_ligne_selection];
+                PlanComptable plan_a_supprimer = lignes_affichees[m_index_ligne_selection];
 
                 bool m_isAlreadyUse;
                 m_isAlreadyUse = await ContientEcritures(plan_a_supprimer.Pc_poste);
