@@ -165,6 +165,21 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task PlusieursComptesSontCreesEnUnEnregistrement()
+    {
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
+        foreach (var (poste, intitule) in new[] { ("47100011", "ATTENTE UN"), ("47100012", "ATTENTE DEUX") })
+        {
+            Chip(page, "Ajouter");
+            Saisir(page, "td.e-editedbatchcell input.form-control", poste, "Tab");
+            Saisir(page, "td.e-editedbatchcell input", intitule);
+        }
+        Chip(page, "Enregistrer");
+        AttendreSql(page, "SELECT COUNT(*) FROM plan_comptable WHERE pc_poste IN (47100011, 47100012)", 2);
+    }
+
+    [Fact]
     public async Task UnExerciceEstChoisi()
     {
         m_site.Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2024) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin, ec_cloture) VALUES (2024, 1, '2024-01-01', '2024-12-31', 'O');"

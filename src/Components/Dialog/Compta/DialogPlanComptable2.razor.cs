@@ -344,10 +344,6 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 await DataService.ExecuteAsync(sql_commande_update, m_cancellationToken.Token, new { intitule = plan.Pc_intitule, actif = plan.Pc_actif, poste = plan.Pc_poste }, DataService.m_currentTransaction);
                 DataService.CommitTransaction();
 
-                m_cancellationToken = new CancellationTokenSource();
-                m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
-                await PlanComptable.RecupererPlanComptableStatic(true, DataService, DialogService, m_cancellationToken.Token);
-
                 return true;
             }
             catch (Exception ex)
@@ -370,10 +366,6 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 await DataService.BeginTransactionAsync();
                 await DataService.ExecuteAsync(sql_command_insert, m_cancellationToken.Token, new { poste = plan.Pc_poste, intitule = plan.Pc_intitule, actif = plan.Pc_actif}, DataService.m_currentTransaction);
                 DataService.CommitTransaction();
-
-                m_cancellationToken = new CancellationTokenSource();
-                m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
-                await PlanComptable.RecupererPlanComptableStatic(true, DataService, DialogService, m_cancellationToken.Token);
 
                 return true;
             }
@@ -428,6 +420,12 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                         else
                             await UpdateBD(plan_dans_liste);
                     }
+
+                    // Read again once every row is saved: a reload inside the loop would drop the
+                    // new rows not saved yet from the list they are looked up in.
+                    m_cancellationToken = new CancellationTokenSource();
+                    m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
+                    await PlanComptable.RecupererPlanComptableStatic(true, DataService, DialogService, m_cancellationToken.Token);
 
                     Snackbar.Add($"Enregistrement effectué avec succés.", Severity.Success);
                     Snackbar.Configuration.PositionClass = Defaults.Classes.Position.TopCenter;
