@@ -172,6 +172,26 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
         Assert.Equal(new[] { "V10=26000001", "V10=26000001", "V11=26000002", "V11=26000002" }, numeros);
     }
     [Fact]
+    public async Task UnGuideSansReferenceRemplitLesLignesSansErreur()
+    {
+        // A guide as DialogGuideSaisie saves it when its reference columns are left empty.
+        m_site.Sql("INSERT INTO guide_saisie (gs_id, gs_libelle) VALUES (501, 'GUIDE EDF');"
+            + "INSERT INTO elem_guide (eg_guide, eg_num_ligne, eg_journal, eg_cpt_code, eg_cpt_val, eg_lib_code, eg_lib_val, eg_mt_cod, eg_deb_cred) VALUES "
+            + "(501, 1, 'OD', 'V', 60610000, 'V', 'FACTURE EDF', 'S', 'D'), (501, 2, 'OD', 'V', 51200000, 'V', 'FACTURE EDF', 'S', 'C');");
+        using var contexte = await Contexte();
+        var page = Afficher<PageSaisieComptable>(contexte);
+
+        Cliquer(page, "Saisie Guidée (G)");
+        ClicLigne(page, "GUIDE EDF");
+        Cliquer(page, "Valider");
+        Agir(page, () => page.Find("input#dt_fin"), e => e.KeyPress("Enter"));
+        // Account and label come from the guide: the reference is asked for.
+        page.WaitForAssertion(() => Assert.Equal("7", page.Find("td.e-editedbatchcell").GetAttribute("aria-colindex")), Delai);
+        Assert.Equal(2, page.FindAll("td.e-rowcell").Count(c => c.TextContent.Trim() == "FACTURE EDF"));
+        Assert.DoesNotContain("Exception", page.Markup);
+    }
+
+    [Fact]
     public async Task UnClientChoisiSurLeCompteCollectifEstEnregistreAvecSonEcritureClient()
     {
         Referentiel();

@@ -2092,7 +2092,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 
                 if (args.Column.Field == "Ec_ref")
                 {
-                    if (r.Ec_ref.Length > 10)
+                    if (r.Ec_ref?.Length > 10)
                     {
                         args.Cell.AddClass(new string[] { "pbm" });
                     }
@@ -2219,7 +2219,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                 if (m_type_saisie == "G")
                 {
                     var ecr = m_Guide_Saisie.Liste_elem.Where(x => x.Eg_num_ligne == args.Data.Num_ligne).First();
-                    if (args.ColumnName == "Ec_ref" && ecr.Eg_ref_code.ToUpper() == "V")
+                    if (args.ColumnName == "Ec_ref" && ecr.Eg_ref_code?.ToUpper() == "V")
                     {
                         args.Cancel = true;
                         await m_grid_ecritures.EditCellAsync(index, "Ec_montant_debit");
