@@ -192,6 +192,15 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task LeGuideDeSaisieProposeLesJournauxParLeurIntitule()
+    {
+        using var contexte = await Contexte();
+        var page = Afficher<PageGuideSaisie>(contexte);
+        Agir(page, () => page.Find(".e-ddl-icon"), e => e.Click());
+        page.WaitForAssertion(() => Assert.Contains("OPERATIONS DIVERSES", page.FindAll("li.e-list-item").Select(l => l.TextContent.Trim())), Delai);
+    }
+
+    [Fact]
     public async Task UnClientChoisiSurLeCompteCollectifEstEnregistreAvecSonEcritureClient()
     {
         Referentiel();
