@@ -1,5 +1,6 @@
 using AngleSharp.Dom;
 using BraleZo.Siteweb.Classe.Divers;
+using BraleZo.Siteweb.Components.Dialog.Compta.Banque;
 using BraleZo.Siteweb.Components.Pages.Compta.Banque;
 using BraleZo.Siteweb.Components.Pages.Compta.Saisie;
 using BraleZo.Siteweb.Services;
@@ -35,9 +36,9 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
     private void Exercice() => m_site.Sql($"IF NOT EXISTS (SELECT * FROM exercice_comptable WHERE ec_cloture IS NULL) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin) VALUES (20, 1, '{DateTime.Today.Year}-01-01', '{DateTime.Today.Year}-12-31');");
 
     /// <summary>The site's services with "demo" signed in and the company settings loaded, as the layout does.</summary>
-    private async Task<TestContext> Contexte()
+    private async Task<TestContext> Contexte(bool serveur = false)
     {
-        var contexte = m_site.CreerContexte();
+        var contexte = m_site.CreerContexte(serveur);
         contexte.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = SiteFixture.ContexteHttp();
         contexte.Services.GetRequiredService<ParametresService>();
         string cle = File.ReadAllText(Path.Combine(SiteFixture.Racine, "stubs", "SqlServer", "demo_key.txt"));
@@ -92,6 +93,17 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Cliquer(page, "Non");
         Assert.Equal(new[] { "51200000|BQ|FOURNISSEUR REGL       Fa 0042|1001|125.00|C", "40130000|BQ|FOURNISSEUR REGL       Fa 0042|1001|125.00|D" },
             Lignes("SELECT ec_poste, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_ref = '1001' ORDER BY ec_id"));
+    }
+
+    [Fact]
+    public async Task LaSeuleBanqueEstPriseUneFoisLeChoixAffiche()
+    {
+        using var contexte = await Contexte(serveur: true);
+        var page = contexte.Render(b => { b.OpenComponent<MudPopoverProvider>(0); b.CloseComponent(); b.OpenComponent<MudDialogProvider>(1); b.CloseComponent(); });
+        var choix = await page.InvokeAsync(() => contexte.Services.GetRequiredService<IDialogService>().ShowAsync<DialogChoixBanque>("Selection de la banque"));
+        Assert.Equal("BANQUE DEMO", ((Classe.BanqueSociete)(await choix.Result.WaitAsync(Delai)).Data).Bs_nom);
+        // Its render was complete (it took the keyboard) before it validated the only bank.
+        Assert.Contains(contexte.JSInterop.Invocations["registerKeyEvents"], i => i.Arguments[0] is Microsoft.JSInterop.DotNetObjectReference<DialogChoixBanque>);
     }
 
     /// <summary>Types into the edited grid cell and presses Enter, as a user moves along a line.</summary>

@@ -77,9 +77,9 @@ public sealed class SiteFixture : IAsyncLifetime
     }
 
     /// <summary>A component host with the site's services as Program registers them.</summary>
-    public TestContext CreerContexte()
+    public TestContext CreerContexte(bool serveur = false)
     {
-        var contexte = new TestContext();
+        var contexte = serveur ? new ContexteServeur() : new TestContext();
         contexte.JSInterop.Mode = JSRuntimeMode.Loose;
         contexte.Services.AddSiteweb();
         // Given to the site by the interactive server render mode.
@@ -177,6 +177,25 @@ public sealed class SiteFixture : IAsyncLifetime
 
     private static string TrouverRacine() => typeof(SiteFixture).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
         .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Racine").Value;
+}
+
+/// <summary>
+/// A component host rendering as the interactive server does: a render is complete (OnAfterRender)
+/// once the browser has acknowledged it, a moment later, while the components go on meanwhile.
+/// </summary>
+public sealed class ContexteServeur : TestContext
+{
+    protected override Bunit.Rendering.ITestRenderer CreateTestRenderer() => new Rendu(Services.GetRequiredService<Bunit.Rendering.IRenderedComponentActivator>(), Services, Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>());
+
+    private sealed class Rendu(Bunit.Rendering.IRenderedComponentActivator activateur, TestServiceProvider services, Microsoft.Extensions.Logging.ILoggerFactory journaux)
+        : Bunit.Rendering.WebTestRenderer(activateur, services, journaux)
+    {
+        protected override Task UpdateDisplayAsync(in Microsoft.AspNetCore.Components.RenderTree.RenderBatch lot)
+        {
+            base.UpdateDisplayAsync(in lot);
+            return Task.Delay(500);
+        }
+    }
 }
 
 /// <summary>

@@ -94,10 +94,6 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Banque
             {
                 await base.OnInitializedAsync();
                 NavigationManager.LocationChanged += OnLocationChanged;
-                // The load runs without being awaited, so initialization returns and the dialog
-                // renders while the banks load. The m_isLoading setter and RecupBanque call
-                // StateHasChanged themselves.
-                ChargerPage();
             }
             catch (Exception ex)
             {
@@ -115,6 +111,9 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Banque
                 {
                     return;
                 }
+                // The load runs without being awaited once the dialog has rendered: a single bank
+                // validates and closes the dialog, which must not happen before it is shown.
+                ChargerPage();
                 await InitKeyboardEvents();
             }
             catch (Exception ex)
