@@ -177,7 +177,7 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     [Fact]
     public async Task LeGrandLivreFiltreLesComptesEtSExporteEnExcel()
     {
-        DateTime debut = Exercice((21830000, "MATERIEL DE BUREAU"), (40100952, "FOURNISSEUR BUREAU"));
+        DateTime debut = Exercice((21830000, "MATERIEL DE BUREAU ET INFORMATIQUE"), (40100952, "FOURNISSEUR BUREAU"));
         Piece(debut.AddDays(5), "HA", 9521, "F952", "ORDINATEUR", (21830000, 900m, "D"), (40100952, 900m, "C"));
         Piece(debut.AddDays(9), "OD", 9522, "A952", "AVOIR ORDINATEUR", (21830000, 150m, "C"), (40100952, 150m, "D"));
         using TestContext contexte = Contexte();
@@ -194,14 +194,14 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
         Menu(page, "Editions", "Exporter vers Excel");
         IXLWorksheet feuille = Classeur(page, contexte);
         Assert.Equal("Poste;Intitulé;Date;JO.;Libellé;Référence;Débit;Crédit;Lettrage", string.Join(";", feuille.Row(1).Cells(1, 9).Select(c => c.GetString())));
-        Assert.Equal("21830000;MATERIEL DE BUREAU;900.00;", string.Join(";", new[] { 1, 2, 7, 8 }.Select(c => feuille.Cell(2, c).GetString())));
+        Assert.Equal("21830000;MATERIEL DE BUREAU ET INFORMATIQUE;900.00;", string.Join(";", new[] { 1, 2, 7, 8 }.Select(c => feuille.Cell(2, c).GetString())));
         Assert.Equal("21830000;;150.00", string.Join(";", new[] { 1, 7, 8 }.Select(c => feuille.Cell(3, c).GetString())));
     }
 
     [Fact]
     public void LeFecAuxiliariseLesFournisseursEtSeTelecharge()
     {
-        DateTime debut = Exercice((60640000, "FOURNITURES BUREAU"), (40100953, "FOURNISSEUR FEC"));
+        DateTime debut = Exercice((60640000, "FOURNITURES ADMINISTRATIVES"), (40100953, "FOURNISSEUR FEC"));
         Piece(debut.AddDays(12), "HA", 9531, "F953", "CARTOUCHES", (60640000, 60m, "D"), (40100953, 60m, "C"));
         using TestContext contexte = Contexte();
         IRenderedFragment page = Ouvrir<PageFec>(contexte);
@@ -218,7 +218,7 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
         string nom = "000000000FEC" + debut.AddYears(1).AddDays(-1).ToString("yyyyMMdd") + ".txt", d = debut.AddDays(12).ToString("yyyyMMdd");
         string[] fec = Encoding.UTF8.GetString(Telechargement(page, contexte, nom)).ReplaceLineEndings("\n").Split('\n');
         Assert.Equal("JournalCode|JournalLib|EcritureNum|EcritureDate|CompteNum|CompteLib|CompAuxNum|CompAuxLib|PieceRef|PieceDate|EcritureLib|Debit|Credit|EcritureLet|DateLet|ValidDate|MontantDevise|Idevise", fec[0]);
-        Assert.Contains($"HA|ACHATS|9531|{d}|60640000|FOURNITURES BUREAU|||F953|{d}|CARTOUCHES|60.00||||{d}||", fec);
+        Assert.Contains($"HA|ACHATS|9531|{d}|60640000|FOURNITURES ADMINISTRATIVES|||F953|{d}|CARTOUCHES|60.00||||{d}||", fec);
         Assert.Contains($"HA|ACHATS|9531|{d}|40100000|FOURNISSEURS|F0100953|FOURNISSEUR FEC|F953|{d}|CARTOUCHES||60.00|||{d}||", fec);
     }
 

@@ -159,6 +159,8 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.True(page.Markup.Contains("Sélection de la banque") || page.Markup.Contains("BANQUE B2 51200952")), s_delai);
         if (!page.Markup.Contains("BANQUE B2 51200952"))
         {
+            // As in a browser, the clicks of the double click select the row first.
+            page.Agir(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == "BANQUE B2"), e => e.Click(), s_delai);
             page.Agir(() => page.FindAll("tr.e-row td").First(td => td.TextContent.Trim() == "BANQUE B2"), e => e.DoubleClick(), s_delai);
         }
         page.WaitForAssertion(() => Assert.Contains("BANQUE B2 51200952", page.Markup), s_delai);
