@@ -73,8 +73,8 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnCompteEstAjouteModifieDesactiveEtSupprime()
     {
-        m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;"
-            + "IF NOT EXISTS (SELECT 1 FROM plan_comptable WHERE pc_poste = 51200000) INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (51200000, 'BANQUE DEMO', 'O');");
+        // The company's chart of accounts (seed): the dialog adds to it.
+        m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_poste = 47100001; DELETE FROM plan_comptable WHERE pc_poste = 47100001;");
         using var contexte = await Contexte();
         var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
         const string compte = "SELECT pc_intitule + '|' + pc_actif FROM plan_comptable WHERE pc_poste = 47100001";
@@ -111,8 +111,8 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     [Fact]
     public async Task UnJournalEstAjouteModifieDesactiveEtSupprime()
     {
-        m_site.Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';"
-            + "IF NOT EXISTS (SELECT 1 FROM journal_comptable WHERE jc_code = 'OD') INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('OD', 'OPERATIONS DIVERSES', 'O');");
+        // The company's journals (seed): the dialog adds to them.
+        m_site.Sql("DELETE FROM ecriture_client WHERE ec_journal = 'ZZ'; DELETE FROM journal_comptable WHERE jc_code = 'ZZ';");
         using var contexte = await Contexte();
         var page = Dialogue<DialogJournal2>(contexte);
         const string journal = "SELECT jc_intitule + '|' + jc_actif FROM journal_comptable WHERE jc_code = 'ZZ'";
@@ -143,6 +143,41 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
         Chip(page, "Supprimer/Désactiver");
         Bouton(page, "Oui");
         AttendreSql(page, "SELECT COUNT(*) FROM journal_comptable WHERE jc_code = 'ZZ'", 0);
+    }
+
+    [Fact]
+    public async Task LaSuppressionPorteSurLaLigneChoisieDansLaRecherche()
+    {
+        using (var contexte = await Contexte())
+        {
+            // The search leaves one row, first of the view but not of the list.
+            var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "6061" }, { "m_forcer_selection", false } });
+            page.WaitForAssertion(() => Assert.Single(page.FindAll("tr.e-row")), Delai);
+            Cellule(page, "60610000");
+            Chip(page, "Supprimer/Désactiver");
+            page.WaitForAssertion(() => Assert.Contains("SUPPRIMER le Plan Comptable '60610000 - EAU ET ENERGIE'", page.Markup), Delai);
+        }
+        using var contexte2 = await Contexte();
+        var page2 = Dialogue<DialogJournal2>(contexte2, new DialogParameters { { "m_searchString", "VENTES" } });
+        page2.WaitForAssertion(() => Assert.Single(page2.FindAll("tr.e-row")), Delai);
+        Cellule(page2, "VE");
+        Chip(page2, "Supprimer/Désactiver");
+        page2.WaitForAssertion(() => Assert.Contains("SUPPRIMER le journal Comptable 'VENTES'", page2.Markup), Delai);
+    }
+
+    [Fact]
+    public async Task PlusieursComptesSontCreesEnUnEnregistrement()
+    {
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
+        foreach (var (poste, intitule) in new[] { ("47100011", "ATTENTE UN"), ("47100012", "ATTENTE DEUX") })
+        {
+            Chip(page, "Ajouter");
+            Saisir(page, "td.e-editedbatchcell input.form-control", poste, "Tab");
+            Saisir(page, "td.e-editedbatchcell input", intitule);
+        }
+        Chip(page, "Enregistrer");
+        AttendreSql(page, "SELECT COUNT(*) FROM plan_comptable WHERE pc_poste IN (47100011, 47100012)", 2);
     }
 
     [Fact]
