@@ -246,11 +246,13 @@ public partial class SfGrid<TValue>
         b.AddAttribute(5, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnCellDoubleClickAsync(i, ci)));
         if (editing && col.EditTemplate != null)
         {
+#pragma warning disable BL0006
             int debut = b.GetFrames().Count;
             b.AddContent(6, col.EditTemplate(row));
             // A template whose own elements handle keydown takes Enter itself: the grid leaves it to them.
             var frames = b.GetFrames();
             m_templateKeys.Value = frames.Array.Skip(debut).Take(frames.Count - debut).Any(f => f.FrameType == RenderTreeFrameType.Attribute && f.AttributeName == "onkeydown");
+#pragma warning restore BL0006
         }
         else if (editing || rowEditing)
         {
