@@ -106,13 +106,12 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Assert.Contains(contexte.JSInterop.Invocations["registerKeyEvents"], i => i.Arguments[0] is Microsoft.JSInterop.DotNetObjectReference<DialogChoixBanque>);
     }
 
-    /// <summary>Types into the edited grid cell and presses Enter, as a user moves along a line.</summary>
-    /// <summary>Types <paramref name="valeur"/> in the open cell and presses Enter as a browser sends them: input events, then keydown (change only after it).</summary>
+    /// <summary>Types <paramref name="valeur"/> key by key in the open cell and presses Enter, as a user moves along a line.</summary>
     private static void Cellule(IRenderedFragment page, string valeur)
     {
         const string edition = "td.e-editedbatchcell input";
-        if (valeur != null) Agir(page, () => page.Find(edition), e => e.Input(valeur));
-        Agir(page, () => page.Find(edition), e => e.KeyDown("Enter"));
+        if (valeur != null) page.Taper(() => page.Find(edition), valeur, Delai);
+        else Agir(page, () => page.Find(edition), e => e.KeyDown("Enter"));
     }
 
     /// <summary>Picks <paramref name="texte"/> in the combo box whose placeholder is <paramref name="champ"/>.</summary>
@@ -128,6 +127,8 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Exercice();
         m_site.Sql("INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (40150000, 'FOURNISSEUR FG', 'O'), (60630000, 'PETIT EQUIPEMENT', 'O');"
             + "IF NOT EXISTS (SELECT * FROM tva WHERE tva_id = 1) INSERT INTO tva (tva_id, tva_taux, tva_libelle) VALUES (1, 8.5, 'TVA 8,5');");
+        // The site's culture (Program): amounts typed with a decimal comma.
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
         using var contexte = await Contexte();
         var page = Afficher<PageSaisieFGImmo>(contexte);
         Combo(page, "Sélectionner le fournisseur", "FOURNISSEUR FG", "FOURNISSEUR FG");
@@ -139,8 +140,8 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Cliquer(page, "Valider");
         Cellule(page, null);      // coefficient
         Cellule(page, "2");       // secteur: TVA récupérable
-        Cellule(page, "100");     // HT
-        Cellule(page, "10");      // TVA
+        Cellule(page, "120,50");  // HT
+        Cellule(page, "10,24");   // TVA
         Cellule(page, "");        // libellé vide sur la nouvelle ligne : enregistrement
         Cliquer(page, "Oui");
         page.WaitForAssertion(() => Assert.Contains("Enregistrement effectué avec succès", page.Markup), Delai);
@@ -148,7 +149,7 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Cliquer(page, "Enregistrer la facture");
         Cliquer(page, "Non");
         string num = Lignes("SELECT ec_ref FROM ecriture_comptable WHERE ec_journal = 'FG' AND ec_poste = 40150000")[0];
-        Assert.Equal(new[] { "40150000|Perceuse atelier 0042|110.00|C", "60630000|Perceuse atelier 0042|100.00|D", "44566000|TVA Perceuse atelier 0042|10.00|D" },
+        Assert.Equal(new[] { "40150000|Perceuse atelier 0042|130.74|C", "60630000|Perceuse atelier 0042|120.50|D", "44566000|TVA Perceuse atelier 0042|10.24|D" },
             Lignes($"SELECT ec_poste, ec_libelle, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_journal = 'FG' AND ec_ref = '{num}' ORDER BY ec_id"));
     }
 

@@ -239,6 +239,37 @@ public static class Rendus
     public static void Cliquer(this IRenderedFragment page, Func<AngleSharp.Dom.IElement> trouver, TimeSpan delai) =>
         page.Agir(trouver, e => e.Click(), delai);
 
+    /// <summary>
+    /// Types <paramref name="texte"/> key by key in the field (its text selected), then presses Enter, as the browser sends
+    /// them: keydown, input, keyup for each key, with the renders they cause in between. As in the browser, a render writes
+    /// its value over the typed text when it differs from the one Blazor last rendered or received from the field.
+    /// On Enter, the grid's script commits the text (change) before the keydown.
+    /// </summary>
+    public static void Taper(this IRenderedFragment page, Func<AngleSharp.Dom.IElement> trouver, string texte, TimeSpan delai)
+    {
+        string saisi = "", connu = null;
+        page.Agir(trouver, e => connu = e.GetAttribute("value"), delai);
+        void Evenement(Action<AngleSharp.Dom.IElement> action, string envoye)
+        {
+            int rendus = page.RenderCount;
+            page.Agir(trouver, e =>
+            {
+                try { action(e); } catch (MissingEventHandlerException) { return; }
+                if (envoye != null) connu = envoye;
+            }, delai);
+            if (page.RenderCount != rendus) page.Agir(trouver, e => { string rendu = e.GetAttribute("value"); if (rendu != connu) saisi = rendu; connu = rendu; }, delai);
+        }
+        foreach (char touche in texte)
+        {
+            saisi += touche;
+            Evenement(e => e.KeyDown(touche.ToString()), null);
+            Evenement(e => e.Input(saisi), saisi);
+            Evenement(e => e.KeyUp(touche.ToString()), null);
+        }
+        Evenement(e => e.Change(saisi), saisi);
+        page.Agir(trouver, e => e.KeyDown("Enter"), delai);
+    }
+
     /// <summary>The bytes of the last file given to the site's JS downloadFile under a name with that ending.</summary>
     public static byte[] Telechargement(TestContext contexte, string extension)
     {

@@ -37,6 +37,10 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
                 VALUES (9512, 'JUS E', 952, 1, 1, 3, 95, 'O', 'O', 'N', 0, 1, 0, 1, '2025-01-01');
               INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (9511, 1, 'E-CAFE');
               INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (9512, 1, 'E-JUS');
+              INSERT INTO article (art_id, art_libelle, art_famille, art_puaht, art_pruht, art_puvttc, art_tva, art_code_gestion, art_actif, art_type, art_valeur_stk, art_coeff_port, art_rayon, art_util, art_date_creation)
+                VALUES (9513, 'THE E', 951, 2.5, 2.5, 5, 95, 'O', 'O', 'N', 0, 1, 0, 1, '2025-01-01');
+              INSERT INTO ref_article (ra_art, ra_id, ra_ref) VALUES (9513, 1, 'E-THE');
+              INSERT INTO stock_article (sa_stock, sa_art, sa_qte) VALUES (1, 9513, 0);
               INSERT INTO stock_article (sa_stock, sa_art, sa_qte) VALUES (1, 9511, 2);
               INSERT INTO stock_article (sa_stock, sa_art, sa_qte) VALUES (1, 9512, 0);
             END");
@@ -117,17 +121,16 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
     {
         int n = ouverts[colonne] = ouverts.GetValueOrDefault(colonne) + 1;
         page.WaitForAssertion(() => Assert.True(contexte.JSInterop.Invocations.Count(i => i.Identifier == "select" && (string)i.Arguments[0] == colonne) >= n), Delai);
-        // As a browser sends them: input events, then keydown (change only after it).
-        if (valeur != null) Faire(page, () => page.Find("#grid input.form-control"), e => e.Input(valeur));
-        Entree(page, "#grid input.form-control");
+        if (valeur != null) page.Taper(() => page.Find("#grid input.form-control"), valeur, Delai);
+        else Entree(page, "#grid input.form-control");
     }
 
     private static void Entree(IRenderedFragment page, string selecteur) =>
         Faire(page, () => page.Find(selecteur), e => e.KeyDown(new KeyboardEventArgs { Key = "Enter", Code = "Enter" }));
 
-    /// <summary>Header of an invoice from the test supplier, one line (reference, quantity; HT and TTC as the page computes
-    /// them), then Enter on the next empty reference, which validates the document.</summary>
-    private static void Saisir(TestContext contexte, IRenderedFragment page, string piece, string ht, string tva, string reference, string qte)
+    /// <summary>Header of an invoice from the test supplier, one line (reference, quantity; HT as the page computes it unless
+    /// <paramref name="htLigne"/> is typed, TTC as the page computes it), then Enter on the next empty reference, which validates the document.</summary>
+    private static void Saisir(TestContext contexte, IRenderedFragment page, string piece, string ht, string tva, string reference, string qte, string htLigne = null)
     {
         Choisir(page, 0, "FOURNI EST");
         Choisir(page, 1, "FACTURE");
@@ -139,7 +142,9 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         var ouverts = new Dictionary<string, int>();
         Editer(contexte, page, ouverts, "Reference", reference);
         Editer(contexte, page, ouverts, "Qte", qte);
-        Editer(contexte, page, ouverts, "HT", null);
+        Editer(contexte, page, ouverts, "HT", htLigne);
+        // A typed HT gives another purchase price: the article's card keeps its own.
+        if (htLigne != null) Repondre(page, "Modification prix d'achat", false);
         Editer(contexte, page, ouverts, "TTC", null);
         Editer(contexte, page, ouverts, "Reference", null);
     }
@@ -175,6 +180,22 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         page2.WaitForAssertion(() => Assert.Contains("CAFE E", page2.Find("#grid tr.e-row").TextContent), Delai);
         Assert.True(page2.Find("#num_piece").HasAttribute("disabled"));
         Assert.Contains("Contre-passer", page2.Markup);
+    }
+
+    [Fact]
+    public async Task SaisieAchatCalculeLeTTCDuHTTapeAvecSesDecimales()
+    {
+        // The site's culture (Program): amounts typed with a decimal comma.
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
+        using TestContext contexte = await Contexte("/saisie_achat");
+        IRenderedFragment page = Afficher(contexte, PageSaisieAchat());
+
+        // 1,25 x 2.50 gives 3.13 HT; 7,10 typed over it gives 8.52 TTC at 20 %, so the header's 1,42 of VAT matches.
+        Saisir(contexte, page, "0044", "7,10", "1,42", "E-THE", "1,25", "7,10");
+        Repondre(page, "FOURNI EST", true);
+        Repondre(page, "Enregistrement effectué", true);
+
+        Assert.Equal("1.25|7.1|1.42", Lignes("SELECT ea_qte, ea_ht, ea_tva FROM elem_achat JOIN facture_achat ON fa_id=ea_fac WHERE fa_ref_fac='0044'"));
     }
 
     [Fact]

@@ -2166,8 +2166,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Montant_ht")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Montant_ht));
-                        // The line, not the page, receives each keystroke: no render comes between two, so "2," keeps its comma.
-                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(ecr, (decimal? valeur) => ecr.Montant_ht = valeur, ecr.Montant_ht));
+                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Montant_ht = valeur, ecr.Montant_ht));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }
@@ -2194,8 +2193,7 @@ public class PageSaisieFGImmo : ComponentBase
                         b3.AddAttribute(2, "class", "form-control");
                         b3.AddAttribute(3, "onkeydown", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, (Microsoft.AspNetCore.Components.Web.KeyboardEventArgs e) => KeyDownHandler(e, ecr, "Montant_tva")));
                         b3.AddAttribute(4, "value", BindConverter.FormatValue(ecr.Montant_tva));
-                        // The line, not the page, receives each keystroke: no render comes between two, so "2," keeps its comma.
-                        b3.AddAttribute(5, "oninput", EventCallback.Factory.CreateBinder(ecr, (decimal? valeur) => ecr.Montant_tva = valeur, ecr.Montant_tva));
+                        b3.AddAttribute(5, "onchange", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Montant_tva = valeur, ecr.Montant_tva));
                         b3.SetUpdatesAttributeName("value");
                         b3.CloseElement();
                     }

@@ -2709,8 +2709,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                             editBuilder.AddAttribute(375, "value", BindConverter.FormatValue(ecr.Qte));
                             // Binding to decimal? leaves Qte null when the text cannot be parsed.
                             // A null Qte is then handled as a missing quantity.
-                            // The line, not the page, receives each keystroke: no render comes between two, so "2," keeps its comma.
-                            editBuilder.AddAttribute(376, "oninput", EventCallback.Factory.CreateBinder(ecr, (decimal? valeur) => ecr.Qte = valeur, ecr.Qte));
+                            editBuilder.AddAttribute(376, "onchange", EventCallback.Factory.CreateBinder(this, (decimal? valeur) => ecr.Qte = valeur, ecr.Qte));
                             editBuilder.SetUpdatesAttributeName("value");
                             editBuilder.CloseElement();
                         }
