@@ -166,6 +166,48 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task LesJournauxAjoutesEnUneOuvertureRestentDistincts()
+    {
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogJournal2>(contexte);
+        foreach (var (code, intitule) in new[] { ("XA", "JOURNAL ESSAI A"), ("XB", "JOURNAL ESSAI B") })
+        {
+            Chip(page, "Ajouter");
+            Saisir(page, "td.e-editedbatchcell input", code, "Tab");
+            Saisir(page, "td.e-editedbatchcell input", intitule);
+        }
+        Chip(page, "Enregistrer");
+        AttendreSql(page, "SELECT COUNT(*) FROM journal_comptable WHERE jc_code IN ('XA', 'XB')", 2);
+
+        page.InvokeAsync(() => page.Find("input[placeholder='Rechercher un journal']").Input("essai")).Wait();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tr.e-row").Count), Delai);
+        Cellule(page, "XA");
+        Chip(page, "Supprimer/Désactiver");
+        page.WaitForAssertion(() => Assert.Contains("SUPPRIMER le journal Comptable 'JOURNAL ESSAI A'", page.Markup), Delai);
+    }
+
+    [Fact]
+    public async Task AnnulerApresUnAjoutFermeSansErreur()
+    {
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogJournal2>(contexte);
+        Chip(page, "Ajouter");
+        Saisir(page, "td.e-editedbatchcell input", "XC", "Tab");
+        Saisir(page, "td.e-editedbatchcell input", "JOURNAL FERME");
+        Chip(page, "Enregistrer");
+        AttendreSql(page, "SELECT COUNT(*) FROM journal_comptable WHERE jc_code = 'XC'", 1);
+
+        // The browser answers the key handler's removal later: Annuler and the dialog's disposal both wait for it.
+        var retrait = contexte.JSInterop.SetupVoid("unregisterKeyEvents");
+        Bouton(page, "Annuler");
+        page.WaitForAssertion(() => Assert.DoesNotContain("JOURNAL FERME", page.Markup), Delai);
+        // Removed once: the second close finds nothing left to release.
+        Assert.Single(retrait.Invocations);
+        page.InvokeAsync(retrait.SetVoidResult).Wait();
+        page.WaitForAssertion(() => Assert.DoesNotContain("NullReferenceException", page.Markup), Delai);
+    }
+
+    [Fact]
     public async Task PlusieursComptesSontCreesEnUnEnregistrement()
     {
         using var contexte = await Contexte();

@@ -881,6 +881,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                     Jc_actif = "O",
                     Jc_intitule = "",
                     Jc_code = "",
+                    Num_ligne = m_liste_journauxComptables.Select(x => x.Num_ligne).Max() + 1,
                     m_nouveau_journal = true
                 };
 
@@ -1374,9 +1375,11 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
             {
                 if (m_dotNetHelper != null)
                 {
-                    await JSRuntime.InvokeVoidAsync("unregisterKeyEvents");
-                    m_dotNetHelper.Dispose(); // Disposer la référence ici
+                    // Taken before the await: a second close (Cancel, then Dispose) finds it gone.
+                    var reference = m_dotNetHelper;
                     m_dotNetHelper = null;
+                    await JSRuntime.InvokeVoidAsync("unregisterKeyEvents");
+                    reference.Dispose(); // Disposer la référence ici
                 }
             }
             catch (Exception ex)
