@@ -64,7 +64,7 @@ public class OutilsTests : IClassFixture<SiteFixture>
             Assert.Contains("Requête exécutée avec succès.", page.Markup);
             var cellules = page.FindAll("tr.e-row td").Select(td => td.TextContent.Trim()).ToList();
             Assert.Equal(new[] { "47100091", "ATTENTE F" }, cellules);
-            Assert.Equal(new[] { "pc_poste", "pc_intitule" }, page.FindAll("th").Select(th => th.TextContent.Trim('⏷', ' ')).Where(t => t.StartsWith("pc_")).ToArray());
+            Assert.Equal(new[] { "pc_poste", "pc_intitule" }, page.FindAll("th").Select(th => th.TextContent.Trim('▾', ' ')).Where(t => t.StartsWith("pc_")).ToArray());
         }, s_delai);
     }
 

@@ -388,7 +388,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         using TestContext contexte = Contexte("ecritures_par_journaux");
         IRenderedFragment page = Ouvrir<PageTableauEcrituresJournaux>(contexte);
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l[0] == "TB1 : TB1"), s_delai);
-        string[] entetes = page.FindAll("th").Select(th => th.TextContent.Trim('⏷', ' ')).ToArray();
+        string[] entetes = page.FindAll("th").Select(th => th.TextContent.Trim('▾', ' ')).ToArray();
         Dictionary<string, string> ligne = entetes.Zip(Lignes(page).Single(l => l[0] == "TB1 : TB1")).ToDictionary(x => x.First, x => x.Second);
         Assert.Equal("1", ligne[DateTime.Today.ToString("MM/yyyy")]);
         Assert.Equal("0", ligne[DateTime.Today.AddMonths(-1).ToString("MM/yyyy")]);
@@ -411,7 +411,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         IRenderedFragment page = Ouvrir<PageTableauEcrituresJournaux>(contexte);
         void TotalApresLesMois(string mois) => page.WaitForAssertion(() =>
         {
-            string[] entetes = page.FindAll("th").Select(th => th.TextContent.Trim('⏷', ' ')).ToArray();
+            string[] entetes = page.FindAll("th").Select(th => th.TextContent.Trim('▾', ' ')).ToArray();
             Assert.Contains(mois, entetes);
             Assert.Equal("Nb Mouvements", entetes[^1]);
             Assert.All(entetes[1..^1], e => DateTime.ParseExact(e, "MM/yyyy", null));

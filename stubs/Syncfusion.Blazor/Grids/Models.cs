@@ -6,7 +6,7 @@ public class ContextMenuItemModel
 {
     /// <summary>Text shown.</summary>
     public string Text { get; set; }
-    /// <summary>CSS selector of the area where the item is offered (".e-content": the rows).</summary>
+    /// <summary>CSS selector of the area where the item is offered (".e-content": the rows and the space below them).</summary>
     public string Target { get; set; }
     /// <summary>Identifier given back in the click event.</summary>
     public string Id { get; set; }

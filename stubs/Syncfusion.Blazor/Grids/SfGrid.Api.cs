@@ -116,8 +116,8 @@ public partial class SfGrid<TValue>
     private async Task OnContextMenuItemAsync(ContextMenuItemModel item)
     {
         m_menuOpen = false;
-        if (m_menuRow < 0 || m_menuRow >= m_view.Count || m_events?.ContextMenuItemClicked.HasDelegate != true) return;
-        await m_events.ContextMenuItemClicked.InvokeAsync(new ContextMenuClickEventArgs<TValue> { Item = item, RowInfo = new ContextMenuRowInfo<TValue> { RowData = m_view[m_menuRow] } });
+        if (m_menuRow >= m_view.Count || m_events?.ContextMenuItemClicked.HasDelegate != true) return;
+        await m_events.ContextMenuItemClicked.InvokeAsync(new ContextMenuClickEventArgs<TValue> { Item = item, RowInfo = new ContextMenuRowInfo<TValue> { RowData = m_menuRow < 0 ? default : m_view[m_menuRow] } });
     }
 
     private async Task OnCommandAsync(int ri, GridCommandColumn cmd)

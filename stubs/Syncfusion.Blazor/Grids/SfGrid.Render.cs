@@ -57,6 +57,12 @@ public partial class SfGrid<TValue>
         b.AddAttribute(12, "style", "flex:1 1 auto;overflow:auto;min-height:0;position:relative;outline:none");
         b.AddAttribute(13, "tabindex", "0");
         b.AddAttribute(14, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, e => OnContentKeyDownAsync(e, templateKeys.Value)));
+        if (ContextMenuItems?.Count > 0)
+        {
+            // The menu's target is the content: a right-click below the rows opens it with no row.
+            b.AddAttribute(38, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e => OpenContextMenu(-1, e)));
+            b.AddEventPreventDefaultAttribute(39, "oncontextmenu", true);
+        }
         b.AddElementReferenceCapture(15, r => m_contentRef = r);
         b.OpenElement(16, "table");
         b.AddAttribute(17, "class", "e-table");
@@ -135,7 +141,7 @@ public partial class SfGrid<TValue>
             b.AddAttribute(13, "style", "cursor:pointer;float:right;padding:0 2px");
             b.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => m_showFilterBar = !m_showFilterBar));
             b.AddEventStopPropagationAttribute(15, "onclick", true);
-            b.AddContent(16, "⏷");
+            b.AddContent(16, "▾");
             b.CloseElement();
         }
         if (sorted)
@@ -196,6 +202,7 @@ public partial class SfGrid<TValue>
         {
             b.AddAttribute(4, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e => OpenContextMenu(i, e)));
             b.AddEventPreventDefaultAttribute(5, "oncontextmenu", true);
+            b.AddEventStopPropagationAttribute(20, "oncontextmenu", true);
         }
         if (detail)
         {

@@ -43,7 +43,7 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost
     [Parameter] public bool AllowTextWrap { get; set; }
     /// <summary>Columns, settings, events, toolbar and data manager.</summary>
     [Parameter] public RenderFragment ChildContent { get; set; }
-    /// <summary>Items of the right-click menu shown on the rows.</summary>
+    /// <summary>Items of the right-click menu shown on the content (the rows and the space below them).</summary>
     [Parameter] public List<ContextMenuItemModel> ContextMenuItems { get; set; }
     /// <summary>The rows.</summary>
     [Parameter] public IEnumerable<TValue> DataSource { get; set; }
@@ -188,7 +188,9 @@ public partial class SfGrid<TValue> : ComponentBase, IGridHost
         if (m_focusEditor)
         {
             m_focusEditor = false;
-            try { await m_editorRef.FocusAsync(); } catch (Exception) { /* editor gone or template without input */ }
+            // A column's edit template has no editor of the grid's own: the field in the edited cell takes the focus.
+            try { if (m_editCol >= 0 && m_columns[m_editCol].EditTemplate != null) await JS.InvokeVoidAsync("sfBlazorGrid.focusEditor", m_contentRef); else await m_editorRef.FocusAsync(); }
+            catch (Exception) { /* editor gone or template without input */ }
         }
         if (m_scrollToSelection && SelectedRowIndex >= 0)
         {
