@@ -110,7 +110,7 @@ namespace BraleZo.Siteweb.Classe.Caisses
                 await dataService.BeginTransactionAsync();
                 // Sub-till rows are upserted one by one. Till rows are deleted and reinserted, so
                 // any article left out of the list loses its reading.
-                if (sous_caisse >=0)
+                if (sous_caisse > 0)
                 {
                     // On update only the readings and the count change; icsc_volume_saisi is
                     // written only when the row is first inserted.
