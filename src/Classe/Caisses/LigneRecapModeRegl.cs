@@ -111,10 +111,11 @@ namespace BraleZo.Siteweb.Classe.Caisses
                             ,
                                 Ventes = 0
                             ,
-                                Autres = Convert.ToDecimal(tab_rap_cpt["Autres"])
+                                Autres = dtm.Select("mc_mode_p='" + tab_rap_cpt["mc_mode_p"].ToString().Trim() + "'").Sum(r => Convert.ToDecimal(r["Autres"]))
                             };
                             lauti.Mr_libelle = ModeReglement.Liste_mode_reglement_static.Where(x => x.Mr_id == lauti.Mr_id).First().Mr_libelle;
                             dtt.Add(lauti);
+                            tab_codes.Add(tab_rap_cpt["mc_mode_p"].ToString().Trim(), 1);
                         }
                     }
                     else if (tab_rap_cpt["mc_mode_p"].ToString().Trim()=="V" )
