@@ -714,7 +714,7 @@ namespace BraleZo.Siteweb.Classe.Compta
                                 // A new number is drawn only when date, journal, validation date
                                 // or group changes. For this to work, the input must be sorted on
                                 // those keys, as the query orders it.
-                                if (date != ec.Ec_date_ecr || jo != ec.Ec_journal || date_valid != ec.Ec_date_valid || num_ag != ec.Ec_ag)
+                                if (date != ec.Ec_date_ecr || jo != ec.Ec_journal || date_valid != ec.Ec_date_valid || num_ag != (ec.Ec_ag ?? 0))
                                 {
                                     msg = ec.Ec_poste + " " + ec.Ec_date_ecr.ToShortDateString() + " " + ec.Ec_libelle + " " + ec.Ec_journal + " exo=" + ec.Ec_exo_cpt + " ;date valid " + ec.Ec_date_valid;
                                     date = ec.Ec_date_ecr;
