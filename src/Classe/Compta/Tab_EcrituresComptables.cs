@@ -153,12 +153,12 @@ namespace BraleZo.Siteweb.Classe.Compta
                 }
                 else if (m_mode_affichage == MODE_AFFICHAGE.PERIODE)
                 {
-                    // In PERIODE mode, the amount is always added whatever the match code, so
-                    // calling this twice for the same entry counts it twice.
+                    // In PERIODE mode, as in GENERAL mode, an entry with a match code adds its
+                    // amount and one without a code takes it off.
                     if (ecriture.Ec_deb_cred == "D")
-                        m_let_debit += ecriture.Ec_montant;
+                        m_let_debit += string.IsNullOrEmpty(ecriture.Ec_lettrage) ? -ecriture.Ec_montant : ecriture.Ec_montant;
                     else if (ecriture.Ec_deb_cred == "C")
-                        m_let_credit += ecriture.Ec_montant;
+                        m_let_credit += string.IsNullOrEmpty(ecriture.Ec_lettrage) ? -ecriture.Ec_montant : ecriture.Ec_montant;
 
                 }
 
