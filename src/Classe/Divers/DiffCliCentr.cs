@@ -45,12 +45,12 @@ namespace BraleZo.Siteweb.Classe.Divers
                         "  ,  (select sum(case when b.ec_deb_cred = 'C' then b.ec_montant else 0 end) " +
                         "  from ecriture_client as b  where datepart(year, b.ec_date_ecr) = datepart(year, a.ec_date_ecr)" +
                         " and datepart(month, b.ec_date_ecr) = datepart(month, a.ec_date_ecr)  " +
-                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) " +
+                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) and b.ec_exo_cpt is null " +
                         " )  as clientsC " +
                         " ,  (select sum(case when b.ec_deb_cred = 'D' then b.ec_montant else 0 end) from ecriture_client " +
                         "  as b  where datepart(year, b.ec_date_ecr) = datepart(year, a.ec_date_ecr)" +
                         " and datepart(month, b.ec_date_ecr) = datepart(month, a.ec_date_ecr)  " +
-                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) " +
+                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) and b.ec_exo_cpt is null " +
                         " )  as ClientsD " +
                         " from ecriture_comptable as a " +
                         " where a.ec_poste in (select cc_poste from client_credit) " +
@@ -64,11 +64,11 @@ namespace BraleZo.Siteweb.Classe.Divers
                         " ,(select sum(case when b.ec_deb_cred = 'D' then b.ec_montant else 0 end) from ecriture_comptable " +
                         "  as b  where datepart(year, b.ec_date_ecr) = datepart(year, a.ec_date_ecr)" +
                         " and datepart(month, b.ec_date_ecr) = datepart(month, a.ec_date_ecr) " +
-                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) and b.ec_poste in (select cc_poste from client_credit) " +
+                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) and b.ec_poste in (select cc_poste from client_credit) and b.ec_exo_cpt is null " +
                         " )  as geneD , (select sum(case when b.ec_deb_cred = 'C' then b.ec_montant else 0 end) from ecriture_comptable " +
                         "  as b   where datepart(year, b.ec_date_ecr) = datepart(year, a.ec_date_ecr)" +
                         " and datepart(month, b.ec_date_ecr) = datepart(month, a.ec_date_ecr)  " +
-                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) and b.ec_poste in (select cc_poste from client_credit) " +
+                        " and((b.ec_lt <> 'J' and b.ec_lt <> 'X') or b.ec_lt is null) and b.ec_poste in (select cc_poste from client_credit) and b.ec_exo_cpt is null " +
                         " )  as geneC " +
                         " , sum( case  when ec_deb_cred = 'C' then a.ec_montant else 0 end) as clientsC " +
                         " , sum( case  when ec_deb_cred = 'D' then a.ec_montant else 0 end) as clientsD " +
@@ -160,6 +160,7 @@ namespace BraleZo.Siteweb.Classe.Divers
                 "  )  " +
                 "  and b.ec_deb_cred = 'C'  " +
                 "  and ec_journal<>'VE'  " +
+                "  and b.ec_exo_cpt is null " +
                 "  and b.ec_date_ecr = a.ec_date_ecr) as montant_cli , " +
                 " " +
                 " (select sum(mc_montant) from mvt_caisse where mc_code = 'E' " +
@@ -184,7 +185,7 @@ namespace BraleZo.Siteweb.Classe.Divers
                 "  (select ec_date_ecr from ecriture_comptable where  " +
                 "   ec_poste in (select  cc_poste from client_credit) and ec_deb_cred = 'C' and ec_exo_cpt is null  " +
                 "  and  ((ec_lt <> 'A' and ec_lt <> 'J'  " +
-                "  and ec_lt <> 'X') or ec_lt is null) " +
+                "  and ec_lt <> 'X') or ec_lt is null) and ec_journal<>'VE' " +
                 " ) " +
                 "and ec_date_ecr>= @deb " +
                 " and ec_date_ecr<@fin" +
@@ -320,7 +321,7 @@ namespace BraleZo.Siteweb.Classe.Divers
                         " and fv_date<@fin " +
                            " join client_credit on cc_id=fv_cli join personne on pers_id=cc_pers " +
                            " group by  fv_cli , fv_date ,fv_fac_num,pers_nom,pers_prenom  " +
-                           " order by ec_date_ecr ";
+                           " order by date ";
                  
 
 
@@ -414,8 +415,8 @@ namespace BraleZo.Siteweb.Classe.Divers
                     // comma becomes a point for the expression parser. The date is written with
                     // the current culture's short format, so the match depends on that culture. A
                     // repeated entry on one side matches a single entry on the other.
-                    str = "ec_deb_cred='" + r1["ec_deb_cred"].ToString() + "' and ec_ref='" + r1["ec_ref"].ToString().Replace("'", "''") +
-                        "' and ec_montant=" + r1["ec_montant"].ToString().Replace(",", ".") + " and ec_date_ecr='" +
+                    str = "ec_deb_cred='" + r1["ec_deb_cred"].ToString() + "' and " + (r1["ec_ref"] == DBNull.Value ? "ec_ref is null" : "ec_ref='" + r1["ec_ref"].ToString().Replace("'", "''") + "'") +
+                        " and ec_montant=" + r1["ec_montant"].ToString().Replace(",", ".") + " and ec_date_ecr='" +
                         Convert.ToDateTime(r1["ec_date_ecr"]).ToShortDateString() + "'";
                     if (dt2.Select(str).Length == 0)
                     {
@@ -437,8 +438,8 @@ namespace BraleZo.Siteweb.Classe.Divers
 
                 foreach (DataRow r2 in dt2.Rows)
                 {
-                    str = "ec_deb_cred='" + r2["ec_deb_cred"].ToString() + "' and ec_ref='" + r2["ec_ref"].ToString().Replace("'", "''") +
-                       "' and ec_montant=" + r2["ec_montant"].ToString().Replace(",", ".") + " and ec_date_ecr='" +
+                    str = "ec_deb_cred='" + r2["ec_deb_cred"].ToString() + "' and " + (r2["ec_ref"] == DBNull.Value ? "ec_ref is null" : "ec_ref='" + r2["ec_ref"].ToString().Replace("'", "''") + "'") +
+                       " and ec_montant=" + r2["ec_montant"].ToString().Replace(",", ".") + " and ec_date_ecr='" +
                        Convert.ToDateTime(r2["ec_date_ecr"]).ToShortDateString() + "'";
                     if (dt1.Select(str).Length == 0)
                     {
