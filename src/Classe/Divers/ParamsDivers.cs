@@ -96,7 +96,7 @@ namespace BraleZo.Siteweb.Classe.Divers
         public static bool vente_confirme_remise_carbu = false;  // (P)ZG
         /// <summary>
         /// This default applies only when the v_mt_remise_carbu row is absent. Any row present
-        /// replaces it with a whole number or 0.
+        /// replaces it with its decimal amount or 0.
         /// </summary>
         public static decimal vente_montant_remise_carbu = 8.33M; // (P)ZH
         public static bool vente_affiche_remise_carbu = true;  // (P)ZI
@@ -636,13 +636,13 @@ namespace BraleZo.Siteweb.Classe.Divers
                         if (dr["pd_valeur"].ToString().Trim().ToUpper() == "O") vente_confirme_remise_carbu = true;
                         else vente_confirme_remise_carbu = false;
                     }
-                    // Only whole numbers are accepted here. A stored "8.33" makes Convert.ToInt32
-                    // throw, which ends the load with the field still at its previous value. A
-                    // stored "8" gives 8M. An empty value gives 0, not the 8.33 default. The
-                    // ToUpper call does not change the length being tested.
+                    // A decimal amount is accepted here, written with a point or a comma. Text that
+                    // is not a number makes Convert.ToDecimal throw, which ends the load with the
+                    // field still at its previous value. A stored "8" gives 8M. An empty value gives
+                    // 0, not the 8.33 default. The ToUpper call does not change the length tested.
                     if (libelle == st_vente_montant_remise_carbu)
                     {
-                        if (dr["pd_valeur"].ToString().Trim().ToUpper().Length > 0) vente_montant_remise_carbu = Convert.ToInt32(dr["pd_valeur"].ToString());
+                        if (dr["pd_valeur"].ToString().Trim().ToUpper().Length > 0) vente_montant_remise_carbu = Convert.ToDecimal(dr["pd_valeur"].ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                         else vente_montant_remise_carbu = 0;
                     }
                     if (libelle == st_vente_affiche_remise_carbu)
