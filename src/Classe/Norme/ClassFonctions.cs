@@ -1319,11 +1319,13 @@ namespace BraleZo.Siteweb.Classe.Norme
           )
         {
 
+            bool transactionOuverte = false;
             try
             {
                 DateTime date = DateTime.Now;
 
                 await dataService.BeginTransactionAsync();
+                transactionOuverte = true;
                 var paramsql = new Dictionary<string, object?>
                 {
                     { "ticket", numTicket },
@@ -1379,6 +1381,8 @@ namespace BraleZo.Siteweb.Classe.Norme
             }
             catch (Exception ex)
             {
+                if (transactionOuverte)
+                    dataService.RollbackTransaction();
                 ClassVente.mess_erreur = ex.ToString();
 
                 await ClassErreur.AfficheErreur(dialogService, "Erreur", ex.ToString(), false, true, false);
