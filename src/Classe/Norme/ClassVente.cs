@@ -308,6 +308,7 @@ public class ClassVente
                 decimal totalTTCreglement = 0;
                 foreach (Class_ligne_vente lig in tab_lignes)
                 {
+                    if (lig == null) continue;
                     stV = stV + "\nid=" + lig.art_id.ToString() + " " + lig.lib + " " + (lig.ht + lig.tva).ToString();
                     totalTTCventes += (lig.ht + lig.tva);
                 }
@@ -695,10 +696,11 @@ public class ClassVente
                             {
                                 facNum = await Calcule_fac_vente_num(System.DateTime.Today, numAgv, numPoste, estDegrade, dataService, dialogService);
                             }
-                            // Calcule_fac_vente_num returns -1 on failure, not 0, and -1 passes
-                            // this test.
-                            if (facNum == 0)
+                            // Calcule_fac_vente_num returns -1 on failure, so any number of 0 or
+                            // less is refused here.
+                            if (facNum <= 0)
                             {
+                                dataService.RollbackTransaction();
                                 mess_erreur = "Numero facture = 0 . Enregistrement annulé!";
                                 if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Enregistrement annulé!", false, true); }
                                 return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1204,7 +1206,8 @@ public class ClassVente
                                 params_sql["v_signature"] = signatureVente;
                                 await dataService.ExecuteAsync(stsql, params_sql, (dataService.m_currentTransaction));
 
-                                // "P" lot: every element line carries the lot's full ht and tva.
+                                // "P" lot: each element line carries its share of the lot's ht
+                                // and tva, by list price; the last one takes the rounding rest.
                                 // v_remise is that element's list price minus that amount.
                                 if (lig.art_type == "P")
                                 {
@@ -1231,6 +1234,10 @@ public class ClassVente
 
 
                                     //recuperation dans element de lot
+                                    decimal resteHtLot = lig.ht;
+                                    decimal resteTvaLot = lig.tva;
+                                    int nbElLot = Elem_lot.List_elem_lot_static.Where(x => x.El_lot == lig.art_id).Count();
+                                    int iElLot = 0;
                                     foreach (Elem_lot el in Elem_lot.List_elem_lot_static.Where(x => x.El_lot == lig.art_id))
                                     {
                                         // Every element article must be in the cached article
@@ -1253,8 +1260,12 @@ public class ClassVente
                                         //on ne prend pas en compte le prix de l'article en cours
 
 
-                                        decimal ht1 = lig.ht;
-                                        decimal tv = lig.tva;
+                                        iElLot++;
+                                        decimal partLot = qteel != 0 ? (lig.qte * el.El_prix_ttc.Value) / qteel : 1m / nbElLot;
+                                        decimal ht1 = iElLot == nbElLot ? resteHtLot : Math.Round(lig.ht * partLot, 2, MidpointRounding.AwayFromZero);
+                                        decimal tv = iElLot == nbElLot ? resteTvaLot : Math.Round(lig.tva * partLot, 2, MidpointRounding.AwayFromZero);
+                                        resteHtLot -= ht1;
+                                        resteTvaLot -= tv;
                                         params_sql["v_ht"] = ht1;
                                         params_sql["v_tva"] = tv;
                                         MontantVenteVerif += ht1 + tv ;
@@ -1974,12 +1985,14 @@ public class ClassVente
                             encaiss = true;
                             //pour les lignes de type encaissement, 2 cas sont possibles :onpasse par mvt_caisse (caisse centrale) ou par mvt_c_client(lignes caisse autres)
                             st_err = "! utilise reglement mvt id";
-                            // The counter is read again for each payment, so every movement gets
-                            // the stored value + 1, and is signed on the stored signature, and not
-                            // on the previous loop pass.
-                            var (mvtId1, signMvt1) = await ClassFonctions.DernierIdSeqEncaissement(dataService, dialogService, numPoste, nomSocetMaj);
-                            mvtId = mvtId1;
-                            signMvt = signMvt1;
+                            // The counter is read once, for the first payment; each later movement
+                            // takes the next id and is signed on the previous loop pass.
+                            if (mvtId <= 0)
+                            {
+                                var (mvtId1, signMvt1) = await ClassFonctions.DernierIdSeqEncaissement(dataService, dialogService, numPoste, nomSocetMaj);
+                                mvtId = mvtId1;
+                                signMvt = signMvt1;
+                            }
                             if (mvtId < 0)
                             {
                                 dataService.RollbackTransaction();
@@ -2297,14 +2310,16 @@ public class ClassVente
                 //cadeau client fidele
                 foreach (Class_ligne_vente det_lignes in tab_lignes)
                 {
-                    // Each gift line is logged with the points taken off. points_retr stays unset
-                    // when _pts_a_retirer is 0 or the points option is off.
+                    // Each gift line is logged with the points taken off. points_retr is 0 when
+                    // no points were taken off.
                     if (det_lignes.divers == "CADEAU FIDELITE")
                     {
                         stsql = " insert into cadeau_client_fidel " +
                             " (ccf_client,ccf_art,ccf_date,ccf_points,ccf_agent,ccf_caisse,ccf_sous_caisse) " +
                             " values (@cf_id,@ccf_art ,@v_date,@points_retr,@v_util,@v_caisse,@v_sous_caisse) ";
                         await Ajouterparam(dialogService, params_sql, "ccf_art", det_lignes.art_id);
+                        if (!params_sql.ContainsKey("points_retr")) { await Ajouterparam(dialogService, params_sql, "points_retr", 0); }
+                        await Ajouterparam(dialogService, params_sql, "cf_id", _client_fidele);
                         await dataService.ExecuteAsync(stsql, params_sql, (dataService.m_currentTransaction));
                     }
                 }
@@ -2481,8 +2496,7 @@ public class ClassVente
                     {
                         // on utilise plusieurs cartes stations ... les separateurs sont ";" 
                         int position = _carte_station_code.IndexOf(";");
-                        // A ";" at position 0 is never removed, so such input would keep the loop
-                        // running.
+                        // A ";" at position 0 holds no card and is dropped.
                         if (position > 0)
                         {
                             //on prends la carte
@@ -2494,6 +2508,10 @@ public class ClassVente
                             await dataService.ExecuteAsync(stsql, params_sql, (dataService.m_currentTransaction));
                             stsql = stsql2;
                             await dataService.ExecuteAsync(stsql, params_sql, (dataService.m_currentTransaction));
+                        }
+                        else
+                        {
+                            _carte_station_code = _carte_station_code.Substring(1);
                         }
                     }
                     //on met la derniere recharge 
@@ -2811,6 +2829,7 @@ public class ClassVente
                 Hashtable tab_fam_tva = new Hashtable();
                 foreach (Class_ligne_vente det_lignes in tab_lignes)
                 {
+                    if (det_lignes == null || det_lignes.art_id <= 0) continue;
                     num_doc++;
                     string stsave = stsql;
                     DataTable table = new DataTable();
@@ -2897,11 +2916,11 @@ public class ClassVente
                             params_sql["num_cpt"] = (Stocks.Articles.Article.Liste_articles_static.Where(x => x.Art_id == det_lignes.art_id).First().Art_tva * 10) + det_lignes.imput + agence_id_ecriture;
                         }
 
-                        intitule = Stocks.Articles.Famille.Liste_familles_static.Where(x => x.Fam_id == det_lignes.imput).First().Fam_libelle ;
+                        intitule = Stocks.Articles.Famille.Liste_familles_static.Where(x => x.Fam_id == det_lignes.famille).First().Fam_libelle ;
                         //voir le cas d'agence avec l'id d'agence ecriture
                         if (agence_libelle_ecriture.Trim().Length > 0)
                         {
-                            intitule = Stocks.Articles.Famille.Liste_familles_static.Where(x => x.Fam_id == det_lignes.imput).First().Fam_libelle  + " " + agence_libelle_ecriture;
+                            intitule = Stocks.Articles.Famille.Liste_familles_static.Where(x => x.Fam_id == det_lignes.famille).First().Fam_libelle  + " " + agence_libelle_ecriture;
                         }
                         params_sql["intitule"] = intitule;
 
@@ -3525,11 +3544,16 @@ public class ClassVente
                 {"stock", stockAff>0?stockAff:stockVenteId},
                 {"fv_fac_num",null},
                 {"v_bl",numblu},
+                {"blv_date",date},
+                {"v_date",date},
+                {"v_util",util},
+                {"v_poste",numPoste},
+                {"fv_vendeur",null},
 
             };
             st_err = "insert blv :  cli : " + cli.ToString() + " bl:" + numblu.ToString();
-            // Runs without the transaction, on its own parameters. The BL dates come from keys
-            // this dictionary does not fill.
+            // Runs without the transaction, on its own parameters. The BL dates come from the
+            // date passed in; the seller is left empty.
             await dataService.ExecuteAsync(stsql, paramo);
             return (true,numblu);
 
