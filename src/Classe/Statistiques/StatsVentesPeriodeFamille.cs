@@ -156,7 +156,7 @@ namespace BraleZo.Siteweb.Classe.Statistiques
                             + " , sum(v_ht+v_tva) as VentesTTC "
                            + " ,sum(v_pruht) as RevientHt,tva_libelle "
                             + " , (select sum(ht) from(  select sum(v_ht + v_tva) / (1 + (select case when tva_libelle like '%NP%' then 0 else  tva_taux end) / 100) as ht from vente as v2 "
-                               + "  join tva on v_ctva = tva_id and v2.v_caisse=@caisse  and V2.v_famille = V1.v_famille and v2.v_ctva=v1.v_ctva ";
+                               + "  join tva on v_ctva = tva_id and v2.v_caisse=@caisse  and V2.v_famille = V1.v_famille and v2.v_ctva=v1.v_ctva and (V2.v_imput is null or V2.v_imput<10000000) ";
                 if (sous_caisse > 0)
                     req += " and v2.v_sous_caisse=@sc ";
 
@@ -210,13 +210,13 @@ namespace BraleZo.Siteweb.Classe.Statistiques
             {
                 string req = @"select  art_id as Id_fam , art_libelle as Libelle  , sum(v_qte) as qte , sum(v_ht+v_tva) as VentesTTC ,sum(v_pruht) as RevientHt,tva_libelle 
                             , (select sum(ht) from(  select sum(v_ht + v_tva) / (1 + (select case when tva_libelle like '%NP%' then 0 else  tva_taux end) / 100) as ht 
-                                from vente as v2  join tva on v_ctva = tva_id and v2.v_caisse=@caisse  and V2.v_art = V1.v_art ";
+                                from vente as v2  join tva on v_ctva = tva_id and v2.v_caisse=@caisse  and V2.v_art = V1.v_art and v2.v_ctva=v1.v_ctva ";
                 if (sous_caisse > 0)
                     req += " and v2.v_sous_caisse=@sc ";
 
                 req += @"  group by tva_taux,tva_libelle  ) as HT) as VentesHT  
                             , (select sum(v_ht+v_tva) from vente as v3 
-                           where  V3.v_art = V1.v_art   and (v_bl is not null or v_fac is not null) and v3.v_caisse=@caisse " ;
+                           where  V3.v_art = V1.v_art  and v3.v_ctva=v1.v_ctva and (v_bl is not null or v_fac is not null) and v3.v_caisse=@caisse " ;
                 if (sous_caisse > 0)
                     req += " and v3.v_sous_caisse=@sc ";
 
@@ -229,7 +229,7 @@ namespace BraleZo.Siteweb.Classe.Statistiques
                 if (sous_caisse > 0)
                     req += " and v_sous_caisse=@sc ";
 
-                req += @"  GROUP BY art_id, art_libelle,v_famille,tva_libelle,v_art  
+                req += @"  GROUP BY art_id, art_libelle,v_famille,tva_libelle,v_art,v_ctva  
                            order by  art_libelle,art_id ";
 
                 IEnumerable<StatsVentesPeriodeFamille>? result = await dataService.QueryAsync<StatsVentesPeriodeFamille>(req, m_cancellationToken, new { caisse = caisse, sc = sous_caisse });
