@@ -174,9 +174,9 @@ namespace BraleZo.Siteweb.Classe.Stocks.Articles
         }
 
         /// <summary>
-        /// Loader used with filters in SQL. Only id, label, active flag and family columns are
-        /// selected, so prices and the other fields stay at their defaults on cached items. Same
-        /// caching rule as above: filters apply only when the cache is rebuilt.
+        /// Loader used with filters in SQL. Only id, label, active flag, selling and cost prices
+        /// and family columns are selected, so the other fields stay at their defaults on cached
+        /// items. Same caching rule as above: filters apply only when the cache is rebuilt.
         /// </summary>
         public static async Task<List<Article>> RecupererArticlesStatic(bool force, bool actif_uniqt,
             bool stock, int stockid, bool vente, IDataService dataService, global::MudBlazor.IDialogService dialogService, CancellationToken m_cancellationToken)
@@ -197,7 +197,7 @@ namespace BraleZo.Siteweb.Classe.Stocks.Articles
                     }
 
                     // Construire la requête pour récupérer les articles
-                    var requeteBuilder = new System.Text.StringBuilder("SELECT a.Art_id, a.Art_libelle, a.Art_actif, a.Art_famille, f.fam_libelle, f.fam_poste_produit ")
+                    var requeteBuilder = new System.Text.StringBuilder("SELECT a.Art_id, a.Art_libelle, a.Art_actif, a.Art_famille, a.Art_puvttc, a.Art_pruht, f.fam_libelle, f.fam_poste_produit ")
                         .Append("FROM article AS a JOIN famille AS f ON f.fam_id = a.Art_famille ");
 
                     if (actif_uniqt)
@@ -615,13 +615,16 @@ namespace BraleZo.Siteweb.Classe.Stocks.Articles
 
                 dataService.CommitTransaction();
 
-                    // Cache is patched after the commit. The item must already have a reference
-                    // list, since a null list throws here.
+                    // Cache is patched after the commit. A missing reference list is created
+                    // first.
                     Ref_article ra = new Ref_article { Ra_art=art_id,Ra_ref=refer,Ra_id=raid };
                     Ref_article.Liste_ref_articles_static.Add(ra);
-                    (from c in Liste_articles_static
+                    var artCache = (from c in Liste_articles_static
                      where c.Art_id == art_id
-                     select c).First().Liste_ref_article.Add(ra);
+                     select c).First();
+                    if (artCache.Liste_ref_article == null)
+                        artCache.Liste_ref_article = new List<Ref_article>();
+                    artCache.Liste_ref_article.Add(ra);
 
 
                 return raid;
