@@ -126,7 +126,7 @@ namespace BraleZo.Siteweb.Classe.Stocks.Articles
                     {
                         if (Classe.Divers.Parametrage.m_parametrage.Param_caisse.ToUpper() != "N")
                         {
-                            req = @" select v_art, sum(v_qte) as qte from vente
+                            req = @" select v_art, sum(v_qte) as v_qte from vente
                                       join article on v_art = art_id and art_code_gestion<>'N'
                        where v_caisse in (select cais_id from caisse where cais_date_cloture is null) group by v_art ";
 
