@@ -601,7 +601,7 @@ namespace BraleZo.Siteweb.Classe.Stocks
                                 { params_ecr["ec_poste"] = 60700102; }
                                 else if (st_lib == "SANS PLOMB")
                                 { params_ecr["ec_poste"] = 60700103; }
-                                else if (st_lib == "GAZOLE NON ROUTIER")
+                                else if (st_lib == "GAZOLE NON ROUTIER" || st_lib == "GNR")
                                 { params_ecr["ec_poste"] = 60700106; }
                                 else if (st_lib == "ADBLUE")
                                 { params_ecr["ec_poste"] = 60700109; }
