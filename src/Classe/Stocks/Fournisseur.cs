@@ -56,16 +56,15 @@ namespace BraleZo.Siteweb.Classe.Stocks
                     var flist = await dataService.QueryAsync<Fournisseur>(sSQL, m_cancellationToken, new { });
                     if (flist != null)
                     {
-                        // The active filter is applied before caching, so a later unforced call
-                        // with actif_uniqt false still gets only active suppliers; null counts as
-                        // active, only "N" excludes.
-                        if (actif_uniqt == true)
-                            flist = flist.Where(x => x.Fourn_actif == null || x.Fourn_actif != "N");
-
+                        // The full list is cached and the active filter is applied on return, so
+                        // each call gets the suppliers its flag asks for; null counts as active,
+                        // only "N" excludes.
                         Liste_fournisseurs_static = flist.ToList();
                     }
                     else return null;
                 }
+                if (actif_uniqt == true)
+                    return Liste_fournisseurs_static?.Where(x => x.Fourn_actif == null || x.Fourn_actif != "N").ToList();
                 return Liste_fournisseurs_static;
             }
             catch (Exception ex)
