@@ -34,9 +34,9 @@ namespace BraleZo.Siteweb.Classe
                 if (resu != null)
                 {
                     liste = resu.ToList();
-                    // When the query returns no rows, FirstOrDefault yields DateTime.MinValue, and
-                    // that lets the open-year test pass for any date.
-                    debut_exo = liste.FirstOrDefault().Date;
+                    // When the query returns no rows, the far-future default is kept.
+                    if (liste.Count > 0)
+                        debut_exo = liste[0].Date;
                 }
 
                 requete = "SELECT * from societe ";
