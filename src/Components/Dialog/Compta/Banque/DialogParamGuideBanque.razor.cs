@@ -193,6 +193,7 @@ public partial class DialogParamGuideBanque : ComponentBase, IDisposable
 				if (m_liste_guide_saisie_banque == null || m_liste_guide_saisie_banque.Count <= 0)
 				{
 					m_idGuide = 0;
+					m_liste_elems = new();
 
 					// C'EST GROSSIER MAIS EN ATTENDANT POUR GAGNER DU TEMPS, ON MET LES COLONNES PAR DEFAUT
 					if (m_banque_selectionne.Bs_nom_complet.ToUpper().Contains("BR") || m_banque_selectionne.Bs_nom_complet.ToUpper().Contains("B.R.") || m_banque_selectionne.Bs_nom_complet.ToUpper().Contains("CEPAC"))
