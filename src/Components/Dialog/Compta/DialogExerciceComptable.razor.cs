@@ -27,7 +27,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
     /// <summary>
     /// Composant de boîte de dialogue représentant une sélection d un exercice comptable
     /// </summary>
-    public class DialogExerciceComptable : ComponentBase
+    public class DialogExerciceComptable : ComponentBase, IDisposable
     {
         // Composants inject√©s √† partir de ComponentBase
 
@@ -291,9 +291,19 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 if (m_exCompta != null && m_exCompta.Count() > 0)
                 {
 
-                    // The last-row index is passed to the grid as SelectedRowIndex, so the grid
-                    // first highlights the last year. For example, 4 years give index 3.
+                    // The index is passed to the grid as SelectedRowIndex. It points at the chosen
+                    // year when one is set, otherwise at the last year. For example, 4 years give index 3.
                     m_index_derniere_ligne = m_exCompta.Count() - 1;
+                    ExerciceComptable? exerciceChoisi = m_selectedExerciceComptable;
+                    if (exerciceChoisi != null)
+                    {
+                        int index_choisi = m_exCompta.ToList().FindIndex(ec => Equals(ec.Ec_id, exerciceChoisi.Ec_id));
+                        if (index_choisi >= 0)
+                        {
+                            m_index_derniere_ligne = index_choisi;
+                            m_index_ligne_selection = index_choisi;
+                        }
+                    }
                 }
 
                 // The search box reference is only captured once the dialog has rendered. The 200
@@ -718,9 +728,12 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 if (m_dotNetHelper != null)
                 {
                     // The JS listeners are removed before the .NET reference is disposed, so no
-                    // key event arrives for a released reference.
+                    // key event arrives for a released reference. Taken before the await: a second
+                    // close (Cancel, then Dispose) finds it gone and pops nothing more.
+                    var reference = m_dotNetHelper;
+                    m_dotNetHelper = null;
                     await JSRuntime.InvokeVoidAsync("unregisterKeyEvents");
-                    m_dotNetHelper.Dispose();
+                    reference.Dispose();
                 }
             }
             catch (Exception ex)
