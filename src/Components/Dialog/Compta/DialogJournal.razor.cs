@@ -371,12 +371,12 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 catch (Exception ex)
                 {
                     DataService.RollbackTransaction();
-                    await ClassErreur.AfficheErreur(DialogService, "Erreur", ex.ToString(), false, true, false).ConfigureAwait(false);
+                    throw;
                 }
             }
             catch (Exception ex)
             {
-                await ClassErreur.AfficheErreur(DialogService, "Erreur", ex.ToString(), false, true, false).ConfigureAwait(false);
+                throw;
             }
         }
         private async void OuvreDialog()
