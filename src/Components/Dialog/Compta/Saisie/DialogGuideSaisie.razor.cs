@@ -278,6 +278,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
                 // last line.
                 if (await VerifLignes(false))
                 {
+                    num_ligne = m_lignes.Count > 0 ? m_lignes.Select(x => x.Eg_num_ligne).Max() + 1 : 1;
                     // No new line is added while the highest-numbered line still has no account
                     // code. This stops repeated Enter presses from stacking empty lines.
                     if (m_lignes.Count == 0 || (m_lignes.Where(x => x.Eg_num_ligne == m_lignes.Select(a => a.Eg_num_ligne).Max()).First().Eg_cpt_code != null))
@@ -871,10 +872,9 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
                 await Task.Delay(200);
                 this.StateHasChanged();
                 await Task.Delay(100);
-                // The edit templates build their ids from the column name and Eg_num_ligne, while
-                // this id uses the row index plus one. They match only while line numbers run 1,
-                // 2, 3… in grid order. For example, row 0 gives "Eg_cpt_code_1".
-                string id = $"{nom_colonne}_{row_index + 1}";
+                // The edit templates build their ids from the column name and Eg_num_ligne, so
+                // this id uses the Eg_num_ligne of the line at that row index.
+                string id = $"{nom_colonne}_{m_lignes[row_index].Eg_num_ligne}";
                 await JSRuntime.InvokeVoidAsync("focusAndSelectElementById", id);
             }
             catch (Exception ex)
@@ -887,9 +887,9 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
         {
             try
             {
-                // Uses the same id rule as SelectCellule, so it also relies on Eg_num_ligne
-                // equalling the row index plus one.
-                string id = $"{nom_colonne}_{row_index + 1}";
+                // Uses the same id rule as SelectCellule, based on the Eg_num_ligne of the line
+                // at that row index.
+                string id = $"{nom_colonne}_{m_lignes[row_index].Eg_num_ligne}";
                 await JSRuntime.InvokeVoidAsync("blurElementById", id);
                 // Gives the blur time to commit the typed value through the binding before the
                 // caller reads the field from the item.
@@ -1020,9 +1020,8 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
                 // Vérifier que cellIndex est dans les limites de la liste columnNames
                 if (cellIndex >= 0 && cellIndex < columns.Count)
                 {
-                    // Uses the column name recorded by CellSavedHandler, not the cell index. This
-                    // means nothing is validated until a cell has been saved at least once.
-                    await TraiterColonneToucheEntree(args.Data, rowIndex, m_colonne_en_cours_edition , false);
+                    // Uses the name of the column at the cell index being left.
+                    await TraiterColonneToucheEntree(args.Data, rowIndex, columns[cellIndex].Field , false);
                 }
             }
             catch (Exception ex)
