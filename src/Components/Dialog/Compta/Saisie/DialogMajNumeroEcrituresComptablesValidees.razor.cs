@@ -495,6 +495,11 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
             // in finally. A new lambda there would not match, and the handler would stay attached.
             Action<int, int> majProgression = (max, progress) => UpdateProgress(max, progress);
 
+            if (this.m_isloading)
+            {
+                return;
+            }
+
             try
             {
                 this.m_isLoading = true;
