@@ -274,7 +274,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Divers
             {
                 if (string.IsNullOrWhiteSpace(m_searchString))
                     return true;
-                if (x.Nom.Contains(m_searchString, StringComparison.OrdinalIgnoreCase))
+                if (x.Nom?.Contains(m_searchString, StringComparison.OrdinalIgnoreCase) == true)
                     return true;
                 if (x.PersId.ToString().StartsWith(m_searchString, StringComparison.OrdinalIgnoreCase))
                     return true;
