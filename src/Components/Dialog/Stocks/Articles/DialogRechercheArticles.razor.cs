@@ -509,8 +509,8 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks.Articles
                 // keystroke. Only the update for the latest input reaches the grid.
                 m_searchBar_CancellationTokenSource?.Cancel();
                 m_searchBar_CancellationTokenSource = new CancellationTokenSource();
-                // The value is lowercased so matching ignores case. A null or blank value leaves
-                // the displayed list as it is.
+                // The value is lowercased so matching ignores case. A null or blank value restores
+                // the full list.
                 var searchValue = args.Value?.ToString().ToLower();
 
                 if (!string.IsNullOrWhiteSpace(searchValue))
@@ -543,6 +543,10 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks.Articles
                         m_liste_articles_affiches = Article.Liste_articles_static.Where(x => x.Libelle_complet.ToLower().Contains(searchValue) || x.Liste_ref_article.Any(a => a.Ra_ref.ToLower().Contains(searchValue)) || x.Art_id.ToString().Contains(searchValue)).ToList();
                     }
 
+                }
+                else
+                {
+                    await TrierListe();
                 }
                 // The selection update runs in the background so typing is not held up. It goes
                 // back to the render context through InvokeAsync.
