@@ -639,7 +639,12 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks
             {
                 // Keeps the keyboard index in line with a mouse click, so the next arrow press
                 // moves from the clicked row and not from the previous keyboard position.
-                m_index_ligne_selection = await m_grid.GetRowIndexByPrimaryKeyAsync(args.RowData.Fourn_id);
+                List<Fournisseur> vue = await m_grid.GetCurrentViewRecordsAsync();
+                int index = vue != null ? vue.FindIndex(x => Equals(x.Fourn_id, args.RowData.Fourn_id)) : -1;
+                if (index >= 0)
+                {
+                    m_index_ligne_selection = index;
+                }
             }
             catch (Exception ex)
             {
