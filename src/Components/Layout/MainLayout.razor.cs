@@ -25,7 +25,7 @@ namespace BraleZo.Siteweb.Components.Layout
 	using System.Net.Http;
 	using System.Threading.Tasks;
 
-	public class MainLayout : LayoutComponentBase
+	public class MainLayout : LayoutComponentBase, IDisposable
 	{
 		private string m_currentUrl;
 		private Caisse m_caisse_jour { get; set; }
@@ -156,8 +156,8 @@ namespace BraleZo.Siteweb.Components.Layout
 			{
 				// Gérer l'affichage de la navbar selon l'état de l'utilisateur a chaque changement d'url
 				m_currentUrl = NavigationManager.ToBaseRelativePath(e.Location);
-				// This detaches the location, theme and user handlers.
-				FermerPage();
+				// Re-render the navbar; the location, theme and user handlers stay attached.
+				await InvokeAsync(StateHasChanged);
 			}
 			catch (Exception ex)
 			{
