@@ -159,6 +159,14 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
         {
             try
             {
+                // Même page avec une autre option : le composant est réutilisé, on recharge la liste.
+                string chemin = NavigationManager.ToBaseRelativePath(e.Location).Split('?', '#')[0].TrimEnd('/');
+                if (String.Equals(chemin, "caisses", StringComparison.OrdinalIgnoreCase))
+                {
+                    m_option = null;
+                    ChargerPage();
+                    return;
+                }
                 FermerPage();
             }
             catch (Exception ex)
@@ -342,6 +350,7 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                 }
                 else if ((m_option == null) || (m_option == "") || (m_option == "C"))
                 {
+                    m_titre = "Caisses cloturées";
                     m_liste_caisses = await Caisse.RecupererCaissesCloturees(DataService, DialogService); // caisses cloturées
                     m_liste_sous_caisses = await Sous_caisse.RecupererSousCaissesCloturees(DataService, DialogService); // sous-caisses cloturées
 
