@@ -148,6 +148,10 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                     return;
                 }
                 await InitKeyboardEvents();
+                if (m_affiche_dates && dt_debut != null)
+                {
+                    await dt_debut.FocusAsync();
+                }
 
             }
             catch (Exception ex)
@@ -230,7 +234,10 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                     else
                     {
                         m_affiche_dates = true;
-                        await dt_debut.FocusAsync();
+                        if (dt_debut != null)
+                        {
+                            await dt_debut.FocusAsync();
+                        }
                     }
                 }
                 catch (Exception ex)
