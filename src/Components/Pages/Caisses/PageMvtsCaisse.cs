@@ -139,6 +139,8 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
 
         private bool m_selection_en_cours = false;
 
+        private bool m_focus_debut = false;
+
         private readonly object _lock = new object();
 
         private DotNetObjectReference<PageMvtsCaisse>? m_dotNetHelper;
@@ -182,6 +184,11 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
         {
             try
             {
+                if (m_focus_debut && dt_debut != null)
+                {
+                    m_focus_debut = false;
+                    await dt_debut.FocusAsync();
+                }
                 if(!firstRender)
                 {
                     return;
@@ -304,7 +311,7 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                     else
                     {
                         m_affiche_dates = true;
-                        await dt_debut.FocusAsync();
+                        m_focus_debut = true;
                     }
                 }
                 catch (Exception ex)
