@@ -232,6 +232,7 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
             try
             {
                 m_lignes_mvts.Clear();
+                m_lignes_mvts_affichees.Clear();
                 await m_grid_ecritures.Refresh();
                 await CalculerSoldes();
                 StateHasChanged();
