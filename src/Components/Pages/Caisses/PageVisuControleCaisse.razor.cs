@@ -226,10 +226,12 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                 else
                 {
                     m_affiche_dates = true;
-                    // dt_debut is set by @ref only after the date block has rendered, and
-                    // m_affiche_dates has just been set without a new render, so the reference may
-                    // not exist yet at this point.
-                    await dt_debut.FocusAsync();
+                    // dt_debut is set by @ref only after the date block has rendered, so a render
+                    // is requested and allowed to run before the reference is used.
+                    StateHasChanged();
+                    await Task.Yield();
+                    if (dt_debut != null)
+                        await dt_debut.FocusAsync();
                 }
             }
             catch (Exception ex)
