@@ -1716,9 +1716,9 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                 builder2.OpenComponent<GridColumns>(380);
                 builder2.AddAttribute(381, "ChildContent", (RenderFragment)(builder3 =>
                 {
-                    // This reads Param_caisse without a null check, even though ChargerPage allows
-                    // m_parametrage to be null.
-                    if (m_affiche_dates && Classe.Divers.Parametrage.m_parametrage.Param_caisse != "N")
+                    // As in ChargerPage, settings that are not loaded count as a till setting
+                    // other than "N".
+                    if (m_affiche_dates && (Classe.Divers.Parametrage.m_parametrage == null || Classe.Divers.Parametrage.m_parametrage.Param_caisse != "N"))
                     {
                         AjouterColonne(builder3, 382, "V_caisse", "Caisse", null, null, Syncfusion.Blazor.Grids.TextAlign.Center, "120");
                     }
