@@ -753,6 +753,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                 {
                     ecriture.Ec_date_let = null;
                     ecriture.Ec_lettrage = null;
+                    m_modif = true;
                 }
 
                 // Setting both current totals to zero matches clearing every entry marked at the
