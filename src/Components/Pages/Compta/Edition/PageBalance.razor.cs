@@ -353,6 +353,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                     // closed exercise caps both pickers at its end date.
                     if (selectedExercice.Ec_cloture == null)
                     {
+                        dt_debut.Max = dt_fin.Max = DateTime.MaxValue;
                         m_lib_exercice = $"Exercice courant";
                         m_exo_id = 0;
                     }
