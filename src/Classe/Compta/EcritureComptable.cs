@@ -47,6 +47,8 @@ namespace BraleZo.Siteweb.Classe.Compta
 
         public int? Ec_num_ecr { get; set; }
 
+        public DateTime? Ec_date_piece { get; set; }
+
         public string? Ec_code_ana { get; set; }
 
         public int? Ec_ag { get; set; }

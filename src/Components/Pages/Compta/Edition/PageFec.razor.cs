@@ -327,6 +327,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             m_exo_id = 0;
                             m_lib_exercice = "Exercice courant";
                             m_Export_non_export = true;
+                            dt_debut.Max = dt_fin.Max = DateTime.MaxValue;
                         }
                         else
                         {
@@ -442,6 +443,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                 // Entries whose ec_lt is 'J' or 'X' are left out. A null ec_lt is kept explicitly
                 // because a plain inequality test does not match NULL in SQL.
                 requete += @" and (ec_lt is null or (ec_lt<>'J' and ec_lt<>'X')) ";
+                requete += @" and ec_date_ecr >= @DateDebut and ec_date_ecr < @DateFin ";
                 requete += filtre;
                 // The sort order groups the lines of each entry number together, and the export
                 // writes them in this order.
@@ -524,7 +526,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             CompAuxNum = comptauxnum,
                             CompAuxLib = comptelib,
                             PieceRef = reference,
-                            PieceDate = ecriture.Ec_date_ecr.ToString("yyyyMMdd"),
+                            PieceDate = (ecriture.Ec_date_piece ?? ecriture.Ec_date_ecr).ToString("yyyyMMdd"),
                             EcritureLib = ecriture.Ec_libelle,
                             Debit = ecriture.Ec_deb_cred == "D" ? ecriture.Ec_montant.ToString() : "",
                             Credit = ecriture.Ec_deb_cred == "C" ? ecriture.Ec_montant.ToString() : "",
@@ -652,6 +654,9 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                 else
                 {
                     //récup info société 
+                    m_cancellationToken?.Dispose();
+                    m_cancellationToken = new CancellationTokenSource();
+                    m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
                     await Societe.RecupSociete(DataService, DialogService, m_cancellationToken.Token);
                     // Définis les en-têtes et associe-les aux noms des propriétés
                     Dictionary<string, string> columns;
