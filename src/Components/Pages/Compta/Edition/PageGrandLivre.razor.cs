@@ -349,6 +349,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             // RecupEcritureComptable filters on "is null" when the id is 0.
                             m_exo_id = 0;
                             m_lib_exercice = "Exercice courant";
+                            dt_debut.Max = dt_fin.Max = DateTime.MaxValue;
                         }
                         else
                         {
@@ -469,10 +470,10 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                         if (m_let)
                         {
                             // In this non-reconciled variant the lower date bound is dropped.
-                            // Everything up to the end date is returned for the 401xxxxx range,
-                            // except rows whose ec_lt is 'A'. The title still shows the chosen
-                            // start date.
-                            filtre_requete = "ec_poste>=40100000 and ec_poste<40200000  and ec_date_ecr<@DateFin and  (ec_lt<>'A' or ec_lt is null ) ";
+                            // Every row up to the end date with a blank lettrage is returned for
+                            // the 401xxxxx range, except rows whose ec_lt is 'A'. The title still
+                            // shows the chosen start date.
+                            filtre_requete = "ec_poste>=40100000 and ec_poste<40200000  and ec_date_ecr<@DateFin and  (ec_lt<>'A' or ec_lt is null ) " + " and  (ec_lettrage is null or ec_lettrage='' or ec_lettrage=' ' or ec_lettrage='  ') ";
                             m_titre = "Grand Livre Fournisseurs non lettré du " + m_Date_Debut.ToShortDateString() + " au " + m_Date_Fin.ToShortDateString();
                         }
                     }
@@ -541,7 +542,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                             // 401 to 401, the bounds are 40100000 inclusive and 40200000
                             // exclusive, so every 401xxxxx account is covered.
                             string fin_poste = (m_fin_poste + 1).ToString();
-                            while (fin_poste.Length < 8)
+                            int longueur_fin = 8 + fin_poste.Length - m_fin_poste.ToString().Length;
+                            while (fin_poste.Length < longueur_fin)
                             {
                                 fin_poste += "0";
                             }
@@ -752,25 +754,25 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                                 };
 
                                 m_Ecritures_formatees.Add(ecr_titre);
-                            }
 
-                            decimal solde_debit = 0;
-                            decimal total_debit = 0;
-                            decimal total_credit = 0;
-                            foreach (EcritureComptable ec in m_Ecritures_Comptables.Where(x => x.Ec_poste == cpt))
-                            {
-                                if (ec.Ec_deb_cred == "D")
+                                decimal solde_debit = 0;
+                                decimal total_debit = 0;
+                                decimal total_credit = 0;
+                                foreach (EcritureComptable ec in m_Ecritures_Comptables.Where(x => x.Ec_poste == cpt))
                                 {
-                                    solde_debit += ec.Ec_montant;
-                                    total_debit += ec.Ec_montant;
-                                }
-                                else
-                                {
-                                    solde_debit -= ec.Ec_montant;
-                                    total_credit += ec.Ec_montant;
-                                }
+                                    if (ec.Ec_deb_cred == "D")
+                                    {
+                                        solde_debit += ec.Ec_montant;
+                                        total_debit += ec.Ec_montant;
+                                    }
+                                    else
+                                    {
+                                        solde_debit -= ec.Ec_montant;
+                                        total_credit += ec.Ec_montant;
+                                    }
 
-                                m_Ecritures_formatees.Add(ec);
+                                    m_Ecritures_formatees.Add(ec);
+                                }
                             }
                         }
                     }
@@ -1300,11 +1302,6 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Edition
                                 tableExport.AddCell(new PdfPCell(new Phrase("", PDFService.m_font_bold))
                                 { BackgroundColor = m_coul_resume }
                                 );
-
-                                tableExport.AddCell(new PdfPCell(new Phrase("", PDFService.m_font_bold))
-                                { BackgroundColor = m_coul_resume }
-                                );
-
 
                                 tableExport.AddCell(new PdfPCell(new Phrase("", PDFService.m_font_bold))
                                 { BackgroundColor = m_coul_resume }
