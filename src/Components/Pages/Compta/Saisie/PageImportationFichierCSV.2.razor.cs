@@ -70,7 +70,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                     {
                     string journal_comptable = "";
                     // Only the first line decides whether a journal must be chosen. If it has
-                    // none, the selected journal's Jc_intitule becomes the default for every line.
+                    // none, the selected journal's Jc_code becomes the default for every line.
                     // Lines that carry their own journal replace it further down.
                     if (string.IsNullOrEmpty(m_liste_ecritures[0].Ec_journal))
                         {
@@ -79,8 +79,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                             await DialogSfService.AlertAsync("Vous devez choisir un journal comptable !", "Erreur");
                             return false;
                             }
-                        journal_comptable = m_comboBox_journal_selectionne.Jc_intitule;
-                        if (await DialogService.ShowMessageBox("CONFIRMATION ENREGISTREMENT JOURNAL", "Êtes vous sûr(e) de vouloir enregistrer ces lignes dans le journal: " + journal_comptable + "?", yesText: "OUI", noText: "NON") == false)
+                        journal_comptable = m_comboBox_journal_selectionne.Jc_code;
+                        if (!(await DialogService.ShowMessageBox("CONFIRMATION ENREGISTREMENT JOURNAL", "Êtes vous sûr(e) de vouloir enregistrer ces lignes dans le journal: " + m_comboBox_journal_selectionne.Jc_intitule + "?", yesText: "OUI", noText: "NON") ?? false))
                             return false;
                         }
                     else
@@ -147,9 +147,17 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                             {
                             params_sql["ec_num_ecr"] = ecr.Ec_num_ecr;
                             }
+                        else
+                            {
+                            params_sql["ec_num_ecr"] = null;
+                            }
                         if (ecr.Ec_date_valid != null)
                             {
                             params_sql["ec_date_valid"] = ecr.Ec_date_valid;
+                            }
+                        else
+                            {
+                            params_sql["ec_date_valid"] = null;
                             }
                         if (!string.IsNullOrEmpty(ecr.Ec_lettrage))
                             {
@@ -322,7 +330,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                     }
                                 // Copies to the customer ledger with ec_deb_cred still "D". This
                                 // is the offset's side, not the line's.
-                                if (ecr.Ec_poste != null && ecr.Ec_poste == Parametrage.Poste_client_centralisateur && ecr.Ec_Client != null)
+                                if (Convert.ToInt32(ecr.Ec_contrepartie) == Parametrage.Poste_client_centralisateur && ecr.Ec_Client != null)
                                     {
                                     params_sql["ec_client"] = Convert.ToInt32(ecr.Ec_Client);
                                     await DataService.ExecuteAsync(st_client, m_cancellationToken.Token, params_sql, DataService.m_currentTransaction);
@@ -408,7 +416,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                         return false;
                                         }
                                     }
-                                if (ecr.Ec_poste != null && (ecr.Ec_poste == Parametrage.Poste_client_centralisateur || ecr.Ec_poste == 41110000 || ecr.Ec_poste == 41100000))
+                                if (Convert.ToInt32(ecr.Ec_contrepartie) == Parametrage.Poste_client_centralisateur || Convert.ToInt32(ecr.Ec_contrepartie) == 41110000 || Convert.ToInt32(ecr.Ec_contrepartie) == 41100000)
                                     {
                                     if (ecr.Ec_Client != null)
                                         {
@@ -442,6 +450,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                     }
                 catch (Exception ex)
                     {
+                    if (DataService.m_currentTransaction != null)
+                        DataService.RollbackTransaction();
                     await ClassErreur.AfficheErreur(DialogService, "Erreur", st + "\n" + st_err + "\n" + ex.ToString());
                     return false;
                     }
@@ -542,8 +552,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                     {
                     date = ecr.Ec_date_ecr,
                     poste = ecr.Ec_poste,
-                    montant = ecr.Ec_montant_credit != 0 ? ecr.Ec_montant_credit : ecr.Ec_montant_debit,
-                    deb = ecr.Ec_montant_credit != 0 ? "C" : "D",
+                    montant = ecr.Ec_montant_credit != null && ecr.Ec_montant_credit != 0 ? ecr.Ec_montant_credit : ecr.Ec_montant_debit,
+                    deb = ecr.Ec_montant_credit != null && ecr.Ec_montant_credit != 0 ? "C" : "D",
                     reference = ecr.Ec_ref,
                     libelle = ecr.Ec_libelle,
                     };
