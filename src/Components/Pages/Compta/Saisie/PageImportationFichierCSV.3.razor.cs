@@ -238,7 +238,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 					if(string.IsNullOrEmpty(ecr.Ec_journal) == false && ecr.Ec_journal.ToUpperInvariant().Trim() == m_remplacer_code_journal.ToUpperInvariant().Trim())
 					{
 						// Example: journal "AC" with search "AC" and new code "VT" gives "VT".
-						ecr.Ec_journal = ecr.Ec_journal.Replace(m_remplacer_code_journal.Trim(), m_remplacer_code_journal_nouveau.Trim());
+						ecr.Ec_journal = ecr.Ec_journal.Replace(m_remplacer_code_journal.Trim(), m_remplacer_code_journal_nouveau.Trim(), StringComparison.OrdinalIgnoreCase);
 					}
 				}
 
@@ -288,12 +288,12 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 					{
 						// Replace changes every occurrence in the reference. Example: "FAC-FAC1"
 						// with "FAC" replaced by "AV" gives "AV-AV1".
-						string new_ref = ecr.Ec_ref.Replace(m_remplacer_ref.Trim(), m_remplacer_ref_nouveau.Trim());
+						string new_ref = ecr.Ec_ref.Replace(m_remplacer_ref.Trim(), m_remplacer_ref_nouveau.Trim(), StringComparison.OrdinalIgnoreCase);
 						ecr.Ec_ref = new_ref;
 					}
 					// Every row is flagged again, not just the changed ones. Ec_pbm becomes "O"
-					// when the reference length is 10 or more.
-					if (ecr.Ec_ref.Length < 10)
+					// when the reference is longer than 10 characters.
+					if (string.IsNullOrEmpty(ecr.Ec_ref) || ecr.Ec_ref.Length <= 10)
 					{
 						ecr.Ec_pbm = "";
 					}
@@ -347,7 +347,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 					//Si la ref est une partie seulement de la ref d'une écriture on remplace la partie maj et min confondue. la replace méthode de String n'est pas sensible à la casse.
 					if (string.IsNullOrEmpty(ecr.Ec_libelle) == false && ecr.Ec_libelle.Trim().ToUpperInvariant().Contains(m_remplacer_lib.Trim().ToUpperInvariant()))
 					{
-						string new_lib = ecr.Ec_libelle.Replace(m_remplacer_lib.Trim(), m_remplacer_lib_nouveau.Trim());
+						string new_lib = ecr.Ec_libelle.Replace(m_remplacer_lib.Trim(), m_remplacer_lib_nouveau.Trim(), StringComparison.OrdinalIgnoreCase);
 						ecr.Ec_libelle = new_lib;
 					}
 				}
@@ -451,7 +451,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 				for (int j = 0; j < m_liste_ecritures.Count; j++)
 				{
 					EcritureComptable ecr = m_liste_ecritures[j];
-					if (string.IsNullOrEmpty(ecr.Ec_libelle.ToString()) == false && ecr.Ec_libelle.Trim().Length > val_max)
+					if (string.IsNullOrEmpty(ecr.Ec_libelle) == false && ecr.Ec_libelle.Trim().Length > val_max)
 					{
 						// The label is trimmed first, then cut. Example: a 40-character label with
 						// a maximum of 30 keeps its first 30 characters. Labels that are already
@@ -502,7 +502,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 				for (int j = 0; j < m_liste_ecritures.Count; j++)
 				{
 					EcritureComptable ecr = m_liste_ecritures[j];
-					if (string.IsNullOrEmpty(ecr.Pc_intitule.ToString()) == false && ecr.Pc_intitule.Trim().Length > val_max)
+					if (string.IsNullOrEmpty(ecr.Pc_intitule) == false && ecr.Pc_intitule.Trim().Length > val_max)
 					{
 						// Same rule as for labels. The trimmed intitulé is cut to its first
 						// val_max characters.
@@ -544,7 +544,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 				for (int j = 0; j < m_liste_ecritures.Count; j++)
 				{
 					EcritureComptable ecr = m_liste_ecritures[j];
-					if (string.IsNullOrEmpty(ecr.Ec_ref.ToString()) == false && ecr.Ec_ref.Trim().Length > val_max)
+					if (string.IsNullOrEmpty(ecr.Ec_ref) == false && ecr.Ec_ref.Trim().Length > val_max)
 					{
 						// Example: reference "FACTURE2024" with a maximum of 8 becomes "FACTURE2".
 						ecr.Ec_ref = ecr.Ec_ref.Trim().Substring(0, val_max);
@@ -597,7 +597,14 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 					EcritureComptable ecr = m_liste_ecritures[j];
 					// The same number is written to every row, whether or not the row already had
 					// one.
-					ecr.Ec_Client = Convert.ToInt32(m_affecter_num_cli);
+					if (string.IsNullOrEmpty(m_affecter_num_cli))
+					{
+						ecr.Ec_Client = default;
+					}
+					else
+					{
+						ecr.Ec_Client = Convert.ToInt32(m_affecter_num_cli);
+					}
 				}
 
 				await m_grid_ecritures.Refresh();
@@ -767,7 +774,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 				if (args.Column.Field == "Ec_libelle")
 				{
 					//si le libellé est < à 30 caractères on ne colorie pas
-					if (item.Ec_libelle.Length <= 30) { }
+					if (string.IsNullOrEmpty(item.Ec_libelle) || item.Ec_libelle.Length <= 30) { }
 					//sinon on colorie en rouge
 					else
 					{
@@ -869,13 +876,13 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 		/// </summary>
 		public async Task OnCellSaveHandler(CellSaveArgs<EcritureComptable> args)
 		{
+			//Une sélection est déjà en cours, on ne traite pas
+			if (m_selection_en_cours)
+			{
+				return;
+			}
 			try
 			{
-				//Une sélection est déjà en cours, on ne traite pas
-				if (m_selection_en_cours)
-				{
-					return;
-				}
 				// Re-entrancy guard. UpdateCellAsync and EndEditAsync below can raise the
 				// cell-save event again while this call is still awaiting. The flag makes those
 				// nested calls return at once. Every exit path must leave it cleared.
