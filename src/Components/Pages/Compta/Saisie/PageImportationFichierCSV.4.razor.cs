@@ -435,13 +435,14 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
         {
             if (e != null)
             {
-                m_grid_ecritures = new SfGrid<EcritureComptable>();
+                m_grid_ecritures ??= new SfGrid<EcritureComptable>();
                 this.Logger!.LogInformation("PageImportationFichierCSV ###### DEBUT DE L'IMPORTATION DE FICHIER ######");
                 int resultat = 0;
                 if (e.File != null)
                 {
                     List<List<string>>? listeLignes = new List<List<string>>();
                     this.m_NomFichier = e.File.Name;
+                    this.m_liste_Erreur_fichier = new List<ErreurFichier>();
                     try
                     {
                         string repertoire=Path.Combine(_hostEnvironment!.WebRootPath, "FichiersTemporaires");
@@ -470,8 +471,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                         this.Logger!.LogError("PageImportationFichierCSV ###### " + ex.Message + " ######");
                     }
 
-                    // Errors collected while reading the file or converting amounts and dates stop
-                    // the import here, with one modal per error and no grid update.
+                    // Errors collected while reading the file stop the import here, with one modal
+                    // per error and no grid update.
                     if (this.m_liste_Erreur_fichier.Count > 0)
                     {
                         foreach (ErreurFichier err in this.m_liste_Erreur_fichier)
@@ -716,6 +717,19 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 
                             m_liste_ecritures.Add(nouvelleEcriture);
                         }
+
+                        // Amount and date conversion errors stop the import the same way.
+                        if (this.m_liste_Erreur_fichier.Count > 0)
+                        {
+                            foreach (ErreurFichier err in this.m_liste_Erreur_fichier)
+                            {
+                                List<string> message = new List<string> { "#### Le fichier " + this.m_NomFichier + " n'a pas pu être importé ####" + Environment.NewLine + " " + err.Texte };
+                                this.ModalMessageErreurRef!.Show("Erreur fichier", message);
+                                this.Logger!.LogCritical("PageImportationFichierCSV ###### " + string.Join(" ", message) + " ######");
+                            }
+
+                            return;
+                        }
                         List<EcritureComptable>? ecritures = new List<EcritureComptable>();
                         if (this.m_liste_journaux_comptables.Count > 0)
                         {
@@ -923,8 +937,16 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                 liste_ecr_temp = this.m_liste_ecritures!;
             }
 
+            // Lists built by an earlier run are cleared so each run starts from the current values.
+            foreach (var item in this.m_liste_ecritures!)
+            {
+                item.Ec_num_a_creer = "";
+                item.Pc_num_a_creer = "";
+            }
+
             foreach (var item in liste_ecr_temp)
             {
+                item.Ec_pbm = "";
                 // When a line has both a debit and a credit, the message is appended to Ec_pbm.
                 if (item.Ec_montant_credit != null && item.Ec_montant_credit != 0 && item.Ec_montant_debit != null && item.Ec_montant_debit != 0)
                 {
@@ -1051,7 +1073,10 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                         i = i + 1;
                     }
 
-                    this.m_liste_ecritures = list_ecr_validees;
+                    if (p_liste == null)
+                    {
+                        this.m_liste_ecritures = list_ecr_validees;
+                    }
                     // Sorting on Ec_doublons puts non-duplicates (0) first, then each copy in
                     // order of its position in the list.
                     this.m_liste_ecritures = this.m_liste_ecritures.OrderBy(p => p.Ec_doublons).ToList();
@@ -1191,9 +1216,15 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                 try
                 {
                     decimal nombreConverti;
+                    // A single comma in a value without a point is the decimal separator, so it
+                    // becomes a point first.
+                    if (!Valeur1.Contains('.') && Valeur1.IndexOf(',') == Valeur1.LastIndexOf(','))
+                    {
+                        Valeur1 = Valeur1.Replace(",", ".");
+                    }
                     // The number is parsed with the invariant culture and NumberStyles.Any. Under
                     // that culture "." is the decimal point and "," is a group separator, so
-                    // "12,50" reads as 1250 and "12.50" reads as 12.5.
+                    // "1,250.50" reads as 1250.5 and "12.50" reads as 12.5.
                     if (decimal.TryParse(Valeur1, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out nombreConverti))
                     {
                         // Le nombre a été converti avec succès en décimal
@@ -1272,9 +1303,9 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                 }
             }
             // Values without "/" are sliced by position: two digits for the day, two for the
-            // month, then four for the year. An 8-character value first gets a leading "0" before
+            // month, then four for the year. A 7-character value first gets a leading "0" before
             // slicing.
-            if (Valeur.Length == 8)
+            if (Valeur.Length == 7)
             {
                 Valeur = "0" + Valeur;
             }
