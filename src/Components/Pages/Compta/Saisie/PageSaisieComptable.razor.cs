@@ -998,8 +998,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                             {
                                 // A range adds credits and debits together. A line with both empty
                                 // adds nothing, because Sum ignores nulls.
-                                res = res + (decimal)m_Ecritures_Comptables.Where(x => x.Num_ligne >= numdeb && x.Num_ligne <= num_l).Sum(x => x.Ec_montant_credit)
-                                          + (decimal)m_Ecritures_Comptables.Where(x => x.Num_ligne >= numdeb && x.Num_ligne <= num_l).Sum(x => x.Ec_montant_debit);
+                                res = res + (decimal)m_Ecritures_Comptables.Where(x => x.Num_ligne > numdeb && x.Num_ligne <= num_l).Sum(x => x.Ec_montant_credit)
+                                          + (decimal)m_Ecritures_Comptables.Where(x => x.Num_ligne > numdeb && x.Num_ligne <= num_l).Sum(x => x.Ec_montant_debit);
                             }
                         }
                         else if (giv_trouv == true)  // c'est donc une opération avec le pourcentage
@@ -1180,7 +1180,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                 // debited to the charge account, so the entry stays balanced.
                                 decimal calcul = Math.Round((deci / 100) * tva, 2, MidpointRounding.AwayFromZero);
                                 decimal reste = (tva - calcul);
-                                if (reste != 0)
+                                if (reste != 0 && poste_charge != 0)
                                 {
                                     EcritureComptable? ecr = null;
                                     // An empty last line (no account) is reused for the VAT line
@@ -1422,7 +1422,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                     // Vérifie si les postes utilisés correspondent à des postes affectés a un prorata
                     // s'ils le sont calcul le montant de la tva non récupérable et l'ajoute
 
-                    if (await Calcul_prorata() == false)
+                    if (_err == false && await Calcul_prorata() == false)
                     {
                         await MessageService.AfficherMessage("Probleme dans le calcul du prorata de tva", "Probleme dans le calcul du prorata de tva");
                         return false;
@@ -1601,10 +1601,12 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                             if (ecr.Ec_poste == Parametrage.Poste_client_centralisateur
                                     || ecr.Ec_poste == 41110000
                                     || ecr.Ec_poste == 41100000
+                                    || ecr.Ec_poste == 41010000
                                     )
                             {
                                 if (ecr.Ec_Client == null)
                                 {
+                                    DataService.RollbackTransaction();
                                     await MessageService.AfficherMessage("Problème centralisateur!", "Compte centralisateur trouvé sans compte client");
                                     return false;
 
@@ -1626,6 +1628,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                     if (ecr.Ec_poste == Parametrage.Poste_client_centralisateur
                                         || ecr.Ec_poste == 41110000
                                         || ecr.Ec_poste == 41100000
+                                        || ecr.Ec_poste == 41010000
                                         ) continue;  // on ne met pas à jour le poste 411 client 
                                     params_sql["ec_id"] = ecr.Ec_id;
                                     await DataService.ExecuteAsync(st_update_gene, cts: m_cancellationToken.Token, param: params_sql, transaction: DataService.m_currentTransaction);
@@ -1641,6 +1644,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                         if (ecr.Ec_poste == Parametrage.Poste_client_centralisateur
                                         || ecr.Ec_poste == 41110000
                                         || ecr.Ec_poste == 41100000
+                                        || ecr.Ec_poste == 41010000
                                         ) continue;  // on ne met pas à jour le poste 411 client 
 
                         params_sql["ec_id"] = ecr.Ec_id;
@@ -2016,7 +2020,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                 }).ToList();
 
 
-                var nom_fichier = $"Pointage bancaire {m_banque.Bs_poste}_{m_banque.Bs_nom}_{DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}.xlsx";
+                var nom_fichier = $"Saisie comptable {m_journalSelectionne?.Jc_code}_{DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss")}.xlsx";
                 var fieldMapping = new Dictionary<string, ColonneExcel>
                     {
                         { "Date", new ColonneExcel { Entete = "Date"  }},
