@@ -1031,7 +1031,7 @@ public class PageSaisieFGImmo : ComponentBase
             m_prorata_deja_calc = false;
             m_lignes.Clear();
             m_fournisseur_sel = null;
-            m_immo = false;
+            m_immo = m_type_saisie == "IM";
 
 
 
@@ -1070,6 +1070,9 @@ public class PageSaisieFGImmo : ComponentBase
             item.Code_tva = data.Code_tva;
             item.Montant_ht = data.Montant_ht;
             item.Montant_tva = data.Montant_tva;
+            item.Secteur_tva = data.Secteur_tva;
+            item.Duree = data.Duree;
+            item.Coeff_assujetissement = data.Coeff_assujetissement;
 
         }
         catch (Exception ex)
