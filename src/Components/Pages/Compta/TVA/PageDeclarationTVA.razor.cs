@@ -348,9 +348,10 @@ public class PageDeclarationTVA : ComponentBase, IDisposable
                 }
                 else
                 {
-                    // A refusal asks for the period again. res stays true, so the caller then
-                    // loads the return for the overlapping period as well.
+                    // A refusal asks for the period again. The nested call loads the chosen
+                    // period, so the caller does not load it a second time.
                     await RecupererPériodeDecl();
+                    res = false;
 
                 }
             }
@@ -488,6 +489,8 @@ public class PageDeclarationTVA : ComponentBase, IDisposable
                         Dispose();
                         return;
                     }
+                    Dispose();
+                    return;
                 }
                 string st_compte = "";
                 string mini, maxi;
@@ -835,14 +838,14 @@ public class PageDeclarationTVA : ComponentBase, IDisposable
                                     " and ec_date_ecr<@dat and ec_exo_cpt is null" +
                                     " and ((ec_lt<>'J' and ec_lt<>'X') or ec_lt is null) and ec_journal<>'XX' ";
 
-                // Outside stations the whole 44566xxx range is summed, so tva_66 then also
-                // includes 44566200.
+                // Outside stations the whole 44566xxx range except 44566200 is summed, since
+                // 44566200 is handled in tva_662.
                 if (Societe.Societe_en_cours.Soc_type_societe != "station")
                 {
                     sql = "select case when sum(ec_montant) is null then 0 else sum(ec_montant) end" +
                                        " from ecriture_comptable" +
                                        " where ec_deb_cred='D'" +
-                                       " and ec_poste>=44566000 and ec_poste<44567000" +
+                                       " and ec_poste>=44566000 and ec_poste<44567000 and ec_poste<>44566200" +
                                        " and ec_date_ecr<@dat and ec_exo_cpt is null" +
                                        " and ((ec_lt<>'J' and ec_lt<>'X') or ec_lt is null) and ec_journal<>'XX' ";
                 }
@@ -864,7 +867,7 @@ public class PageDeclarationTVA : ComponentBase, IDisposable
                     sql = "select case when sum(ec_montant) is null then 0 else sum(ec_montant) end" +
                                                " from ecriture_comptable" +
                                                " where ec_deb_cred='C'" +
-                                               " and ec_poste>=44566000 and ec_poste<44567000" +
+                                               " and ec_poste>=44566000 and ec_poste<44567000 and ec_poste<>44566200" +
                                                " and ec_date_ecr<@dat and ec_exo_cpt is null" +
                                                " and ((ec_lt<>'J' and ec_lt<>'X') or ec_lt is null) and ec_journal<>'XX' ";
                 }
@@ -997,8 +1000,8 @@ public class PageDeclarationTVA : ComponentBase, IDisposable
 
 
                 }
-                // Line 20 adds 44566000 and 44566200. Outside stations tva_66 already covers the
-                // whole 44566 range.
+                // Line 20 adds 44566000 and 44566200. Outside stations tva_66 covers the rest of
+                // the 44566 range.
                 tva_dedbs = Math.Round(tva_662 + tva_66, 0, MidpointRounding.AwayFromZero);
 
 
