@@ -240,7 +240,7 @@ public class PageTableauEcrituresJournaux : ComponentBase, IDisposable
             // Calcul des dates du....au
             m_fin = DateTime.Today;
             // Récupérer les mouvements des 6 mois précédents le mois en cours au premier jour du mois
-            m_debut = DateTime.Today.AddMonths(-6).AddDays(-DateTime.Today.Day + 1);
+            m_debut = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-6);
         }
         catch (Exception ex)
         {
