@@ -554,6 +554,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                 // disappear.
                 if ((m_Ecritures_Comptables == null) || (m_Ecritures_Comptables.Count == 0))
                 {
+                    m_deb = 0;
+                    m_cred = 0;
                     await MessageService.AfficherMessage("Aucune écriture trouvée", "Pas d'écriture trouvée à ces dates dans ce compte");
                 }
                 else
@@ -1076,11 +1078,11 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
         {
             try
             {
-                // The highest letter among the loaded rows is the base for the next one. When none
-                // is loaded, the highest letter saved for the account is used instead.
+                // The higher of the highest loaded letter and the highest letter saved for the
+                // account is the base for the next one.
                 currentLettrage = m_Ecritures_Comptables.Select(x => x.Ec_lettrage).Max();
 
-                if (String.IsNullOrEmpty(currentLettrage))
+                if (String.IsNullOrEmpty(currentLettrage) || string.Compare(m_dernier_lettrage_enregistre, currentLettrage) > 0)
                 {
                     currentLettrage = m_dernier_lettrage_enregistre;
                 }
@@ -1280,7 +1282,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                     }
 
                 }
-                else
+                else if (postecour == null)
                 {
                     if (SouP == "S")
                     {
