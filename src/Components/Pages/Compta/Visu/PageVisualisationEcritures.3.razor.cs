@@ -332,9 +332,9 @@ private async void UpdateTabContent(Tab_EcrituresComptables tab)
 
                         (List<EcritureComptable> list_ecritures, Dictionary<string, decimal> dic_sum_exercice_prec) = (await RecupEcritureComptable(posteId: m_planComptable.Pc_poste, dateMin: minDate,date_debut_ecr:startDate, dateMax: endDate));
 
-                        // FindIndex gives -1 when the chosen account is not in the full list. This
-                        // index is relative to m_listePlanComptable.
-                        var index = m_listePlanComptable.ToList().FindIndex(p => p.Pc_poste == m_planComptable.Pc_poste);
+                        // FindIndex gives -1 when the chosen account is not in the filtered list. This
+                        // index is relative to m_liste_plansComptables_filtres.
+                        var index = m_liste_plansComptables_filtres.ToList().FindIndex(p => p.Pc_poste == m_planComptable.Pc_poste);
                         AddTab(Guid.NewGuid(), m_exerciceCompt, m_planComptable, list_ecritures, dic_sum_exercice_prec, startDate, endDate, minDate, maxDate, index);
                     }
                 }
@@ -374,7 +374,7 @@ private async void UpdateTabContent(Tab_EcrituresComptables tab)
                         // dateMax as the end date. AddTabClient receives 1 January, end date, 1
                         // January, 31 December.
                         List<EcritureComptable> list_ecritures = (await RecupEcritureClient(id: m_clientAffichage.Cc_Id, dateMin: endDate, maxDate, minDate));
-                        var index = m_listeClientAffichage.ToList().FindIndex(p => p.Cc_Id == m_clientAffichage.Cc_Id);
+                        var index = m_liste_clientAffichage_filtres.ToList().FindIndex(p => p.Cc_Id == m_clientAffichage.Cc_Id);
                         AddTabClient(Guid.NewGuid(), m_exerciceCompt, m_clientAffichage, list_ecritures, maxDate, minDate, endDate, startDate, index);
                     }
                 }
