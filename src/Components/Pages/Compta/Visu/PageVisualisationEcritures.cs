@@ -355,10 +355,9 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                     else
                         tab.m_EndDate = newDate;
 
-                    // The account of the first loaded entry selects what is reloaded, so this
-                    // expects the tab to hold at least one entry; First throws on an empty list
-                    // and the error is shown in the dialog.
-                    await UpdateEcritures(tab, tab.m_Ecritures_Comptable.First().Ec_poste);
+                    // The tab's account selects what is reloaded, so an empty list is reloaded
+                    // too.
+                    await UpdateEcritures(tab, tab.m_poste_plan_comptable);
                     StateHasChanged();
                 }
                 
