@@ -32,6 +32,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
         private IEnumerable<PlanComptable> m_listePlanComptable;
         private IEnumerable<Client_Affichage> m_listeClientAffichage;
         private IDialogReference registration;
+        private IDisposable? m_locationChangingRegistration;
         private CancellationTokenSource m_cancellationToken;
         private ExerciceComptable m_exerciceCompt;
         private PlanComptable m_planComptable;
@@ -78,7 +79,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
             {
                 await base.OnInitializedAsync();
                 NavigationManager.LocationChanged += OnLocationChanged;
-                NavigationManager.RegisterLocationChangingHandler(LocationChangingHandler);
+                m_locationChangingRegistration = NavigationManager.RegisterLocationChangingHandler(LocationChangingHandler);
                 ChargerPage();
             }
             catch (Exception ex)
@@ -174,6 +175,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
         {
             try
             {
+                m_locationChangingRegistration?.Dispose();
+                m_locationChangingRegistration = null;
                 FermerPage();
             }
             catch (Exception ex)
@@ -262,12 +265,14 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
         }
         private async void ModifCompteEcriture(EcritureComptable ecriture, Tab_EcrituresComptables tab)
         {
-            // This reads m_cancellationToken.Token before any new source is created, so it relies
-            // on the source set in InitializeUserContext still being there. FermerPage sets the
-            // field to null.
+            // A fresh source with the query timeout is created before the company is read, since
+            // the one set in InitializeUserContext may have expired. FermerPage sets the field to
+            // null.
             try
             {
                 // INITIALISATION DE LA SOCIETE
+                m_cancellationToken = new CancellationTokenSource();
+                m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
                 Societe.RecupSociete(DataService, DialogService, m_cancellationToken.Token);
 
                 // An entry can be moved only when it has no Ec_exo_cpt, carries no lettrage, and
@@ -596,8 +601,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
         {
             try
             {
-                // Created here first, with the query timeout, because RecupSociete and later
-                // account changes read this token.
+                // Created here first, with the query timeout, because RecupSociete reads this
+                // token.
                 m_cancellationToken = new CancellationTokenSource();
                 m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(Constantes.m_timeOut_requete));
 
