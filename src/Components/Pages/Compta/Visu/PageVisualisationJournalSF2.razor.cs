@@ -968,10 +968,12 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                 m_Ecritures_Comptables = await EcritureComptable.RecupererEcrituresParJournalExoDates(id_exercice, m_journalSelectionne.Jc_code, m_Debut, m_Fin, DataService, DialogService);
 
 
-                // On an empty result the totals are not recalculated, so the debit, credit and
-                // balance labels keep the values of the previous search.
+                // On an empty result the totals are reset to zero, so the debit, credit and
+                // balance labels do not keep the values of the previous search.
                 if (m_Ecritures_Comptables == null || m_Ecritures_Comptables.Count == 0)
                 {
+                    m_deb = 0;
+                    m_cred = 0;
                     await MessageService.AfficherMessage("Aucune écriture trouvée", "Pas d'écriture trouvée à ces dates dans ce journal");
                 }
                 else
@@ -1230,6 +1232,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
             }
             catch (Exception ex)
             {
+                DataService.RollbackTransaction();
                 await ClassErreur.AfficheErreur(DialogService, "Erreur lors du changement de journal", ex.ToString(), false, true);
             }
         }
