@@ -195,7 +195,7 @@ namespace BraleZo.Siteweb.Components.Pages.Divers
 			{
 				m_isLoading = true;
 				
-				ChargerErreur();
+				m_Erreurs = await ErreurDiag.CherCherErreurs(DataService!, DialogService!);
 			}
 			catch (Exception ex)
 			{
@@ -214,7 +214,7 @@ namespace BraleZo.Siteweb.Components.Pages.Divers
 				// The list is replaced as a whole, not merged, so a reload shows only the latest
 				// set of checks.
 				m_Erreurs = await ErreurDiag.CherCherErreurs(DataService!, DialogService!);
-
+				StateHasChanged();
 			}
 			catch (Exception ex)
 			{
