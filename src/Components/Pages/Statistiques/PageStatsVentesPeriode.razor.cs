@@ -301,6 +301,8 @@ namespace BraleZo.Siteweb.Components.Pages.Statistiques
                 if (m_stats_familles == null || m_stats_familles.Count == 0)
                 {
                     await MessageService.AfficherMessage("Aucune stat trouvée", "Pas de ventes trouvées sur cette période");
+                    m_stats_familles ??= new List<StatsVentesPeriodeFamille>();
+                    await CalculerSoldes();
                 }
                 else
                 {
