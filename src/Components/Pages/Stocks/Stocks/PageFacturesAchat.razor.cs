@@ -714,9 +714,9 @@ public class PageFacturesAchat : ComponentBase, IDisposable
             m_searchBar_CancellationTokenSource?.Cancel();
             m_searchBar_CancellationTokenSource = new CancellationTokenSource();
 
-            // The search ignores case only for the supplier name and the accounting number. The
-            // id, date and reference are compared as their raw ToString forms with case-sensitive
-            // Contains.
+            // The search ignores case for the supplier name, the accounting number and the
+            // reference. The id and date are compared as their raw ToString forms with
+            // case-sensitive Contains.
             string? searchValue = args.Value?.ToString().ToLower();
 
             if (!string.IsNullOrWhiteSpace(searchValue))
@@ -730,7 +730,7 @@ public class PageFacturesAchat : ComponentBase, IDisposable
                     x.Fa_enregistrement.ToString().ToLower().Contains(searchValue) ||
                     x.Fa_id.ToString().Contains(searchValue) ||
                     x.Fa_date_facture.ToString().Contains(searchValue) ||
-                    x.Fa_ref_fac.ToString().Contains(searchValue))
+                    x.Fa_ref_fac.ToString().ToLower().Contains(searchValue))
                     .ToList();
             }
             else
@@ -801,10 +801,10 @@ public class PageFacturesAchat : ComponentBase, IDisposable
     {
         try
         {
-            // The index is taken by primary key so that later arrow-key moves start from the
-            // clicked row. The key column is Lib_fourn while Fa_id is passed here, so the lookup
-            // depends on how the grid resolves this key.
-            m_index_ligne_selection = await m_grid.GetRowIndexByPrimaryKeyAsync(args.RowData.Fa_id);
+            // The index is taken from the current view so that later arrow-key moves start from
+            // the clicked row.
+            var vues = await m_grid.GetCurrentViewRecordsAsync();
+            m_index_ligne_selection = vues.IndexOf(args.RowData);
         }
         catch (Exception exc)
         {
@@ -1221,8 +1221,7 @@ public class PageFacturesAchat : ComponentBase, IDisposable
                 columns.AddComponentParameter(160, "HeaderText", "Fournisseur");
                 columns.AddComponentParameter(161, "HeaderTextAlign", Syncfusion.Blazor.Grids.TextAlign.Center);
                 columns.AddComponentParameter(162, "Visible", true);
-                // This column is the grid's primary key, and the row-index lookup on click relies
-                // on it.
+                // This column is the grid's primary key.
                 columns.AddComponentParameter(163, "IsPrimaryKey", true);
                 columns.AddComponentParameter(164, "Width", "220");
                 columns.CloseComponent();
