@@ -1195,13 +1195,14 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
 
         /// <summary>
         /// Brings the page back to an empty header for a new entry and re-enables the Syncfusion
-        /// controls that are locked in read-only mode. Fac itself is not replaced here.
+        /// controls that are locked in read-only mode. Fac is replaced by a new empty document.
         /// </summary>
         private async Task RazSaisie()
         {
             try
             {
                 m_lignes.Clear();
+                Fac = new Facture_achat();
               
                 m_fournisseur_sel = null;
               
@@ -1465,6 +1466,7 @@ namespace BraleZo.Siteweb.Components.Pages.Stocks.Stocks
                     if (art_rech == null || art_rech.Art_actif.ToLower() == "n")
                     {
                         await MessageService.AfficherMessage("Article désactivé", "La référence " + ecr.Reference + " fait appel à un article désactivé");
+                        art_rech = null;
                     }
                 }
 
