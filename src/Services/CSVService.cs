@@ -42,7 +42,7 @@ namespace BraleZo.Siteweb.Services
 				if (columns != null && columns.Any())
 				{
 					// Mode avec colonnes spécifiées : utiliser les titres personnalisés
-					csv_content_columns.AppendLine(string.Join(";", columns.Select(col => col.Value.Entete)));
+					csv_content_columns.AppendLine(string.Join(";", use_columns.Select(p => columns[p.Name].Entete)));
 				}
 				else
 				{
@@ -108,7 +108,7 @@ namespace BraleZo.Siteweb.Services
 				if (columns != null && columns.Any())
 				{
 					// Mode avec colonnes spécifiées : utiliser les titres personnalisés
-					csv_content_columns.AppendLine(string.Join(separateur, columns.Select(col => col.Value)));
+					csv_content_columns.AppendLine(string.Join(separateur, use_columns.Select(p => columns[p.Name])));
 				}
 				else
 				{
