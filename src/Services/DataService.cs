@@ -124,10 +124,13 @@ namespace BraleZo.Siteweb.Services
 
                 // The connection is opened only after the command is built, and the token covers
                 // both the open and the reader.
-                using (var command = new SqlCommand(query, m_connection))
+                using (var command = new SqlCommand(query, m_connection, m_transaction?.Connection == m_connection ? m_transaction : null))
                 {
                     // Ouvrir la connexion de manière asynchrone avec le CancellationToken
-                    await m_connection.OpenAsync(cancellationToken);
+                    if (m_connection.State != ConnectionState.Open)
+                    {
+                        await m_connection.OpenAsync(cancellationToken);
+                    }
 
                     // Exécuter la requête de manière asynchrone avec le CancellationToken
                     using (var reader = await command.ExecuteReaderAsync(cancellationToken))
@@ -145,8 +148,8 @@ namespace BraleZo.Siteweb.Services
             }
             finally
             {
-                // Fermer la connexion si elle est ouverte
-                if (m_connection?.State == ConnectionState.Open)
+                // Fermer la connexion si elle est ouverte et sans transaction en cours
+                if (m_connection?.State == ConnectionState.Open && m_transaction?.Connection != m_connection)
                 {
                     m_connection.Close();
                 }
@@ -427,11 +430,9 @@ namespace BraleZo.Siteweb.Services
 
                 }
 
-                using (var conn = new SqlConnection(m_connectionString))
+                // Dapper ouvre la connexion et la ferme quand le GridReader est libéré par l'appelant.
+                var conn = new SqlConnection(m_connectionString);
                 {
-                    await conn.OpenAsync(cts);
-
-
                     var command = new CommandDefinition(sql, param, commandTimeout: Constantes.m_timeOut_requete, cancellationToken: cts);
                     return await conn.QueryMultipleAsync(command);
                 }
@@ -478,10 +479,9 @@ namespace BraleZo.Siteweb.Services
                 }
 
                 // The non-transaction branch builds its own connection with the query timeout
-                // applied.
-                using (var conn = new SqlConnection(m_connectionString))
+                // applied. Dapper opens it and closes it when the caller disposes the GridReader.
+                var conn = new SqlConnection(m_connectionString);
                 {
-                    await conn.OpenAsync();
                     var command = new CommandDefinition(sql, param, commandTimeout: Constantes.m_timeOut_requete);
                     return await conn.QueryMultipleAsync(command);
                 }
@@ -532,13 +532,12 @@ namespace BraleZo.Siteweb.Services
                             // Three parameter shapes are accepted: Dapper DynamicParameters, a
                             // string/object dictionary, or any object whose public properties
                             // become parameters by name. AddWithValue infers the SQL type from
-                            // each value. Null dictionary and property values become DBNull.
-                            // DynamicParameters values are passed through as they are.
+                            // each value. Null values, whatever the shape, become DBNull.
                             if (param is DynamicParameters dynamicParameters)
                             {
                                 foreach (var name in dynamicParameters.ParameterNames)
                                 {
-                                    command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name));
+                                    command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name) ?? DBNull.Value);
                                 }
                             }
                             else if (param is IDictionary<string, object> dictionary)
@@ -584,7 +583,7 @@ namespace BraleZo.Siteweb.Services
                                 {
                                     foreach (var name in dynamicParameters.ParameterNames)
                                     {
-                                        command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name));
+                                        command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name) ?? DBNull.Value);
                                     }
                                 }
                                 else if (param is IDictionary<string, object> dictionary)
@@ -653,13 +652,12 @@ namespace BraleZo.Siteweb.Services
                         // Gérer les paramètres transmis via Dapper ou dictionnaire
                         if (param != null)
                         {
-                            // Same three parameter shapes, with the same DBNull substitution for
-                            // dictionaries and properties.
+                            // Same three parameter shapes, with the same DBNull substitution.
                             if (param is DynamicParameters dynamicParameters)
                             {
                                 foreach (var name in dynamicParameters.ParameterNames)
                                 {
-                                    command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name));
+                                    command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name) ?? DBNull.Value);
                                 }
                             }
                             else if (param is IDictionary<string, object> dictionary)
@@ -703,7 +701,7 @@ namespace BraleZo.Siteweb.Services
                                 {
                                     foreach (var name in dynamicParameters.ParameterNames)
                                     {
-                                        command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name));
+                                        command.Parameters.AddWithValue(name, dynamicParameters.Get<object>(name) ?? DBNull.Value);
                                     }
                                 }
                                 else if (param is IDictionary<string, object> dictionary)
@@ -780,7 +778,7 @@ namespace BraleZo.Siteweb.Services
                 // transaction it goes through m_connection, which UpdateUtilCour opens if it is
                 // closed. It needs m_utilisateurService.utilisateur to be set, otherwise this line
                 // throws and the command never runs.
-                await UpdateUtilCour(m_utilisateurService.utilisateur.util_site_id, m_transaction?.Connection ?? m_connection, cts, transaction ?? m_transaction);
+                await UpdateUtilCour(m_utilisateurService.utilisateur.util_site_id, m_transaction?.Connection ?? GetConnection(), cts, transaction ?? m_transaction);
 
                 // The service-level transaction wins over the transaction argument. Once that
                 // transaction has been committed or rolled back, SqlTransaction.Connection returns
@@ -869,7 +867,7 @@ namespace BraleZo.Siteweb.Services
             {
                 // Same ordering as the cancellable overload: the current user is stamped first,
                 // inside the open transaction if there is one, before the command runs.
-                await UpdateUtilCour(m_utilisateurService.utilisateur.util_site_id, m_transaction?.Connection ?? m_connection, transaction ?? m_transaction);
+                await UpdateUtilCour(m_utilisateurService.utilisateur.util_site_id, m_transaction?.Connection ?? GetConnection(), transaction ?? m_transaction);
 
                 if (m_transaction != null && m_transaction.Connection != null)
                 {
