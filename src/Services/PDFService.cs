@@ -201,12 +201,13 @@ public class PDFService
                     {
                         solde_prec = 0;
                         solde_progress = 0m;
-                        // Throws a NullReferenceException when donnees is empty, since
-                        // FirstOrDefault then returns null and Date is read from it.
+                        // FirstOrDefault returns null when donnees is empty; the second balance
+                        // row is then not printed.
                         var ecr1 = donnees.OrderBy(x => x.Date).FirstOrDefault();
 
-                        libelle_solde = "SOLDE AU " + ((DateTime)ecr1!.Date).AddDays(-1).ToString("dd/MM/yyyy") + $": {solde_prec.ToString("N", CultureInfo.CurrentCulture)}" + " DB"; ;
-                        for (int i = 0; i < entetes.Count; i++)
+                        if (ecr1 is not null)
+                            libelle_solde = "SOLDE AU " + ((DateTime)ecr1.Date).AddDays(-1).ToString("dd/MM/yyyy") + $": {solde_prec.ToString("N", CultureInfo.CurrentCulture)}" + " DB"; ;
+                        for (int i = 0; ecr1 is not null && i < entetes.Count; i++)
                         {
                             KeyValuePair<string, string> entete = entetes.ElementAt(i);
 
@@ -488,9 +489,11 @@ public class PDFService
                     SpacingBefore = 5f,
                     SpacingAfter = 5
                 };
-                // Eight widths match only the default eight columns; with afficher_solde the table
-                // has nine columns and SetWidths gets a mismatched array.
-                float[] widths = new float[] { 1.5f, 1f, 2f, 3f, 1.5f, 1f, 1f, 0.5f, };
+                // Widths must match entetes.Count exactly: nine values with afficher_solde,
+                // eight otherwise.
+                float[] widths = afficher_solde
+                    ? new float[] { 1.5f, 1f, 2f, 3f, 1.5f, 1f, 1f, 0.5f, 1f, }
+                    : new float[] { 1.5f, 1f, 2f, 3f, 1.5f, 1f, 1f, 0.5f, };
                 table.SetWidths(widths);
 
                 //Ajout des titre du tableau
