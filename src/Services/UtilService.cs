@@ -49,7 +49,7 @@ namespace BraleZo.Siteweb.Services
             else
             {
                 // Cas : Convertir la lettre en index colonne (A -> 0, B -> 1, ...)
-                int numero_colonne = char.ToUpper(lettre[0]) - 'A';
+                int numero_colonne = lettre.ToUpper().TakeWhile(char.IsLetter).Aggregate(0, (acc, c) => acc * 26 + (c - 'A' + 1)) - 1;
 
                 return numero_colonne;
             }
@@ -82,7 +82,7 @@ namespace BraleZo.Siteweb.Services
                 {
                     if (dataTable.Columns.Contains(prop.Name) && row[prop.Name] != DBNull.Value)
                     {
-                        prop.SetValue(item, Convert.ChangeType(row[prop.Name], prop.PropertyType));
+                        prop.SetValue(item, Convert.ChangeType(row[prop.Name], Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType));
                     }
                 }
                 list.Add(item);
