@@ -45,7 +45,7 @@ namespace BraleZo.Siteweb.Services
             return utilisateur;
         }
 
-        public bool EstConnecte => _isInitialized && utilisateur != null;
+        public bool EstConnecte => _isInitialized && utilisateur?.util_site_id != null;
 
         public async Task SetUtilisateur(Utilisateur_siteweb utilisateur)
         {
