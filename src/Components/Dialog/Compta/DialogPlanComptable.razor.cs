@@ -603,12 +603,12 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                 catch (Exception ex)
                 {
                     DataService.RollbackTransaction();
-                    await ClassErreur.AfficheErreur(DialogService, "Erreur lors de l'update du plan comptable", ex.ToString(),false);
+                    throw;
                 }
             }
             catch (Exception ex)
             {
-                await ClassErreur.AfficheErreur(DialogService, "Erreur", ex.ToString(),false);
+                throw;
             }
         }
         
@@ -701,8 +701,6 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
         {
             try
             {
-                // ModifNom catches its own errors, so this success message is shown even when the
-                // update failed.
                 await ModifNom(item.Pc_intitule, item.Pc_poste);
                 Snackbar.Add($"Le nom du poste {item.Pc_poste} a bien été modifié", Severity.Success);
                 Snackbar.Configuration.PositionClass = "mud-snackbar-location-bottom-end";
