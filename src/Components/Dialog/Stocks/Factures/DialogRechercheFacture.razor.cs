@@ -355,7 +355,7 @@ public partial class DialogRechercheFacture : IDisposable
         try
         {
             // Keeps the keyboard cursor on the clicked row, so the arrow keys move from there.
-            m_index_ligne_selection = await m_grid.GetRowIndexByPrimaryKeyAsync(args.RowData.Fa_id);
+            m_index_ligne_selection = (await m_grid.GetCurrentViewRecordsAsync()).FindIndex(x => x.Fa_id == args.RowData.Fa_id);
         }
         catch (Exception ex)
         {
