@@ -232,6 +232,17 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
         {
             try
             {
+                // Même page avec une autre caisse ou un autre type : le composant est réutilisé, on recharge.
+                string chemin = NavigationManager.ToBaseRelativePath(e.Location).Split('?', '#')[0].TrimEnd('/');
+                if (String.Equals(chemin, "visuventes", StringComparison.OrdinalIgnoreCase))
+                {
+                    m_num_caisse = null;
+                    m_type = null;
+                    m_affiche_dates = false;
+                    m_lignes_ventes_affichees = new List<LigneVente>();
+                    ChargerPage();
+                    return;
+                }
                 FermerPage();
             }
             catch (Exception ex)
