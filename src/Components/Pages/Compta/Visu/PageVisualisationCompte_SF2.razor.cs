@@ -153,6 +153,13 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
         {
             try
             {
+                // Même page avec un autre mode : le composant est réutilisé, on recharge.
+                string chemin = NavigationManager.ToBaseRelativePath(e.Location).Split('?', '#')[0].TrimEnd('/');
+                if (String.Equals(chemin, "visu_compte_sf", StringComparison.OrdinalIgnoreCase))
+                {
+                    ChargerPage();
+                    return;
+                }
 
                 FermerPage();
 
