@@ -194,7 +194,7 @@ namespace BraleZo.Siteweb.Classe.Caisses
                     " join famille as f on v_famille=fam_id " +
                     "join utilisateur  as u on util_id=v_util " +
                     "";
-                if (Parametrage.m_parametrage.Param_caisse != "N")
+                if (Parametrage.m_parametrage == null || Parametrage.m_parametrage.Param_caisse != "N")
                 {
                     requete += " where v_caisse in (select cais_id from caisse where cais_fin>=@deb and cais_fin<@fin) ";
                 }
