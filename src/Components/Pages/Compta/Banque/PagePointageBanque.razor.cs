@@ -902,7 +902,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                     Credit = e.Ec_deb_cred != "D" ? e.Ec_montant.ToString() : "",
                     Lettrage = e.Ec_lettrage,
                 }).ToList();
-                nom_fichier = $"Pointage bancaire {m_banque.Bs_poste}_{m_banque.Bs_nom}_{DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}.xlsx";
+                nom_fichier = $"Pointage bancaire {m_banque.Bs_poste}_{m_banque.Bs_nom}_{DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss")}.xlsx";
 
                 // Configurer les colonnes spécifiques pour l'export Excel (facultatif)
                 var exportCsvColumns = new Dictionary<string, ColonneExcel>
@@ -974,8 +974,8 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Banque
                     Lettrage = e.Ec_lettrage,
                 }).ToList();
                 // Both dates have their "/" replaced or are written so the name can be used as a
-                // download file name. The time part still contains "/" and ":".
-                nom_fichier = $"Rapprochement bancaire {m_lib_banque}_{m_Date_Pointage.ToShortDateString().Replace("/", "_")}_{DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}.pdf";
+                // download file name.
+                nom_fichier = $"Rapprochement bancaire {m_lib_banque}_{m_Date_Pointage.ToShortDateString().Replace("/", "_")}_{DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss")}.pdf";
 
                 // Exporter vers PDF et télécharger
                 bool afficher_solde = false;
