@@ -387,7 +387,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Immos
             {
                 // The name embeds m_exo_lib and a timestamp, so it differs per exercise and per
                 // export.
-                string nom_fichier = $"Immobilisations_{m_exo_lib}_{DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}.xlsx";
+                string nom_fichier = $"Immobilisations_{m_exo_lib}_{DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss")}.xlsx";
                 // Export is refused on an empty or null list, with a warning shown at the top
                 // centre.
                 if (m_Immobilisations == null || m_Immobilisations.Count <= 0)
