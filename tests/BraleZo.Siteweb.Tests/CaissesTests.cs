@@ -173,6 +173,19 @@ public class CaissesTests : IClassFixture<SiteFixture>
         Assert.DoesNotContain(Lignes(page), l => l.Contains("SODA CAISSE"));
     }
 
+    /// <summary>From one register's sales to the company accounts, on the same page: the page follows the menu's link.</summary>
+    [Fact]
+    public void LesVentesSuiventLeLienSurLaMemePage()
+    {
+        using TestContext contexte = Contexte("/visuventes?caisse=8101");
+        IRenderedFragment page = Ouvrir<PageVisuVentes>(contexte);
+        page.WaitForAssertion(() => Assert.Equal(4, Lignes(page).Count), s_delai);
+        page.InvokeAsync(() => contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/visuventes?type=S")).Wait();
+        page.WaitForAssertion(() => Assert.Contains("Visualisation des comptes société", page.Markup), s_delai);
+        Assert.Empty(Lignes(page));
+        Assert.DoesNotContain(contexte.JSInterop.Invocations, i => i.Identifier == "unregisterKeyEvents");
+    }
+
     // ---------- 2. registers ----------
 
     [Fact]
@@ -195,6 +208,36 @@ public class CaissesTests : IClassFixture<SiteFixture>
             page.Cliquer(() => page.Find("li#visu_cont"), s_delai);
             Cliquer(page, "Oui");
             page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations["OuvrirOnglet"], i => (string)i.Arguments[0] == "/visu_controlecaisse?caisse=8101"), s_delai);
+        }
+    }
+
+    /// <summary>The menu's other register list opens on the same page: the list is reloaded and the keys stay.</summary>
+    [Fact]
+    public void LaListeDesCaissesSuitLOptionSurLaMemePage()
+    {
+        using TestContext contexte = Contexte("/caisses?option=R");
+        IRenderedFragment page = Ouvrir<PageCaisses>(contexte);
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8102")), s_delai);
+        Assert.True(SpinWait.SpinUntil(() => contexte.JSInterop.Invocations.Any(i => i.Identifier == "registerKeyEvents"), s_delai));
+        page.InvokeAsync(() => contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/caisses")).Wait();
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101")), s_delai);
+        Assert.DoesNotContain(Lignes(page), l => l.Contains("8102"));
+        Assert.Contains("Caisses cloturées", page.Markup);
+        Assert.DoesNotContain(contexte.JSInterop.Invocations, i => i.Identifier == "unregisterKeyEvents");
+    }
+
+    /// <summary>Settings without a till: the pages ask for a period, the cursor on its start, with no error.</summary>
+    [Fact]
+    public void SansCaisseLesPagesDemandentUnePeriode()
+    {
+        foreach (string url in new[] { "/controlecaisse", "/mvtcaisse", "/visu_controlecaisse" })
+        {
+            using TestContext contexte = Contexte(url);
+            Parametrage.m_parametrage.Param_caisse = "N";
+            IRenderedFragment page = url switch { "/controlecaisse" => Ouvrir<PageControleCaisse>(contexte), "/mvtcaisse" => Ouvrir<PageMvtsCaisse>(contexte), _ => Ouvrir<PageVisuControleCaisse>(contexte) };
+            page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations, i => i.Identifier.EndsWith("focus")), s_delai);
+            Assert.Single(page.FindAll("#date_deb"));
+            Assert.DoesNotContain("NullReferenceException", page.Markup);
         }
     }
 

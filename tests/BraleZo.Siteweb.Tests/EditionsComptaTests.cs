@@ -216,6 +216,40 @@ public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
     }
 
     [Fact]
+    public async Task LeGrandLivreDUnePlageFinissantParDesNeufCouvreSesComptes()
+    {
+        DateTime debut = Exercice((21840000, "MOBILIER"), (40100952, "FOURNISSEUR BUREAU"));
+        Piece(debut.AddDays(6), "HA", 9524, "E952", "BUREAU", (21840000, 200m, "D"), (40100952, 200m, "C"));
+        using TestContext contexte = Contexte();
+        IRenderedFragment page = Ouvrir<PageGrandLivre>(contexte);
+
+        // Accounts "2" to "9": 20000000 inclusive, 100000000 exclusive.
+        page.Agir(() => page.FindComponents<MudTextField<int>>()[0].Find("input"), e => e.Change("2"), s_delai);
+        page.Agir(() => page.FindComponents<MudTextField<int>>()[1].Find("input"), e => e.Change("9"), s_delai);
+        await page.InvokeAsync(() => Bouton(page, "Charger").ClickAsync(new())).WaitAsync(s_delai);
+
+        Assert.Contains(Lignes(page), l => l[1] == "21840000" && l[4] == "BUREAU");
+    }
+
+    [Fact]
+    public void LeFecNeChargeQueLaPeriodeChoisie()
+    {
+        DateTime debut = Exercice((60640000, "FOURNITURES ADMINISTRATIVES"), (40100953, "FOURNISSEUR FEC"));
+        Piece(debut.AddDays(13), "HA", 9532, "F956", "PAPIER", (60640000, 25m, "D"), (40100953, 25m, "C"));
+        Piece(debut.AddDays(40), "HA", 9533, "F957", "TONER", (60640000, 75m, "D"), (40100953, 75m, "C"));
+        using TestContext contexte = Contexte();
+        IRenderedFragment page = Ouvrir<PageFec>(contexte);
+        string jour = debut.AddDays(13).ToString("dd/MM/yyyy");
+        page.Agir(() => page.Find("#date_deb"), e => e.Change(jour), s_delai);
+        page.Agir(() => page.Find("#date_fin"), e => e.Change(jour), s_delai);
+
+        page.Cliquer(() => Bouton(page, "Charger"), s_delai);
+        page.Cliquer(() => Bouton(page, "Ok"), s_delai);
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("PAPIER")), s_delai);
+        Assert.DoesNotContain(Lignes(page), l => l.Contains("TONER"));
+    }
+
+    [Fact]
     public void LeFecAuxiliariseLesFournisseursEtSeTelecharge()
     {
         DateTime debut = Exercice((60640000, "FOURNITURES ADMINISTRATIVES"), (40100953, "FOURNISSEUR FEC"));

@@ -215,6 +215,22 @@ public class VisuPointageTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Contains("Impossible de récupérer le 'solde pointage'", page.Markup), s_delai);
     }
 
+    /// <summary>Unticking every line of the pointing date is a change the page asks about before reloading.</summary>
+    [Fact]
+    public void LeDepointageEstUneModificationNonEnregistree()
+    {
+        Ecriture(DateTime.Today.AddDays(-2), "BQ", 51200956, "REMISE B6", 400m, "D");
+        m_site.Sql("UPDATE ecriture_comptable SET ec_lettrage = 'P', ec_date_let = @d WHERE ec_poste = 51200956", ("@d", DateTime.Today));
+        using TestContext contexte = Contexte();
+        IRenderedFragment page = Pointage(contexte, 956, "BANQUE B6", 51200956);
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tr.e-row.pointé")), s_delai);
+        Menu(page, "Outils", "onpointerenter");
+        Cliquer(page, "Dépointer");
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("tr.e-row.pointé")), s_delai);
+        Cliquer(page, "Actualiser");
+        page.WaitForAssertion(() => Assert.Contains("Confirmation abandon modifications", page.Markup), s_delai);
+    }
+
     [Fact]
     public void LesTouchesVontAuxDialoguesOuvertsSurLePointage()
     {
