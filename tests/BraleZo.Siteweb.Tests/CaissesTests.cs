@@ -264,6 +264,34 @@ public class CaissesTests : IClassFixture<SiteFixture>
         Assert.Contains(lignes, l => l[0] == "BOISSONS CAISSE" && l.Contains(N(9)));
     }
 
+    /// <summary>The main till's fuel meter readings (sub-till 0) are saved where the till's readings are read back.</summary>
+    [Fact]
+    public async Task LesIndexDeLaCaissePrincipaleSontRelus()
+    {
+        using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8103");
+        IDataService data = contexte.Services.GetRequiredService<IDataService>();
+        IDialogService dialogue = contexte.Services.GetRequiredService<IDialogService>();
+        // 40 litres through the pump and 40 already sold: only the readings are written, no sale.
+        var indices = new List<Classe.Caisses.Indice_carburant> { new() { Ic_caisse = 8103, Art_id = 8110, Ic_index1 = 2000, Ic_index2 = 2040, Ic_nb = 1, Qte_Ventes = 40 } };
+        Assert.True(await Classe.Caisses.Indice_carburant.EnregistrerIndices(indices, new Classe.Caisses.Caisse { Cais_id = 8103, Cais_fin = s_jour2 }, 0, 1,
+            data, dialogue, contexte.Services.GetRequiredService<IUpdateService>(), CancellationToken.None));
+
+        var relus = await Classe.Caisses.Indice_carburant.RecupererIndicesCaisse(8103, 0, data, dialogue);
+        Assert.Contains(relus, i => i.Art_id == 8110 && i.Ic_index1 == 2000 && i.Ic_index2 == 2040);
+    }
+
+    /// <summary>A payment mode with no sale, whose movements carry two codes, is one line of the summary with their sum.</summary>
+    [Fact]
+    public async Task UnModeSansReglementNeFaitQuUneLigneDuRecapitulatif()
+    {
+        Mouvement(8104, s_jour2.AddHours(9), "E", "2", "CHEQUE CLIENT 8104", 20.00m);
+        Mouvement(8104, s_jour2.AddHours(10), "B", "2", "CHEQUE DIVERS 8104", 15.00m);
+        using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8104");
+        var recap = await Classe.Caisses.LigneRecapModeRegl.RecupererRecapModeReglementCaisse(8104, 0,
+            contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>());
+        Assert.Equal(35.00m, Assert.Single(recap, l => l.Mr_id == 2).Autres);
+    }
+
     // ---------- 4. movements ----------
 
     [Fact]

@@ -238,6 +238,23 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
         Assert.Equal((short)2024, ((BraleZo.Siteweb.Classe.Compta.ExerciceComptable)resultat.Data).Ec_id);
     }
 
+    /// <summary>The exercise already chosen (kept in the session) is the one the dialog selects and Valider returns.</summary>
+    [Fact]
+    public async Task LExerciceDejaChoisiEstSelectionne()
+    {
+        m_site.Sql("IF NOT EXISTS (SELECT 1 FROM exercice_comptable WHERE ec_id = 2024) INSERT INTO exercice_comptable (ec_id, ec_soc, ec_debut, ec_fin, ec_cloture) VALUES (2024, 1, '2024-01-01', '2024-12-31', 'O');");
+        using var contexte = await Contexte();
+        var choisi = new BraleZo.Siteweb.Classe.Compta.ExerciceComptable { Ec_id = 2024, Ec_soc = 1, Ec_debut = new DateTime(2024, 1, 1), Ec_fin = new DateTime(2024, 12, 31), Ec_cloture = "O" };
+        await contexte.Services.GetRequiredService<Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage.ProtectedSessionStorage>().SetAsync("ExerciceComptable", choisi);
+        contexte.JSInterop.Setup<string>("sessionStorage.getItem", "ExerciceComptable").SetResult((string)contexte.JSInterop.Invocations["sessionStorage.setItem"].Last().Arguments[1]);
+        var page = Dialogue<DialogExerciceComptable>(contexte, null, out var reference);
+
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("td.e-selectionbackground"), c => c.TextContent.Trim() == "Exercice clos en 2024"), Delai);
+        Bouton(page, "Valider");
+        var resultat = await reference.Result.WaitAsync(Delai);
+        Assert.Equal((short)2024, ((BraleZo.Siteweb.Classe.Compta.ExerciceComptable)resultat.Data).Ec_id);
+    }
+
     /// <summary>Right click on the guide's row, then the menu item and "Oui" to the question.</summary>
     private static void Menu(IRenderedFragment page, string guide, string item)
     {

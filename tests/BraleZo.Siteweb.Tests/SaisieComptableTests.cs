@@ -193,6 +193,29 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
             while (lecteur.Read()) numeros.Add(lecteur.GetString(0) + "=" + lecteur.GetInt32(1));
         Assert.Equal(new[] { "V10=26000001", "V10=26000001", "V11=26000002", "V11=26000002" }, numeros);
     }
+
+    /// <summary>Validated lines with no group (ec_ag NULL) of one date, journal and validation date share one entry number.</summary>
+    [Fact]
+    public async Task LesLignesValideesSansGroupeDuMemeJourPartagentLeurNumero()
+    {
+        Referentiel();
+        m_site.Sql("INSERT INTO ecriture_comptable (ec_poste, ec_date_ecr, ec_journal, ec_libelle, ec_ref, ec_montant, ec_deb_cred, ec_ag, ec_util, ec_date_valid) VALUES "
+            + "(51200000, '2026-04-02', 'NG', 'Sans groupe', 'NG1', 30, 'D', NULL, 1, '2026-04-03'), (60610000, '2026-04-02', 'NG', 'Sans groupe', 'NG1', 30, 'C', NULL, 1, '2026-04-03');");
+        try
+        {
+            using var contexte = await Contexte();
+            await BraleZo.Siteweb.Classe.Compta.EcritureComptable.NumeroterEcrituresValides(null, contexte.Services.GetRequiredService<IDataService>(),
+                contexte.Services.GetRequiredService<IDialogService>(), CancellationToken.None);
+            Assert.Equal(0, (int)m_site.Valeur("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'NG' AND ec_num_ecr IS NULL"));
+            Assert.Equal(1, (int)m_site.Valeur("SELECT COUNT(DISTINCT ec_num_ecr) FROM ecriture_comptable WHERE ec_journal = 'NG'"));
+        }
+        finally
+        {
+            // Their numbers would be taken from the year's band that the validation test numbers from.
+            m_site.Sql("DELETE FROM ecriture_comptable WHERE ec_journal = 'NG'");
+        }
+    }
+
     [Fact]
     public async Task UnGuideSansReferenceRemplitLesLignesSansErreur()
     {

@@ -113,6 +113,21 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         Assert.Empty(await dataService.QueryAsync<int>("SELECT journal_conn_index_session FROM journal_connexion_siteweb WHERE journal_conn_index_session = 999"));
     }
 
+    /// <summary>Without a transaction, a write on a fresh data service and a read after it both go through.</summary>
+    [Fact]
+    public async Task UneEcritureHorsTransactionPuisUneLectureAboutissent()
+    {
+        using var contexte = m_site.CreerContexte();
+        contexte.Services.GetRequiredService<ParametresService>();
+        var dataService = contexte.Services.GetRequiredService<IDataService>();
+
+        await dataService.ExecuteAsync("INSERT INTO journal_connexion_siteweb (journal_conn_util_id, journal_conn_date, journal_conn_connexion, journal_conn_index_session) VALUES (@id, @date, 1, 998)",
+            CancellationToken.None, new { id = 1, date = DateTime.Now });
+        var lignes = await dataService.RunSqlQueryAsync("SELECT journal_conn_index_session FROM journal_connexion_siteweb WHERE journal_conn_index_session = 998", CancellationToken.None);
+
+        Assert.Single(lignes.Rows);
+    }
+
     [Fact]
     public async Task LaPageParametreTesteLaConnexionPourUnAdministrateur()
     {

@@ -129,8 +129,10 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         Faire(page, () => page.Find(selecteur), e => e.KeyDown(new KeyboardEventArgs { Key = "Enter", Code = "Enter" }));
 
     /// <summary>Header of an invoice from the test supplier, one line (reference, quantity; HT as the page computes it unless
-    /// <paramref name="htLigne"/> is typed, TTC as the page computes it), then Enter on the next empty reference, which validates the document.</summary>
-    private static void Saisir(TestContext contexte, IRenderedFragment page, string piece, string ht, string tva, string reference, string qte, string htLigne = null)
+    /// <paramref name="htLigne"/> is typed, TTC as the page computes it), then Enter on the next empty reference, which validates the document.
+    /// A further document on the same page passes the editor openings (<paramref name="ouverts"/>) of the ones before.</summary>
+    private static void Saisir(TestContext contexte, IRenderedFragment page, string piece, string ht, string tva, string reference, string qte, string htLigne = null,
+        Dictionary<string, int> ouverts = null)
     {
         Choisir(page, 0, "FOURNI EST");
         Choisir(page, 1, "FACTURE");
@@ -139,7 +141,7 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         Faire(page, () => page.Find("#tva_saisie"), e => e.Change(tva));
         // Enter on the TVA total opens the first line; each Enter moves to the next cell.
         Entree(page, "#tva_saisie");
-        var ouverts = new Dictionary<string, int>();
+        ouverts ??= new Dictionary<string, int>();
         Editer(contexte, page, ouverts, "Reference", reference);
         Editer(contexte, page, ouverts, "Qte", qte);
         Editer(contexte, page, ouverts, "HT", htLigne);
@@ -196,6 +198,27 @@ public class StocksStatsTests : IClassFixture<SiteFixture>
         Repondre(page, "Enregistrement effectué", true);
 
         Assert.Equal("1.25|7.1|1.42", Lignes("SELECT ea_qte, ea_ht, ea_tva FROM elem_achat JOIN facture_achat ON fa_id=ea_fac WHERE fa_ref_fac='0044'"));
+    }
+
+    /// <summary>After a validated invoice, "autres saisies" starts a new document: the next invoice is saved beside the first.</summary>
+    [Fact]
+    public async Task SaisieAchatEnchaineUneAutreFactureSansEcraserLaPremiere()
+    {
+        using TestContext contexte = await Contexte("/saisie_achat");
+        IRenderedFragment page = Afficher(contexte, PageSaisieAchat());
+        var ouverts = new Dictionary<string, int>();
+
+        // Amounts no other invoice of the day has (the page warns of a likely duplicate).
+        Saisir(contexte, page, "0045", "5", "1", "E-THE", "2", ouverts: ouverts);
+        Repondre(page, "FOURNI EST", true);
+        Repondre(page, "Enregistrement effectué", true);
+        Faire(page, () => page.FindAll("button").First(b => b.TextContent.Contains("\"F1\"")), e => e.Click());
+        Repondre(page, "autres saisies", true);
+        Saisir(contexte, page, "0046", "15", "3", "E-THE", "6", ouverts: ouverts);
+        Repondre(page, "FOURNI EST", true);
+        Repondre(page, "Enregistrement effectué", true);
+
+        Assert.Equal("0045|5;0046|15", Lignes("SELECT fa_ref_fac, fa_total_ht FROM facture_achat WHERE fa_ref_fac IN ('0045', '0046') ORDER BY fa_ref_fac"));
     }
 
     [Fact]

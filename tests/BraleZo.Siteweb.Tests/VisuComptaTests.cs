@@ -249,6 +249,28 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
             page.FindAll("label").SkipWhile(l => !l.TextContent.StartsWith("Solde (Db)")).Take(3).Select(l => l.TextContent)), s_delai);
     }
 
+    /// <summary>"Compte suivant" when no account has entries in the period: the search stops and the loader goes.</summary>
+    [Fact]
+    public void LeCompteSuivantSansEcritureDansLaPeriodeRendLaMain()
+    {
+        DateTime debut = Exercice("HB6", (40100079, "FOURNISSEUR B6"));
+        // The account dialog keeps the chart it loads first: it is loaded again with this account, and again by the next test.
+        BraleZo.Siteweb.Classe.Compta.PlanComptable.liste_plan_comptable_static = null;
+        using TestContext contexte = Contexte("visu_compte_sf?mode=F");
+        IRenderedFragment page = Ouvrir<PageVisualisationCompteSF2>(contexte);
+        Choisir(page, "Selection d'exercice comptable", "Exercice en cours");
+        Choisir(page, "Selection de plan comptable", "40100079");
+        page.WaitForAssertion(() => Assert.Contains("40100079  FOURNISSEUR B6", page.Markup), s_delai);
+
+        // A day on which no account has an entry.
+        page.Agir(() => page.Find("#date_deb"), e => e.Change(debut.AddDays(1).ToString("dd/MM/yyyy")), s_delai);
+        page.Agir(() => page.Find("#date_fin"), e => e.Change(debut.AddDays(1).ToString("dd/MM/yyyy")), s_delai);
+        Cliquer(page, "Compte suivant");
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".mud-progress-circular")), s_delai);
+        Assert.Contains("40100079  FOURNISSEUR B6", page.Markup);
+        BraleZo.Siteweb.Classe.Compta.PlanComptable.liste_plan_comptable_static = null;
+    }
+
     // ---------- 2. visualisation d'un journal ----------
 
     [Fact]
