@@ -11,7 +11,7 @@ using static BraleZo.Siteweb.Services.ClassErreur;
 
 namespace BraleZo.Siteweb.Components.Dialog.Compta
 {
-    public partial class DialogAjoutPlanComptable_Journal
+    public partial class DialogAjoutPlanComptable_Journal : IDisposable
     {
         [CascadingParameter] MudDialogInstance? MudDialog { get; set; }
         [Parameter] public string? Title { get; set; }

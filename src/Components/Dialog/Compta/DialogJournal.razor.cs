@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace BraleZo.Siteweb.Components.Dialog.Compta
 {
-    public partial class DialogJournal : ComponentBase
+    public partial class DialogJournal : ComponentBase, IDisposable
     {
         private ExerciceComptable m_exerciceComptable;
         private JournalComptable? m_selectedJournal;

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components.Routing;
 
 namespace BraleZo.Siteweb.Components.Dialog.Compta { 
 
-    public partial class DialogModifEcritureJournal : ComponentBase
+    public partial class DialogModifEcritureJournal : ComponentBase, IDisposable
     {
         private CancellationTokenSource? canc;
 

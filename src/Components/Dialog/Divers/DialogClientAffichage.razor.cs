@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace BraleZo.Siteweb.Components.Dialog.Divers
 {
-    public partial class DialogClientAffichage : ComponentBase
+    public partial class DialogClientAffichage : ComponentBase, IDisposable
     {
 
         [Inject]

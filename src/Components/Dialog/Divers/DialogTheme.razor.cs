@@ -18,7 +18,7 @@ using ILogger = Serilog.ILogger;
 
 namespace BraleZo.Siteweb.Components.Dialog.Divers
 {
-    public partial class DialogTheme : ComponentBase
+    public partial class DialogTheme : ComponentBase, IDisposable
     {
         private CancellationTokenSource m_cancellationToken;
         private bool m_isloading;

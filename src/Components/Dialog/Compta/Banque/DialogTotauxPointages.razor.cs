@@ -9,7 +9,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Banque;
 /// <summary>
 /// Dialogue totaux des pointages bancaires
 /// </summary>
-public partial class DialogTotauxPointages : Microsoft.AspNetCore.Components.ComponentBase
+public partial class DialogTotauxPointages : Microsoft.AspNetCore.Components.ComponentBase, IDisposable
 {
 	#region Variables
 
