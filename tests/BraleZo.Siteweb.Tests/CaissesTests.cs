@@ -173,6 +173,19 @@ public class CaissesTests : IClassFixture<SiteFixture>
         Assert.DoesNotContain(Lignes(page), l => l.Contains("SODA CAISSE"));
     }
 
+    /// <summary>From one register's sales to the company accounts, on the same page: the page follows the menu's link.</summary>
+    [Fact]
+    public void LesVentesSuiventLeLienSurLaMemePage()
+    {
+        using TestContext contexte = Contexte("/visuventes?caisse=8101");
+        IRenderedFragment page = Ouvrir<PageVisuVentes>(contexte);
+        page.WaitForAssertion(() => Assert.Equal(4, Lignes(page).Count), s_delai);
+        page.InvokeAsync(() => contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/visuventes?type=S")).Wait();
+        page.WaitForAssertion(() => Assert.Contains("Visualisation des comptes société", page.Markup), s_delai);
+        Assert.Empty(Lignes(page));
+        Assert.DoesNotContain(contexte.JSInterop.Invocations, i => i.Identifier == "unregisterKeyEvents");
+    }
+
     // ---------- 2. registers ----------
 
     [Fact]
@@ -198,6 +211,36 @@ public class CaissesTests : IClassFixture<SiteFixture>
         }
     }
 
+    /// <summary>The menu's other register list opens on the same page: the list is reloaded and the keys stay.</summary>
+    [Fact]
+    public void LaListeDesCaissesSuitLOptionSurLaMemePage()
+    {
+        using TestContext contexte = Contexte("/caisses?option=R");
+        IRenderedFragment page = Ouvrir<PageCaisses>(contexte);
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8102")), s_delai);
+        Assert.True(SpinWait.SpinUntil(() => contexte.JSInterop.Invocations.Any(i => i.Identifier == "registerKeyEvents"), s_delai));
+        page.InvokeAsync(() => contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/caisses")).Wait();
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101")), s_delai);
+        Assert.DoesNotContain(Lignes(page), l => l.Contains("8102"));
+        Assert.Contains("Caisses cloturées", page.Markup);
+        Assert.DoesNotContain(contexte.JSInterop.Invocations, i => i.Identifier == "unregisterKeyEvents");
+    }
+
+    /// <summary>Settings without a till: the pages ask for a period, the cursor on its start, with no error.</summary>
+    [Fact]
+    public void SansCaisseLesPagesDemandentUnePeriode()
+    {
+        foreach (string url in new[] { "/controlecaisse", "/mvtcaisse", "/visu_controlecaisse" })
+        {
+            using TestContext contexte = Contexte(url);
+            Parametrage.m_parametrage.Param_caisse = "N";
+            IRenderedFragment page = url switch { "/controlecaisse" => Ouvrir<PageControleCaisse>(contexte), "/mvtcaisse" => Ouvrir<PageMvtsCaisse>(contexte), _ => Ouvrir<PageVisuControleCaisse>(contexte) };
+            page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations, i => i.Identifier.EndsWith("focus")), s_delai);
+            Assert.Single(page.FindAll("#date_deb"));
+            Assert.DoesNotContain("NullReferenceException", page.Markup);
+        }
+    }
+
     // ---------- 3. control of a register ----------
 
     [Fact]
@@ -219,6 +262,34 @@ public class CaissesTests : IClassFixture<SiteFixture>
         // Fuel: the pump index gives 30 litres; the shop families leave fuel out.
         Assert.Contains(lignes, l => l[0] == "GAZOLE CAISSE" && l[1] == N(30));
         Assert.Contains(lignes, l => l[0] == "BOISSONS CAISSE" && l.Contains(N(9)));
+    }
+
+    /// <summary>The main till's fuel meter readings (sub-till 0) are saved where the till's readings are read back.</summary>
+    [Fact]
+    public async Task LesIndexDeLaCaissePrincipaleSontRelus()
+    {
+        using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8103");
+        IDataService data = contexte.Services.GetRequiredService<IDataService>();
+        IDialogService dialogue = contexte.Services.GetRequiredService<IDialogService>();
+        // 40 litres through the pump and 40 already sold: only the readings are written, no sale.
+        var indices = new List<Classe.Caisses.Indice_carburant> { new() { Ic_caisse = 8103, Art_id = 8110, Ic_index1 = 2000, Ic_index2 = 2040, Ic_nb = 1, Qte_Ventes = 40 } };
+        Assert.True(await Classe.Caisses.Indice_carburant.EnregistrerIndices(indices, new Classe.Caisses.Caisse { Cais_id = 8103, Cais_fin = s_jour2 }, 0, 1,
+            data, dialogue, contexte.Services.GetRequiredService<IUpdateService>(), CancellationToken.None));
+
+        var relus = await Classe.Caisses.Indice_carburant.RecupererIndicesCaisse(8103, 0, data, dialogue);
+        Assert.Contains(relus, i => i.Art_id == 8110 && i.Ic_index1 == 2000 && i.Ic_index2 == 2040);
+    }
+
+    /// <summary>A payment mode with no sale, whose movements carry two codes, is one line of the summary with their sum.</summary>
+    [Fact]
+    public async Task UnModeSansReglementNeFaitQuUneLigneDuRecapitulatif()
+    {
+        Mouvement(8104, s_jour2.AddHours(9), "E", "2", "CHEQUE CLIENT 8104", 20.00m);
+        Mouvement(8104, s_jour2.AddHours(10), "B", "2", "CHEQUE DIVERS 8104", 15.00m);
+        using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8104");
+        var recap = await Classe.Caisses.LigneRecapModeRegl.RecupererRecapModeReglementCaisse(8104, 0,
+            contexte.Services.GetRequiredService<IDataService>(), contexte.Services.GetRequiredService<IDialogService>());
+        Assert.Equal(35.00m, Assert.Single(recap, l => l.Mr_id == 2).Autres);
     }
 
     // ---------- 4. movements ----------
