@@ -21,7 +21,7 @@ using Syncfusion.Blazor.Navigations;
 namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 {
     /// <summary>
-    /// The page's markup, moved from the older PageImportationFichierCSV.4.razor.cs
+    /// The page's markup, moved from the older PageImportationFichierCSV.AncienneVersion.razor.cs
     /// (which stays out of the build) and bound to the members of the current parts.
     /// </summary>
     public partial class PageImportationFichierCSV
