@@ -64,7 +64,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks
         [Parameter] public string m_searchString { get; set; } = "";
         [Parameter] public bool m_forcer_selection { get; set; } = true;
 
-        private List<Fournisseur> m_liste_plansComptables_affiches = new List<Fournisseur>();
+        private List<Fournisseur> m_liste_fournisseurs_affiches = new List<Fournisseur>();
         private Fournisseur m_selectedFournisseur;
         private int m_index_ligne_selection = 0;
 
@@ -120,7 +120,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks
                     containerBuilder.AddAttribute(20, "ID", "grid");
                     // The grid is bound to the filtered list of active suppliers built by
                     // TrierListe, not to the shared static list.
-                    containerBuilder.AddAttribute(21, "DataSource", m_liste_plansComptables_affiches);
+                    containerBuilder.AddAttribute(21, "DataSource", m_liste_fournisseurs_affiches);
                     containerBuilder.AddAttribute(22, "AllowSorting", true);
                     containerBuilder.AddAttribute(23, "FrozenRows", 0);
                     containerBuilder.AddAttribute(24, "GridLines", Syncfusion.Blazor.Grids.GridLine.Default);
@@ -490,7 +490,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Stocks
                     // Only suppliers whose active flag is not "N" are displayed; a null flag
                     // counts as active.
                     var resultat = Fournisseur.Liste_fournisseurs_static.Where(x => x.Fourn_actif == null || x.Fourn_actif != "N");
-                    m_liste_plansComptables_affiches = resultat.ToList();
+                    m_liste_fournisseurs_affiches = resultat.ToList();
 
                 }
             }
