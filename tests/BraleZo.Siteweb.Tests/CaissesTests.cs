@@ -13,7 +13,7 @@ using Syncfusion.Blazor.Popups;
 namespace BraleZo.Siteweb.Tests;
 
 /// <summary>
-/// Cash registers (issue 8): sales, registers, control, movements and bank deposits of two
+/// Cash registers: sales, registers, control, movements and bank deposits of two
 /// registers written as the till program writes them.
 /// </summary>
 [Collection("site")]

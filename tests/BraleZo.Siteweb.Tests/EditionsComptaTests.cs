@@ -20,7 +20,7 @@ using MudBlazor;
 
 namespace BraleZo.Siteweb.Tests;
 
-/// <summary>Accounting reports (issue 7), each page driven over entries written as the entry page writes them.</summary>
+/// <summary>Accounting reports, each page driven over entries written as the entry page writes them.</summary>
 [Collection("site")]
 public class EditionsComptaTests(SiteFixture site) : IClassFixture<SiteFixture>
 {

@@ -13,7 +13,7 @@ using Syncfusion.Blazor.Popups;
 namespace BraleZo.Siteweb.Tests;
 
 /// <summary>
-/// Tools pages (issue 10): SQL query page, diagnostics, client/centraliser differences and the
+/// Tools pages: SQL query page, diagnostics, client/centraliser differences and the
 /// update banner, on data written as the business's other programs write it.
 /// </summary>
 [Collection("site")]

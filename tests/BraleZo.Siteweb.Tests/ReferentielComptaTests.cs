@@ -13,7 +13,7 @@ using Syncfusion.Blazor.Popups;
 
 namespace BraleZo.Siteweb.Tests;
 
-/// <summary>Reference data of the entry page (issue 5): accounts, journals, financial years and entry guides, kept through their dialogs.</summary>
+/// <summary>Reference data of the entry page: accounts, journals, financial years and entry guides, kept through their dialogs.</summary>
 [Collection("site")]
 public class ReferentielComptaTests : IClassFixture<SiteFixture>
 {

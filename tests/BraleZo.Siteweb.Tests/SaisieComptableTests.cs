@@ -12,7 +12,7 @@ using Syncfusion.Blazor.Popups;
 
 namespace BraleZo.Siteweb.Tests;
 
-/// <summary>Saisie comptable (job 1) and validation des écritures (job 5), through the pages and their dialogs.</summary>
+/// <summary>Saisie comptable and validation des écritures, through the pages and their dialogs.</summary>
 [Collection("site")]
 public class SaisieComptableTests : IClassFixture<SiteFixture>
 {

@@ -14,7 +14,7 @@ using Syncfusion.Blazor.Popups;
 
 namespace BraleZo.Siteweb.Tests;
 
-/// <summary>Saisie FG/immos (job 2), saisie règlement (job 3) and importation de fichier (job 4), through the pages and their dialogs.</summary>
+/// <summary>Saisie FG/immos, saisie règlement and importation de fichier, through the pages and their dialogs.</summary>
 [Collection("site")]
 public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
 {

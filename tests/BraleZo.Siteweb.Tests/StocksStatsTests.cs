@@ -14,7 +14,7 @@ using Syncfusion.Blazor.Popups;
 
 namespace BraleZo.Siteweb.Tests;
 
-/// <summary>Purchase entry, purchase invoice list and sales statistics per period (issue 9).</summary>
+/// <summary>Purchase entry, purchase invoice list and sales statistics per period.</summary>
 [Collection("site")]
 public class StocksStatsTests : IClassFixture<SiteFixture>
 {

@@ -18,7 +18,7 @@ using Syncfusion.Blazor.Popups;
 namespace BraleZo.Siteweb.Tests;
 
 /// <summary>
-/// Accounting consultation (issue 6, jobs 1-4): account view with lettering, journal view,
+/// Accounting consultation: account view with lettering, journal view,
 /// entry search and the table per journal, each on entries written as the entry page writes them.
 /// </summary>
 [Collection("site")]

@@ -18,8 +18,8 @@ using MudBlazor;
 namespace BraleZo.Siteweb.Tests;
 
 /// <summary>
-/// Account entries view (/visualisation_ecritures) and bank reconciliation (/pointage_banque)
-/// (issue 6, jobs 5 and 6), driven through the pages against entries written as the entry page writes them.
+/// Account entries view (/visualisation_ecritures) and bank reconciliation (/pointage_banque),
+/// driven through the pages against entries written as the entry page writes them.
 /// </summary>
 [Collection("site")]
 public class VisuPointageTests : IClassFixture<SiteFixture>
