@@ -1328,7 +1328,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 
                         _err = true;
                     }
-                    else if (item.Ec_libelle.Trim().Length < 4)
+                    else if (item.Ec_libelle.Trim().Length < EcritureComptable.Longueur_min_libelle)
                     {
                         st_err += "\nLibellé trop court :  Compte: " +
                                             item.Ec_poste.ToString().Trim() + " ligne: " + item.Num_ligne.ToString();
@@ -1863,9 +1863,9 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
 
                     // A label needs at least 4 characters, the same minimum that VerifLignes
                     // checks.
-                    if (ecr.Ec_libelle == null || ecr.Ec_libelle.Trim().Length < 4)
+                    if (ecr.Ec_libelle == null || ecr.Ec_libelle.Trim().Length < EcritureComptable.Longueur_min_libelle)
                     {
-                        await MessageService.AfficherMessage("Probleme longeur libellé", "Vous devez saisir un libellé d'au moins " + 4.ToString() + " caractères");
+                        await MessageService.AfficherMessage("Probleme longeur libellé", "Vous devez saisir un libellé d'au moins " + EcritureComptable.Longueur_min_libelle.ToString() + " caractères");
                         await m_grid_ecritures.EditCellAsync(rowIndex, "Ec_libelle");
                         return;
                     }

@@ -533,7 +533,7 @@ public class PageSaisieFGImmo : ComponentBase
                     st_err = st_err + "\nLibellé vide :  Compte: " + item.Poste.ToString().Trim() + " ligne: " + item.Num_ligne.ToString();
                     _err = true;
                 }
-                else if (item.Libelle.Trim().Length < 4)
+                else if (item.Libelle.Trim().Length < LigneFGImmo.Longueur_min_libelle)
                 {
                     st_err = st_err + "\nLibellé trop court :  Compte: " + item.Poste.ToString().Trim() + " ligne: " + item.Num_ligne.ToString();
                     _err = true;
