@@ -48,7 +48,7 @@ public class PDFService
             var solde_progress = solde_prec;
             // Throws InvalidOperationException when m_StartDate is null, because the nullable is
             // read through .Value before any PDF work starts.
-            DateTime veille = (DateTime)tab.m_StartDate!.Value.AddDays(-1);
+            DateTime veille = tab.m_StartDate!.Value.AddDays(-1);
 
 
             using (var memoryStream = new MemoryStream())
@@ -414,7 +414,7 @@ public class PDFService
         {
             // Throws when m_StartDate is null, even though the journal export never uses the
             // computed date afterwards.
-            DateTime veille = ((DateTime)tab.m_StartDate!.Value).AddDays(-1);
+            DateTime veille = tab.m_StartDate!.Value.AddDays(-1);
 
             using (var memoryStream = new MemoryStream())
             {

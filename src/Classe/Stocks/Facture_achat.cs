@@ -358,7 +358,7 @@ namespace BraleZo.Siteweb.Classe.Stocks
                             if (l.Article != null)
                             {
                                 string st_l = l.Article.Art_famille + "_" + l.Article.Art_tva;
-                                if (l.Article.Art_type == "C") { st_l = (string)l.Article.Art_libelle; }
+                                if (l.Article.Art_type == "C") { st_l = l.Article.Art_libelle; }
                                 if (tab_familles.ContainsKey(st_l))
                                 {
                                     tab_familles[st_l] = Convert.ToDecimal(tab_familles[st_l]) + l.HT;
@@ -479,7 +479,7 @@ namespace BraleZo.Siteweb.Classe.Stocks
                         // them as one posting.
                         int id = await EcritureComptable.Calculer_num_ecriture_Ec_ag(dataService, dialogService);
                         params_ecr["ec_ag"] = id;
-                        decimal montant = (decimal)Fa_total_ht + (decimal)Fa_total_tva;
+                        decimal montant = Fa_total_ht + Fa_total_tva;
                         // The supplier account comes from Fourn, which must be loaded before
                         // validating. Here it is not reloaded from the cache, unlike in
                         // ContrePasser.
@@ -526,20 +526,20 @@ namespace BraleZo.Siteweb.Classe.Stocks
                         // The deductible VAT line goes to the fixed account 44566000, on the side
                         // opposite the supplier line (D 20 in the example above). No line is
                         // written when the VAT is zero.
-                        if ((decimal)Fa_total_tva != 0)
+                        if (Fa_total_tva != 0)
                         {
-                            params_ecr["ec_poste"] = (int)44566000;
-                            if ((decimal)Fa_total_tva > 0)
+                            params_ecr["ec_poste"] = 44566000;
+                            if (Fa_total_tva > 0)
                             {
                                 if (Fa_doc == "A")
                                 {
                                     params_ecr["ec_deb_cred"] = "C";
-                                    params_ecr["ec_montant"] = (decimal)Fa_total_tva;
+                                    params_ecr["ec_montant"] = Fa_total_tva;
                                 }
                                 else
                                 {
                                     params_ecr["ec_deb_cred"] = "D";
-                                    params_ecr["ec_montant"] = (decimal)Fa_total_tva;
+                                    params_ecr["ec_montant"] = Fa_total_tva;
                                 }
                             }
                             else
@@ -547,12 +547,12 @@ namespace BraleZo.Siteweb.Classe.Stocks
                                 if (Fa_doc == "A")
                                 {
                                     params_ecr["ec_deb_cred"] = "D";
-                                    params_ecr["ec_montant"] = -(decimal)Fa_total_tva;
+                                    params_ecr["ec_montant"] = -Fa_total_tva;
                                 }
                                 else
                                 {
                                     params_ecr["ec_deb_cred"] = "C";
-                                    params_ecr["ec_montant"] = -(decimal)Fa_total_tva;
+                                    params_ecr["ec_montant"] = -Fa_total_tva;
                                 }
                             }
                             await dataService.ExecuteAsync(st_gene, m_cancellationToken, params_ecr, dataService.m_currentTransaction);
@@ -831,7 +831,7 @@ namespace BraleZo.Siteweb.Classe.Stocks
                         if (l.Article != null)
                         {
                             string st_l = l.Article.Art_famille + "_" + l.Article.Art_tva;
-                            if (l.Article.Art_type == "C") { st_l = (string)l.Article.Art_libelle; }
+                            if (l.Article.Art_type == "C") { st_l = l.Article.Art_libelle; }
                             if (tab_familles.ContainsKey(st_l))
                             {
                                 // Family totals stay positive here; the debit and credit sides
@@ -918,7 +918,7 @@ namespace BraleZo.Siteweb.Classe.Stocks
                     // The supplier is reloaded from the static cache. First() throws if it is not
                     // there.
                     Fourn = Fournisseur.Liste_fournisseurs_static.Where(x => x.Fourn_id == Fa_fournisseur).First();
-                    decimal montant = (decimal)Fa_total_ht + (decimal)Fa_total_tva;
+                    decimal montant = Fa_total_ht + Fa_total_tva;
                     params_ecr["ec_poste"] = Fourn.Fourn_poste;
                     string st_lib = Fourn.Nom_fourn;
                     if (Fa_ref_fac.Trim().Length > 0)
@@ -956,21 +956,21 @@ namespace BraleZo.Siteweb.Classe.Stocks
                         }
                     }
                     await dataService.ExecuteAsync(st_gene, m_cancellationToken, params_ecr, dataService.m_currentTransaction);
-                    if ((decimal)Fa_total_tva != 0)
+                    if (Fa_total_tva != 0)
                     {
                         // The VAT line is mirrored on the same account, 44566000.
-                        params_ecr["ec_poste"] = (int)44566000;
-                        if ((decimal)Fa_total_tva > 0)
+                        params_ecr["ec_poste"] = 44566000;
+                        if (Fa_total_tva > 0)
                         {
                             if (Fa_doc == "A")
                             {
                                 params_ecr["ec_deb_cred"] = "D";
-                                params_ecr["ec_montant"] = (decimal)Fa_total_tva;
+                                params_ecr["ec_montant"] = Fa_total_tva;
                             }
                             else
                             {
                                 params_ecr["ec_deb_cred"] = "C";
-                                params_ecr["ec_montant"] = (decimal)Fa_total_tva;
+                                params_ecr["ec_montant"] = Fa_total_tva;
                             }
                         }
                         else
@@ -978,12 +978,12 @@ namespace BraleZo.Siteweb.Classe.Stocks
                             if (Fa_doc == "A")
                             {
                                 params_ecr["ec_deb_cred"] = "C";
-                                params_ecr["ec_montant"] = -(decimal)Fa_total_tva;
+                                params_ecr["ec_montant"] = -Fa_total_tva;
                             }
                             else
                             {
                                 params_ecr["ec_deb_cred"] = "D";
-                                params_ecr["ec_montant"] = -(decimal)Fa_total_tva;
+                                params_ecr["ec_montant"] = -Fa_total_tva;
                             }
                         }
                         await dataService.ExecuteAsync(st_gene, m_cancellationToken, params_ecr, dataService.m_currentTransaction);

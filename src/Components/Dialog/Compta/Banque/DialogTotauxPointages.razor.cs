@@ -239,8 +239,7 @@ public partial class DialogTotauxPointages : Microsoft.AspNetCore.Components.Com
 	/// <returns></returns>
 	private string GestionLigne(BanqueSociete element, int row)
 	{
-		string retour = "";
-		return retour;
+		return "";
 	}
 
 	

@@ -1071,7 +1071,7 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Visu
                     }
                 }
                 // je retourne le lettrage
-                return (string)(ecritures_fausse_lettre.FirstOrDefault()?.Ec_lettrage ?? "");
+                return ecritures_fausse_lettre.FirstOrDefault()?.Ec_lettrage ?? "";
             }
             catch (System.Exception ex)
             {
