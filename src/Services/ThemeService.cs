@@ -15,10 +15,9 @@ namespace BraleZo.Siteweb.Services;
 public class ThemeService : IThemeService, IDisposable
 {
     /// <summary>
-    /// Only the most recently constructed instance is reachable from JavaScript, because each
-    /// constructor overwrites this static field.
+    /// Given to the browser of this circuit, so its JavaScript reaches this instance only.
     /// </summary>
-    private static ThemeService _instance;
+    private DotNetObjectReference<ThemeService> m_reference;
 
     public event Action OnChange;
 
@@ -52,7 +51,6 @@ public class ThemeService : IThemeService, IDisposable
 
     public ThemeService(IHttpContextAccessor httpContextAccessor, IJSRuntime jsRuntime, IDialogService dialogService, NavigationManager navigationManager)
     {
-        _instance = this; // Nécessaire pour l'appel JS vers C#
         _httpContextAccessor = httpContextAccessor;
         m_jsRuntime = jsRuntime;
         m_dialogService = dialogService;
@@ -160,6 +158,10 @@ public class ThemeService : IThemeService, IDisposable
                 {
                     Couleur_texte = "#FFFFFF"; // Couleur blanche par défaut pour le texte
                 }
+
+                // Nécessaire pour l'appel JS vers C#
+                m_reference = DotNetObjectReference.Create(this);
+                await m_jsRuntime.InvokeVoidAsync("enregistrerThemeService", m_reference);
             }
             catch
             {
@@ -217,24 +219,19 @@ public class ThemeService : IThemeService, IDisposable
         }
     }
 
-    // Méthode statique appelable depuis JavaScript
+    // Méthode appelable depuis le JavaScript de ce circuit
     [JSInvokable]
-    public static Task OnColorChanged(string newColor)
+    public Task OnColorChanged(string newColor)
     {
-        if (_instance != null)
+        // The work runs on a thread-pool thread, so OnChange subscribers are invoked off the
+        // renderer's synchronisation context.
+        return InvokeAsync(async () =>
         {
-            // The work runs on a thread-pool thread, so OnChange subscribers are invoked off the
-            // renderer's synchronisation context.
-            return _instance.InvokeAsync(async () =>
-            {
-                _instance.Couleur = newColor;
-                // OnChange fires twice here, once from the Couleur setter and once from this
-                // explicit call.
-                _instance.NotifyStateChanged();
-            });
-        }
-
-        return Task.CompletedTask;
+            Couleur = newColor;
+            // OnChange fires twice here, once from the Couleur setter and once from this
+            // explicit call.
+            NotifyStateChanged();
+        });
     }
 
     private async Task InvokeAsync(Func<Task> func)
@@ -243,6 +240,7 @@ public class ThemeService : IThemeService, IDisposable
     }
     public void Dispose()
     {
+        m_reference?.Dispose();
     }
 
     private string GetLighterShade(string color, double factor = 1.5)

@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using BraleZo.Siteweb.Classe.Caisses;
+using BraleZo.Siteweb.Classe.Divers;
 using BraleZo.Siteweb.Components.Account.Pages;
 using BraleZo.Siteweb.Components.Dialog.Divers;
 using BraleZo.Siteweb.Components.Layout;
@@ -166,6 +167,23 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         Assert.Equal(1715004, Convert.ToInt32(couleur));
     }
 
+    /// <summary>A colour changed in another tab reaches the theme of this tab's circuit, not another user's.</summary>
+    [Fact]
+    public async Task LaCouleurDUnAutreOngletNeVaQuAuCircuitDeCetOnglet()
+    {
+        using var onglet = m_site.CreerContexte();
+        using var autreUtilisateur = m_site.CreerContexte();
+        IThemeService theme = onglet.Services.GetRequiredService<IThemeService>();
+        IThemeService autreTheme = autreUtilisateur.Services.GetRequiredService<IThemeService>();
+
+        // The tab's storage listener calls the service its circuit registered.
+        var service = (Microsoft.JSInterop.DotNetObjectReference<ThemeService>)onglet.JSInterop.Invocations["enregistrerThemeService"].Single().Arguments[0];
+        await service.Value.OnColorChanged("#1A2B3C");
+
+        Assert.Equal("#1A2B3C", theme.Couleur);
+        Assert.NotEqual("#1A2B3C", autreTheme.Couleur);
+    }
+
     /// <summary>A user with the seeded user's password and key, of the given level, and an util_acces row refusing the cash registers.</summary>
     private void Utilisateur(short id, string login, short niveau) =>
         m_site.Sql("INSERT INTO utilisateur (util_id, util_login, util_pass, util_niveau) VALUES (@i, @l, 'rqjjyyptsr', @n);"
@@ -234,9 +252,25 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         suivante.Request.Headers.Cookie = requete.Response.Headers.SetCookie.ToString().Split(';')[0];
         site.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = suivante;
         site.Services.GetRequiredService<ParametresService>();
+        // Settings another company's user left in the process are read again from this database.
+        Parametrage.m_parametrage = new Parametrage { Param_caisse = "N" };
         var layout = site.RenderComponent<MainLayout>(p => p.Add(l => l.Body, b => b.AddContent(0, "page")));
 
         layout.WaitForAssertion(() => Assert.Contains("Statistiques ventes", layout.Markup), TimeSpan.FromSeconds(20));
         Assert.DoesNotContain("Caisses", layout.Markup);
+        layout.WaitForAssertion(() => Assert.Equal("O", Parametrage.m_parametrage.Param_caisse), TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task LesReglagesRestentLisiblesPendantQuUneAutreSessionLesRecharge()
+    {
+        using var contexte = await m_site.CreerContexteConnecte();
+        var donnees = contexte.Services.GetRequiredService<IDataService>();
+        var dialogues = contexte.Services.GetRequiredService<IDialogService>();
+
+        Task<Parametrage> rechargement = Parametrage.RecupParametrage(donnees, dialogues);
+
+        Assert.NotNull(Parametrage.m_parametrage);
+        Assert.NotNull(await rechargement);
     }
 }

@@ -12,8 +12,8 @@ namespace BraleZo.Siteweb.Classe.Divers
     public class Parametrage
     {        
         /// <summary>
-        /// Shared by every session. It is reset to null at the start of each RecupParametrage call,
-        /// so it reads as null while a reload is running or after one fails.
+        /// Shared by every session. A reload replaces it only once the table has been read, so
+        /// readers keep the previous settings while a reload is running or after one fails.
         /// </summary>
         public static Parametrage m_parametrage { get; set; }               
         /// <summary>
@@ -173,7 +173,7 @@ namespace BraleZo.Siteweb.Classe.Divers
         // Méthodes
         public static async Task<Parametrage?> RecupParametrage(IDataService dataService, IDialogService dialogService)
         {
-            m_parametrage = null;
+            Parametrage? parametrage = null;
             try
             {
                 // Descending order makes FirstOrDefault pick the newest param_id row. Older rows
@@ -186,12 +186,12 @@ namespace BraleZo.Siteweb.Classe.Divers
                 var lesParametrage = await dataService.QueryAsync<Parametrage?>(requete, m_cancellationToken.Token, null);
                 if (lesParametrage != null)
                 {
-                    m_parametrage = lesParametrage.FirstOrDefault();
-                    // With an empty parametrage table, m_parametrage stays null, Caisse keeps its
+                    m_parametrage = parametrage = lesParametrage.FirstOrDefault();
+                    // With an empty parametrage table, m_parametrage becomes null, Caisse keeps its
                     // previous value, and param_divers is still read.
-                    if (m_parametrage != null)
+                    if (parametrage != null)
                     {
-                        if (m_parametrage.Param_caisse == "P")
+                        if (parametrage.Param_caisse == "P")
                         {
                             Parametrage.Caisse = false;
                         }
@@ -234,12 +234,12 @@ namespace BraleZo.Siteweb.Classe.Divers
                     }
                 }
                
-                return m_parametrage;
+                return parametrage;
 
             }
             catch (Exception ex)
             {
-                // Any error propagates to the caller with m_parametrage already null.
+                // Any error propagates to the caller; m_parametrage keeps the last settings read.
                 throw ex;
             }
         }

@@ -230,13 +230,10 @@ namespace BraleZo.Siteweb.Components.Layout
 				await JSRuntime.InvokeVoidAsync("preventContextMenu");
 				if (UtilisateurService.EstConnecte)
 				{
-					// The company settings are kept in a static field and fetched only once. Later
-					// layouts reuse them. ParamsDivers is reloaded on every first render.
-					if (Parametrage.m_parametrage == null)
-					{
-						// Récupération paramétrage de la société de l'utilisateur connecté
-						await Parametrage.RecupParametrage(DataService, DialogService);
-					}
+					// The company settings are kept in a static field, reloaded like ParamsDivers on
+					// every first render, so a user reads those of the database the site points at.
+					// Récupération paramétrage de la société de l'utilisateur connecté
+					await Parametrage.RecupParametrage(DataService, DialogService);
 					await ParamsDivers.ChargerParamsDivers(DataService, DialogService);
 					// The value "N" in Param_caisse means the register is not used, so neither
 					// register query is run. The register menu then only shows the fixed
