@@ -230,11 +230,11 @@ public class CaissesTests : IClassFixture<SiteFixture>
     [Fact]
     public void SansCaisseLesPagesDemandentUnePeriode()
     {
-        foreach (string url in new[] { "/controlecaisse", "/mvtcaisse", "/visu_controlecaisse" })
+        foreach (string url in new[] { "/controlecaisse", "/mvtcaisse", "/visu_controlecaisse", "/ventesold" })
         {
             using TestContext contexte = Contexte(url);
             Parametrage.m_parametrage.Param_caisse = "N";
-            IRenderedFragment page = url switch { "/controlecaisse" => Ouvrir<PageControleCaisse>(contexte), "/mvtcaisse" => Ouvrir<PageMvtsCaisse>(contexte), _ => Ouvrir<PageVisuControleCaisse>(contexte) };
+            IRenderedFragment page = url switch { "/controlecaisse" => Ouvrir<PageControleCaisse>(contexte), "/mvtcaisse" => Ouvrir<PageMvtsCaisse>(contexte), "/ventesold" => Ouvrir<PageVentesOld>(contexte), _ => Ouvrir<PageVisuControleCaisse>(contexte) };
             page.WaitForAssertion(() => Assert.Contains(contexte.JSInterop.Invocations, i => i.Identifier.EndsWith("focus")), s_delai);
             Assert.Single(page.FindAll("#date_deb"));
             Assert.DoesNotContain("NullReferenceException", page.Markup);
@@ -262,6 +262,25 @@ public class CaissesTests : IClassFixture<SiteFixture>
         // Fuel: the pump index gives 30 litres; the shop families leave fuel out.
         Assert.Contains(lignes, l => l[0] == "GAZOLE CAISSE" && l[1] == N(30));
         Assert.Contains(lignes, l => l[0] == "BOISSONS CAISSE" && l.Contains(N(9)));
+    }
+
+    /// <summary>Cheques moved to unpaid leave the drawer of a register closed since such moves are kept; the daily total reads the same twice.</summary>
+    [Fact]
+    public async Task LesChequesImpayesSortentDuTiroirEtLeTotalDuJourSeRelit()
+    {
+        m_site.Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (8105, @d, 'O')", ("@d", s_jour2));
+        Mouvement(8105, s_jour2.AddHours(9), "E", "2", "CHEQUE CLIENT 8105", 40.00m);
+        Mouvement(8105, s_jour2.AddHours(11), "I", "2", "CHEQUE IMPAYE 8105", 15.00m);
+        using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8105");
+        IRenderedFragment page = Ouvrir<PageVisuControleCaisse>(contexte);
+        page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("Chèques portefeuille -> Impayés :") && l.Contains(N(-15))), s_delai);
+
+        var controle = new Classe.Caisses.ControleCaisse { caisse = 8105 };
+        IDataService data = contexte.Services.GetRequiredService<IDataService>();
+        IDialogService dialogue = contexte.Services.GetRequiredService<IDialogService>();
+        string TotalDuJour(List<Classe.Caisses.LigneControleCaisse> lignes) => lignes.Single(l => l.Libelle == "TOTAL CAISSE DU JOUR : ").Montant;
+        string premier = TotalDuJour(await controle.RecupererControleCaisse(data, dialogue, CancellationToken.None));
+        Assert.Equal(premier, TotalDuJour(await controle.RecupererControleCaisse(data, dialogue, CancellationToken.None)));
     }
 
     /// <summary>The main till's fuel meter readings (sub-till 0) are saved where the till's readings are read back.</summary>

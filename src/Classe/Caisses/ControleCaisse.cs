@@ -45,11 +45,14 @@ namespace BraleZo.Siteweb.Classe.Caisses
 
         private string trait = "============";
         /// <summary>
-        /// This field is never reset inside the class. A second call to RecupererControleCaisse on
-        /// the same instance adds onto the previous daily total.
+        /// Reset at the start of each RecupererControleCaisse call, so a second call on the same
+        /// instance gives the same daily total.
         /// </summary>
         private decimal tot_caisse_jour=0;
-        private DateTime date_fin;
+        /// <summary>
+        /// Closing date of the register (cais_fin), set by the caller with caisse.
+        /// </summary>
+        public DateTime date_fin;
         public decimal m_remise;
         public int m_trans_bout, m_trans_carb;
         public decimal m_pan_bout,m_pan_carb;
@@ -90,6 +93,7 @@ namespace BraleZo.Siteweb.Classe.Caisses
             {
                 List<LigneControleCaisse> listcont = new List<LigneControleCaisse>();
                 string s;
+                tot_caisse_jour = 0;
 
                
                 //------------------------------
@@ -768,16 +772,17 @@ namespace BraleZo.Siteweb.Classe.Caisses
             {
                 string s = "";
 
-                // When caisse is 0 or less, s stays empty and the remise query is sent empty.
+                // When caisse is 0 or less, the remise query is not run and m_remise keeps its
+                // value.
                 if (caisse > 0)
                 {
                     // CASE keeps the sum at 0 when there are no sales, so First() always gets a
                     // value.
                     s = "select case when sum(v_remise) is null then 0 else sum(v_remise) end as remise from vente where v_caisse=@caisse";
                     if (sous_caisse > 0) s += " and v_sous_caisse=@sc";
-                }
 
-                m_remise = (await dataService.QueryAsync<decimal>(s, new { caisse = caisse, sc = sous_caisse })).First();
+                    m_remise = (await dataService.QueryAsync<decimal>(s, new { caisse = caisse, sc = sous_caisse })).First();
+                }
 
                 DataTable dt;
                 decimal montant;

@@ -291,7 +291,7 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                 m_titre = "Controle de la caisse " + m_num_caisse.ToString() + " du " + m_caisse.Cais_fin.ToShortDateString();
 
                 m_lignes_mvts = new List<LigneControleCaisse>();
-                ControleCaisse controle = new() { caisse = m_num_caisse.Value };
+                ControleCaisse controle = new() { caisse = m_num_caisse.Value, date_fin = m_caisse.Cais_fin };
                 await controle.Raz(DataService, DialogService);
                 
                 m_cancellationToken = new CancellationTokenSource();

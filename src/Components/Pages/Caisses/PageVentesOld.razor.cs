@@ -247,7 +247,12 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                 else
                 {
                     m_affiche_dates = true;
-                    await dt_debut.FocusAsync();
+                    // dt_debut is set by @ref only after the date block has rendered, so a render
+                    // is requested and allowed to run before the reference is used.
+                    StateHasChanged();
+                    await Task.Yield();
+                    if (dt_debut != null)
+                        await dt_debut.FocusAsync();
                 }
             }
             catch (Exception ex)

@@ -286,7 +286,7 @@ namespace BraleZo.Siteweb.Components.Pages.Caisses
                 m_lignes_mvts = new List<LigneControleCaisse>();
                 await ModeReglement.RecupererListeModeReglementStatic(false, DataService, DialogService);
 
-                ControleCaisse controle = new() { caisse = m_num_caisse };
+                ControleCaisse controle = new() { caisse = m_num_caisse, date_fin = Caisse.Cais_fin };
                 if (m_sous_caisse > 0)
                     controle.sous_caisse = m_sous_caisse;
                 await controle.Raz(DataService, DialogService);
