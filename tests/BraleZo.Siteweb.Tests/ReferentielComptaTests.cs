@@ -186,6 +186,45 @@ public class ReferentielComptaTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Contains("SUPPRIMER le journal Comptable 'JOURNAL ESSAI A'", page.Markup), Delai);
     }
 
+    /// <summary>"Voir tout" lists the journals as the database holds them, and a journal added then is one row.</summary>
+    [Fact]
+    public async Task VoirToutMontreLesJournauxDeLaBaseEtUnAjoutUneFois()
+    {
+        m_site.Sql("DELETE FROM journal_comptable WHERE jc_code = 'XD'; INSERT INTO journal_comptable (jc_code, jc_intitule, jc_actif) VALUES ('XD', 'JOURNAL SUPPRIME', 'O');");
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogJournal2>(contexte);
+        Cellule(page, "XD");
+        Chip(page, "Supprimer/Désactiver");
+        Bouton(page, "Oui");
+        AttendreSql(page, "SELECT COUNT(*) FROM journal_comptable WHERE jc_code = 'XD'", 0);
+
+        Chip(page, "Voir tout");
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("th"), t => t.TextContent.Contains("Actif")), Delai);
+        Assert.DoesNotContain(page.FindAll("td.e-rowcell"), c => c.TextContent.Trim() == "XD");
+        int lignes = page.FindAll("tr.e-row").Count;
+        Chip(page, "Ajouter");
+        page.WaitForAssertion(() => Assert.NotNull(page.Find("td.e-editedbatchcell input")), Delai);
+        Assert.Equal(lignes + 1, page.FindAll("tr.e-row").Count);
+    }
+
+    /// <summary>An account the database refuses stays to be saved: corrected, it is then created.</summary>
+    [Fact]
+    public async Task UnCompteRefuseResteAEnregistrer()
+    {
+        using var contexte = await Contexte();
+        var page = Dialogue<DialogPlanComptable2>(contexte, new DialogParameters { { "m_searchString", "" }, { "m_forcer_selection", false } });
+        Chip(page, "Ajouter");
+        Saisir(page, "td.e-editedbatchcell input.form-control", "60610000", "Tab");
+        Saisir(page, "td.e-editedbatchcell input", "COMPTE EN DOUBLE");
+        Chip(page, "Enregistrer");
+        // The account exists already: the error is read, then the number is corrected.
+        Bouton(page, "Fermer");
+        Clic(page, () => page.FindAll("tr.e-row").First(l => l.TextContent.Contains("COMPTE EN DOUBLE")).QuerySelector("td.e-rowcell"));
+        Saisir(page, "td.e-editedbatchcell input.form-control", "47100031", "Tab");
+        Chip(page, "Enregistrer");
+        AttendreSql(page, "SELECT COUNT(*) FROM plan_comptable WHERE pc_poste = 47100031", 1);
+    }
+
     [Fact]
     public async Task AnnulerApresUnAjoutFermeSansErreur()
     {

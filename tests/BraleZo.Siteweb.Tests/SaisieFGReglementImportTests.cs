@@ -106,6 +106,27 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         Assert.Contains(contexte.JSInterop.Invocations["registerKeyEvents"], i => i.Arguments[0] is Microsoft.JSInterop.DotNetObjectReference<DialogChoixBanque>);
     }
 
+    /// <summary>The bank picked in the bank guide settings stays picked, with its own guide and not the first bank's.</summary>
+    [Fact]
+    public async Task LeModeleDeBanqueSuitLaBanqueChoisie()
+    {
+        m_site.Sql("INSERT INTO banque_societe (bs_id, bs_nom, bs_poste, bs_journal, bs_nom_complet) VALUES (961, 'BANQUE GUIDE', 51200961, 'BQ', 'BANQUE GUIDE');"
+            + "INSERT INTO plan_comptable (pc_poste, pc_intitule, pc_actif) VALUES (51200961, 'BANQUE GUIDE', 'O');"
+            + "INSERT INTO guide_saisie_banque (gsb_id, gsb_banque, gsb_compte, gsb_col_date, gsb_col_libelle, gsb_col_debit, gsb_col_credit, gsb_col_detail) VALUES (960, 1, 51200000, 2, 3, 4, 5, -1), (961, 961, 51200961, 2, 7, 8, 9, -1);");
+        using var contexte = await Contexte();
+        var page = contexte.Render(b => { b.OpenComponent<MudPopoverProvider>(0); b.CloseComponent(); b.OpenComponent<MudDialogProvider>(1); b.CloseComponent(); });
+        await page.InvokeAsync(() => contexte.Services.GetRequiredService<IDialogService>().ShowAsync<DialogParamGuideBanque>("Modèle banque"));
+        page.WaitForAssertion(() => Assert.StartsWith("BANQUE DEMO SAINT-DENIS", page.Find("input[placeholder='Sélectionner modèle banque']").GetAttribute("value")), Delai);
+        try
+        {
+            Combo(page, "Sélectionner modèle banque", "BANQUE GUIDE", "BANQUE GUIDE");
+            page.WaitForAssertion(() => Assert.Equal("7", page.Find("#input_libelle").GetAttribute("value")), Delai);
+            Assert.StartsWith("BANQUE GUIDE", page.Find("input[placeholder='Sélectionner modèle banque']").GetAttribute("value"));
+        }
+        // The other tests count on the company's only bank.
+        finally { m_site.Sql("DELETE FROM guide_saisie_banque WHERE gsb_id IN (960, 961); DELETE FROM banque_societe WHERE bs_id = 961;"); }
+    }
+
     /// <summary>Types <paramref name="valeur"/> key by key in the open cell and presses Enter, as a user moves along a line.</summary>
     private static void Cellule(IRenderedFragment page, string valeur)
     {
@@ -244,6 +265,20 @@ public class SaisieFGReglementImportTests : IClassFixture<SiteFixture>
         page.WaitForAssertion(() => Assert.Contains("Enregistrement effectué avec succès", page.Markup), Delai);
         Assert.Equal(new[] { $"62260000|Honoraires {format}|{montant}.00|D", $"40170000|Honoraires {format}|{montant}.00|C" },
             Lignes($"SELECT ec_poste, ec_libelle, ec_montant, ec_deb_cred FROM ecriture_comptable WHERE ec_journal = 'IP' AND ec_ref = '{format}' ORDER BY ec_id"));
+    }
+
+    /// <summary>With "D" as the C/D setting, every line is a debit read from the mapped debit column.</summary>
+    [Fact]
+    public async Task LeSensImposeLitLeMontantDansSaColonne()
+    {
+        Exercice();
+        using var contexte = await Contexte();
+        var page = Afficher<PageImportationFichierCSV>(contexte);
+        string jour = DateTime.Today.ToString("yyyy-MM-dd");
+        Champ(page, "#input_cd", "D");
+        Importer(page, $"IR;{jour};Frais debit;R1;6227;90;0\nIR;{jour};Frais debit;R1;6226;35;0\n");
+        try { page.WaitForAssertion(() => Assert.Contains("Différence =125", page.Markup), Delai); }
+        finally { Champ(page, "#input_cd", ""); }
     }
 
     [Fact]

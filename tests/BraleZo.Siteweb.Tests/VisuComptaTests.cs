@@ -423,7 +423,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
     {
         DateTime debut = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-6);
         return (int)Sql("SELECT COUNT(1) FROM ecriture_comptable JOIN journal_comptable ON jc_code=ec_journal WHERE (jc_actif IS NULL OR jc_actif <> 'N') AND ec_date_ecr>=@d AND ec_date_ecr<@f AND (ec_lt IS NULL OR ec_lt NOT IN ('J','X'))",
-            ("@d", debut), ("@f", new DateTime(DateTime.Today.AddDays(1).Year, DateTime.Today.AddDays(1).Month, 1).AddMonths(1)));
+            ("@d", debut), ("@f", new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1)));
     }
 
     [Fact]
@@ -444,5 +444,7 @@ public class VisuComptaTests : IClassFixture<SiteFixture>
         page.Agir(() => page.Find("#date_fin"), e => e.Change("31/12/2025"), s_delai);
         Cliquer(page, "OK");
         TotalApresLesMois("06/2025");
+        // A period ending on a month's last day stops at that month.
+        Assert.DoesNotContain("01/2026", page.FindAll("th").Select(th => th.TextContent.Trim('▾', ' ')));
     }
 }

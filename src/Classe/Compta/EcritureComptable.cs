@@ -155,10 +155,11 @@ namespace BraleZo.Siteweb.Classe.Compta
         public string? Ec_pbm { get; set; }
 
         /// <summary>
-        /// Progress callback taking the total count, then the count done so far. It is static, so
-        /// it is shared by every caller of NumeroterEcrituresValides.
+        /// Progress callback taking the total count, then the count done so far. It is held per
+        /// asynchronous flow, so each caller of NumeroterEcrituresValides only receives the
+        /// progress of the numbering it runs itself.
         /// </summary>
-        public static Action<int, int>? OnProgressUpdate;
+        public static readonly AsyncLocal<Action<int, int>?> OnProgressUpdate = new();
 
 
         public int Ec_doublons { get; set; }
@@ -633,7 +634,7 @@ namespace BraleZo.Siteweb.Classe.Compta
                 {
                     int nb_ecr_a_numeroter = liste_ecr.Count();
                     int nb_ecr_num = 0;
-                    OnProgressUpdate?.Invoke(nb_ecr_a_numeroter, nb_ecr_num);
+                    OnProgressUpdate.Value?.Invoke(nb_ecr_a_numeroter, nb_ecr_num);
                     // The 1980 sentinels make sure the first entry always opens a new numbering
                     // group.
                     DateTime date = Convert.ToDateTime("01/01/1980");
@@ -735,7 +736,7 @@ namespace BraleZo.Siteweb.Classe.Compta
                                 await dataService.ExecuteAsync(st, m_cancellationToken,
                                              new { ec_id = ec.Ec_id, ec_num_ecr = num_ecr }, dataService.m_currentTransaction);
                                 nb_ecr_num++;
-                                OnProgressUpdate?.Invoke(nb_ecr_a_numeroter, nb_ecr_num);
+                                OnProgressUpdate.Value?.Invoke(nb_ecr_a_numeroter, nb_ecr_num);
 
                             }
                             await dataService.ExecuteAsync("enable trigger trig_ecriture_comptable_updated  on ecriture_comptable",m_cancellationToken, null, dataService.m_currentTransaction);

@@ -47,9 +47,8 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
         /// </summary>
         [Parameter] public List<Classe.Compta.JournalComptable> m_liste_journauxComptables { get; set; }
         /// <summary>
-        /// Rows bound to the grid. Filtre either builds it as a new list from
-        /// m_liste_journauxComptables or makes it that same list, so the rows are always the same
-        /// objects in both.
+        /// Rows bound to the grid. Filtre builds it as a new list from m_liste_journauxComptables,
+        /// so the rows are always the same objects in both.
         /// </summary>
         List<Classe.Compta.JournalComptable> m_liste_journauxComptables_affiches = new List<Classe.Compta.JournalComptable>();
         #endregion Parameters
@@ -611,7 +610,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                     m_liste_journauxComptables_affiches = m_liste_journauxComptables.Where(pc => pc.Jc_actif == null || pc.Jc_actif != "N")
                                                                                 .ToList();
                 else
-                    m_liste_journauxComptables_affiches = m_liste_journauxComptables;
+                    m_liste_journauxComptables_affiches = m_liste_journauxComptables.ToList();
 
                 StateHasChanged();
             }
@@ -790,19 +789,26 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                     }
 
                     item = journal_modifie;
-                    // The flag is cleared before the write, so a failed write is not retried by
-                    // the next save.
+                    // The flag is cleared before the write; a failed write sets it again, so the
+                    // next save retries it, and the save stops without the success message.
                     item.m_modification_en_cours = false;
 
                     // The row is inserted the first time and updated afterwards, because the
-                    // new-journal flag is cleared here.
+                    // new-journal flag is cleared here, and set again if the insert fails.
                     if (journal_modifie.m_nouveau_journal == true)
                     {
                         journal_modifie.m_nouveau_journal = false;
-                        await CreerPlanBD(item);
+                        if (!await CreerPlanBD(item))
+                        {
+                            journal_modifie.m_nouveau_journal = item.m_modification_en_cours = true;
+                            return;
+                        }
                     }
-                    else
-                        await UpdateBD(item);
+                    else if (!await UpdateBD(item))
+                    {
+                        item.m_modification_en_cours = true;
+                        return;
+                    }
                 }
 
                 Snackbar.Add("Enregistrement effectué avec succés.", Severity.Success);
@@ -926,9 +932,9 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                     return;
                 }
 
-                // Here the row is removed only from the displayed list, which may be the same
-                // object as the source list (see Filtre).
+                // The row leaves both the displayed list and the source list that Filtre reads.
                 m_liste_journauxComptables_affiches.Remove(ligne);
+                m_liste_journauxComptables.Remove(ligne);
 
                 // Avant de supprimer la ligne, il faut la retirer de la gridview pour éviter une erreur à l'actualisation
                 await m_grid.Refresh();

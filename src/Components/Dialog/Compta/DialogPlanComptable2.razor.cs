@@ -412,13 +412,22 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta
                             plan_dans_liste.m_modification_en_cours = false;
                         }
 
+                        // A failed write keeps the row's flags, so the next save writes it again,
+                        // and the save stops without the success message.
                         if (plan_modifie.m_nouveau_pc)
                         {
                             plan_modifie.m_nouveau_pc = false;
-                            await CreerPlanBD(plan_dans_liste);
+                            if (!await CreerPlanBD(plan_dans_liste))
+                            {
+                                plan_modifie.m_nouveau_pc = plan_modifie.m_modification_en_cours = true;
+                                return;
+                            }
                         }
-                        else
-                            await UpdateBD(plan_dans_liste);
+                        else if (!await UpdateBD(plan_dans_liste))
+                        {
+                            plan_modifie.m_modification_en_cours = true;
+                            return;
+                        }
                     }
 
                     // Read again once every row is saved: a reload inside the loop would drop the

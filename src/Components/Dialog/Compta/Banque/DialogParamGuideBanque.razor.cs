@@ -163,7 +163,7 @@ public partial class DialogParamGuideBanque : ComponentBase, IDisposable
 	}
 
 	/// <summary>
-	/// Loads banks, the first guide and its rows. The m_isLoading setter already calls
+	/// Loads banks, the chosen bank's guide and its rows. The m_isLoading setter already calls
 	/// StateHasChanged, so each flag change rerenders.
 	/// </summary>
 	private async void ChargerPage()
@@ -182,15 +182,17 @@ public partial class DialogParamGuideBanque : ComponentBase, IDisposable
 			// With no bank, nothing else is loaded and the fields keep their previous values.
 			if (m_liste_banques != null && m_liste_banques.Count > 0)
 			{
-				m_banque_selectionne = m_liste_banques[0];
+				// The bank chosen in the combo box stays chosen; the first bank is taken otherwise.
+				m_banque_selectionne = m_liste_banques.FirstOrDefault(b => b.Bs_id == m_banque_selectionne?.Bs_id) ?? m_liste_banques[0];
 				m_compte = m_banque_selectionne.Bs_poste.ToString();
 
 				// RECUPERE LA LISTE DES GUIDES DES BANQUES
 				m_liste_guide_saisie_banque = await GuideSaisieBanque.RecupererListeGuidesBanques(DataService, DialogService, m_cancellationToken.Token);
+				m_guide_saisie_selectionne = m_liste_guide_saisie_banque?.FirstOrDefault(g => g.Gsb_banque == m_banque_selectionne.Bs_id);
 
-				// With no saved guide, m_idGuide is reset to 0, so the next save takes the INSERT
-				// path.
-				if (m_liste_guide_saisie_banque == null || m_liste_guide_saisie_banque.Count <= 0)
+				// With no saved guide for the bank, m_idGuide is reset to 0, so the next save takes
+				// the INSERT path.
+				if (m_guide_saisie_selectionne == null)
 				{
 					m_idGuide = 0;
 					m_liste_elems = new();
@@ -227,7 +229,6 @@ public partial class DialogParamGuideBanque : ComponentBase, IDisposable
 				}
 				else
 				{
-					m_guide_saisie_selectionne = m_liste_guide_saisie_banque[0];
 					m_compte = m_guide_saisie_selectionne.Gsb_compte.ToString();
 					m_idGuide = m_guide_saisie_selectionne.Gsb_id;
 					m_colonne_date = m_guide_saisie_selectionne.Gsb_col_date.ToString();
@@ -460,7 +461,7 @@ public partial class DialogParamGuideBanque : ComponentBase, IDisposable
 	{
 		try
 		{
-			// ChargerPage runs again and reloads the guide and rows for the page.
+			// ChargerPage runs again and reloads the guide and rows of the chosen bank.
 			m_banque_selectionne = args.ItemData;
 			m_compte = m_banque_selectionne.Bs_poste.ToString();
 			ChargerPage();

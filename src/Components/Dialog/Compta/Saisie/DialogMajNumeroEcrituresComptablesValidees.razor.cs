@@ -509,10 +509,10 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
                 // reads them.
                 m_cancellationToken.CancelAfter(TimeSpan.FromSeconds(300));
 
-                // OnProgressUpdate is static on EcritureComptable. Every subscriber stays attached
-                // until removed, so the removal in finally must run on success, error and
-                // cancellation alike.
-                EcritureComptable.OnProgressUpdate += majProgression;
+                // OnProgressUpdate on EcritureComptable holds this flow's subscriber until it is
+                // removed, so the removal in finally must run on success, error and cancellation
+                // alike.
+                EcritureComptable.OnProgressUpdate.Value += majProgression;
 
                 await EcritureComptable.NumeroterEcrituresValides(this.liste_ecr, DataService,
                     DialogService, m_cancellationToken.Token);
@@ -530,7 +530,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
             {
                 // Detaches first, so no progress callback can call StateHasChanged after the bar
                 // is hidden or the component is gone.
-                EcritureComptable.OnProgressUpdate -= majProgression;
+                EcritureComptable.OnProgressUpdate.Value -= majProgression;
                 this.m_isLoading = false;
                 this.m_progressBar_visible = false;
                 StateHasChanged();
@@ -540,7 +540,7 @@ namespace BraleZo.Siteweb.Components.Dialog.Compta.Saisie
         }
 
         /// <summary>
-        /// Called from the numbering code through the static event. Example: (120, 45) shows 45 of
+        /// Called from the numbering code through its progress callback. Example: (120, 45) shows 45 of
         /// 120 and draws the bar at 37.5 %.
         /// </summary>
         private async void UpdateProgress(int max, int progress)

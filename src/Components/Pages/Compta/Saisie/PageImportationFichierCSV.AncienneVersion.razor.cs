@@ -808,13 +808,11 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                             // Lire la ligne courante
                                             List<string> ligDataCourante = new List<string>();
                                             int nbCol = 0;  
-                                            // Cells are read left to right and reading stops at
-                                            // the first null cell. A row's list therefore ends at
-                                            // its first empty cell, and mapped columns to the
-                                            // right of that gap are absent from that row.
-                                            while (nbCol < reader.FieldCount && reader.IsDBNull(nbCol) == false)
+                                            // Cells are read left to right, an empty cell as "",
+                                            // so every mapped column keeps its index in the row.
+                                            while (nbCol < reader.FieldCount)
                                             {
-                                                ligDataCourante.Add(reader.GetValue(nbCol).ToString()!);
+                                                ligDataCourante.Add(reader.IsDBNull(nbCol) ? "" : reader.GetValue(nbCol).ToString()!);
                                                 nbCol++;
                                             }
 
@@ -879,9 +877,9 @@ namespace BraleZo.Siteweb.Components.Pages.Compta.Saisie
                                             // Lire la ligne courante
                                             List<string> ligDataCourante = new List<string>();
                                             int nbCol = 0;
-                                            while (nbCol < reader.FieldCount && reader.IsDBNull(nbCol) == false)
+                                            while (nbCol < reader.FieldCount)
                                             {
-                                                ligDataCourante.Add(reader.GetValue(nbCol).ToString()!);
+                                                ligDataCourante.Add(reader.IsDBNull(nbCol) ? "" : reader.GetValue(nbCol).ToString()!);
                                                 nbCol++;
                                             }
 

@@ -667,14 +667,14 @@ public partial class PageImportationFichierCSV : ComponentBase, IDisposable
                         }
                         else if (m_valeur_CD == "C")
                         {
-                            // When m_valeur_CD is "C" or "D", that same text is passed to
-                            // LettreEnIndexColonne as the column letter, so the amount is read
-                            // from that column and the other side stays null.
-                            ecriture.Ec_montant_credit = decimal.TryParse(dataTableReader[UtilService.LettreEnIndexColonne(m_valeur_CD.Trim())]?.ToString(), out decimal result_c) ? result_c : 0;
+                            // When m_valeur_CD is "C" or "D", every line is of that side: the
+                            // amount is read from the mapped credit or debit column and the other
+                            // side stays null.
+                            ecriture.Ec_montant_credit = decimal.TryParse(dataTableReader[UtilService.LettreEnIndexColonne(m_colonne_credit.Trim())]?.ToString(), out decimal result_c) ? result_c : 0;
                         }
                         else if (m_valeur_CD == "D")
                         {
-                            ecriture.Ec_montant_debit = decimal.TryParse(dataTableReader[UtilService.LettreEnIndexColonne(m_valeur_CD.Trim())]?.ToString(), out decimal result_c) ? result_c : 0;
+                            ecriture.Ec_montant_debit = decimal.TryParse(dataTableReader[UtilService.LettreEnIndexColonne(m_colonne_debit.Trim())]?.ToString(), out decimal result_c) ? result_c : 0;
                         }
 
                         // Compte
@@ -730,10 +730,9 @@ public partial class PageImportationFichierCSV : ComponentBase, IDisposable
                             // Mappage
                             if (m_transformer_ecritures)
                             {
-                                // Select(...)[0] throws when the account has no mapping row; the
-                                // mapped value goes only into valeurcellule, Ec_poste keeps the
-                                // server account.
-                                valeurcellule = m_dataTable_mappage.Select("mc_poste_serveur=" + ecriture.Ec_poste)[0]["mc_poste_local"].ToString();
+                                // The mapped local account replaces the server account; an account
+                                // with no mapping row keeps the server account.
+                                ecriture.Ec_poste = Convert.ToInt32(m_dataTable_mappage.Select("mc_poste_serveur=" + ecriture.Ec_poste).FirstOrDefault()?["mc_poste_local"] ?? ecriture.Ec_poste);
                             }
                         }
 
@@ -778,9 +777,9 @@ public partial class PageImportationFichierCSV : ComponentBase, IDisposable
                             {
                                 // On met à jour le tableau
                                 tt = " map inverse compte contrepartie " + ecriture.Ec_contrepartie;
-                                // Same lookup for the counterpart: a missing mapping row throws
-                                // and ends the import; the text before mapping is kept in tt.
-                                ecriture.Ec_contrepartie = m_dataTable_mappage.Select("mc_poste_serveur=" + ecriture.Ec_contrepartie)[0]["mc_poste_local"].ToString();
+                                // Same lookup for the counterpart: with no mapping row it keeps
+                                // the server account; the text before mapping is kept in tt.
+                                ecriture.Ec_contrepartie = m_dataTable_mappage.Select("mc_poste_serveur=" + ecriture.Ec_contrepartie).FirstOrDefault()?["mc_poste_local"].ToString() ?? ecriture.Ec_contrepartie;
                             }
 
                             // Compte centralisateur client

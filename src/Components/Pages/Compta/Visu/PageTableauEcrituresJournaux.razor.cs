@@ -375,10 +375,9 @@ public class PageTableauEcrituresJournaux : ComponentBase, IDisposable
             // Uses the dates currently in the pickers, so a typed but unbound value is still taken
             // into account.
             DateTime dateDebut = dt_debut.Value;
-            // One day is added before taking the month. If the end date is the last day of a
-            // month, the following month is also listed. For example, an end of 31/03 becomes
-            // 01/04, so April gets a column.
-            DateTime dateFin = dt_fin.Value.AddDays(1);
+            // The month of the end date is the last one listed. For example, an end of 31/03
+            // lists March last.
+            DateTime dateFin = dt_fin.Value;
 
             // Réinitialisation
             DateTime moisDebut = new DateTime(dateDebut.Year, dateDebut.Month, 1);
