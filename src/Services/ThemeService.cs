@@ -223,8 +223,8 @@ public class ThemeService : IThemeService, IDisposable
     [JSInvokable]
     public Task OnColorChanged(string newColor)
     {
-        // The work runs on a thread-pool thread, so OnChange subscribers are invoked off the
-        // renderer's synchronisation context.
+        // The work runs on the circuit's dispatcher that made the call, so OnChange subscribers
+        // can render.
         return InvokeAsync(async () =>
         {
             Couleur = newColor;
@@ -236,7 +236,7 @@ public class ThemeService : IThemeService, IDisposable
 
     private async Task InvokeAsync(Func<Task> func)
     {
-        await Task.Run(func);
+        await func();
     }
     public void Dispose()
     {

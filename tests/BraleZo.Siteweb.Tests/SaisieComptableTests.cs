@@ -204,13 +204,16 @@ public class SaisieComptableTests : IClassFixture<SiteFixture>
         try
         {
             using var contexte = await Contexte();
-            // Another session's numbering dialog listens for its own progress meanwhile.
+            // This session's dialog gets its progress; another session's, listening meanwhile, gets none.
+            var cetteSession = new List<int>();
+            BraleZo.Siteweb.Classe.Compta.EcritureComptable.OnProgressUpdate.Value = (total, faites) => cetteSession.Add(faites);
             var autreSession = new List<int>();
             await Task.Run(() => BraleZo.Siteweb.Classe.Compta.EcritureComptable.OnProgressUpdate.Value += (total, faites) => autreSession.Add(faites));
             await BraleZo.Siteweb.Classe.Compta.EcritureComptable.NumeroterEcrituresValides(null, contexte.Services.GetRequiredService<IDataService>(),
                 contexte.Services.GetRequiredService<IDialogService>(), CancellationToken.None);
             Assert.Equal(0, (int)m_site.Valeur("SELECT COUNT(*) FROM ecriture_comptable WHERE ec_journal = 'NG' AND ec_num_ecr IS NULL"));
             Assert.Equal(1, (int)m_site.Valeur("SELECT COUNT(DISTINCT ec_num_ecr) FROM ecriture_comptable WHERE ec_journal = 'NG'"));
+            Assert.NotEmpty(cetteSession);
             Assert.Empty(autreSession);
         }
         finally

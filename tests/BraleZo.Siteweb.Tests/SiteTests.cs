@@ -259,6 +259,11 @@ public class SiteTests : IClassFixture<SiteFixture>, IClassFixture<WebApplicatio
         layout.WaitForAssertion(() => Assert.Contains("Statistiques ventes", layout.Markup), TimeSpan.FromSeconds(20));
         Assert.DoesNotContain("Caisses", layout.Markup);
         layout.WaitForAssertion(() => Assert.Equal("O", Parametrage.m_parametrage.Param_caisse), TimeSpan.FromSeconds(20));
+
+        // A colour chosen in another tab reaches this circuit's layout through its storage listener.
+        var theme = (Microsoft.JSInterop.DotNetObjectReference<ThemeService>)site.JSInterop.Invocations["enregistrerThemeService"].Single().Arguments[0];
+        await layout.InvokeAsync(() => theme.Value.OnColorChanged("#1A2B3C"));
+        Assert.Contains("#1A2B3C", layout.Markup);
     }
 
     [Fact]
