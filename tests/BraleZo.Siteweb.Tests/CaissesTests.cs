@@ -65,7 +65,7 @@ public class CaissesTests : IClassFixture<SiteFixture>
         {
             m_site.Sql("IF NOT EXISTS (SELECT 1 FROM mode_reglement WHERE mr_id=@i) INSERT INTO mode_reglement (mr_id, mr_libelle, mr_ordre, mr_niveau) VALUES (@i, @l, @i, 0)", ("@i", id), ("@l", libelle));
         }
-        m_site.Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8110, 'GAZOLE CAISSE', 1, 'C', 1, 'O')");
+        m_site.Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif, art_puvttc, art_pruht) VALUES (8110, 'GAZOLE CAISSE', 1, 'C', 1, 'O', 1.85, 1.20)");
         m_site.Sql("INSERT INTO article (art_id, art_libelle, art_famille, art_type, art_tva, art_actif) VALUES (8120, 'SODA CAISSE', 812, 'A', 1, 'O')");
         m_site.Sql("INSERT INTO cuve (cuv_carburant, cuv_controle_vente) VALUES (8110, 'O')");
 
@@ -283,17 +283,31 @@ public class CaissesTests : IClassFixture<SiteFixture>
         Assert.Equal(premier, TotalDuJour(await controle.RecupererControleCaisse(data, dialogue, CancellationToken.None)));
     }
 
-    /// <summary>The main till's fuel meter readings (sub-till 0) are saved where the till's readings are read back.</summary>
+    /// <summary>The main till's fuel meter readings (sub-till 0) are saved where the till's readings are read back, also after a sale they made was refused.</summary>
     [Fact]
     public async Task LesIndexDeLaCaissePrincipaleSontRelus()
     {
         using TestContext contexte = Contexte("/visu_controlecaisse?caisse=8103");
         IDataService data = contexte.Services.GetRequiredService<IDataService>();
         IDialogService dialogue = contexte.Services.GetRequiredService<IDialogService>();
+        m_site.Sql("INSERT INTO caisse (cais_id, cais_fin, cais_arrete) VALUES (8103, @d, 'O')", ("@d", s_jour2));
+        // Saved as the readings dialog does, each error shown being closed as the operator does.
+        IRenderedFragment dialogues = contexte.RenderComponent<MudDialogProvider>();
+        async Task<bool> Enregistrer(decimal vendus)
+        {
+            var indices = new List<Classe.Caisses.Indice_carburant> { new() { Ic_caisse = 8103, Art_id = 8110, Ic_index1 = 2000, Ic_index2 = 2040, Ic_nb = 1, Qte_Ventes = vendus } };
+            Task<bool> enregistrement = dialogues.InvokeAsync(() => Classe.Caisses.Indice_carburant.EnregistrerIndices(indices, new Classe.Caisses.Caisse { Cais_id = 8103, Cais_fin = s_jour2 }, 0, 1,
+                data, dialogue, contexte.Services.GetRequiredService<IUpdateService>(), CancellationToken.None));
+            while (await Task.WhenAny(enregistrement, Task.Delay(200)) != enregistrement)
+            {
+                await dialogues.InvokeAsync(() => dialogues.FindAll("button").FirstOrDefault(b => b.TextContent.Trim() == "Fermer")?.Click());
+            }
+            return await enregistrement;
+        }
+        // 10 litres not sold make a sale, which this till (no ticket counter) refuses; the refusal ends its transaction.
+        Assert.False(await Enregistrer(30));
         // 40 litres through the pump and 40 already sold: only the readings are written, no sale.
-        var indices = new List<Classe.Caisses.Indice_carburant> { new() { Ic_caisse = 8103, Art_id = 8110, Ic_index1 = 2000, Ic_index2 = 2040, Ic_nb = 1, Qte_Ventes = 40 } };
-        Assert.True(await Classe.Caisses.Indice_carburant.EnregistrerIndices(indices, new Classe.Caisses.Caisse { Cais_id = 8103, Cais_fin = s_jour2 }, 0, 1,
-            data, dialogue, contexte.Services.GetRequiredService<IUpdateService>(), CancellationToken.None));
+        Assert.True(await Enregistrer(40));
 
         var relus = await Classe.Caisses.Indice_carburant.RecupererIndicesCaisse(8103, 0, data, dialogue);
         Assert.Contains(relus, i => i.Art_id == 8110 && i.Ic_index1 == 2000 && i.Ic_index2 == 2040);

@@ -534,6 +534,7 @@ public class ClassVente
             //on controle le numero de caisse du nsocette s'il est different de 0
             if (caisse <= 0 && Parametrage.m_parametrage.Param_caisse != "N")
             {
+                dataService.RollbackTransaction();
                 mess_erreur = "Le n° de caisse doit etre > 0 !";
                 if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Le n° de caisse doit etre > 0 !", false, true); }
                 return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -551,6 +552,7 @@ public class ClassVente
                     var (succes1, blNum1) = await Creer_bl(dataService, dialogService, num_cli, num_bl, numPoste, stockAff, stockVenteId, util, blLibre, ref_bon_commande, date);
                     if (!succes1)
                     {
+                        dataService.RollbackTransaction();
                         return (false, System.DateTime.Now, -1, -1, -1, -1);
                     }
                     blNum = blNum1;
@@ -565,6 +567,7 @@ public class ClassVente
                     var (succes1, blNum1) = await Creer_bl(dataService, dialogService, num_cli, num_bl, numPoste, stockAff, stockVenteId, util, blLibre, ref_bon_commande, date);
                     if (!succes1)
                     {
+                        dataService.RollbackTransaction();
                         return (false, System.DateTime.Now, -1, -1, -1, -1);
                     }
                     blNum = blNum1;
@@ -582,6 +585,7 @@ public class ClassVente
                         var (succes1, blNum1) = await Creer_bl(dataService, dialogService, num_cli, num_bl, numPoste, stockAff, stockVenteId, util, blLibre, ref_bon_commande, date);
                         if (!succes1)
                         {
+                            dataService.RollbackTransaction();
                             return (false, System.DateTime.Now, -1, -1, -1, -1);
                         }
                         blNum = blNum1;
@@ -908,6 +912,7 @@ public class ClassVente
             ticketNum = ticketNum1;
             if (ticketNum < 0)
             {
+                dataService.RollbackTransaction();
                 mess_erreur = "Erreur dans le calcul du numéro de ticket. \nVeuillez essayer a nouveau, si le problème persiste veuillez prévenir BRALEZO";
                 if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Erreur dans le calcul du numéro de ticket. \nVeuillez essayer a nouveau, si le problème persiste veuillez prévenir BRALEZO", false, true); }
                 return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -923,6 +928,7 @@ public class ClassVente
 
             if (signatureTicket.Trim() == "")
             {
+                dataService.RollbackTransaction();
                 mess_erreur += "\nSignature Ticket non faite ! Opération annulée. ";
                 if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature ticket non faite ! Opération annulée.", false, true); }
                 return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1134,6 +1140,7 @@ public class ClassVente
                                 //alors selection des articles dans l'élément de lot ,découpage
                                 if (Parametrage.m_parametrage.Param_caisse == "N")
                                 {
+                                    dataService.RollbackTransaction();
                                     mess_erreur = "traitement des lots impossible pour le moment sans option caisse !";
                                     if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "traitement des lots impossible pour le moment sans option caisse !", false, true); }
                                     return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1197,6 +1204,7 @@ public class ClassVente
                                 signatureVente = await ClassFonctions.SignVente(dialogService, 0, date, ticketNum, idSeqVente, signatureVente, numPoste, nomSocetMaj);
                                 if (signatureVente.Trim() == "")
                                 {
+                                    dataService.RollbackTransaction();
                                     mess_erreur += "\nSignature Vente non faite ! Opération annulée. ";
                                     if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature vente non faite ! Opération annulée.", false, true); }
                                     return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1294,6 +1302,7 @@ public class ClassVente
                                         signatureVente = await ClassFonctions.SignVente(dialogService, ht1 + tv, date, ticketNum, idSeqVente, signatureVente, numPoste, nomSocetMaj);
                                         if (signatureVente.Trim() == "")
                                         {
+                                            dataService.RollbackTransaction();
                                             mess_erreur += "\nSignature Vente non faite ! Opération annulée. ";
                                             if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature vente non faite ! Opération annulée.", false, true); }
                                             return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1429,6 +1438,7 @@ public class ClassVente
                                         signatureVente = await ClassFonctions.SignVente(dialogService, ht1 + tv, date, ticketNum, idSeqVente, signatureVente, numPoste, nomSocetMaj);
                                         if (signatureVente.Trim() == "")
                                         {
+                                            dataService.RollbackTransaction();
                                             mess_erreur += "\nSignature Vente non faite ! Opération annulée. ";
                                             if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature vente non faite ! Opération annulée.", false, true); }
                                             return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1481,12 +1491,14 @@ public class ClassVente
                                     //ce n'est pas un palette
                                     if (vente_caisse == false)
                                     {
+                                        dataService.RollbackTransaction();
                                         mess_erreur = "traitement des menu impossible pour le moment sans option caisse !";
                                         if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "traitement des menu impossible pour le moment sans option caisse !", false, true); }
                                         return (false, System.DateTime.Now, -1, -1, -1, -1);
                                     }
                                     if (_compte_soc > 0)
                                     {
+                                        dataService.RollbackTransaction();
                                         mess_erreur = "Vous ne pouvez pas enregistrer de menu en compte société !\nEnregistrement annulé";
                                         if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Vous ne pouvez pas enregistrer de menu en compte société !\nEnregistrement annulé", false, true); }
                                         return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1605,6 +1617,7 @@ public class ClassVente
                                                 signatureVente = await ClassFonctions.SignVente(dialogService, ht1 + tv, date, ticketNum, idSeqVente, signatureVente, numPoste, nomSocetMaj);
                                                 if (signatureVente.Trim() == "")
                                                 {
+                                                    dataService.RollbackTransaction();
                                                     mess_erreur += "\nSignature Vente non faite ! Opération annulée. ";
                                                     if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature vente non faite ! Opération annulée.", false, true); }
                                                     return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1695,6 +1708,7 @@ public class ClassVente
                                     signatureVente = await ClassFonctions.SignVente(dialogService, 0, date, ticketNum, idSeqVente, signatureVente, numPoste, nomSocetMaj);
                                     if (signatureVente.Trim() == "")
                                     {
+                                        dataService.RollbackTransaction();
                                         mess_erreur += "\nSignature Vente non faite ! Opération annulée. ";
                                         if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature vente non faite ! Opération annulée.", false, true); }
                                         return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -1799,6 +1813,7 @@ public class ClassVente
                                     signatureVente = await ClassFonctions.SignVente(dialogService, lig.ht + lig.tva, date, ticketNum, idSeqVente, signatureVente, numPoste, nomSocetMaj);
                                     if (signatureVente.Trim() == "")
                                     {
+                                        dataService.RollbackTransaction();
                                         mess_erreur += "\nSignature Vente non faite ! Opération annulée. ";
                                         if (AfficheMessageBox) { await ClassErreur.AfficheErreur(dialogService, "Erreur", "Signature vente non faite ! Opération annulée.", false, true); }
                                         return (false, System.DateTime.Now, -1, -1, -1, -1);
@@ -2952,6 +2967,7 @@ public class ClassVente
                             }
                             else
                             {
+                                dataService.RollbackTransaction();
                                 await ClassErreur.AfficheErreur(dialogService, "Erreur", e.ToString(), false, true);
                                 return (false, System.DateTime.Now, -1, -1, -1, -1);
                             }
@@ -3058,6 +3074,7 @@ public class ClassVente
                         }
                         else
                         {
+                            dataService.RollbackTransaction();
                             await ClassErreur.AfficheErreur(dialogService, "Erreur", e.ToString(), false, true);
                             return (false, System.DateTime.Now, -1, -1, -1, -1);
                         }
