@@ -218,7 +218,8 @@ public class CaissesTests : IClassFixture<SiteFixture>
         using TestContext contexte = Contexte("/caisses?option=R");
         IRenderedFragment page = Ouvrir<PageCaisses>(contexte);
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8102")), s_delai);
-        Assert.True(SpinWait.SpinUntil(() => contexte.JSInterop.Invocations.Any(i => i.Identifier == "registerKeyEvents"), s_delai));
+        // Read on the renderer's dispatcher, where the page records its JS calls.
+        Assert.True(SpinWait.SpinUntil(() => page.InvokeAsync(() => contexte.JSInterop.Invocations.Any(i => i.Identifier == "registerKeyEvents")).Result, s_delai));
         page.InvokeAsync(() => contexte.Services.GetRequiredService<NavigationManager>().NavigateTo("/caisses")).Wait();
         page.WaitForAssertion(() => Assert.Contains(Lignes(page), l => l.Contains("8101")), s_delai);
         Assert.DoesNotContain(Lignes(page), l => l.Contains("8102"));
